@@ -1,0 +1,163 @@
+using System;
+using System.Windows.Forms;
+
+using UTScada;
+using TallaRen;
+using HystoryDataTable.DBDataManager;
+using WelviDex.TreeLogic;
+
+namespace WelviDex.TallaRen
+{
+	internal class PriborKM:PriborClass
+	{
+		//Чтение конфигурации прибора
+		public override int ReadConfig(out TreeData pNodePrb)
+		{
+			TreeData pIn, pOut, pItem;
+			pNodePrb = new TreeData(CurProject,5,1);
+			pNodePrb.Name="КМ";
+			pNodePrb.NodeType=3;
+			pNodePrb.TechType=1;
+			pNodePrb.DataCode=-1;
+			pNodePrb.Connection = Device.cConnParam;
+			pNodePrb.Connection.PriborAddr = CurAddr;
+			// fSetProgr reports configuration progress as a percentage: 20, then 60, then 100.
+			this.fSetProgr((int)20);
+			int x = this.ReadSerial(out SerialNum);
+			// The method returns -1 when reading the serial fails. Because pNodePrb was assigned
+			// before this check, that node is still passed back to the caller.
+			if(x<0) return -1;
+			pNodePrb.Name+=" ("+SerialNum+")";
+			pIn = pNodePrb.AddNewItem("Входы");
+			pIn.NodeType=4;
+			pIn.PrbNodeType = 2;
+			pIn.TechType=1;
+			pIn.ParamCode=9;
+			this.fSetProgr((int)60);
+			for(int i=0;i<4;i++)//4-входа
+			{
+				pItem = pIn.AddNewItemType("Вход"+(i+1).ToString(),6);
+				pItem.NodeType=5;
+				pItem.PrbNodeType = 2;
+				pItem.TechType=2;
+				// ParamCode gives the input's byte offset in the response, read from Response[3 +
+				// ParamCode].
+				pItem.ParamCode=i;
+				pItem.VarType=3;
+			}
+			pOut = pNodePrb.AddNewItem("Выходы");
+			pOut.NodeType=4;
+			pOut.PrbNodeType = 2;
+			pOut.TechType=1;
+			pOut.ParamCode=10;
+			pOut = pOut.AddNewItemType("Выход",6);
+			pOut.NodeType=5;
+			pOut.PrbNodeType = 2;
+			pOut.TechType=2;
+			pOut.ParamCode=0;
+			pOut.VarType=3;
+			this.fSetProgr((int)100);
+			return 0;
+		}
+
+        public override int GetPrbArhive(ref PriborQuery pData)
+		{
+			return 0;
+		}
+
+		public override int ReadSerial(out string Serial)
+		{
+			ProtData pd=new ProtData(3);
+			Serial = "";
+			int cycle = 0;
+			int num=0;
+			uint deviceAddr=1;
+			uint func=3;
+			pd.AddReq(CurAddr,(byte)3,ProtData.Hi(deviceAddr),ProtData.Lo(deviceAddr),ProtData.Hi(func),ProtData.Lo(func));
+			this.CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),"Чтение сер номера");
+			do{
+				num =cProtocol.Transmit(pd);
+				if(num!=-2)
+					cycle++;
+				if(num==-5)
+					cycle=10;
+			}while((num !=0) && (cycle <2));
+            // A negative result is passed through as the error. A positive one is treated as
+            // success with an empty serial.
+            if (num < 0)
+                return num;
+            if (num != 0)
+                 return 0;
+            byte[] tmpBuf = new byte[6];
+            // Three registers arrive as big-endian words; the bytes of each pair are swapped so
+            // the text comes out in order.
+            for (int i = 0; i < 3; i++)
+            {
+                tmpBuf[i * 2] = pd.Response[i * 2 + 4];
+                tmpBuf[i * 2 + 1] = pd.Response[i * 2 + 3];
+            }
+			Serial+=System.Text.Encoding.Default.GetString(tmpBuf);
+			return 0;
+		}
+
+		public override int GetPrbCurrent(ref PriborQuery pQuery)
+		{
+			int num3, cycle1=0;
+			uint deviceAddr, prbReg;
+			ProtData pd=new ProtData(3);
+			//Чтение текущих
+			Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),"Чтение текущих данных: "+pQuery.CurData.Name);
+			if(Device.OpenDevice()==-1)
+			{
+				MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.","Сообщение",MessageBoxButtons.OK);	
+				return -1;
+			}
+			byte func = 0;
+			prbReg=1 ;
+			// Parameter code 9 (inputs) reads four registers with function 2. Everything else
+			// reads one register with function 1.
+			if(pQuery.CurData.ParamCode != 9)
+			{
+				deviceAddr = 0;
+				func = 1;
+			}
+			else
+			{
+				deviceAddr = 0;
+				func = 2;
+				prbReg = 4;
+			}
+			pd.AddReq(CurAddr,func,ProtData.Hi(deviceAddr),ProtData.Lo(deviceAddr),ProtData.Hi(prbReg),ProtData.Lo(prbReg));
+			// The transmit result is not checked afterwards, so after a failure the values are
+			// decoded from whatever is in Response.
+			do{
+				num3=cProtocol.Transmit(pd);
+				if(num3!=-2) cycle1++;
+				if(num3==-5) cycle1=10;
+			}while((num3!=0) && (cycle1<2));
+
+			int j=0;
+			int i=pQuery.Items.Count;
+			PriborQuery pNode;
+			PriborData pData;
+			for (j=0;j<i;j++)
+			{
+				pNode=(PriborQuery)pQuery.Items[j];
+				pData = new PriborData();
+				pData.CurData = pNode.CurData;
+				pQuery.CData.Items.Add(pData);
+				pData.DataType = 2;
+				pData.VarType = 4;
+				pData.ParamName = pNode.CurData.Name;
+				pData.DBCode = pNode.CurData.DBCode;
+                // Each item's value is a single byte at offset 3 + ParamCode.
+                int indx = 3 + pNode.CurData.ParamCode;
+                int num6 = pd.Response[indx];
+				System.DateTime curDate = System.DateTime.Now;
+				pData.CRValue.AddValue(1,1,curDate,DateTime.Now, num6, pNode);
+			}
+			pQuery.ProgressPos++;
+			return 0;
+		}
+	}
+}

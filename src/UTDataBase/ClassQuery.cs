@@ -1,0 +1,8 @@
+namespace WelviDex.UTDataBase
+{
+    public class ClassQuery
+    {
+       public ClassQuery()
+       {}
+    }
+}
