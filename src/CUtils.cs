@@ -260,7 +260,5 @@ namespace WelviDex
 		}
 	}	
 
-	public delegate void	DMessageCB(string pMessText, string MessDetail, Exception pExcept);
-	public delegate void	PutMessageCB(string pMessText);
 
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using WelviDex.TreeLogic;
-using WelviDex.UTArchiveData;
 using System.Xml.Linq;
 
 namespace WelviDex

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using UTScada;
 using HTA_NET;
 using System.Threading;
 using System.Windows.Forms;

@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Windows.Forms;
 
-using UTScada;
-using HystoryDataTable.DBDataManager;
 
 namespace WelviDex.TallaRen
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 
 
-using HTASD;
 
 namespace WelviDex.TallaRen
 {

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Collections;
 
 using FTD2XX_NET;
-using UTScada;
 using WelviDex.TreeLogic;
 
 namespace WelviDex.TallaRen

@@ -83,7 +83,7 @@ namespace WelviDex.TallaRen
                     return (CDevice.ReadByte());
                 }
                 else
-                    CDevice.WaitByte((uint)20);
+                    CDevice.WaitByte(20);
             }
             throw new Exception("Ошибка чтения данных с прибора");
         }

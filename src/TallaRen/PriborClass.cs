@@ -5,7 +5,6 @@ using FastReport;
 
 using WelviDex.TreeLogic;
 using WelviDex.TallaRen;
-using WelviDex.UTArchiveData;
 
 namespace WelviDex.TallaRen
 {

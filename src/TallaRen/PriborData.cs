@@ -39,6 +39,21 @@ namespace WelviDex.TallaRen
 
         public static string        sConn;
 
+        // Function byte of the PriborRCounter frames (inferred: 3 = read registers, as in the
+        // frames beside it; 8 and 0x1F would change how ModBusProtocol reads the reply).
+        public static class DeviceCode
+        {
+            public const int Counter = 3;
+        }
+
+        // Codes used by PriborRCounter: PriborValue as the VarType argument of AddValue,
+        // PriborCurrent as DataType (2 = a value item, 1 = a table holding Items).
+        public enum DataTypes
+        {
+            PriborValue = 1,
+            PriborCurrent = 2
+        }
+
         public PriborData()
         {
             BData       = 0;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Text;
 
 using WelviDex.TreeLogic;
-using WelviDex.LogManager;
 
 namespace WelviDex.TallaRen
 {

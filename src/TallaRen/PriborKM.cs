@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Forms;
 
-using UTScada;
-using TallaRen;
-using HystoryDataTable.DBDataManager;
 using WelviDex.TreeLogic;
 
 namespace WelviDex.TallaRen

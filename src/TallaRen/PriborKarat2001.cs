@@ -1,8 +1,6 @@
 using System;
-using WelviDex.Helper;
 using WelviDex.TreeLogic;
 using System.Windows.Forms;
-using UTScada;
 namespace WelviDex.TallaRen
 {
 	/// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using WelviDex.Helper;
 using WelviDex.TreeLogic;
-using UTScada;
 namespace WelviDex.TallaRen {
 	/// <summary>
 	/// Базовый класс включает в себя порядок запросов к прибору,

@@ -3,7 +3,6 @@ using System.Text;
 using WelviDex.TreeLogic;
 using System.Windows.Forms;
 using System.Collections;
-using UTScada.Utils;
 
 namespace WelviDex.TallaRen
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using UTScada;
 
 namespace WelviDex.TallaRen
     {//Прибор Карат Компакт

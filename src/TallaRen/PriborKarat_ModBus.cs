@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Forms;
 
-using TallaRen;
-using HystoryDataTable.DBDataManager;
-using UTScada;
 using WelviDex.TreeLogic;
 
 namespace WelviDex.TallaRen

@@ -2,7 +2,6 @@ using System;
 
 using WelviDex.TreeLogic;
 using WelviDex.UTDataBase;
-using WelviDex.UTTranslatorExpr;
 
 namespace WelviDex.TallaRen
 {

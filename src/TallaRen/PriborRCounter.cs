@@ -618,7 +618,7 @@ namespace WelviDex.TallaRen
                     PriborQuery tq = (PriborQuery)pQuery.Items[j];
                     tq.ReadStatus = 1;
 
-                    PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataType.PriborCurrent, tq.CurData.DBCode, (int)PropertyType.ArhType);
+                    PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataTypes.PriborCurrent, tq.CurData.DBCode, (int)PropertyType.ArhType);
                     pr.ParamName = tq.CurData.Name;
 
                 }
@@ -667,7 +667,7 @@ namespace WelviDex.TallaRen
                             // the loop above, so CData must be empty on entry for the indexes to
                             // line up.
                             PriborData tempPData1 = (PriborData)pQuery.CData.Items[j];
-                            tempPData1.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                            tempPData1.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                                 (int)PriborStaticValue.enPResult.prOK, DT, DateTime.Now, NV, tq);
                             ic = ic + 4;
                         }
@@ -797,7 +797,7 @@ namespace WelviDex.TallaRen
                     PriborQuery tq = (PriborQuery)pQuery.Items[j];
                     tq.ReadStatus = 1;
 
-                    PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataType.PriborCurrent, tq.CurData.DBCode, (int)PropertyType.ArhType);
+                    PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataTypes.PriborCurrent, tq.CurData.DBCode, (int)PropertyType.ArhType);
                     pr.ParamName = tq.CurData.Name;
 
                 }
@@ -834,7 +834,7 @@ namespace WelviDex.TallaRen
                             int NV = NV1 + NV2 + NV3 + NV4;
 
                             PriborData tempPData1 = (PriborData)pQuery.CData.Items[j];
-                            tempPData1.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                            tempPData1.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                                 (int)PriborStaticValue.enPResult.prOK, DT, DateTime.Now, NV, tq);
                             ic = ic + 4;
                         }
@@ -920,7 +920,7 @@ namespace WelviDex.TallaRen
                 PriborQuery tq = (PriborQuery)pQuery.Items[j];
                 tq.ReadStatus = 1;
 
-                PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataType.PriborCurrent,
+                PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataTypes.PriborCurrent,
                         tq.CurData.DBCode, (int)PropertyType.ArhType);
                 pr.ParamName = tq.CurData.Name;
 
@@ -939,7 +939,7 @@ namespace WelviDex.TallaRen
                 int NV = NV1 + NV2 + NV3 + NV4;
 
                 PriborData tempPData1 = (PriborData)pQuery.CData.Items[j];
-                tempPData1.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                tempPData1.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                    (int)PriborStaticValue.enPResult.prOK, DT, DateTime.Now, NV, tq);
                 ic = ic + 4;
             }
@@ -1013,7 +1013,7 @@ namespace WelviDex.TallaRen
                 PriborQuery tq = (PriborQuery)pQuery.Items[j];
                 tq.ReadStatus = 1;
 
-                PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataType.PriborCurrent,
+                PriborData pr = pQuery.CData.AddData(tq.CurData, (int)PriborData.DataTypes.PriborCurrent,
                         tq.CurData.DBCode, (int)PropertyType.ArhType);
                 pr.ParamName = tq.CurData.Name;
 
@@ -1032,7 +1032,7 @@ namespace WelviDex.TallaRen
                 int NV = NV1 + NV2 + NV3 + NV4;
 
                 PriborData tempPData1 = (PriborData)pQuery.CData.Items[j];
-                tempPData1.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                tempPData1.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                    (int)PriborStaticValue.enPResult.prOK, DT, DateTime.Now, NV, tq);
                 ic = ic + 4;
             }
@@ -1115,10 +1115,10 @@ namespace WelviDex.TallaRen
                 tempDateTime.CurData = pQuery.CurData;
                 pQuery.CData.Items.Add(tempDateTime);
 
-                tempDateTime.DataType = (int)PriborData.DataType.PriborCurrent;
+                tempDateTime.DataType = (int)PriborData.DataTypes.PriborCurrent;
                 tempDateTime.VarType = tempDateTime.CurData.VarType;
                 tempDateTime.DBCode = tempDateTime.CurData.DBCode;
-                tempDateTime.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                tempDateTime.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                          (int)PriborStaticValue.enPResult.prOK, DateTime.Now, DateTime.Now, DT, pQuery);
                 pQuery.ReadStatus = 1;
                 pQuery.ProgressPos++;
@@ -1169,12 +1169,12 @@ namespace WelviDex.TallaRen
                 }
 
                 PriborData tempDateTime = new PriborData();
-                tempDateTime.DataType = (int)PriborData.DataType.PriborCurrent;
+                tempDateTime.DataType = (int)PriborData.DataTypes.PriborCurrent;
                 tempDateTime.CurData = pQuery.CurData;
                 tempDateTime.VarType = tempDateTime.CurData.VarType;
                 tempDateTime.DBCode = tempDateTime.CurData.DBCode;
                 pQuery.CData.Items.Add(tempDateTime);
-                tempDateTime.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                tempDateTime.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                          (int)PriborStaticValue.enPResult.prOK, DateTime.Now, DateTime.Now, DT, pQuery);
             }
             else if (pQuery.CurData.ParamCode == (int)PriborStaticValue.enPList.Timer3)
@@ -1220,12 +1220,12 @@ namespace WelviDex.TallaRen
                 }
 
                 PriborData tempDateTime = new PriborData();
-                tempDateTime.DataType = (int)PriborData.DataType.PriborCurrent;
+                tempDateTime.DataType = (int)PriborData.DataTypes.PriborCurrent;
                 tempDateTime.CurData = pQuery.CurData;
                 tempDateTime.VarType = tempDateTime.CurData.VarType;
                 tempDateTime.DBCode = tempDateTime.CurData.DBCode;
                 pQuery.CData.Items.Add(tempDateTime);
-                tempDateTime.CRValue.AddValue((int)PriborData.DataType.PriborValue,
+                tempDateTime.CRValue.AddValue((int)PriborData.DataTypes.PriborValue,
                          (int)PriborStaticValue.enPResult.prOK, DateTime.Now, DateTime.Now, DT, pQuery);
                 pQuery.ProgressPos++;
             }

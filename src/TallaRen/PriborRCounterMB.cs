@@ -358,7 +358,7 @@ namespace WelviDex.TallaRen
             // Записываем текущее количество записей архива для определения начального дня
             ProtData cDataR = cData;
             byte[] bBytes = new byte[6];
-            bBytes[0] = Device.cConnParam.PriborAddr;
+            bBytes[0] = CurAddr;
             bBytes[1] = (byte)ModBusFunc.mfReadRegisters;
             bBytes[2] = 0x01;
             bBytes[3] = 0x02;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Diagnostics.Contracts;
 
 using FTD2XX_NET;
-using HTASD;
 
 namespace WelviDex.TallaRen
 {

@@ -120,7 +120,7 @@ namespace WelviDex.TallaRen
             {
                 if (CDevice.InQueueCount() > 0)
                     return (byte)CDevice.ReadByte();
-                CDevice.WaitByte((uint)10);
+                CDevice.WaitByte(10);
             }
             throw new Exception("Ошибка чтения данных с прибора");
         }

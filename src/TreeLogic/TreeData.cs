@@ -1203,6 +1203,34 @@ namespace WelviDex.TreeLogic
         public ConnParam Connection;
 
         public ReadNote RNote;
+
+        // Type codes (CreatePropSys): 1 project root, 5 device/branch node.
+        public const int Project = 1;
+        public const int Pribor = 5;
+
+        // VarType codes (OLE VARTYPE; ClProject.AddHDAData stores 3/4/19 as numbers, 7 as dates).
+        public static class VarTypes
+        {
+            public const int Long = 3;
+            public const int Single = 4;
+            public const int Datetime = 7;
+        }
+
+        // NodeType codes (TaskProcessor.AddTask: 5 joins its parent's query, others get their own).
+        public static class NodeTypes
+        {
+            public const int Branch = 3;
+            public const int Group = 4;
+            public const int Param = 5;
+            public const int Item = 6;      // used as Type: leaf node
+        }
+
+        // TechType codes (1 = shown in the tree view, see FormProc.AddNode).
+        public static class TechTypes
+        {
+            public const int Karat_Carat = 1;   // also passed as pAdd (1 = new node)
+            public const int Karat_Carat_Param = 2;
+        }
     }
 
     public class RecProperty

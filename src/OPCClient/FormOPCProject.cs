@@ -1,0 +1,192 @@
+using System;
+using System.Windows.Forms;
+using WelviDex;
+using WelviDex.TreeLogic;
+
+namespace OPCClient
+{
+    /// <summary>
+    /// The project window: the device tree, the month statement options and the panel of
+    /// polling notices. The notice and status methods may be called from polling threads.
+    /// </summary>
+    public class FormOPCProject : Form
+    {
+        public ClProject CurProject;
+        public TreeView TWTreeMain;
+        public Label LMonthVed;
+        public ListView LVRepMonth;
+        public RadioButton RBMonthC;
+        public RadioButton RBFillAveOne;
+        public RadioButton RBFillCurr;
+        public Panel PanelMess;
+        public Label LStatus;
+
+        public FormOPCProject()
+        {
+            Width = 900;
+            Height = 600;
+
+            TWTreeMain = new TreeView();
+            TWTreeMain.Dock = DockStyle.Left;
+            TWTreeMain.Width = 350;
+            TWTreeMain.HideSelection = false;
+            TWTreeMain.AfterSelect += TWTreeMain_AfterSelect;
+
+            LStatus = new Label();
+            LStatus.Dock = DockStyle.Top;
+            PanelMess = new Panel();
+            PanelMess.Dock = DockStyle.Top;
+            PanelMess.Height = 120;
+            PanelMess.AutoScroll = true;
+            PanelMess.Visible = false;
+
+            GroupBox GBMonth = new GroupBox();
+            GBMonth.Text = "Месячная ведомость";
+            GBMonth.Dock = DockStyle.Fill;
+            LMonthVed = new Label();
+            LMonthVed.Dock = DockStyle.Top;
+            RBMonthC = new RadioButton();
+            RBMonthC.Text = "Потребление";
+            RBMonthC.Dock = DockStyle.Top;
+            RBFillAveOne = new RadioButton();
+            RBFillAveOne.Text = "Заполнять пропуски средним";
+            RBFillAveOne.Dock = DockStyle.Top;
+            RBFillCurr = new RadioButton();
+            RBFillCurr.Text = "Заполнять пропуски текущими";
+            RBFillCurr.Dock = DockStyle.Top;
+            LVRepMonth = new ListView();
+            LVRepMonth.Dock = DockStyle.Fill;
+            LVRepMonth.View = View.List;
+            LVRepMonth.CheckBoxes = true;
+            GBMonth.Controls.Add(LVRepMonth);
+            GBMonth.Controls.Add(RBFillCurr);
+            GBMonth.Controls.Add(RBFillAveOne);
+            GBMonth.Controls.Add(RBMonthC);
+            GBMonth.Controls.Add(LMonthVed);
+
+            Controls.Add(GBMonth);
+            Controls.Add(PanelMess);
+            Controls.Add(LStatus);
+            Controls.Add(TWTreeMain);
+        }
+
+        public void MyInit()
+        {
+            Text = CurProject.ProjectName;
+        }
+
+        private void TWTreeMain_AfterSelect(object sender, TreeViewEventArgs e)
+        {
+            CurProject.CPForm.CurNode = e.Node;
+            CurProject.CPForm.CurData = (TreeData)e.Node.Tag;
+            ProcStatus(CurProject.CPForm.CurData);
+        }
+
+        public TreeNode AddSimpNode(TreeNode pNode, string sText)
+        {
+            return pNode.Nodes.Add(sText);
+        }
+
+        /// <summary>
+        /// Shows the name and the last poll state (TreeData.StReq) of a node.
+        /// </summary>
+        public void ProcStatus(TreeData pData)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action<TreeData>(ProcStatus), pData);
+                return;
+            }
+            if (pData == null)
+                return;
+            string sStat;
+            switch (pData.StReq)
+            {
+                case 1: sStat = "Ожидание опроса"; break;
+                case 2: sStat = "Все прочитано"; break;
+                case 4: sStat = "Ошибка в запросах данных"; break;
+                case 5: sStat = "Нет связи"; break;
+                case 6: sStat = "Прервано пользователем"; break;
+                default: sStat = ""; break;
+            }
+            LStatus.Text = pData.Name + "  " + sStat;
+        }
+
+        /// <summary>
+        /// Polling of the queued devices has started.
+        /// </summary>
+        public void StartRead()
+        {
+            PanelMessShow();
+        }
+
+        public void PanelMessShow()
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action(PanelMessShow));
+            else
+                PanelMess.Visible = true;
+        }
+
+        public void PanelMessHide()
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action(PanelMessHide));
+            else
+                PanelMess.Visible = false;
+        }
+
+        /// <summary>
+        /// Adds a notice for the device or archive being polled.
+        /// </summary>
+        public ReadNote NewPanelMess(TreeData pData, int WorkMode)
+        {
+            if (InvokeRequired)
+                return (ReadNote)Invoke(new Func<TreeData, int, ReadNote>(NewPanelMess), pData, WorkMode);
+            ReadNote rNote = new ReadNote();
+            rNote.NotePanel = new HTA_NET.HTAPanelNotify();
+            rNote.NotePanel.Dock = DockStyle.Top;
+            rNote.NotePanel.Height = 40;
+            rNote.LWait = new Label();
+            rNote.LWait.Dock = DockStyle.Top;
+            rNote.sText = pData.GetPriborData().Name + ": " + pData.Name;
+            rNote.LWait.Text = rNote.sText;
+            rNote.NotePanel.Controls.Add(rNote.LWait);
+            PanelMess.Controls.Add(rNote.NotePanel);
+            return rNote;
+        }
+
+        public void DelPanelMess(HTA_NET.HTAPanelNotify pPanel)
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action<HTA_NET.HTAPanelNotify>(DelPanelMess), pPanel);
+            else
+                PanelMess.Controls.Remove(pPanel);
+        }
+
+        /// <summary>
+        /// Gives a notice its progress bar.
+        /// </summary>
+        public void SetPB(ref ReadNote rNote)
+        {
+            ReadNote Note = rNote;
+            if (InvokeRequired)
+            {
+                Invoke(new Action(() => SetPB(ref Note)));
+                return;
+            }
+            Note.cBar = new ProgressBar();
+            Note.cBar.Dock = DockStyle.Bottom;
+            Note.NotePanel.Controls.Add(Note.cBar);
+            Note.NotePanel.cPBar = Note.cBar;
+        }
+
+        public void SetProgressPos(ReadNote rNote, int nPos)
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action<ReadNote, int>(SetProgressPos), rNote, nPos);
+            else
+                rNote.NotePanel.cPBar.Value = nPos;
+        }
+    }
+}

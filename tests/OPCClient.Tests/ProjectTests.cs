@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Windows.Forms;
+using DatabaseLib;
+using WelviDex;
+using WelviDex.TallaRen;
+using WelviDex.TreeLogic;
+using Xunit;
+
+namespace OPCClient.Tests
+{
+    public class ProjectTests : IDisposable
+    {
+        readonly string File1 = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        readonly MainForm Main = new MainForm();
+
+        public void Dispose()
+        {
+            Main.CloseProject();
+            Main.Dispose();
+            File.Delete(File1);
+        }
+
+        [Fact]
+        public void NewSaveOpenRebuildsTheTree()
+        {
+            Main.NewProject(File1);
+            ClProject p = Main.CProjectLib.CProject;
+            Assert.Equal("Проект", p.CPForm.CFormProj.TWTreeMain.Nodes[0].Text);
+            Assert.Equal(12, p.CBase.Execute("SELECT name FROM sqlite_master WHERE type = 'table'").Rows.Count);
+
+            TreeData Dev = new TreeData(p, TreeData.Pribor, 1);
+            Dev.Name = "КАРАТ-307";
+            Dev.TechType = 1;
+            Dev.DataCode = 7;
+            Dev.Connection = new ConnParam();
+            Dev.Connection.PrbType = PriborType.SET4TM;
+            Dev.Connection.tConn = ConnType.TCPConn;
+            Dev.Connection.IPAddr = "127.0.0.1";
+            Dev.Connection.IPPort = "5000";
+            Dev.Connection.PriborAddr = 3;
+            TreeData Arh = new TreeData(p, TreeData.Pribor, 1);
+            Arh.Name = "Почасовой архив";
+            Arh.TechType = 1;
+            Arh.PParent = Dev;
+            Dev.AddItem(Arh);
+            TreeData Q = new TreeData(p, 6, 1);
+            Q.Name = "Q";
+            Q.TechType = 1;
+            Q.PParent = Arh;
+            Arh.AddItem(Q);
+            p.AddPribor(Dev, 1);
+            p.SaveProject("");
+
+            Main.OpenProject(File1);
+            TreeNode Root = Main.CProjectLib.CProject.CPForm.CFormProj.TWTreeMain.Nodes[0];
+            Assert.Equal("Проект", Root.Text);
+            TreeData Dev2 = (TreeData)Root.Nodes[0].Tag;
+            Assert.Equal("КАРАТ-307", Root.Nodes[0].Text);
+            Assert.Equal(10, Dev2.TypeArh);
+            Assert.Equal(TreeData.Pribor, Dev2.Type);
+            Assert.Equal(7, Dev2.DataCode);
+            Assert.Equal("5000", Dev2.GetConnection().IPPort);
+            Assert.Equal(PriborType.SET4TM, Dev2.GetConnection().PrbType);
+            Assert.Equal("Почасовой архив", Root.Nodes[0].Nodes[0].Text);
+            Assert.Equal(2, ((TreeData)Root.Nodes[0].Nodes[0].Tag).TypeArh);
+            Assert.Equal("Q", Root.Nodes[0].Nodes[0].Nodes[0].Text);
+        }
+    }
+}
