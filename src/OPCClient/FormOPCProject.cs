@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using WelviDex;
+using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 
 namespace OPCClient
@@ -64,10 +65,20 @@ namespace OPCClient
             GBMonth.Controls.Add(RBMonthC);
             GBMonth.Controls.Add(LMonthVed);
 
+            MenuStrip menu = new MenuStrip();
+            ToolStripMenuItem mPribor = new ToolStripMenuItem("Прибор");
+            mPribor.DropDownItems.Add("Добавить прибор", null, MAddPribor_Click);
+            mPribor.DropDownItems.Add("Опросить все приборы", null, delegate { CurProject.ReadAllPrb(); });
+            mPribor.DropDownItems.Add("Опросить выбранные приборы", null, MReadSel_Click);
+            mPribor.DropDownItems.Add("Опросить текущий узел", null, delegate { if (CurProject.CPForm.CurData != null) CurProject.ReadCurPrb(); });
+            menu.Items.Add(mPribor);
+            TWTreeMain.CheckBoxes = true;
+
             Controls.Add(GBMonth);
             Controls.Add(PanelMess);
             Controls.Add(LStatus);
             Controls.Add(TWTreeMain);
+            Controls.Add(menu);
         }
 
         public void MyInit()
@@ -80,6 +91,45 @@ namespace OPCClient
             CurProject.CPForm.CurNode = e.Node;
             CurProject.CPForm.CurData = (TreeData)e.Node.Tag;
             ProcStatus(CurProject.CPForm.CurData);
+        }
+
+        private void MAddPribor_Click(object sender, EventArgs e)
+        {
+            FormAddPribor FA = new FormAddPribor();
+            if (FA.ShowDialog(this) == DialogResult.OK)
+                AddDevice(FA.GetConnParam());
+        }
+
+        /// <summary>
+        /// Reads the device's configuration through its driver and adds its branch to the tree.
+        /// Returns the device node, or null when the device did not answer.
+        /// </summary>
+        public TreeData AddDevice(ConnParam cParam)
+        {
+            TreeData pData = new TreeData(CurProject, TreeData.Pribor, 1);
+            pData.TypeArh = 10;
+            pData.Connection = cParam;
+            LStatus.Text = "Чтение конфигурации";
+            if (CurProject.ReadConfig(ref pData, delegate (int nPos) { }) != 0)
+            {
+                LStatus.Text = "Прибор не ответил";
+                return null;
+            }
+            CurProject.AddPribor(pData, 1);
+            CurProject.UpdateItem(pData, 1);
+            CurProject.SaveItems();
+            LStatus.Text = pData.Name;
+            return pData;
+        }
+
+        /// <summary>
+        /// Polls the devices whose boxes are checked in the tree.
+        /// </summary>
+        private void MReadSel_Click(object sender, EventArgs e)
+        {
+            foreach (TreeNode Node in CurProject.CPForm.TopNode.Nodes)
+                ((TreeData)Node.Tag).BSelRead = Node.Checked ? 1 : 0;
+            CurProject.ReadSelPrb();
         }
 
         public TreeNode AddSimpNode(TreeNode pNode, string sText)

@@ -1,0 +1,80 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Windows.Forms;
+using DatabaseLib;
+using MeterStandIn;
+using WelviDex;
+using WelviDex.TallaRen;
+using WelviDex.TreeLogic;
+
+namespace OPCClient.Tests
+{
+    /// <summary>
+    /// A new project in the program's windows with one meter stand-in on a free TCP port.
+    /// </summary>
+    public class Poll : IDisposable
+    {
+        public readonly MainForm Main = new MainForm();
+        public readonly ClProject Project;
+        public readonly StandIn Meter;
+        readonly string DataFile = Path.GetTempFileName();
+        readonly string ProjectFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
+        public Poll(params string[] data)
+        {
+            File.WriteAllLines(DataFile, data);
+            Meter = new StandIn(Meters.Create(new MeterData(DataFile)));
+            Meter.Start(0);
+            Main.NewProject(ProjectFile);
+            Project = Main.CProjectLib.CProject;
+        }
+
+        public void Dispose()
+        {
+            Meter.Stop();
+            Main.CloseProject();
+            Main.Dispose();
+            File.Delete(DataFile);
+            File.Delete(ProjectFile);
+        }
+
+        /// <summary>
+        /// Adds the device at 127.0.0.1 as the project window's Add device command does.
+        /// </summary>
+        public TreeData Add(PriborType pType, ProtocolType pProt, int pAddr)
+        {
+            ConnParam cParam = new ConnParam();
+            cParam.PrbType = pType;
+            cParam.ProtType = pProt;
+            cParam.tConn = ConnType.TCPConn;
+            cParam.IPAddr = "127.0.0.1";
+            cParam.IPPort = Meter.Port.ToString();
+            cParam.PriborAddr = pAddr;
+            return Project.CPForm.CFormProj.AddDevice(cParam);
+        }
+
+        /// <summary>
+        /// Polls one node as the Poll current node command does, and waits for the end.
+        /// </summary>
+        public void ReadCur(TreeData pData)
+        {
+            Project.CPForm.CFormProj.TWTreeMain.SelectedNode = pData.pNode;
+            Project.ReadCurPrb();
+            DateTime End = DateTime.Now.AddSeconds(120);
+            do
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            } while (Project.cTaskProc.MRead.Count > 0 && DateTime.Now < End);
+        }
+
+        /// <summary>
+        /// The stored numeric values of a leaf, in ascending time.
+        /// </summary>
+        public DataTable Values(TreeData pLeaf)
+        {
+            return Project.CBase.Execute("Data", new Parameter("ItemID", pLeaf.DBCode));
+        }
+    }
+}
