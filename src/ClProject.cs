@@ -914,8 +914,10 @@ namespace WelviDex
                            Cnt = 0;
                            sValF = "";
                        }
+                       string sFormat = sValF;
                        for (int j = 0; j < Cnt; j++)
                        {
+                           sValF = sFormat;
                            //Очень важный кусок корректировать формат  в зависимости от типа данных
                            if (MParam[i].VarType != OleDbLib.fdDCT && MParam[i].VarType != OleDbLib.fdDAT)
                                CVal = DM1.Data.Rows[j]["Value"];
@@ -3204,6 +3206,8 @@ namespace WelviDex
                 }
                 DM1.CBase.Delete("Items", "ID = " + pData.DBCode);
                 DM1.CBase.Delete("Data", "ItemID = " + pData.DBCode);
+                DM1.CBase.Delete("DData", new Parameter("ItemID", pData.DBCode));
+                DM1.CBase.Delete("DataText", new Parameter("ItemID", pData.DBCode));
             }
         }
         /// <summary>

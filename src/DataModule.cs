@@ -333,7 +333,7 @@ namespace WelviDex
 			CBase.bFillSchema = 2;
 			TJournal = CBase.Execute("SELECT * FROM TJournal");
 			CBase.bFillSchema = 0;
-			object o = CBase.ExecuteScalar("SELECT MAX(dataID) FROM Data");
+			object o = CBase.ExecuteScalar("SELECT MAX(m) FROM (SELECT MAX(DataID) m FROM Data UNION ALL SELECT MAX(DataID) FROM DData UNION ALL SELECT MAX(DataID) FROM DataText)");
 			object o1 = CBase.ExecuteScalar("SELECT MAX(ID) FROM Items");
 			// MaxID is left at its earlier value when MAX(ID) is DBNull, that is, when Items is
 			// empty.
@@ -408,8 +408,8 @@ namespace WelviDex
 		}
 
 		/// <summary>
-		/// Children are removed depth-first, and each child's refObject row is deleted after its
-		/// own subtree. The root's own refObject row is not deleted here.
+		/// Children are removed depth-first; each node's refObject row, properties and
+		/// connection are deleted after its own subtree.
 		/// </summary>
 		public int RemoveObject(TreeData pData)
 		{
@@ -420,8 +420,10 @@ namespace WelviDex
 			{
 				TreeData Temp = (TreeData)pData.Items[i];
 				RemoveObject(Temp);
-				CBase.Delete("refObject", "ObjCode = " + Temp.ElemCode);
 			}
+			CBase.Delete("refObject", "ObjectCode = " + pData.ElemCode);
+			CBase.Delete("refObjectProp", new Parameter("ObjectCode", pData.ElemCode));
+			CBase.Delete("refPriborConn", new Parameter("PriborCode", pData.ElemCode));
 			return 0;
 		}
 

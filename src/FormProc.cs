@@ -209,11 +209,6 @@ namespace WelviDex
                                         int nPos;
                                         if (CurReq.ProgressMax > 0)
                                         {
-                                            // Maxima above 65535 are clamped, and the percent is
-                                            // worked out from the clamped value: pos 30719 of
-                                            // 61438 gives 50.
-                                            if (CurReq.ProgressMax > 65535)
-                                                CurReq.ProgressMax = 61438;
                                             nPos = (int)(((float)CurReq.ProgressPos / (float)CurReq.ProgressMax) * 100.0f);
                                         }
                                         else

@@ -87,12 +87,18 @@ namespace DatabaseLib
         /// </summary>
         public DataTable Execute(string pTable, params Parameter[] pWhere)
         {
-            StringBuilder sql = new StringBuilder("SELECT * FROM " + pTable);
-            for (int i = 0; i < pWhere.Length; i++)
-                sql.Append(i == 0 ? " WHERE " : " AND ").Append(pWhere[i].ColumnName + " " + pWhere[i].Operator + " @p" + i);
+            StringBuilder sql = Where("SELECT * FROM " + pTable, pWhere);
             if (Execute("PRAGMA table_info(" + pTable + ")").Select("name = 'Time'").Length > 0)
                 sql.Append(" ORDER BY Time");
             return Fill(sql.ToString(), pWhere);
+        }
+
+        private static StringBuilder Where(string sql, Parameter[] pWhere)
+        {
+            StringBuilder res = new StringBuilder(sql);
+            for (int i = 0; i < pWhere.Length; i++)
+                res.Append(i == 0 ? " WHERE " : " AND ").Append(pWhere[i].ColumnName + " " + pWhere[i].Operator + " @p" + i);
+            return res;
         }
 
         public object ExecuteScalar(string sql)
@@ -142,6 +148,11 @@ namespace DatabaseLib
         public int Delete(string pTable, string pWhere)
         {
             return NonQuery("DELETE FROM " + pTable + " WHERE " + pWhere);
+        }
+
+        public int Delete(string pTable, params Parameter[] pWhere)
+        {
+            return NonQuery(Where("DELETE FROM " + pTable, pWhere).ToString(), pWhere);
         }
 
         public void BeginTransaction()

@@ -21,6 +21,9 @@ namespace OPCClient
         public RadioButton RBFillCurr;
         public Panel PanelMess;
         public Label LStatus;
+        public DateTimePicker DTPBeg;
+        public DateTimePicker DTPEnd;
+        public DataGridView DGVData;
 
         public FormOPCProject()
         {
@@ -41,9 +44,27 @@ namespace OPCClient
             PanelMess.AutoScroll = true;
             PanelMess.Visible = false;
 
-            GroupBox GBMonth = new GroupBox();
-            GBMonth.Text = "Месячная ведомость";
-            GBMonth.Dock = DockStyle.Fill;
+            TabControl Tabs = new TabControl();
+            Tabs.Dock = DockStyle.Fill;
+            TabPage TPData = new TabPage("Данные");
+            DGVData = new DataGridView();
+            DGVData.Dock = DockStyle.Fill;
+            DGVData.AllowUserToAddRows = false;
+            DGVData.ReadOnly = true;
+            FlowLayoutPanel Period = new FlowLayoutPanel();
+            Period.Dock = DockStyle.Top;
+            Period.Height = 30;
+            DTPBeg = new DateTimePicker();
+            DTPBeg.Value = DateTime.Today.AddDays(-1);
+            DTPEnd = new DateTimePicker();
+            DTPEnd.Value = DateTime.Today.AddDays(1);
+            Button BShow = new Button();
+            BShow.Text = "Показать";
+            BShow.Click += delegate { ShowData(); };
+            Period.Controls.AddRange(new Control[] { DTPBeg, DTPEnd, BShow });
+            TPData.Controls.Add(DGVData);
+            TPData.Controls.Add(Period);
+            TabPage GBMonth = new TabPage("Месячная ведомость");
             LMonthVed = new Label();
             LMonthVed.Dock = DockStyle.Top;
             RBMonthC = new RadioButton();
@@ -71,10 +92,16 @@ namespace OPCClient
             mPribor.DropDownItems.Add("Опросить все приборы", null, delegate { CurProject.ReadAllPrb(); });
             mPribor.DropDownItems.Add("Опросить выбранные приборы", null, MReadSel_Click);
             mPribor.DropDownItems.Add("Опросить текущий узел", null, delegate { if (CurProject.CPForm.CurData != null) CurProject.ReadCurPrb(); });
+            mPribor.DropDownItems.Add("Заполнить пропуски", null, delegate { CurProject.ReadNullBlank(); });
+            mPribor.DropDownItems.Add("Удалить узел", null, delegate { if (CurProject.CPForm.CurData != null && CurProject.CPForm.CurData != CurProject.RootData) CurProject.RemoveNodes(); });
+            mPribor.DropDownItems.Add("Удалить данные узла", null, delegate { if (CurProject.CPForm.CurData != null) CurProject.DelData(CurProject.CPForm.CurData); });
+            mPribor.DropDownItems.Add("Импорт проекта", null, delegate { CurProject.ImportProject(); });
             menu.Items.Add(mPribor);
             TWTreeMain.CheckBoxes = true;
 
-            Controls.Add(GBMonth);
+            Tabs.TabPages.Add(TPData);
+            Tabs.TabPages.Add(GBMonth);
+            Controls.Add(Tabs);
             Controls.Add(PanelMess);
             Controls.Add(LStatus);
             Controls.Add(TWTreeMain);
@@ -130,6 +157,18 @@ namespace OPCClient
             foreach (TreeNode Node in CurProject.CPForm.TopNode.Nodes)
                 ((TreeData)Node.Tag).BSelRead = Node.Checked ? 1 : 0;
             CurProject.ReadSelPrb();
+        }
+
+        /// <summary>
+        /// Shows the selected node's stored values for the period; alarm archives as begin/end spans.
+        /// </summary>
+        public void ShowData()
+        {
+            TreeNode Node = CurProject.CPForm.CurNode;
+            if (Node == null || Node == CurProject.CPForm.TopNode)
+                return;
+            int TypeArh = ((TreeData)Node.Tag).TypeArh;
+            CurProject.DoGetDataBranch(Node, DGVData, DTPBeg.Value, DTPEnd.Value, TypeArh == 6 || TypeArh == 7 ? 2 : 1);
         }
 
         public TreeNode AddSimpNode(TreeNode pNode, string sText)

@@ -192,9 +192,9 @@ namespace WelviDex.TallaRen
             }
 
             if (cPrbType == PriborType.Karat)
-                PrbUTE = new PriborKarat();
+                PrbUTE = cProtType == ProtocolType.ModBus ? (PriborClass)new PriborKarat_ModBus() : new PriborKarat();
             if (cPrbType == PriborType.Karat2001)
-                PrbUTE = new PriborKarat2001();
+                PrbUTE = cProtType == ProtocolType.ModBus ? (PriborClass)new PriborKarat2001_ModBus() : new PriborKarat2001();
             if (cPrbType == PriborType.KaratM)
             {
                 if (cProtType == ProtocolType.ModBus)

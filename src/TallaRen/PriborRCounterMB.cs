@@ -436,7 +436,7 @@ namespace WelviDex.TallaRen
                 // The low byte of the register address is the page offset, so it must stay within
                 // 0..255.
                 cBytes[3] = (byte)FirstOffset;
-                cBytes[5] = 0x04;
+                cBytes[5] = cLen;
                 cData.AddReq(cBytes);
 
                 mbi cAttempt = 0;

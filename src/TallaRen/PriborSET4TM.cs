@@ -70,8 +70,6 @@ namespace WelviDex.TallaRen
 		public override int GetPrbCurrent(ref PriborQuery pQuery)
 		{
             int num3,xRes = 0, countErr = 0;
-            // Only indexes 1 to 3 are used because of the range check below; index 0 is never
-            // reached.
             int[] iRangeK = { 5000, 25000, 1250, 6250 };
             ProtData pd = new ProtData(0x1f);
             pd.AddReq(CurAddr, 8, 0x12);
@@ -92,7 +90,7 @@ namespace WelviDex.TallaRen
             // The low nibble of byte 2 selects the meter constant, and any other value means 1.
             // For example, a nibble of 2 gives 1250, and readings are divided by 2500.
             num3 = pd.Response[2] & 15;
-            if ((num3 > 0) && (num3 < 4))
+            if ((num3 >= 0) && (num3 < 4))
                 num3 = iRangeK[num3];
             else
                 num3 = 1;
@@ -160,7 +158,7 @@ namespace WelviDex.TallaRen
             }
             while((xRes != 0) && (countErr < 2));
             num3 = pd.Response[2] & 15;
-            if ((num3 > 0) && (num3 < 4))
+            if ((num3 >= 0) && (num3 < 4))
                 num3 = iRangeK[num3];
             else
                 num3 = 1;

@@ -118,12 +118,11 @@ namespace WelviDex.TallaRen
 					byDig= GetByte();
 					uiCRC= FCrcModbus(byDig, uiCRC);
 					pReq.AddRes(byDig);
-					// Coil and input bytes go into the CRC only and are not stored in the
-					// response.
 					for (int ihh = 1; ihh <= byDig; ihh++)
 					{
 						byte bbCount= GetByte();
 						uiCRC= FCrcModbus(bbCount, uiCRC);
+						pReq.AddRes(bbCount);
 					}
 					break;
 				case 0x03: // Несколько аналоговых выходов

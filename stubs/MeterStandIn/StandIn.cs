@@ -191,6 +191,9 @@ namespace MeterStandIn
         {
             switch (d["type"])
             {
+                case "SET4TM": return new Set4tm(d);
+                case "KM": return new Km(d);
+                case "RCounterMB": return new RCounterMB(d);
                 default:
                     throw new ArgumentException("Unknown meter type " + d["type"]);
             }

@@ -8,6 +8,9 @@ using WelviDex;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 
+// The tests share the program's static state (log files, project counters): one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OPCClient.Tests
 {
     /// <summary>

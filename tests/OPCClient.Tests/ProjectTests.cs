@@ -22,14 +22,11 @@ namespace OPCClient.Tests
             File.Delete(File1);
         }
 
-        [Fact]
-        public void NewSaveOpenRebuildsTheTree()
+        /// <summary>
+        /// A КАРАТ-307 device node on TCP with an hourly archive holding one parameter Q.
+        /// </summary>
+        public static TreeData Device(ClProject p)
         {
-            Main.NewProject(File1);
-            ClProject p = Main.CProjectLib.CProject;
-            Assert.Equal("Проект", p.CPForm.CFormProj.TWTreeMain.Nodes[0].Text);
-            Assert.Equal(12, p.CBase.Execute("SELECT name FROM sqlite_master WHERE type = 'table'").Rows.Count);
-
             TreeData Dev = new TreeData(p, TreeData.Pribor, 1);
             Dev.Name = "КАРАТ-307";
             Dev.TechType = 1;
@@ -50,6 +47,18 @@ namespace OPCClient.Tests
             Q.TechType = 1;
             Q.PParent = Arh;
             Arh.AddItem(Q);
+            return Dev;
+        }
+
+        [Fact]
+        public void NewSaveOpenRebuildsTheTree()
+        {
+            Main.NewProject(File1);
+            ClProject p = Main.CProjectLib.CProject;
+            Assert.Equal("Проект", p.CPForm.CFormProj.TWTreeMain.Nodes[0].Text);
+            Assert.Equal(12, p.CBase.Execute("SELECT name FROM sqlite_master WHERE type = 'table'").Rows.Count);
+
+            TreeData Dev = Device(p);
             p.AddPribor(Dev, 1);
             p.SaveProject("");
 

@@ -1,0 +1,59 @@
+using System;
+using System.Data;
+using WelviDex;
+using WelviDex.TallaRen;
+using WelviDex.TreeLogic;
+using Xunit;
+
+namespace OPCClient.Tests
+{
+    public class Set4tmTests
+    {
+        static readonly string[] Meter = { "type = SET4TM", "address = 7", "serial = 12345", "constant = 5000",
+                                           "energy = 123450 20000 3000 400", "yesterday = 120000 19000 2500 0" };
+
+        [Fact]
+        public void AddsPollsAndStoresEnergies()
+        {
+            using (Poll p = new Poll(Meter))
+            {
+                TreeData Dev = p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7);
+                Assert.Equal("СЭТ-4ТМ (00012345)", Dev.Name);
+                TreeData Integr = (TreeData)Dev.Items[0], Day = (TreeData)Dev.Items[1];
+                Assert.Equal("Интегратор", Integr.Name);
+                Assert.Equal("Посутоный архив", Day.Name);
+                Assert.Equal(4, Integr.Items.Count);
+                Assert.Equal("ER_пр", ((TreeData)Day.Items[2]).Name);
+
+                p.ReadCur(Dev);
+                long[] Now = { 123450, 20000, 3000, 400 }, Yest = { 120000, 19000, 2500, 0 };
+                for (int i = 0; i < 4; i++)
+                {
+                    DataTable Cur = p.Values((TreeData)Integr.Items[i]);
+                    Assert.Equal(1, Cur.Rows.Count);
+                    Assert.Equal(Now[i] / (2.0 * 5000), Convert.ToDouble(Cur.Rows[0]["Value"]), 4);
+                    DataTable Arh = p.Values((TreeData)Day.Items[i]);
+                    Assert.Equal(1, Arh.Rows.Count);
+                    Assert.Equal(Yest[i] / (2.0 * 5000), Convert.ToDouble(Arh.Rows[0]["Value"]), 4);
+                    Assert.Equal(DateTime.Today.AddDays(-1), Convert.ToDateTime(Arh.Rows[0]["Time"]));
+                }
+            }
+        }
+
+        [Fact]
+        public void AnotherSerialIsReportedNotStored()
+        {
+            using (Poll p = new Poll(Meter))
+            {
+                TreeData Dev = p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7);
+                Dev.Name = "СЭТ-4ТМ (00054321)";
+                TreeData Integr = (TreeData)Dev.Items[0];
+                p.ReadCur(Integr);
+                System.Windows.Forms.Application.DoEvents();
+                Assert.Equal(0, p.Values((TreeData)Integr.Items[0]).Rows.Count);
+                Assert.Equal(9, Integr.StReq);
+                Assert.Contains("Обнаружен другой прибор", p.Main.LBMess.Items[p.Main.LBMess.Items.Count - 1].ToString());
+            }
+        }
+    }
+}
