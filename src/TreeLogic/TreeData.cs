@@ -779,7 +779,7 @@ namespace WelviDex.TreeLogic
                 {
                     if (bAdd == 1)
                     {
-                        CBase.Delete("refObjectProp", "ObjectCode = " + ElemCode.ToString() + " AND ObjectPropType = " + TempRec.PropType.ToString());
+                        CBase.Delete("refObjectProp", "ObjectCode = " + ElemCode.ToString() + " AND ObjectPropType = " + TempRec.PropCode.ToString());
                         ParametersCollection pc = new ParametersCollection();
                         pc.Add("ObjectCode", ElemCode, DbType.Int32);
                         pc.Add("ObjectPropType", TempRec.PropCode, DbType.Int32);

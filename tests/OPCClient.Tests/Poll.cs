@@ -19,7 +19,7 @@ namespace OPCClient.Tests
     public class Poll : IDisposable
     {
         public readonly MainForm Main = new MainForm();
-        public readonly ClProject Project;
+        public ClProject Project;
         public readonly StandIn Meter;
         readonly string DataFile = Path.GetTempFileName();
         readonly string ProjectFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
@@ -58,12 +58,31 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
+        /// Saves the project and opens it again from its file.
+        /// </summary>
+        public TreeNode Reopen()
+        {
+            Project.SaveProject("");
+            Main.OpenProject(ProjectFile);
+            Project = Main.CProjectLib.CProject;
+            return Project.CPForm.TopNode;
+        }
+
+        /// <summary>
         /// Polls one node as the Poll current node command does, and waits for the end.
         /// </summary>
         public void ReadCur(TreeData pData)
         {
             Project.CPForm.CFormProj.TWTreeMain.SelectedNode = pData.pNode;
             Project.ReadCurPrb();
+            Wait();
+        }
+
+        /// <summary>
+        /// Waits until the queued reads have ended.
+        /// </summary>
+        public void Wait()
+        {
             DateTime End = DateTime.Now.AddSeconds(120);
             do
             {

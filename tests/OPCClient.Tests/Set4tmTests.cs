@@ -41,6 +41,21 @@ namespace OPCClient.Tests
         }
 
         [Fact]
+        public void PollsFromAReopenedProject()
+        {
+            using (Poll p = new Poll(Meter))
+            {
+                p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7);
+                TreeData Dev = (TreeData)p.Reopen().Nodes[0].Tag;
+                Assert.Equal(p.Meter.Port.ToString(), Dev.GetConnection().IPPort);
+
+                p.ReadCur(Dev);
+                TreeData Integr = (TreeData)Dev.Items[0];
+                Assert.Equal(123450 / (2.0 * 5000), Convert.ToDouble(p.Values((TreeData)Integr.Items[0]).Rows[0]["Value"]), 4);
+            }
+        }
+
+        [Fact]
         public void AnotherSerialIsReportedNotStored()
         {
             using (Poll p = new Poll(Meter))
