@@ -113,7 +113,7 @@ namespace WelviDex
             ClProject.MaxDataCode++;
             return nRes;
         }
-        private DateTime RepDate;
+        public DateTime RepDate;
         private int nl,il;
         /// <summary>
         /// Mode 1 opens FileName and loads its data. Other modes leave CBase without a file until
@@ -1449,10 +1449,10 @@ namespace WelviDex
                 DTBeg = DTBeg.Date; //Выравнивание начала по началу дня
                 DTEnd = DTEnd.Date.AddDays(1); DTEnd = DTEnd.AddMinutes(-1);//Выравнивание конца по концу дня
                 int ParamId = CParam.ParamCode;
-                // The table is chosen by VarType: numeric types and 0 read Data, fdDAT reads
-                // DataText into DM1.Data, and fdDCT is not reported. Error parameters read Data
-                // because GetItemStruct forces their VarType to fdINT32.
-                if (CParam.VarType == OleDbLib.fdINT16 || CParam.VarType == OleDbLib.fdINT32 || CParam.VarType == 0)
+                // The table is chosen by VarType: numeric types (the radio counter's varUInt too)
+                // and 0 read Data, fdDAT reads DataText into DM1.Data, and fdDCT is not reported.
+                // Error parameters read Data because GetItemStruct forces their VarType to fdINT32.
+                if (CParam.VarType == OleDbLib.fdINT16 || CParam.VarType == OleDbLib.fdINT32 || CParam.VarType == 0 || CParam.VarType == VariableType.varUInt)
                 {
                     DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", DTEnd));
                     CntV = DM1.Data.Rows.Count;
@@ -1705,6 +1705,7 @@ namespace WelviDex
                         if (CParam.ParamName.IndexOf("Сообщение") < 0)
                         {
                             Cr = 0;
+                            CParam.cValAvg = 0;
                             // Takes up to three rows ending at szh. An empty or non-numeric cell
                             // counts as 0 but still counts toward the divisor: 10, empty, 14 gives
                             // 8.
@@ -1808,7 +1809,7 @@ namespace WelviDex
                 ParName.IndexOf("V") >= 0 ||
                 ParName.ToLower().IndexOf("объем") >= 0 ||
                 ParName.ToLower().IndexOf("масса") >= 0 ||
-                ParName.ToLower().IndexOf("Количество теплоты") >= 0 ||
+                ParName.ToLower().IndexOf("количество теплоты") >= 0 ||
                 ParName.ToLower().IndexOf("нар") >= 0)
                 return true;
             else return false;
@@ -1893,7 +1894,7 @@ namespace WelviDex
                     {
                         CVal = tRow["ShortName"];
                         if (!Convert.IsDBNull(CVal)) sCode = (string)CVal + "1";
-                        else sCode = "NotDef";
+                        else sCode = "[Pole" + DM1.refPropertyType.Rows.IndexOf(tRow).ToString() + "]1";
                         CVal = tRow["VarType"];
                         if (!Convert.IsDBNull(CVal)) iVar = (int)CVal;
                         else iVar = 0;
@@ -2015,9 +2016,9 @@ namespace WelviDex
             }
         }
         /// <summary>
-        /// Searches DM1.Data from the last row back, so the rows must be in ascending time. Only
-        /// the Month number is compared, not the year. Returns 1 with the newest reading of
-        /// DTSeek's month. On reaching an earlier month, bS 1 accepts that reading and bS 0 fails.
+        /// Searches DM1.Data from the last row back, so the rows must be in ascending time. Returns
+        /// 1 with the newest reading of DTSeek's month. On reaching an earlier month, bS 1 accepts
+        /// that reading and bS 0 fails.
         /// Rows of later months are passed over.
         /// </summary>
         private int GetValueMonth(ref DateTime DTSeek, int bS, ref double fVal)
@@ -2029,14 +2030,14 @@ namespace WelviDex
             {
                 CVal = DM1.Data.Rows[j]["Value"];
                 DateTime CTime = (DateTime)DM1.Data.Rows[j]["Time"];
-                if (CTime.Month == DTSeek.Month)
+                if (CTime.Year == DTSeek.Year && CTime.Month == DTSeek.Month)
                 {
                     // The cast requires a non-null numeric Value.
                     fVal = (double)CVal;
                     DTSeek = CTime;
                     return 1;
                 }
-                if (CTime.Month < DTSeek.Month)
+                if (CTime < new DateTime(DTSeek.Year, DTSeek.Month, 1))
                 {
                     if (bS == 1)
                     {
@@ -2255,15 +2256,14 @@ namespace WelviDex
         /// <param name="CTimeNext"></param>
         private int FindBlank(DateTime CTimePrev, DateTime CTimeNext)
         {
-            // The archive type comes from the selected node. TimeSpan.Hours and Days are
-            // components of the span, not totals. Hourly archives (2) report a gap when the hours
-            // part exceeds 1 (e.g. 3 h apart); daily ones (3) when more than one whole day passes
+            // The archive type comes from the selected node. Hourly archives (2) report a gap
+            // when more than an hour passes; daily ones (3) when more than one whole day passes
             // (e.g. 2 days 1 h). Other types never report one.
             TimeSpan CDtTime;
             CDtTime = CTimeNext.Subtract(CTimePrev);
             if (this.CPForm.CurData.TypeArh == 2)
             {
-                if (CDtTime.Hours > 1) return 1;
+                if (CDtTime.TotalHours > 1) return 1;
 
             }
             else if (this.CPForm.CurData.TypeArh == 3)
@@ -2506,16 +2506,15 @@ namespace WelviDex
                         || CData.Name == "Код ошибки")
                     {
                         // Operating time under alarm archives (TypeArh 6 or 7) and "Код ошибки"
-                        // leaves are qualified by their parent. ParamName becomes "Parent.Name"
-                        // and FieldName "Parent_Name", e.g. "Авария.Код ошибки" and "Авария_Код
-                        // ошибки".
+                        // leaves are qualified by their parent. ParamName and FieldName become
+                        // "Parent.Name", e.g. "Авария.Код ошибки".
                         CParam = new RecParam();
                         CParam.ParamName = CData.PParent.Name + "." + CData.Name;
                         CParam.ParamCode = CData.DBCode;
                         CParam.pData = CData;
                         CParam.FieldType = CData.VarType;
                         CParam.VarType = CData.VarType;
-                        CParam.FieldName = CData.PParent.Name + "_" + CData.Name;
+                        CParam.FieldName = CData.PParent.Name + "." + CData.Name;
                         pMParam.Add(CParam);
                         CData = CData.PParent;
                     }
@@ -2584,7 +2583,7 @@ namespace WelviDex
             else if (pVarType == OleDbLib.fdDCT) return "System.DateTime";
             else if (pVarType == OleDbLib.fdDAT) return "System.String";
             else if (pVarType == 0) return "System.String";
-            else return "Int32";
+            else return "System.Int32";
         }
         /// <summary>
         /// Joins the table text of every set bit, lowest bit first; 5 gives entries 0 and 2, and 0
@@ -2812,7 +2811,7 @@ namespace WelviDex
                     }
                 }
             }
-            CRow["ExistEnd"] = CDTAVGEnd;
+            CRow["ExistEnd"] = CDTExistEnd;
             CRow["ReqRange"] = ReqRange;
             CRow["ExistRange"] = ExistRange;
             CRow["EmptyRange"] = EmptyRange;
@@ -3337,6 +3336,7 @@ namespace WelviDex
             CData.Device.SetConnection(CCParam);
             CData.Device.CLog = CLog;
             CData.Device.DisconnectOperation = false; //На ручной режим при обмене
+            CData.Device.cQuery = new PriborQuery();
             CData.CurProject = this;
             CData.fSetProgr = dd;
             // The address must fit a byte (0–255); Convert.ToByte throws otherwise.

@@ -330,6 +330,7 @@ namespace WelviDex
 			TItems = CBase.Execute("SELECT * FROM Items");
 			TObjectProp = CBase.Execute("SELECT * FROM refObjectProp");
 			refProperty = CBase.Execute("SELECT * FROM refProperty");
+			refPropertyType = CBase.Execute("SELECT * FROM refPropertyType");
 			CBase.bFillSchema = 2;
 			TJournal = CBase.Execute("SELECT * FROM TJournal");
 			CBase.bFillSchema = 0;

@@ -241,8 +241,9 @@ namespace WelviDex
 						{
 							// Scheduled reads are skipped while the last request is newer than the
 							// interval, e.g. IntervalCurr 15 at 12:00 skips any request after
-							// 11:45.
-							if (pData.LastTimeReq > DateTime.Now.AddMinutes(-CurProject.CProjectLib.IntervalCurr))
+							// 11:45:01. The timer ticks every IntervalCurr minutes, so the last
+							// tick's request is a few ms under one interval old: a second's slack.
+							if (pData.LastTimeReq > DateTime.Now.AddMinutes(-CurProject.CProjectLib.IntervalCurr).AddSeconds(1))
 								return;
 						}
 						else if ((pData.TypeArh == (int)NodeConnType.Counter_Hour) || (pData.TypeArh == 6))

@@ -24,6 +24,8 @@ namespace OPCClient
         public DateTimePicker DTPBeg;
         public DateTimePicker DTPEnd;
         public DataGridView DGVData;
+        public CheckBox CBIncVal;
+        public DateTimePicker DTPMonth;
 
         public FormOPCProject()
         {
@@ -53,7 +55,7 @@ namespace OPCClient
             DGVData.ReadOnly = true;
             FlowLayoutPanel Period = new FlowLayoutPanel();
             Period.Dock = DockStyle.Top;
-            Period.Height = 30;
+            Period.Height = 60;
             DTPBeg = new DateTimePicker();
             DTPBeg.Value = DateTime.Today.AddDays(-1);
             DTPEnd = new DateTimePicker();
@@ -61,7 +63,18 @@ namespace OPCClient
             Button BShow = new Button();
             BShow.Text = "Показать";
             BShow.Click += delegate { ShowData(); };
-            Period.Controls.AddRange(new Control[] { DTPBeg, DTPEnd, BShow });
+            CBIncVal = new CheckBox();
+            CBIncVal.Text = "Нарастающим итогом";
+            Button BReport = new Button();
+            BReport.Text = "Отчет";
+            BReport.Click += delegate { ShowReport(); };
+            RBFillAveOne = new RadioButton();
+            RBFillAveOne.Text = "Заполнять пропуски средним";
+            RBFillAveOne.AutoSize = true;
+            RBFillCurr = new RadioButton();
+            RBFillCurr.Text = "Заполнять пропуски текущими";
+            RBFillCurr.AutoSize = true;
+            Period.Controls.AddRange(new Control[] { DTPBeg, DTPEnd, BShow, CBIncVal, RBFillAveOne, RBFillCurr, BReport });
             TPData.Controls.Add(DGVData);
             TPData.Controls.Add(Period);
             TabPage GBMonth = new TabPage("Месячная ведомость");
@@ -70,21 +83,30 @@ namespace OPCClient
             RBMonthC = new RadioButton();
             RBMonthC.Text = "Потребление";
             RBMonthC.Dock = DockStyle.Top;
-            RBFillAveOne = new RadioButton();
-            RBFillAveOne.Text = "Заполнять пропуски средним";
-            RBFillAveOne.Dock = DockStyle.Top;
-            RBFillCurr = new RadioButton();
-            RBFillCurr.Text = "Заполнять пропуски текущими";
-            RBFillCurr.Dock = DockStyle.Top;
+            RBMonthC.AutoCheck = false;
+            RBMonthC.Click += delegate { RBMonthC.Checked = !RBMonthC.Checked; };
             LVRepMonth = new ListView();
             LVRepMonth.Dock = DockStyle.Fill;
             LVRepMonth.View = View.List;
             LVRepMonth.CheckBoxes = true;
             GBMonth.Controls.Add(LVRepMonth);
-            GBMonth.Controls.Add(RBFillCurr);
-            GBMonth.Controls.Add(RBFillAveOne);
             GBMonth.Controls.Add(RBMonthC);
             GBMonth.Controls.Add(LMonthVed);
+            FlowLayoutPanel Month = new FlowLayoutPanel();
+            Month.Dock = DockStyle.Top;
+            Month.Height = 30;
+            DTPMonth = new DateTimePicker();
+            DTPMonth.Format = DateTimePickerFormat.Custom;
+            DTPMonth.CustomFormat = "MM.yyyy";
+            Button BPreview = new Button();
+            BPreview.Text = "Просмотр";
+            BPreview.Click += delegate { ShowReportMonth(1); };
+            Button BDesign = new Button();
+            BDesign.Text = "Дизайнер";
+            BDesign.Click += delegate { ShowReportMonth(2); };
+            Month.Controls.AddRange(new Control[] { DTPMonth, BPreview, BDesign });
+            GBMonth.Controls.Add(Month);
+            Tabs.SelectedIndexChanged += delegate { if (Tabs.SelectedTab == GBMonth) FillRepMonth(); };
 
             MenuStrip menu = new MenuStrip();
             ToolStripMenuItem mPribor = new ToolStripMenuItem("Прибор");
@@ -169,6 +191,54 @@ namespace OPCClient
                 return;
             int TypeArh = ((TreeData)Node.Tag).TypeArh;
             CurProject.DoGetDataBranch(Node, DGVData, DTPBeg.Value, DTPEnd.Value, TypeArh == 6 || TypeArh == 7 ? 2 : 1);
+        }
+
+        /// <summary>
+        /// Builds the report of the selected archive node for the period and shows it with the
+        /// node's template (Report1 in the report folder, Report.frx when the node names none).
+        /// </summary>
+        public void ShowReport()
+        {
+            TreeNode Node = CurProject.CPForm.CurNode;
+            if (Node == null || Node == CurProject.CPForm.TopNode)
+                return;
+            string sRep = ((TreeData)Node.Tag).SReport1;
+            sRep = System.IO.Path.Combine(CurProject.CProjectLib.InitRepPath, string.IsNullOrEmpty(sRep) ? "Report.frx" : sRep);
+            if (!System.IO.File.Exists(sRep))
+            {
+                MessageBox.Show("Указанный файл не найден. Выберите другой файл или обратитесь к администратору.", "Сообщение программы", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            CurProject.DoReport(Node, DTPBeg.Value, DTPEnd.Value, 1, CBIncVal.Checked);
+            FastReport.Report MyReport = new FastReport.Report();
+            MyReport.Load(sRep);
+            MyReport.RegisterData(CurProject.TReport, "TReport");
+            MyReport.RegisterData(CurProject.TReportTitle, "TReportTitle");
+            MyReport.RegisterData(CurProject.TReportSumm, "TReportSumm");
+            MyReport.RegisterData(CurProject.PropTable, "PropTable");
+            MyReport.Show();
+        }
+
+        /// <summary>
+        /// Lists the project's devices for the month statement, keeping the checked ones.
+        /// </summary>
+        public void FillRepMonth()
+        {
+            System.Collections.Generic.List<object> Checked = new System.Collections.Generic.List<object>();
+            foreach (ListViewItem Item in LVRepMonth.CheckedItems) Checked.Add(Item.Tag);
+            LVRepMonth.Items.Clear();
+            foreach (TreeNode Node in CurProject.CPForm.TopNode.Nodes)
+                LVRepMonth.Items.Add(Node.Text).Tag = Node.Tag;
+            foreach (ListViewItem Item in LVRepMonth.Items) Item.Checked = Checked.Contains(Item.Tag);
+        }
+
+        /// <summary>
+        /// The month statement for the month of DTPMonth: 1 previews, 2 opens the designer.
+        /// </summary>
+        public void ShowReportMonth(int pMode)
+        {
+            CurProject.RepDate = new DateTime(DTPMonth.Value.Year, DTPMonth.Value.Month, 1);
+            CurProject.DoReportMonth(pMode);
         }
 
         public TreeNode AddSimpNode(TreeNode pNode, string sText)

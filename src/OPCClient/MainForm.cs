@@ -17,6 +17,7 @@ namespace OPCClient
         public ProjectLib CProjectLib;
         public ListBox LBMess;
         public ToolStripStatusLabel LStatus;
+        ToolStripItem MStart, MStop;
 
         public MainForm()
         {
@@ -30,6 +31,11 @@ namespace OPCClient
             mProject.DropDownItems.Add("Открыть проект", null, MOpenProject_Click);
             mProject.DropDownItems.Add("Сохранить проект", null, MSaveProject_Click);
             menu.Items.Add(mProject);
+            ToolStripMenuItem mPoll = new ToolStripMenuItem("Опрос");
+            MStart = mPoll.DropDownItems.Add("Старт", null, MStart_Click);
+            MStop = mPoll.DropDownItems.Add("Стоп", null, MStop_Click);
+            MStop.Enabled = false;
+            menu.Items.Add(mPoll);
             MainMenuStrip = menu;
 
             LBMess = new ListBox();
@@ -50,9 +56,9 @@ namespace OPCClient
             CProjectLib.MonthVedPath = Path.Combine(Application.StartupPath, Setting("MonthVedPath", Path.Combine("Reports", "MonthVed.frx")));
             CProjectLib.nTCPPort = int.Parse(Setting("TCPPort", "10001"));
             CProjectLib.IntervalCurr = int.Parse(Setting("IntervalCurr", "60"));
-            CProjectLib.IntervalHour = int.Parse(Setting("IntervalHour", "60"));
-            CProjectLib.IntervalDay = int.Parse(Setting("IntervalDay", "1440"));
-            CProjectLib.IntervalMonth = int.Parse(Setting("IntervalMonth", "1440"));
+            CProjectLib.IntervalHour = int.Parse(Setting("IntervalHour", "1"));
+            CProjectLib.IntervalDay = int.Parse(Setting("IntervalDay", "24"));
+            CProjectLib.IntervalMonth = int.Parse(Setting("IntervalMonth", "24"));
             CProjectLib.FirstIntervalHour = int.Parse(Setting("FirstIntervalHour", "5"));
             CProjectLib.FirstIntervalDay = int.Parse(Setting("FirstIntervalDay", "10"));
             CProjectLib.FirstIntervalMonth = int.Parse(Setting("FirstIntervalMonth", "15"));
@@ -98,6 +104,7 @@ namespace OPCClient
             ClProject Project = new ClProject(Path.GetFileNameWithoutExtension(pFileName), CProjectLib, pFileName, 1);
             Project.ProjectFileName = pFileName;
             CProjectLib.CProject = Project;
+            CProjectLib.CXMLServer = new WelviDex.TallaRen.ClassServerXML(int.Parse(Setting("XMLPort", "0")), Project);
             CProjectLib.ProjectExist = 1;
         }
 
@@ -107,6 +114,7 @@ namespace OPCClient
             ClProject Project = new ClProject(Path.GetFileNameWithoutExtension(pFileName), CProjectLib, "", 0);
             CProjectLib.CProject = Project;
             Project.ReadProject(pFileName);
+            CProjectLib.CXMLServer = new WelviDex.TallaRen.ClassServerXML(int.Parse(Setting("XMLPort", "0")), Project);
             CProjectLib.ProjectExist = 1;
         }
 
@@ -114,6 +122,9 @@ namespace OPCClient
         {
             if (CProjectLib.CProject != null)
             {
+                if (CProjectLib.CProject.Mode == 2)
+                    CProjectLib.CProject.Stop();
+                CProjectLib.CXMLServer.Stop();
                 CProjectLib.CProject.CPForm.CFormProj.Close();
                 CProjectLib.CProject.Dispose();
                 CProjectLib.CProject = null;
@@ -147,6 +158,20 @@ namespace OPCClient
                 CProjectLib.CProject.SaveProject("");
         }
 
+        private void MStart_Click(object sender, EventArgs e)
+        {
+            if (CProjectLib.CProject != null)
+                CProjectLib.CProject.Start();
+            SetStatus(LStatus.Text);
+        }
+
+        private void MStop_Click(object sender, EventArgs e)
+        {
+            if (CProjectLib.CProject != null && CProjectLib.CProject.Mode == 2)
+                CProjectLib.CProject.Stop();
+            SetStatus(LStatus.Text);
+        }
+
         /// <summary>
         /// Polling has started (called from the polling threads).
         /// </summary>
@@ -168,7 +193,12 @@ namespace OPCClient
             if (InvokeRequired)
                 BeginInvoke(new Action<string>(SetStatus), sText);
             else
+            {
                 LStatus.Text = sText;
+                // Start/Stop follow the scheduled polling (ClProject.Mode 2).
+                MStop.Enabled = CProjectLib.CProject != null && CProjectLib.CProject.Mode == 2;
+                MStart.Enabled = !MStop.Enabled;
+            }
         }
 
         public void PutMessage(string sMess)

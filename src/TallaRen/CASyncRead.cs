@@ -135,6 +135,9 @@ namespace WelviDex.TallaRen
                     else
                     {
                         CDevice.cQuery = cQuery;
+                        // All radio meters share the channel "RADIO": each brings its own address.
+                        if (Connection.tConn == ConnType.RadioConn)
+                            CDevice.SetConnection(cQuery.CurData.GetConnection());
                         res = 0;
                     }
 

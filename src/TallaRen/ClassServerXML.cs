@@ -21,7 +21,7 @@ namespace WelviDex.TallaRen
         #region Для обработки запроса с клиента на отправку данных 
 
         private TcpListener lst;
-        private int NumPort;
+        public int NumPort;
         private TcpClient MyClient;
         private Hashtable ClientList;
 
@@ -58,12 +58,18 @@ namespace WelviDex.TallaRen
         #region Для обработки запроса с клиента на отправку данных 
         public void Execute()
         {
-            lst = new TcpListener(10002);
+            lst = new TcpListener(NumPort);
             lst.Start();
+            NumPort = ((System.Net.IPEndPoint)lst.LocalEndpoint).Port;
 
             lst.BeginAcceptTcpClient(ReceiveCallback, null);
         }
 
+
+        public void Stop()
+        {
+            lst.Stop();
+        }
 
         public void ReceiveCallback(IAsyncResult pAsynRes)
         {
@@ -143,6 +149,8 @@ namespace WelviDex.TallaRen
 
             if (res == 1)
             {
+                // GetData has already put the new device under the root; AddPribor appends it again.
+                cProject.RootData.Items.Remove(PriborObj);
                 cProject.AddPribor(PriborObj, 1);
             }
             else
@@ -179,6 +187,7 @@ namespace WelviDex.TallaRen
                     my_byte = (byte)NStream.ReadByte();
                     bytes[ijx] = my_byte;
                     ijx++;
+                    iNoData = 0;
                 }
                 else
                 {

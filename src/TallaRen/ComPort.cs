@@ -177,8 +177,8 @@ namespace WelviDex.TallaRen
 		public override void PurgeIn()
 		{
 			// Drops whatever input is buffered so a stale byte is not taken as the start of the
-			// next reply.
-			CComPort.ReadExisting();
+			// next reply (ReadExisting would wait for a byte on Mono when none is queued).
+			CComPort.DiscardInBuffer();
 		}
 	}
 }

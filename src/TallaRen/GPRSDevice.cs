@@ -38,6 +38,8 @@ namespace WelviDex.TallaRen
             if (!Connected)
             {
                 fSetStatus("save");
+                // The server is shared and outlives the project whose log it was given.
+                CAsyncTCP.CLog = CLog;
                 sEnd = Encoding.Default.GetString(mbEnd);
                 CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Открытие соединения GPRS: " + cConnParam.ComPort + "  " + cConnParam.BaudRate.ToString());
                 CLog.WriteLogByCan(cConnParam.sConnPrivate(), ": " + cConnParam.TelNum + "  " + cConnParam.ModemInit);
@@ -74,7 +76,6 @@ namespace WelviDex.TallaRen
                             {
                                 System.Threading.Thread.Sleep(500);
                                 nInterval += 500;
-                                nCount++;
                                 // The wait is GPRSWait minutes, so GPRSWait 2 gives 120000 ms, or
                                 // 240 sleeps of 500 ms.
                                 if (nInterval >= (60 * 1000 * cConnParam.GPRSWait))
@@ -211,9 +212,7 @@ namespace WelviDex.TallaRen
                         //Если закрываем приложение
                         if (cQuery.BreakRead == 1 || ClProject.AppTerm == 1) //Отмена операции
                         {
-                            // Cancel here returns 0 with Connected still false, unlike the -1
-                            // returned on cancel before dialling.
-                            return 0;
+                            return -1;
                         }
                         CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Поиск соединения");
                         if (CAsyncTCP.ExCon == 1)

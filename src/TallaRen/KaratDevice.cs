@@ -329,7 +329,7 @@ namespace WelviDex.TallaRen
 
     class PriborKarat : KaratCommon
     {
-        private PriborQuery DArrays;
+        protected PriborQuery DArrays;
         /// <summary>
         /// Names a node from its own code and its ancestors' codes at levels 1..3. An empty result
         /// means the node is dropped. The archive nodes set TimeOutParam to one hour or one day in
@@ -416,7 +416,6 @@ namespace WelviDex.TallaRen
                                     break;
                                 case 9:
                                     name_ret = GetArhValuesByCh((byte)pData.ParamCode, pData);
-                                    cType = 2;
                                     break;
                                 case 0x5a:
                                 case 0x5b:
@@ -524,7 +523,7 @@ namespace WelviDex.TallaRen
                     System.Threading.Thread.Sleep(3000);
                 }
             }
-            while (ProtRes.Response[4] == 0x0c || ic > 2);
+            while (ProtRes.Response[4] != 0x0c && ic <= 2);
             // Byte 5 is the child count. Each child then takes two bytes from byte 6: the code,
             // then the attribute byte whose bit 0 TreeRequest reads.
             RListD.DataCount = ProtRes.Response[5];
@@ -696,18 +695,18 @@ namespace WelviDex.TallaRen
 
         private void ReadCurrTimer(PriborQuery pQuery)
         {
-            // Timer leaves 0x31, 0x32 and 0x33 map to the clock, the firmware version and the
+            // Timer leaves 0x09, 0x29 and 0x39 map to the clock, the firmware version and the
             // configuration date.
-            if (pQuery.CurData.ParamCode == 0x31)
+            if (pQuery.CurData.ParamCode == 0x09)
             {
                 GetCurDateTime(pQuery); pQuery.ProgressPos++;
             }
-            else if (pQuery.CurData.ParamCode == 0x32)
+            else if (pQuery.CurData.ParamCode == 0x29)
             {
                 GetVersionPO(pQuery);
                 pQuery.ProgressPos++;
             }
-            else if (pQuery.CurData.ParamCode == 0x33)
+            else if (pQuery.CurData.ParamCode == 0x39)
             {
                 GetDateConfig(pQuery);
                 pQuery.ProgressPos++;
@@ -799,7 +798,7 @@ namespace WelviDex.TallaRen
         /// indices stay aligned. Each date record is 5 bytes: year offset from 2000, month, day,
         /// hour, minute.
         /// </summary>
-        private void RedrawDatewArray(ProtData pReq)
+        protected void RedrawDatewArray(ProtData pReq)
         {
             int offset = 12;
             int K0 = pReq.Response[12];

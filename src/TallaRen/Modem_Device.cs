@@ -52,7 +52,10 @@ namespace WelviDex.TallaRen
                 // Connect returns 0 on failure and 1 on success, the reverse of OpenDevice's 0 for
                 // success.
                 if (nResCon == 0)
+                {
+                    CComPort.Close();
                     return -1;
+                }
                 Connected = true;
             }
             return 0;
@@ -218,10 +221,12 @@ namespace WelviDex.TallaRen
 			if (nRetRes == 1)
 			{
 				int nConn= GetResInt(RetData);
-				// Numeric results 3, 4 and 7 count as failure; any other code, including a connect
-				// code, counts as connected.
+				// Numeric results 3, 4, 6, 7 and 8 count as failure; any other code, including a
+				// connect code, counts as connected.
 				switch (nConn)
 				{
+					case 6: /* NO DIALTONE */
+					case 8: /* NO ANSWER */
 					case 7:
 						nResult = 0;
 						break;

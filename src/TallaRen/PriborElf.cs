@@ -616,19 +616,18 @@ namespace WelviDex.TallaRen
                     pCData.CurData = pCh.CurData;
                     pQuery.CData.Items.Add(pCData);
                     pCData.DataType = 2;
-                    pCData.VarType = (int)DictLogic.VarTypes.valDouble;
+                    pCData.VarType = pCh.CurData.VarType;
                     pCData.ParamName = pCh.CurData.Name;
                     pCData.DBCode = pCh.CurData.DBCode;
-                    // Offset is 7 + subsystem index in the query × 40 + slot × 4. For example, j =
-                    // 1 and slot 3 give 59. The index comes from the query order, not from the
-                    // node's ParamCode.
-                    UInt32 adrIn = (UInt32)(7 + j * 40 + pCh.CurData.ParamCode * 4);
+                    // Offset is 7 + subsystem ParamCode (pos) × 40 + slot × 4, as in RedrawArray.
+                    UInt32 adrIn = (UInt32)(7 + pp.CurData.ParamCode * 40 + pCh.CurData.ParamCode * 4);
 
                     //Чтение аналогового параметра
                     fVal = BitConverter.ToSingle(ReqData.Response, (int)adrIn);
                     DateTime dTime = DateTime.Now;
                     
-                    pCData.CRValue.AddValue(1, 1, dTime, DateTime.Now, fVal, pCh);
+                    // Entry 0 (a word) is an integer, as RedrawArray reads it.
+                    pCData.CRValue.AddValue(1, 1, dTime, DateTime.Now, pCData.VarType == (int)DictLogic.VarTypes.valDouble ? (object)fVal : ProtData.BytesToLong(ReqData.Response, (int)adrIn), pCh);
                     adrIn += 4;
                     i++;
                 }

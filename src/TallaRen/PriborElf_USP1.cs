@@ -384,9 +384,8 @@ namespace WelviDex.TallaRen
                 {
                     if ((Code & 0x80) == 0)  //Наработка
                     {
-                        // Shifting bit 0x20 right by 9 always gives 0, so this suffix is always
-                        // "1".
-                        StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                        // Bit 0x20 gives the suffix: "1" or "2".
+                        StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                         pParamband = pDataArch.AddNewItemType("Наработка_" + StrDop, 6);
                     }
                     else
@@ -397,7 +396,7 @@ namespace WelviDex.TallaRen
                 {
                     if ((Code & 0xc0) != 0xc0)  //Q
                     {
-                        StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                        StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                         if ((Code & 0x10) == 0)
                             StrDop += "_под";
                         else
@@ -417,7 +416,7 @@ namespace WelviDex.TallaRen
                 {
                     if ((Code & 0x80) == 0)  //Часы реального времени
                     {
-                        StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                        StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                         if ((Code & 0x40) == 0)
                             StrDop += "_под";
                         else
@@ -432,7 +431,7 @@ namespace WelviDex.TallaRen
                 {
                     if ((Code & 0xc0) != 0xc0)  //Q
                     {
-                        StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                        StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                         if ((Code & 0x10) == 0)
                             StrDop += "_под";
                         else
@@ -589,7 +588,7 @@ namespace WelviDex.TallaRen
 
                             if ((Code & 0x80) == 0)  //Q
                             {
-                                StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                                StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                                 if ((Code & 0x10) == 0)
                                     StrDop += "_под";
                                 else
@@ -617,7 +616,7 @@ namespace WelviDex.TallaRen
 
                             if ((Code & 0x80) == 0)  //P
                             {
-                                StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                                StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                                 if ((Code & 0x10) == 0)
                                     StrDop += "_под";
                                 else
@@ -638,7 +637,7 @@ namespace WelviDex.TallaRen
 
                             if ((Code & 0x80) == 0)  //Часы реального времени
                             {
-                                StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                                StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                                 if ((Code & 0x10) == 0)
                                     StrDop += "_под";
                                 else
@@ -651,7 +650,7 @@ namespace WelviDex.TallaRen
                                 st = "T" + GetCharIndex(Code);
                                 if (pDop != null && pDop2 != null)
                                     if ((pDop.ParamCode & 0x0f) == 3 && (pDop2.ParamCode & 0x0f) == 3)
-                                        st = "d\tT" + pDop.Name[1];
+                                        st = "dT" + pDop.Name[1];
 
                                 pParamband2 = pDataArch2.AddNewItemType(st, 6);
                                 pParamband2.VarType = 4;
@@ -663,7 +662,7 @@ namespace WelviDex.TallaRen
 
                             if ((Code & 0x80) == 0)  //Q
                             {
-                                StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                                StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                                 if ((Code & 0x10) == 0)
                                     StrDop += "_под";
                                 else
@@ -687,7 +686,7 @@ namespace WelviDex.TallaRen
                         {
                             if ((Code & 0x80) == 0)  //Калорийность
                             {
-                                StrDop = ((((Code & 0x20) >> 9) + 1)).ToString();
+                                StrDop = ((((Code & 0x20) >> 5) + 1)).ToString();
                                 if ((Code & 0x10) == 0)
                                     StrDop += "_под";
                                 else
@@ -1549,12 +1548,12 @@ namespace WelviDex.TallaRen
             //pQuery - наш запрос
             pQuery.CurData.CurAddQuery = null;
 
-            for (i = 0; i < pQuery.Items.Count; i++)
+            for (i = 0; i < pLen; i++)
             {
                 PriborQuery pQuery2;
 
                 // The older path reuses pQuery itself, so its Items are read as parameters and the
-                // outer loop runs once per item.
+                // outer loop runs once.
                 if (ProtVersion == 4)
                 {
                     pQuery2 = (PriborQuery)pQuery.Items[i];

@@ -15,7 +15,7 @@ namespace WelviDex.TallaRen
 		/// Response[11] differs from the one stored here, and it is filled by RedrawDateArray; it
 		/// stays null until the first archive read.
 		/// </summary>
-		private PriborQuery DArrays;
+		protected PriborQuery DArrays;
 
 		public PriborKarat2001() {
 		}
@@ -304,10 +304,10 @@ namespace WelviDex.TallaRen
 						DArrays = pQuery.Clone();
 						ReadArchParam(DArrays);
 					}
-					pQuery.CurData.PParent.RNote.cQuery.ProgressPos++;
+					pQuery.ProgressPos++;
 					// Выдача архивных значений
 					Result = RedrawArray(pReq, ref pQuery, 11);
-					pQuery.CurData.PParent.RNote.cQuery.ProgressPos++;
+					pQuery.ProgressPos++;
 				}
 
 			} catch {
@@ -488,7 +488,7 @@ namespace WelviDex.TallaRen
 		/// archive values read in the same snapshot. Records are 5 bytes: year since 2000, month,
 		/// day, hour, minute.
 		/// </summary>
-		private int RedrawDateArray(ProtData pReq) 
+		protected int RedrawDateArray(ProtData pReq) 
 		{	
 			int FirstPnt = 12;
 			int ByteCount = pReq.Response[12];
@@ -692,8 +692,6 @@ namespace WelviDex.TallaRen
 			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)eVarType.veBool);
 			pd.ParamName = pQuery.CurData.Name;//Состояние прибора
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, b, pQuery);
-			// AddData has already returned pd, and it is added to Items again here.
-			pQuery.CData.Items.Add(pd);
 			
 			return Result;
 		}

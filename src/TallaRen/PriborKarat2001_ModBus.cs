@@ -47,7 +47,7 @@ namespace WelviDex.TallaRen {
 					}
 					System.Threading.Thread.Sleep(3000);
 				}
-				if(Resp.Response[4] == 0x0C && Result == 0 || cTryCnt > 2) break;
+				if(Resp.Response[1] == 0x0C && Result == 0 || cTryCnt > 2) break;
 			} while(true);
 			RListD.DataCount = Resp.Response[2];
 			RListD.DataArr = new byte[RListD.DataCount];
@@ -67,7 +67,7 @@ namespace WelviDex.TallaRen {
 			byte[] ReqBuff = new byte[10];
 			byte[] NullBuf = new Byte[10];
 			int nPos = 0;
-			pQuery.CurData.GetXModemH_KaratM(ref ReqBuff, ref nPos);
+			pQuery.CurData.GetXModemH(ref ReqBuff, ref nPos);
 			pReq.AddReq(new byte[2]{0x42, 0x02});
 			int nLevel = pQuery.CurData.GetLevel();
 			pReq.AddReq(ReqBuff, 3, nLevel);
@@ -83,8 +83,15 @@ namespace WelviDex.TallaRen {
 				cTryCount++;
 			} while(Result != 0 && cTryCount < 2);
 
-			// Unlike the base class, this never reads or checks the date array, so RedrawArray
-			// depends on DArrays already being filled.
+			// As in the base class, code 14 fills the date array and other codes refresh it first.
+			if(pQuery.CurData.ParamCode == 14) {
+				DArrays.SyncByte = pReq.Response[11];
+				return RedrawDateArray(pReq);
+			}
+			if (DArrays == null || DArrays.SyncByte != pReq.Response[11])	{
+				DArrays = pQuery.Clone();
+				ReadArchParam(DArrays);
+			}
 			Result = RedrawArray(pReq, ref pQuery, 7);
 			return Result;
 		}
@@ -138,9 +145,9 @@ namespace WelviDex.TallaRen {
 				Device.CloseDevice();
 				cTryCount ++;
 			} while(Result != 0 && cTryCount <= 2);
-			// The serial is parsed even when every attempt failed, and 1 is always returned.
+			// The serial is parsed even when every attempt failed, and 0 is always returned.
 			Serial = ProtData.BytesToString(Res.Response, 8, 8);
-			return 1;
+			return 0;
 		}
 
 
@@ -153,7 +160,7 @@ namespace WelviDex.TallaRen {
 				if(Device.OpenDevice() != 0) {
 					return 0;
 				}
-				Res.AddReq(new byte[4]{0x4A, 0x02, 0x18, 0x09});
+				Res.AddReq(new byte[4]{0x4A, 0x02, 0x18, (byte)pQuery.CurData.ParamCode});
 				Result = ExecMBXModem(Res);
 				Device.CloseDevice();
 				cTryCount ++;

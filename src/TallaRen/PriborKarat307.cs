@@ -646,13 +646,15 @@ namespace WelviDex.TallaRen
                     nDataAddr = (uint)(3 + (CData.CurData.GetIndex() * 4));
 
                     float f;
-                    // "Причина" values are integers in the device's units and are divided by 60.
-                    // All other values are IEEE floats.
-                    if (CData.ParamName.ToLower().IndexOf("причин") >= 0)
+                    // As in the archive: "Наработк" is an integer divided by 60, "причин" an integer
+                    // kept as is (fault bits). All other values are IEEE floats.
+                    if (CData.ParamName.IndexOf("Наработк") >= 0)
                     {
                         int retCode = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
                         f = (float)(retCode / 60d);
                     }
+                    else if (CData.ParamName.ToLower().IndexOf("причин") >= 0)
+                        f = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
                     else
                         f = BitConverter.ToSingle(Answer.Response, (int)nDataAddr);
 

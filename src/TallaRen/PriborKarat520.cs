@@ -454,12 +454,12 @@ namespace WelviDex.TallaRen
                         // 2000; byte 6 = 24 gives the year 2024.
                         iTDT = new DateTime(ipCurInd.Response[6] + 2000, ipCurInd.Response[5], ipCurInd.Response[4],
                                        ipCurInd.Response[3], 0, 0);
-                        // The first record only seeds iTDTOld; from the second on, a timestamp not
-                        // older than the previous one means the walk has come round to records
-                        // newer than the start and stops.
+                        // The first record only seeds iTDTOld; from the second on, a timestamp
+                        // newer than the previous one means the walk has come round to records
+                        // newer than the start and stops (log messages of one hour go on).
                         if (iEnd == 0)
                         {
-                            if (iTDTOld <= iTDT)
+                            if (iTDTOld < iTDT)
                             {
                                 iTEx = 1;
                                 // The break leaves before the record is added, so the record that
@@ -904,7 +904,7 @@ namespace WelviDex.TallaRen
                         ipData.Response[3], 00, 00);
                     // Перерасчитываем дату если она одинакова для всех записей
                     if (iTDT == iTDTOld)
-                        iTDTOld = iTDTOld.AddMinutes(1);
+                        iTDT = iTDT.AddMinutes(1);
                 }
                 catch
                 {

@@ -283,7 +283,7 @@ namespace WelviDex.TallaRen
             do
             {
                 IERR = cProtocol.Transmit(cReq);
-                this.dfSetStatus("Чтение конфигурации");
+                this.fSetStatus("Чтение конфигурации");
                 num_err++;
                 if (IERR == 0 && cReq.Response[1] != 0x46)
                 {
@@ -378,7 +378,7 @@ namespace WelviDex.TallaRen
                 {
                     SFuncCode = cReq.Response[TmpInd];
 
-                    if (SFuncCode == 0x0C) ch_len = 4; else ch_len = SFuncCode & 0x0F; // длинна параметра
+                    if ((SFuncCode & 0x0F) == 0x0C) ch_len = 4; else ch_len = SFuncCode & 0x0F; // длинна параметра
                     RecCommand = (SFuncCode & 0x40) >> 6;
                     ch_ext = -1;
                     if ((SFuncCode & 0x80) == 0x80)
@@ -913,13 +913,7 @@ namespace WelviDex.TallaRen
                 {
                     case 0x00: // Q1 
                         RealName = "Q"; ParIndex = 1; VarType = 4; SubSt = (ParIdent & 0x07) - 3; SystCode = 1; MyCoeff = 0.000001; break;
-                    case 0x01: // Q2 
-                    case 0x02: // Q3 
-                    case 0x03: // Q4 
-                    case 0x04: // Q5 
-                    case 0x05: // Q6 
-                    case 0x06: // ΣQ- 
-                    case 0x07: // Q
+                    case 0x08: // Q2 .. Q, энергия в Дж
                         RealName = "Q"; ParIndex = 1; VarType = 4; SubSt = (ParIdent & 0x07); SystCode = 1; MyCoeff = 0.0000002388458966274959; break;
                     case 0x10: // V1 
                     case 0x11: // V2 

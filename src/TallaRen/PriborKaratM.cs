@@ -204,10 +204,10 @@ namespace WelviDex.TallaRen
                                 case 90://Почасовый аварийный архив 
                                 case 91://Посуточный аварийный архив 
                                     pName = GetArhValuesByCh((byte)pData.ParamCode, ref pData);
-                                    // Alarm archive channels get cType 1 and VarType 8.
-                                    // RedrawArray later gives each of them three sub-values taken
-                                    // from its first three child nodes.
-                                    cType = 1;
+                                    // Alarm archive channels get cType 2 (three children) and
+                                    // VarType 8. RedrawArray later gives each of them three
+                                    // sub-values taken from its first three child nodes.
+                                    cType = 2;
                                     if (pData != null)
                                     {
                                         pData.VarType = 8;
@@ -632,10 +632,10 @@ namespace WelviDex.TallaRen
                 {
                     int TypeArh = pQuery.CurData.PParent.TypeArh;
 
-                    // The archive type sets the time stamp: hourly (2) keeps the hour, daily (3
-                    // and 7) keeps the date, and types 4 and 5 are pinned to the first of the
-                    // month.
-                    if (TypeArh == 2) //почасовой
+                    // The archive type sets the time stamp: hourly (2, 6 and the operative 1)
+                    // keeps the hour, daily (3 and 7) keeps the date, and types 4 and 5 are
+                    // pinned to the first of the month.
+                    if (TypeArh == 2 || TypeArh == 6 || TypeArh == 1) //почасовой
                     {
                         t1 = new DateTime(Year, Month, Dat, Hour, 0, 0);
                         
@@ -665,6 +665,7 @@ namespace WelviDex.TallaRen
                 {
                     // When the header bytes do not make a valid date, DateTime throws and the
                     // record is skipped without storing values.
+                    m += len * (pQuery.Items.Count + 1);
                     continue;
                 }
 

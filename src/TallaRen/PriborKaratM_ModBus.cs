@@ -63,8 +63,8 @@ namespace WelviDex.TallaRen
 				}
 
                 // The loop also retries when ExecMBXModem returned a non-zero result, even if byte
-                // 4 equals 0x0c.
-                if ((pProtRes.Response[4] != 0x0c) || Res != 0)
+                // 1 equals 0x0c.
+                if ((pProtRes.Response[1] != 0x0c) || Res != 0)
                 {
                     continue;
                 }
@@ -388,8 +388,6 @@ namespace WelviDex.TallaRen
             Data.ParamName = pQuery.CurData.Name;
             Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)MyResult, (PriborQuery)pQuery);
 
-            // AddData has already attached Data above, and it is added to Items again here.
-            pQuery.CData.Items.Add(Data);
             return Func_Result;
         }
 	}

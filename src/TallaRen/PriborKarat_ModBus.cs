@@ -53,7 +53,7 @@ namespace WelviDex.TallaRen
 					System.Threading.Thread.Sleep(3000);
 				}
 			}
-			while ((((pd.Response[4] != 0x0C) || (num != 0))) && (cycle <= 2));
+			while ((((pd.Response[1] != 0x0C) || (num != 0))) && (cycle <= 2));
             // Response[2] is the number of entries, and each entry takes two bytes from offset 3.
             // For example, a count of 2 reads bytes 3/4 and 5/6.
             RListD.DataCount = pd.Response[2];
@@ -77,7 +77,7 @@ namespace WelviDex.TallaRen
  
             int LevelCount;
 
-            pQuery.CurData.GetXModemH_KaratM(ref id, ref reqLength42);
+            pQuery.CurData.GetXModemH(ref id, ref reqLength42);
             pData.AddReq(0x42,2);
 
             LevelCount = pQuery.CurData.GetLevel();
@@ -99,7 +99,19 @@ namespace WelviDex.TallaRen
 			while ((count < 2) && (num != 0));
 
             // The archive response is decoded from offset 7, while current values are decoded from
-            // offset 8.
+            // offset 8. As in the base class, code 14 fills the date array and other codes refresh
+            // it first.
+            if (pQuery.CurData.ParamCode == 14)
+            {
+                DArrays.SyncByte = pData.Response[11];
+                RedrawDatewArray(pData);
+                return;
+            }
+            if (DArrays == null || DArrays.SyncByte != pData.Response[11])
+            {
+                DArrays = pQuery.Clone();
+                ReadArchParam(DArrays);
+            }
             RedrawArray(pData, ref pQuery, 7);
         }
 
@@ -184,7 +196,7 @@ namespace WelviDex.TallaRen
             return 0;
         }
 
-        public int GetCurDateTime(PriborQuery pQuery)
+        public override int GetCurDateTime(PriborQuery pQuery)
         {
             ProtData pd = new ProtData(3);
             int num = 0;

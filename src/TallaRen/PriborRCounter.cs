@@ -591,12 +591,12 @@ namespace WelviDex.TallaRen
                     break;
                 }
 
-                // Hourly reading stops once TDate reaches 23, which gives slots 0..22, that is 23
+                // Hourly reading stops once TDate reaches 24, which gives slots 0..23, that is 24
                 // requests. Daily reading counts down from TCount to 1.
                 if (pQuery.CurData.TypeArh == 2)
                 {
                     TDate = TDate + 1;
-                    if (TDate == 23)
+                    if (TDate == 24)
                         CountStGr = 1;
                 }
 

@@ -43,6 +43,7 @@ namespace WelviDex.TallaRen
 			cfutil.CLog = CLog;
 			cfutil.sConnPrivate = cConnParam.sConnPrivate();
 			if (cfutil.Init_USB() == false ) return -1;
+			InitDevice();
 		
 			Connected = true;
         }

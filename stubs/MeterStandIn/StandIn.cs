@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -17,6 +18,16 @@ namespace MeterStandIn
     public interface IMeter
     {
         byte[] Answer(byte[] request);
+    }
+
+    /// <summary>
+    /// A meter that speaks unprompted while the line is quiet (an XModem receiver's 'C'). Over TCP,
+    /// Idle is asked every 50 ms of quiet (null: say nothing), and the meter takes its input as a
+    /// byte stream: each chunk is handed over as it arrives, without the 50 ms framing.
+    /// </summary>
+    public interface IIdleMeter : IMeter
+    {
+        byte[] Idle();
     }
 
     /// <summary>
@@ -140,7 +151,47 @@ namespace MeterStandIn
 
         public void Stop()
         {
-            Listener.Stop();
+            Calling = false;
+            if (Listener != null)
+                Listener.Stop();
+            if (Serial != null)
+                Serial.Close();
+        }
+
+        volatile bool Calling;
+
+        /// <summary>
+        /// Call-back modem: connects to the program's GPRS server on 127.0.0.1:port, sends the last
+        /// ten digits of the phone number as byte values 0..9 (what ClassTCPServer reads), then answers
+        /// as the meter on that socket. Calls again when the program hangs up, or after 50 s quiet.
+        /// </summary>
+        public void CallBack(int port, string phone)
+        {
+            string digits = "";
+            foreach (char ch in phone)
+                if (char.IsDigit(ch))
+                    digits += ch;
+            byte[] num = new byte[10];
+            for (int i = 0; i < 10; i++)
+                num[i] = (byte)(digits[digits.Length - 10 + i] - '0');
+            Calling = true;
+            Thread t = new Thread(() =>
+            {
+                while (Calling)
+                {
+                    try
+                    {
+                        TcpClient c = new TcpClient("127.0.0.1", port);
+                        c.ReceiveTimeout = 50000;
+                        c.GetStream().Write(num, 0, num.Length);
+                        Serve(c);
+                    }
+                    catch (SocketException) { }
+                    Thread.Sleep(1000);
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
         }
 
         /// <summary>
@@ -156,8 +207,17 @@ namespace MeterStandIn
                     while (true)
                     {
                         List<byte> req = new List<byte>();
+                        IIdleMeter idle = Meter as IIdleMeter;
+                        while (idle != null && !WaitData(c, 50))
+                        {
+                            if (c.Client.Poll(0, SelectMode.SelectRead) && c.Available == 0)
+                                throw new IOException("closed");
+                            byte[] say = idle.Idle();
+                            if (say != null)
+                                s.Write(say, 0, say.Length);
+                        }
                         req.Add(ReadOne(s));
-                        while (c.Available > 0 || WaitData(c, 50))
+                        while (c.Available > 0 || idle == null && WaitData(c, 50))
                             req.Add(ReadOne(s));
                         byte[] ans = Meter.Answer(req.ToArray());
                         if (ans != null)
@@ -168,12 +228,56 @@ namespace MeterStandIn
             }
         }
 
+        SerialPort Serial;
+
+        /// <summary>
+        /// Answers on a serial device instead (or the far end of a pty pair made by socat), on its
+        /// own thread.
+        /// </summary>
+        public void StartSerial(string path)
+        {
+            Serial = new SerialPort(path, 9600);
+            Serial.Open();
+            Thread t = new Thread(() => Serve(Serial.BaseStream));
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        /// <summary>
+        /// The same on a stream that can time out: a request ends after 50 ms without a byte.
+        /// </summary>
+        public void Serve(Stream s)
+        {
+            try
+            {
+                while (true)
+                {
+                    List<byte> req = new List<byte>();
+                    s.ReadTimeout = Timeout.Infinite;
+                    req.Add(ReadOne(s));
+                    s.ReadTimeout = 50;
+                    try
+                    {
+                        while (true)
+                            req.Add(ReadOne(s));
+                    }
+                    catch (TimeoutException) { }
+                    byte[] ans = Meter.Answer(req.ToArray());
+                    if (ans != null)
+                        s.Write(ans, 0, ans.Length);
+                }
+            }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+        }
+
         static bool WaitData(TcpClient c, int ms)
         {
             return c.Client.Poll(ms * 1000, SelectMode.SelectRead) && c.Available > 0;
         }
 
-        static byte ReadOne(NetworkStream s)
+        static byte ReadOne(Stream s)
         {
             int b = s.ReadByte();
             if (b < 0)
@@ -193,7 +297,15 @@ namespace MeterStandIn
             {
                 case "SET4TM": return new Set4tm(d);
                 case "KM": return new Km(d);
+                case "Karat307": return new Karat307(d);
+                case "Karat520": return new Karat520(d);
                 case "RCounterMB": return new RCounterMB(d);
+                case "RCounter": return new RCounter(d);
+                case "Karat": case "Karat2001": case "KaratM": return Karat.Create(d);
+                case "Compact": return new Compact(d);
+                case "Compact201": return new Compact201(d);
+                case "Elf": return new Elf(d);
+                case "ElfUSP1": return new ElfUSP1(d);
                 default:
                     throw new ArgumentException("Unknown meter type " + d["type"]);
             }
@@ -203,12 +315,27 @@ namespace MeterStandIn
     static class Program
     {
         /// <summary>
-        /// MeterStandIn DATAFILE PORT
+        /// MeterStandIn DATAFILE PORT, or MeterStandIn DATAFILE --callback PORT (calls the program's
+        /// GPRS server with the data file's "phone"), or MeterStandIn DATAFILE --serial PATH (a serial
+        /// device, e.g. one end of `socat pty,link=A,raw,echo=0 pty,link=B,raw,echo=0`; with "dial"
+        /// in the data file a modem answers in front of the meter).
         /// </summary>
         static void Main(string[] args)
         {
-            StandIn s = new StandIn(Meters.Create(new MeterData(args[0])));
-            Console.WriteLine("Meter stand-in on 127.0.0.1:" + s.Start(int.Parse(args[1])));
+            MeterData d = new MeterData(args[0]);
+            StandIn s = new StandIn(d.All("dial").Count > 0 ? new Modem(Meters.Create(d), d) : Meters.Create(d));
+            if (args[1] == "--serial")
+            {
+                s.StartSerial(args[2]);
+                Console.WriteLine("Meter stand-in on " + args[2]);
+            }
+            else if (args[1] == "--callback")
+            {
+                s.CallBack(int.Parse(args[2]), d["phone"]);
+                Console.WriteLine("Meter stand-in calling 127.0.0.1:" + args[2] + " as " + d["phone"]);
+            }
+            else
+                Console.WriteLine("Meter stand-in on 127.0.0.1:" + s.Start(int.Parse(args[1])));
             Thread.Sleep(Timeout.Infinite);
         }
     }

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using DatabaseLib;
+using WelviDex.TallaRen;
+using WelviDex.TreeLogic;
+using Xunit;
+
+namespace OPCClient.Tests
+{
+    /// <summary>
+    /// Radio counter over the Simple protocol (TCP) with inputs 1, 3 and 4 fitted; archive values
+    /// are 1000 * age + input.
+    /// </summary>
+    public class RCounterSimpleTests
+    {
+        readonly DateTime Now = DateTime.Now;
+        readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
+        static readonly int[] In = { 1, 3, 4 };
+
+        static string T(DateTime t)
+        {
+            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// 24 hourly records (the archive starts 30 h back) and 5 days.
+        /// </summary>
+        Poll Meter()
+        {
+            List<string> Data = new List<string> { "type = RCounter", "address = 7", "serial = 12345678",
+                "inputs = 1 3 4", "clock = " + T(Now), "since = " + T(Hour.AddHours(-30)),
+                "current = 70000 123456 16777217" };
+            for (int h = 0; h < 24; h++)
+                Data.Add("hour = " + T(Hour.AddHours(-h)) + " / " + (1000 * h + 1) + " " + (1000 * h + 3) + " " + (1000 * h + 4));
+            for (int d = 0; d < 5; d++)
+                Data.Add("day = " + T(Now.Date.AddDays(-d)) + " / " + (1000 * d + 1) + " " + (1000 * d + 3) + " " + (1000 * d + 4));
+            return new Poll(Data.ToArray());
+        }
+
+        /// <summary>
+        /// Each input of the archive holds the records of the given ages, oldest first.
+        /// </summary>
+        static void AssertArchive(Poll p, TreeData Arh, int MaxAge, Func<int, DateTime> Time)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                DataTable Tab = p.Values((TreeData)Arh.Items[i]);
+                Assert.Equal(MaxAge + 1, Tab.Rows.Count);
+                for (int r = 0; r <= MaxAge; r++)
+                {
+                    Assert.Equal(Time(MaxAge - r), Convert.ToDateTime(Tab.Rows[r]["Time"]));
+                    Assert.Equal(1000 * (MaxAge - r) + In[i], Convert.ToDouble(Tab.Rows[r]["Value"]));
+                }
+            }
+        }
+
+        [Fact]
+        public void AddsAndPollsCountersAndClock()
+        {
+            using (Poll p = Meter())
+            {
+                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
+                Assert.Equal("Радио-Модуль (12345678)", Dev.Name);
+                string[] Branches = { "Мгновенные значения", "Почасовой архив", "Посуточный архив", "Таймер" };
+                Assert.Equal(Branches, Array.ConvertAll(Dev.Items.ToArray(), x => ((TreeData)x).Name));
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal(new[] { "Input1", "Input3", "Input4" },
+                        Array.ConvertAll(((TreeData)Dev.Items[i]).Items.ToArray(), x => ((TreeData)x).Name));
+                TreeData Cur = (TreeData)Dev.Items[0], Timer = (TreeData)Dev.Items[3];
+
+                p.ReadCur(Cur);
+                p.ReadCur(Timer);
+                double[] Counters = { 70000, 123456, 16777217 };
+                for (int i = 0; i < 3; i++)
+                {
+                    DataTable C = p.Values((TreeData)Cur.Items[i]);
+                    Assert.Single(C.Rows);
+                    Assert.Equal(Counters[i], Convert.ToDouble(C.Rows[0]["Value"]));
+                }
+                // the clock counts 2-second units
+                DataTable Clock = p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[0]).DBCode));
+                Assert.Single(Clock.Rows);
+                Assert.Equal(Now.AddTicks(-(Now.Ticks % (2 * TimeSpan.TicksPerSecond))), Convert.ToDateTime(Clock.Rows[0]["Value"]));
+            }
+        }
+
+        /// <summary>
+        /// All 24 hourly slots.
+        /// </summary>
+        [Fact]
+        public void PollsHourlyArchive()
+        {
+            using (Poll p = Meter())
+            {
+                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
+                p.ReadCur((TreeData)Dev.Items[1]);
+                AssertArchive(p, (TreeData)Dev.Items[1], 23, h => Hour.AddHours(-h));
+            }
+        }
+
+        [Fact]
+        public void PollsDailyArchive()
+        {
+            using (Poll p = Meter())
+            {
+                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
+                p.ReadCur((TreeData)Dev.Items[2]);
+                AssertArchive(p, (TreeData)Dev.Items[2], 4, d => Now.Date.AddDays(-d));
+            }
+        }
+    }
+}
