@@ -119,12 +119,7 @@ namespace MeterStandIn
                 src = Slot(reg / 0x1000 - 2, reg % 0x1000);
             else
                 return null;
-            byte[] body = new byte[3 + count * 2];
-            body[0] = rq[0];
-            body[1] = 3;
-            body[2] = (byte)(count * 2);
-            Array.Copy(src, 0, body, 3, Math.Min(src.Length, count * 2));
-            return ModBus.Frame(body);
+            return ModBus.Registers(rq[0], src, count);
         }
     }
 }

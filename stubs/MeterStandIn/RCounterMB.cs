@@ -1,71 +1,23 @@
 // Stands in for the radio pulse counter over ModBus RTU (PriborRCounterMB): serial, inputs, status, counters, hourly and daily archive pages, clock.
 using System;
-using System.Collections.Generic;
-using System.Globalization;
 
 namespace MeterStandIn
 {
     /// <summary>
-    /// Data file: address; serial (8 digits); inputs (fitted input numbers, e.g. "1 3 4"); clock (device
-    /// time); since (time the archives start from: records up to it are not valid); current (one counter
-    /// per fitted input); "hour = yyyy-MM-dd HH:00 / v v v" and "day = yyyy-MM-dd / v v v" repeated.
-    /// The device sends its words and counters low byte first. Registers 0x0101.. are the system
-    /// block; 0x02pp are pages of one 32-bit value per fitted input: page 0 the counters, page k
-    /// (1..0x7F) the day k-1 days before the clock's date, page 0x80+h the hourly slot of hour h
-    /// (the last 24 hours). Function FF 82 gives the clock as registers (state, time, date).
+    /// Data file: that of RadioCounter. The device sends its words and counters low byte first.
+    /// Registers 0x0101.. are the system block; 0x02pp are pages of one 32-bit value per fitted
+    /// input. Function FF 82 gives the clock as registers (state, time, date).
     /// </summary>
-    public class RCounterMB : IMeter
+    public class RCounterMB : RadioCounter
     {
-        readonly MeterData D;
-        readonly DateTime Clock, Since;
-        readonly List<int> Inputs = new List<int>();
-
-        public RCounterMB(MeterData d)
+        public RCounterMB(MeterData d) : base(d)
         {
-            D = d;
-            Clock = Time(d["clock"]);
-            Since = Time(d["since"]);
-            foreach (string s in d["inputs"].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                Inputs.Add(int.Parse(s));
-        }
-
-        static DateTime Time(string s)
-        {
-            return DateTime.Parse(s, CultureInfo.InvariantCulture);
         }
 
         static void Put16(byte[] b, int at, int v)
         {
             b[at] = (byte)v;
             b[at + 1] = (byte)(v >> 8);
-        }
-
-        /// <summary>
-        /// The time word: hour in the top 5 bits, 2-second units since the hour below; the date
-        /// word: days since 1 Jan 2012.
-        /// </summary>
-        static int TimeWord(DateTime t)
-        {
-            return t.Hour << 11 | (t.Minute * 60 + t.Second) / 2;
-        }
-
-        static int DateWord(DateTime t)
-        {
-            return (t.Date - new DateTime(2012, 1, 1)).Days;
-        }
-
-        /// <summary>
-        /// Values of a "hour"/"day" record whose time part meets the test.
-        /// </summary>
-        string[] Record(string key, Func<DateTime, bool> at)
-        {
-            foreach (string r in D.All(key))
-            {
-                string[] p = r.Split('/');
-                if (at(Time(p[0].Trim())))
-                    return p[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            }
-            return null;
         }
 
         /// <summary>
@@ -78,10 +30,7 @@ namespace MeterStandIn
             int serial = Convert.ToInt32(D["serial"], 16);
             Put16(b, 2, serial >> 16);
             Put16(b, 4, serial);
-            int days = 0;
-            foreach (string r in D.All("day"))
-                days = Math.Max(days, (Clock.Date - Time(r.Split('/')[0].Trim())).Days + 1);
-            b[7] = (byte)days;
+            b[7] = (byte)Days();
             foreach (int i in Inputs)
                 b[10] |= (byte)(1 << (i - 1));
             Put16(b, 12, TimeWord(Since));
@@ -91,13 +40,7 @@ namespace MeterStandIn
 
         byte[] Page(int page)
         {
-            string[] vals;
-            if (page == 0)
-                vals = D["current"].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            else if (page < 0x80)
-                vals = Record("day", t => t == Clock.Date.AddDays(1 - page));
-            else
-                vals = Record("hour", t => t.Hour == page - 0x80 && t <= Clock && t > Clock.AddDays(-1));
+            string[] vals = PageValues(page);
             byte[] b = new byte[Inputs.Count * 4];
             for (int i = 0; vals != null && i < Inputs.Count; i++)
             {
@@ -108,7 +51,7 @@ namespace MeterStandIn
             return b;
         }
 
-        public byte[] Answer(byte[] rq)
+        public override byte[] Answer(byte[] rq)
         {
             if (!ModBus.CrcOk(rq) || rq[0] != (byte)D.Number("address"))
                 return null;

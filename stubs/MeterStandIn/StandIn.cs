@@ -108,6 +108,20 @@ namespace MeterStandIn
             res[body.Length + 1] = (byte)(crc >> 8);
             return res;
         }
+
+        /// <summary>
+        /// The framed answer to a read of count holding registers (function 3): the registers'
+        /// bytes from src, zero past its end.
+        /// </summary>
+        public static byte[] Registers(byte address, byte[] src, int count)
+        {
+            byte[] body = new byte[3 + count * 2];
+            body[0] = address;
+            body[1] = 3;
+            body[2] = (byte)(count * 2);
+            Array.Copy(src, 0, body, 3, Math.Min(src.Length, count * 2));
+            return Frame(body);
+        }
     }
 
     public class StandIn

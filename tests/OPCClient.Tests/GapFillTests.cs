@@ -31,6 +31,19 @@ namespace OPCClient.Tests
             return new Poll(Data.ToArray());
         }
 
+        /// <summary>
+        /// The shown rows before and after the gaps are filled.
+        /// </summary>
+        static void FillsGaps(Poll p, FormOPCProject f, int Before, int After)
+        {
+            f.ShowData();
+            Assert.Equal(Before, f.DGVData.Rows.Count);
+            p.Project.ReadNullBlank();
+            p.Wait();
+            f.ShowData();
+            Assert.Equal(After, f.DGVData.Rows.Count);
+        }
+
         [Fact(DisplayName = "gap fill queues and stores the missing hours")]
         public void GapFillQueuesAndStoresTheMissingHours()
         {
@@ -48,13 +61,7 @@ namespace OPCClient.Tests
                 foreach (TreeData Leaf in Arh.Items)
                     for (int h = 10; h <= 12; h++)
                         p.Project.CBase.Delete("Data", new Parameter("ItemID", Leaf.DBCode), new Parameter("Time", Hour.AddHours(-h)));
-                f.ShowData();
-                Assert.Equal(21, f.DGVData.Rows.Count);
-
-                p.Project.ReadNullBlank();
-                p.Wait();
-                f.ShowData();
-                Assert.Equal(24, f.DGVData.Rows.Count);
+                FillsGaps(p, f, 21, 24);
                 for (int r = 0; r < 24; r++)
                 {
                     Assert.Equal(Hour.AddHours(r - 23), f.DGVData.Rows[r].Cells["PDate"].Value);
@@ -83,13 +90,7 @@ namespace OPCClient.Tests
                 FormOPCProject f = p.Project.CPForm.CFormProj;
                 f.DTPBeg.Value = Hour.AddHours(-25);
                 f.DTPEnd.Value = Hour.AddHours(1);
-                f.ShowData();
-                Assert.Equal(3, f.DGVData.Rows.Count);
-
-                p.Project.ReadNullBlank();
-                p.Wait();
-                f.ShowData();
-                Assert.Equal(25, f.DGVData.Rows.Count);
+                FillsGaps(p, f, 3, 25);
                 Assert.Equal(Hour.AddHours(-23), f.DGVData.Rows[1].Cells["PDate"].Value);
             }
         }

@@ -1,84 +1,28 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
-using DatabaseLib;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
+using static OPCClient.Tests.KaratXModemTests;
 
 namespace OPCClient.Tests
 {
     /// <summary>
     /// KARAT, KARAT-2001 and KARAT-M over the ModBus gateway (0x70/0x71): channels 00 (heat,
     /// channel 1), 11 (mass, channel 2) and 23 (temperature, channel 3); the hourly archive holds
-    /// three records, oldest first, the newest in ring slot 1.
+    /// three records, oldest first, the newest in ring slot 1 (the data and checks of KaratXModemTests).
     /// </summary>
     public class KaratModBusTests
     {
-        static readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-        static readonly DateTime Clock = Hour.AddMinutes(42);
-        static readonly string[] Names = { "Количество теплоты - канал 1", "Масса - канал 2", "Температура - канал 3" };
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-        }
-
+        /// <summary>
+        /// The XModem tests' data file, framed for ModBus.
+        /// </summary>
         static Poll Meter(string type, params string[] more)
         {
-            List<string> Data = new List<string> { "type = " + type, "framing = modbus", "address = 3", "serial = 20011234", "clock = " + T(Clock),
-                "channels = 00 11 23", "current = 12.5 340.25 71.5", "newest = 1" };
-            for (int age = 2; age >= 0; age--)
-                Data.Add("hourly = " + T(Hour.AddHours(-age)) + " | " + (10 + age / 10.0) + " " + (20 + age / 10.0) + " " + (30 + age / 10.0));
+            List<string> Data = new List<string> { "framing = modbus" };
             Data.AddRange(more);
-            return new Poll(Data.ToArray());
-        }
-
-        static TreeData Node(TreeData pData, params string[] Path)
-        {
-            foreach (string Name in Path)
-            {
-                TreeData Next = null;
-                foreach (TreeData Child in pData.Items)
-                    if (Child.Name == Name)
-                        Next = Child;
-                Assert.True(Next != null, "no " + Name + " under " + pData.Name);
-                pData = Next;
-            }
-            return pData;
-        }
-
-        static void AssertCurrent(Poll p, TreeData Cur)
-        {
-            double[] Vals = { 12.5, 340.25, 71.5 };
-            for (int i = 0; i < 3; i++)
-            {
-                DataTable Tab = p.Values(Node(Cur, Names[i]));
-                Assert.Equal(1, Tab.Rows.Count);
-                Assert.Equal(Vals[i], Convert.ToDouble(Tab.Rows[0]["Value"]), 3);
-            }
-        }
-
-        static void AssertHourly(Poll p, TreeData Arh)
-        {
-            for (int i = 0; i < 3; i++)
-            {
-                DataTable Tab = p.Values(Node(Arh, Names[i]));
-                Assert.Equal(3, Tab.Rows.Count);
-                for (int r = 0; r < 3; r++)
-                {
-                    Assert.Equal(Hour.AddHours(r - 2), Convert.ToDateTime(Tab.Rows[r]["Time"]));
-                    Assert.Equal(10 * (i + 1) + (2 - r) / 10.0, Convert.ToDouble(Tab.Rows[r]["Value"]), 4);
-                }
-            }
-        }
-
-        static DateTime Date(Poll p, TreeData Leaf)
-        {
-            DataTable Tab = p.Project.CBase.Execute("DData", new Parameter("ItemID", Leaf.DBCode));
-            Assert.Equal(1, Tab.Rows.Count);
-            return Convert.ToDateTime(Tab.Rows[0]["Value"]);
+            return KaratXModemTests.Meter(type, Data.ToArray());
         }
 
         [Fact]

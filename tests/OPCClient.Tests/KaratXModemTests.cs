@@ -12,15 +12,15 @@ namespace OPCClient.Tests
     /// <summary>
     /// KARAT, KARAT-2001 and KARAT-M over XModem: channels 00 (heat, channel 1), 11 (mass, channel
     /// 2) and 23 (temperature, channel 3); each archive holds three records, oldest first, the
-    /// newest in ring slot 1.
+    /// newest in ring slot 1. The data and the checks serve KaratModBusTests too.
     /// </summary>
     public class KaratXModemTests
     {
-        static readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-        static readonly DateTime Clock = Hour.AddMinutes(42);
-        static readonly string[] Names = { "Количество теплоты - канал 1", "Масса - канал 2", "Температура - канал 3" };
+        internal static readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
+        internal static readonly DateTime Clock = Hour.AddMinutes(42);
+        internal static readonly string[] Names = { "Количество теплоты - канал 1", "Масса - канал 2", "Температура - канал 3" };
 
-        static string T(DateTime t)
+        internal static string T(DateTime t)
         {
             return t.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         }
@@ -28,7 +28,7 @@ namespace OPCClient.Tests
         /// <summary>
         /// Hourly values 10 * channel + age / 10 for the ages 2, 1, 0 hours, and the given lines.
         /// </summary>
-        static Poll Meter(string type, params string[] more)
+        internal static Poll Meter(string type, params string[] more)
         {
             List<string> Data = new List<string> { "type = " + type, "address = 3", "serial = 20011234", "clock = " + T(Clock),
                 "channels = 00 11 23", "current = 12.5 340.25 71.5", "newest = 1" };
@@ -38,7 +38,7 @@ namespace OPCClient.Tests
             return new Poll(Data.ToArray());
         }
 
-        static TreeData Node(TreeData pData, params string[] Path)
+        internal static TreeData Node(TreeData pData, params string[] Path)
         {
             foreach (string Name in Path)
             {
@@ -52,7 +52,7 @@ namespace OPCClient.Tests
             return pData;
         }
 
-        static string[] ChildNames(TreeData pData)
+        internal static string[] ChildNames(TreeData pData)
         {
             List<string> Res = new List<string>();
             foreach (TreeData Child in pData.Items)
@@ -60,7 +60,7 @@ namespace OPCClient.Tests
             return Res.ToArray();
         }
 
-        static void AssertCurrent(Poll p, TreeData Cur)
+        internal static void AssertCurrent(Poll p, TreeData Cur)
         {
             double[] Vals = { 12.5, 340.25, 71.5 };
             for (int i = 0; i < 3; i++)
@@ -71,7 +71,7 @@ namespace OPCClient.Tests
             }
         }
 
-        static void AssertHourly(Poll p, TreeData Arh)
+        internal static void AssertHourly(Poll p, TreeData Arh)
         {
             for (int i = 0; i < 3; i++)
             {
@@ -85,7 +85,7 @@ namespace OPCClient.Tests
             }
         }
 
-        static DateTime Date(Poll p, TreeData Leaf)
+        internal static DateTime Date(Poll p, TreeData Leaf)
         {
             DataTable Tab = p.Project.CBase.Execute("DData", new Parameter("ItemID", Leaf.DBCode));
             Assert.Equal(1, Tab.Rows.Count);

@@ -113,23 +113,12 @@ namespace OPCClient.Tests
         [Fact]
         public void UsbRadio()
         {
-            using (Poll p = new Poll("type = RCounter", "address = 7", "serial = 12345678", "inputs = 1 3 4",
-                "clock = 2026-01-02 03:04:06", "since = 2026-01-01 00:00:00", "current = 70000 123456 16777217"))
+            using (Poll p = new Poll(RCounterSimpleTests.Lines("RCounter", new DateTime(2026, 1, 2, 3, 4, 6), new DateTime(2026, 1, 1))))
             {
                 FTD2XX_NET.FTDI.Meter = "127.0.0.1:" + p.Meter.Port;
                 try
                 {
-                    TreeData Dev = AddRadio(p, 7);
-                    Assert.Equal("Радио-Модуль (12345678)", Dev.Name);
-                    TreeData Cur = (TreeData)Dev.Items[0];
-                    p.ReadCur(Cur);
-                    double[] Counters = { 70000, 123456, 16777217 };
-                    for (int i = 0; i < 3; i++)
-                    {
-                        DataTable C = p.Values((TreeData)Cur.Items[i]);
-                        Assert.Single(C.Rows);
-                        Assert.Equal(Counters[i], Convert.ToDouble(C.Rows[0]["Value"]));
-                    }
+                    RCounterSimpleTests.AssertCounters(p, AddRadio(p, 7));
                 }
                 finally
                 {

@@ -1,8 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Globalization;
-using DatabaseLib;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
@@ -10,49 +6,20 @@ using Xunit;
 namespace OPCClient.Tests
 {
     /// <summary>
-    /// Radio counter over ModBus with inputs 1, 3 and 4 fitted; archive values are 1000 * age + input.
+    /// Radio counter over ModBus with inputs 1, 3 and 4 fitted; archive values are 1000 * age + input
+    /// (the data and checks of RCounterSimpleTests).
     /// </summary>
     public class RCounterMBTests
     {
         readonly DateTime Now = DateTime.Now;
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-        static readonly int[] In = { 1, 3, 4 };
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         /// <summary>
         /// 24 hourly records (the archive starts 2.5 h before this hour) and 13 days.
         /// </summary>
         Poll Meter()
         {
-            List<string> Data = new List<string> { "type = RCounterMB", "address = 7", "serial = 12345678",
-                "inputs = 1 3 4", "clock = " + T(Now), "since = " + T(Hour.AddMinutes(-150)),
-                "current = 70000 123456 16777217" };
-            for (int h = 0; h < 24; h++)
-                Data.Add("hour = " + T(Hour.AddHours(-h)) + " / " + (1000 * h + 1) + " " + (1000 * h + 3) + " " + (1000 * h + 4));
-            for (int d = 0; d < 13; d++)
-                Data.Add("day = " + T(Now.Date.AddDays(-d)) + " / " + (1000 * d + 1) + " " + (1000 * d + 3) + " " + (1000 * d + 4));
-            return new Poll(Data.ToArray());
-        }
-
-        /// <summary>
-        /// Each input of the archive holds the records of the given ages, oldest first.
-        /// </summary>
-        static void AssertArchive(Poll p, TreeData Arh, int MaxAge, Func<int, DateTime> Time)
-        {
-            for (int i = 0; i < 3; i++)
-            {
-                DataTable Tab = p.Values((TreeData)Arh.Items[i]);
-                Assert.Equal(MaxAge + 1, Tab.Rows.Count);
-                for (int r = 0; r <= MaxAge; r++)
-                {
-                    Assert.Equal(Time(MaxAge - r), Convert.ToDateTime(Tab.Rows[r]["Time"]));
-                    Assert.Equal(1000 * (MaxAge - r) + In[i], Convert.ToDouble(Tab.Rows[r]["Value"]));
-                }
-            }
+            return RCounterSimpleTests.Meter("RCounterMB", Now, Hour, Hour.AddMinutes(-150), 13);
         }
 
         [Fact]
@@ -60,29 +27,8 @@ namespace OPCClient.Tests
         {
             using (Poll p = Meter())
             {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.ModBus, 7);
-                Assert.Equal("Радио-Модуль (12345678)", Dev.Name);
-                string[] Branches = { "Мгновенные значения", "Почасовой архив", "Посуточный архив", "Таймер" };
-                Assert.Equal(Branches, Array.ConvertAll(Dev.Items.ToArray(), x => ((TreeData)x).Name));
-                for (int i = 0; i < 3; i++)
-                    Assert.Equal(new[] { "Input1", "Input3", "Input4" },
-                        Array.ConvertAll(((TreeData)Dev.Items[i]).Items.ToArray(), x => ((TreeData)x).Name));
-                TreeData Cur = (TreeData)Dev.Items[0], Timer = (TreeData)Dev.Items[3];
-                Assert.Equal("Время", ((TreeData)Timer.Items[0]).Name);
-
-                p.ReadCur(Cur);
-                p.ReadCur(Timer);
-                double[] Counters = { 70000, 123456, 16777217 };
-                for (int i = 0; i < 3; i++)
-                {
-                    DataTable C = p.Values((TreeData)Cur.Items[i]);
-                    Assert.Single(C.Rows);
-                    Assert.Equal(Counters[i], Convert.ToDouble(C.Rows[0]["Value"]));
-                }
-                // the clock counts 2-second units
-                DataTable Clock = p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[0]).DBCode));
-                Assert.Single(Clock.Rows);
-                Assert.Equal(Now.AddTicks(-(Now.Ticks % (2 * TimeSpan.TicksPerSecond))), Convert.ToDateTime(Clock.Rows[0]["Value"]));
+                TreeData Dev = RCounterSimpleTests.AssertTreeCountersAndClock(p, ProtocolType.ModBus, Now);
+                Assert.Equal("Время", ((TreeData)((TreeData)Dev.Items[3]).Items[0]).Name);
             }
         }
 
@@ -90,23 +36,15 @@ namespace OPCClient.Tests
         public void PollsHourlyArchiveAfterArchiveStart()
         {
             using (Poll p = Meter())
-            {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.ModBus, 7);
-                p.ReadCur((TreeData)Dev.Items[1]);
-                AssertArchive(p, (TreeData)Dev.Items[1], 2, h => Hour.AddHours(-h));
-            }
+                RCounterSimpleTests.AssertArchive(p, ProtocolType.ModBus, 1, 2, h => Hour.AddHours(-h));
         }
 
         [Fact]
         public void PollsDailyArchiveWithinFirstInterval()
         {
             using (Poll p = Meter())
-            {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.ModBus, 7);
-                p.ReadCur((TreeData)Dev.Items[2]);
                 // the first read reaches back FirstIntervalDay (10) days: pages for today .. 8 days ago
-                AssertArchive(p, (TreeData)Dev.Items[2], 8, d => Now.Date.AddDays(-d));
-            }
+                RCounterSimpleTests.AssertArchive(p, ProtocolType.ModBus, 2, 8, d => Now.Date.AddDays(-d));
         }
     }
 }

@@ -11,7 +11,7 @@ namespace OPCClient.Tests
 {
     /// <summary>
     /// Radio counter over the Simple protocol (TCP) with inputs 1, 3 and 4 fitted; archive values
-    /// are 1000 * age + input.
+    /// are 1000 * age + input. The data and the checks serve the other radio counter tests too.
     /// </summary>
     public class RCounterSimpleTests
     {
@@ -25,25 +25,81 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
-        /// 24 hourly records (the archive starts 30 h back) and 5 days.
+        /// The data file of the radio counter at address 7 without archive records.
         /// </summary>
-        Poll Meter()
+        internal static string[] Lines(string Type, DateTime Clock, DateTime Since)
         {
-            List<string> Data = new List<string> { "type = RCounter", "address = 7", "serial = 12345678",
-                "inputs = 1 3 4", "clock = " + T(Now), "since = " + T(Hour.AddHours(-30)),
-                "current = 70000 123456 16777217" };
+            return new[] { "type = " + Type, "address = 7", "serial = 12345678", "inputs = 1 3 4",
+                "clock = " + T(Clock), "since = " + T(Since), "current = 70000 123456 16777217" };
+        }
+
+        /// <summary>
+        /// 24 hourly records back from Hour and the given number of days back from Now.
+        /// </summary>
+        internal static Poll Meter(string Type, DateTime Now, DateTime Hour, DateTime Since, int Days)
+        {
+            List<string> Data = new List<string>(Lines(Type, Now, Since));
             for (int h = 0; h < 24; h++)
                 Data.Add("hour = " + T(Hour.AddHours(-h)) + " / " + (1000 * h + 1) + " " + (1000 * h + 3) + " " + (1000 * h + 4));
-            for (int d = 0; d < 5; d++)
+            for (int d = 0; d < Days; d++)
                 Data.Add("day = " + T(Now.Date.AddDays(-d)) + " / " + (1000 * d + 1) + " " + (1000 * d + 3) + " " + (1000 * d + 4));
             return new Poll(Data.ToArray());
         }
 
         /// <summary>
-        /// Each input of the archive holds the records of the given ages, oldest first.
+        /// 24 hourly records (the archive starts 30 h back) and 5 days.
         /// </summary>
-        static void AssertArchive(Poll p, TreeData Arh, int MaxAge, Func<int, DateTime> Time)
+        Poll Meter()
         {
+            return Meter("RCounter", Now, Hour, Hour.AddHours(-30), 5);
+        }
+
+        /// <summary>
+        /// The device's name, and its current counters once polled.
+        /// </summary>
+        internal static void AssertCounters(Poll p, TreeData Dev)
+        {
+            Assert.Equal("Радио-Модуль (12345678)", Dev.Name);
+            TreeData Cur = (TreeData)Dev.Items[0];
+            p.ReadCur(Cur);
+            double[] Counters = { 70000, 123456, 16777217 };
+            for (int i = 0; i < 3; i++)
+            {
+                DataTable C = p.Values((TreeData)Cur.Items[i]);
+                Assert.Single(C.Rows);
+                Assert.Equal(Counters[i], Convert.ToDouble(C.Rows[0]["Value"]));
+            }
+        }
+
+        /// <summary>
+        /// Adds the device over the protocol and checks its tree, counters and clock.
+        /// </summary>
+        internal static TreeData AssertTreeCountersAndClock(Poll p, ProtocolType Protocol, DateTime Now)
+        {
+            TreeData Dev = p.Add(PriborType.RadioCounter, Protocol, 7);
+            AssertCounters(p, Dev);
+            string[] Branches = { "Мгновенные значения", "Почасовой архив", "Посуточный архив", "Таймер" };
+            Assert.Equal(Branches, Array.ConvertAll(Dev.Items.ToArray(), x => ((TreeData)x).Name));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(new[] { "Input1", "Input3", "Input4" },
+                    Array.ConvertAll(((TreeData)Dev.Items[i]).Items.ToArray(), x => ((TreeData)x).Name));
+            TreeData Timer = (TreeData)Dev.Items[3];
+            p.ReadCur(Timer);
+            // the clock counts 2-second units
+            DataTable Clock = p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[0]).DBCode));
+            Assert.Single(Clock.Rows);
+            Assert.Equal(Now.AddTicks(-(Now.Ticks % (2 * TimeSpan.TicksPerSecond))), Convert.ToDateTime(Clock.Rows[0]["Value"]));
+            return Dev;
+        }
+
+        /// <summary>
+        /// Adds the device over the protocol and polls the archive branch: each input holds the
+        /// records of the given ages, oldest first.
+        /// </summary>
+        internal static void AssertArchive(Poll p, ProtocolType Protocol, int Branch, int MaxAge, Func<int, DateTime> Time)
+        {
+            TreeData Arh = (TreeData)p.Add(PriborType.RadioCounter, Protocol, 7).Items[Branch];
+            p.ReadCur(Arh);
             for (int i = 0; i < 3; i++)
             {
                 DataTable Tab = p.Values((TreeData)Arh.Items[i]);
@@ -60,30 +116,7 @@ namespace OPCClient.Tests
         public void AddsAndPollsCountersAndClock()
         {
             using (Poll p = Meter())
-            {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
-                Assert.Equal("Радио-Модуль (12345678)", Dev.Name);
-                string[] Branches = { "Мгновенные значения", "Почасовой архив", "Посуточный архив", "Таймер" };
-                Assert.Equal(Branches, Array.ConvertAll(Dev.Items.ToArray(), x => ((TreeData)x).Name));
-                for (int i = 0; i < 3; i++)
-                    Assert.Equal(new[] { "Input1", "Input3", "Input4" },
-                        Array.ConvertAll(((TreeData)Dev.Items[i]).Items.ToArray(), x => ((TreeData)x).Name));
-                TreeData Cur = (TreeData)Dev.Items[0], Timer = (TreeData)Dev.Items[3];
-
-                p.ReadCur(Cur);
-                p.ReadCur(Timer);
-                double[] Counters = { 70000, 123456, 16777217 };
-                for (int i = 0; i < 3; i++)
-                {
-                    DataTable C = p.Values((TreeData)Cur.Items[i]);
-                    Assert.Single(C.Rows);
-                    Assert.Equal(Counters[i], Convert.ToDouble(C.Rows[0]["Value"]));
-                }
-                // the clock counts 2-second units
-                DataTable Clock = p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[0]).DBCode));
-                Assert.Single(Clock.Rows);
-                Assert.Equal(Now.AddTicks(-(Now.Ticks % (2 * TimeSpan.TicksPerSecond))), Convert.ToDateTime(Clock.Rows[0]["Value"]));
-            }
+                AssertTreeCountersAndClock(p, ProtocolType.Simple, Now);
         }
 
         /// <summary>
@@ -93,22 +126,14 @@ namespace OPCClient.Tests
         public void PollsHourlyArchive()
         {
             using (Poll p = Meter())
-            {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
-                p.ReadCur((TreeData)Dev.Items[1]);
-                AssertArchive(p, (TreeData)Dev.Items[1], 23, h => Hour.AddHours(-h));
-            }
+                AssertArchive(p, ProtocolType.Simple, 1, 23, h => Hour.AddHours(-h));
         }
 
         [Fact]
         public void PollsDailyArchive()
         {
             using (Poll p = Meter())
-            {
-                TreeData Dev = p.Add(PriborType.RadioCounter, ProtocolType.Simple, 7);
-                p.ReadCur((TreeData)Dev.Items[2]);
-                AssertArchive(p, (TreeData)Dev.Items[2], 4, d => Now.Date.AddDays(-d));
-            }
+                AssertArchive(p, ProtocolType.Simple, 2, 4, d => Now.Date.AddDays(-d));
         }
     }
 }
