@@ -290,16 +290,5 @@ namespace WelviDex.TallaRen
 			}
 			return 0;
 		}
-
-		//Функция установки параметров соединения
-		public override int SetConnection(ConnParam cParam)
-		{
-			if (CComPort.IsOpen)
-				CComPort.Close();
-			CComPort.PortName = cParam.ComPort;
-			CComPort.BaudRate = cParam.BaudRate;
-			cConnParam = cParam;
-			return 0;
-		}
 	}
 }

@@ -6,6 +6,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -22,11 +24,6 @@ namespace OPCClient.Tests
             for (int m = 0; m < 18; m++)
                 Data.Add("month = " + Month.AddMonths(-m).ToString("yyyy-MM-dd") + " / " + (100 + m) + ".5 " + (1000 + 10 * m));
             return new Poll(Data.ToArray());
-        }
-
-        static string[] Names(TreeData t)
-        {
-            return Array.ConvertAll(t.Items.ToArray(), x => ((TreeData)x).Name);
         }
 
         [Fact]

@@ -7,6 +7,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -19,11 +21,6 @@ namespace OPCClient.Tests
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
         static readonly string[] Sub1 = { "Причина ненаработки", "Q", "M_под", "T_под", "T_обр" };
         static readonly string[] Sub3 = { "Причина ненаработки", "V_под", "P_под" };
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         static string Rec(int age, double add, int slots)
         {
@@ -49,11 +46,6 @@ namespace OPCClient.Tests
                     Data.Add(Keys[k] + " = " + T(t) + " / 3 / " + Rec(age, 0.5, 6));
                 }
             return new Poll(Data.ToArray());
-        }
-
-        static string[] Names(TreeData p)
-        {
-            return Array.ConvertAll(p.Items.ToArray(), x => ((TreeData)x).Name);
         }
 
         /// <summary>

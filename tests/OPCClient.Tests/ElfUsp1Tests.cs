@@ -7,6 +7,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -19,11 +21,6 @@ namespace OPCClient.Tests
     {
         readonly DateTime Now = DateTime.Now;
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         static double Value(byte code, int n, int age, bool monthly)
         {
@@ -47,11 +44,6 @@ namespace OPCClient.Tests
                         v += " " + Value(l.Value[n], n, age, true).ToString(CultureInfo.InvariantCulture);
                     Data.Add(Key + " = " + T(Time(age)) + " / " + l.Key + " /" + v);
                 }
-        }
-
-        static string[] Names(TreeData p)
-        {
-            return Array.ConvertAll(p.Items.ToArray(), x => ((TreeData)x).Name);
         }
 
         /// <summary>

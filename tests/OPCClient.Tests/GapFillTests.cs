@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using DatabaseLib;
 using WelviDex;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
+
+using static OPCClient.Tests.Poll;
 
 namespace OPCClient.Tests
 {
@@ -15,11 +16,6 @@ namespace OPCClient.Tests
     public class GapFillTests
     {
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         Poll Meter()
         {

@@ -7,6 +7,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -18,11 +20,6 @@ namespace OPCClient.Tests
         readonly DateTime Now = DateTime.Now;
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
         static readonly string[] Names = { "G1", "T1", "P1", "Тнв", "C1", "Причина ненаработки", "Наработка", "G2", "T2", "Причина ненаработки", "Наработка" };
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         /// <summary>
         /// The record values of age a: 10 * a + parameter index + 0.5, faults a + 1, minutes 60 * (a + 1) * (index + 1).

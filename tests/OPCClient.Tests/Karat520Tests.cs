@@ -7,6 +7,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -16,11 +18,6 @@ namespace OPCClient.Tests
     {
         readonly DateTime Now = DateTime.Now;
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         /// <summary>
         /// The record of age a: hours run 100 * a + 0.5, fault bits a, V1 a + 0.125, V2 a + 1000.25.

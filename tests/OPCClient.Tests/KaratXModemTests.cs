@@ -7,6 +7,8 @@ using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
 
+using static OPCClient.Tests.Poll;
+
 namespace OPCClient.Tests
 {
     /// <summary>
@@ -52,14 +54,6 @@ namespace OPCClient.Tests
             return pData;
         }
 
-        internal static string[] ChildNames(TreeData pData)
-        {
-            List<string> Res = new List<string>();
-            foreach (TreeData Child in pData.Items)
-                Res.Add(Child.Name);
-            return Res.ToArray();
-        }
-
         internal static void AssertCurrent(Poll p, TreeData Cur)
         {
             double[] Vals = { 12.5, 340.25, 71.5 };
@@ -100,10 +94,10 @@ namespace OPCClient.Tests
                 TreeData Dev = p.Add(PriborType.Karat2001, ProtocolType.XModem, 3);
                 Assert.Equal("КАРАТ 2001 (20011234)", Dev.Name);
                 TreeData User = Node(Dev, "Пользовательские данные");
-                Assert.Equal(new[] { "Текущие данные", "Почасовой архив" }, ChildNames(User));
-                Assert.Equal(Names, ChildNames(Node(User, "Почасовой архив")));
+                Assert.Equal(new[] { "Текущие данные", "Почасовой архив" }, Names(User));
+                Assert.Equal(Names, Names(Node(User, "Почасовой архив")));
                 TreeData Timer = Node(Dev, "Таймер");
-                Assert.Equal(new[] { "Астрономическое дата и время", "Версия ПО прибора", "Дата и время изменения конфигурации прибора" }, ChildNames(Timer));
+                Assert.Equal(new[] { "Астрономическое дата и время", "Версия ПО прибора", "Дата и время изменения конфигурации прибора" }, Names(Timer));
 
                 p.ReadCur(Dev);
                 AssertCurrent(p, Node(User, "Текущие данные"));
@@ -121,9 +115,9 @@ namespace OPCClient.Tests
                 TreeData Dev = p.Add(PriborType.Karat, ProtocolType.XModem, 3);
                 Assert.Equal("КАРАТ (20011234)", Dev.Name);
                 TreeData User = Node(Dev, "Пользовательские данные");
-                Assert.Equal(new[] { "Текущие данные", "Почасовой архив" }, ChildNames(User));
+                Assert.Equal(new[] { "Текущие данные", "Почасовой архив" }, Names(User));
                 TreeData Cur = Node(User, "Текущие данные");
-                Assert.Equal(Names, ChildNames(Cur));
+                Assert.Equal(Names, Names(Cur));
                 Assert.Empty(Node(Cur, Names[0]).Items);
 
                 p.ReadCur(Dev);
@@ -140,9 +134,9 @@ namespace OPCClient.Tests
             {
                 TreeData Dev = p.Add(PriborType.KaratM, ProtocolType.XModem, 3);
                 Assert.Equal("КАРАТ-М (20011234)", Dev.Name);
-                Assert.Equal(new[] { "Таймер", "Текущие данные", "Почасовой архив" }, ChildNames(Dev));
+                Assert.Equal(new[] { "Таймер", "Текущие данные", "Почасовой архив" }, Names(Dev));
                 TreeData Cur = Node(Dev, "Текущие данные", "1-я  Подсистема");
-                Assert.Equal(Names, ChildNames(Cur));
+                Assert.Equal(Names, Names(Cur));
 
                 p.ReadCur(Dev);
                 AssertCurrent(p, Cur);
@@ -203,7 +197,7 @@ namespace OPCClient.Tests
                 TreeData Arh = Node(Dev, "Почасовой аварийный архив", "1-я  Подсистема");
                 p.ReadCur(Arh);
                 TreeData Heat = Node(Arh, Names[0]);
-                Assert.Equal(new[] { "Наработка", "Код ошибки", "Значение" }, ChildNames(Heat));
+                Assert.Equal(new[] { "Наработка", "Код ошибки", "Значение" }, Names(Heat));
                 DataTable Time = p.Values(Node(Heat, "Наработка")), Unit = p.Values(Node(Heat, "Код ошибки")), Val = p.Values(Node(Heat, "Значение"));
                 Assert.Equal(3, Time.Rows.Count);
                 for (int r = 0; r < 3; r++)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using DatabaseLib;
@@ -89,6 +90,22 @@ namespace OPCClient.Tests
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             } while (Project.cTaskProc.MRead.Count > 0 && DateTime.Now < End);
+        }
+
+        /// <summary>
+        /// A time as the stand-in's data files write it.
+        /// </summary>
+        public static string T(DateTime t)
+        {
+            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The names of a node's children, in tree order.
+        /// </summary>
+        public static string[] Names(TreeData pData)
+        {
+            return Array.ConvertAll(pData.Items.ToArray(), x => ((TreeData)x).Name);
         }
 
         /// <summary>

@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using DatabaseLib;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
+
+using static OPCClient.Tests.Poll;
 
 namespace OPCClient.Tests
 {
@@ -18,11 +19,6 @@ namespace OPCClient.Tests
         readonly DateTime Now = DateTime.Now;
         readonly DateTime Hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
         static readonly int[] In = { 1, 3, 4 };
-
-        static string T(DateTime t)
-        {
-            return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        }
 
         /// <summary>
         /// The data file of the radio counter at address 7 without archive records.
