@@ -200,7 +200,7 @@ namespace WelviDex
 
 
 			// Nodes with children are only walked; tasks are added only for leaves, and
-			// archive-type leaves are skipped.
+			// archive-type leaves and a project with no device are skipped.
 			if (nCount > 0)
 			{
 				for (ii = 0; ii < nCount; ii++)
@@ -210,7 +210,7 @@ namespace WelviDex
 				}
 				return;
 			}
-			if (pData.Type == (int)TreeNodeType.tDataArchive)
+			if (pData.Type == (int)TreeNodeType.tDataArchive || pData.Type == TreeData.Project)
 				return;
 
 			if (pMode != 3)

@@ -70,8 +70,12 @@ namespace WelviDex
             if (CArrayVal.IndexOfKey(pTime) == -1)
             {
                 CArrayVal.Add(pTime, newVal);
-                if(pQuery != null)
-                    pQuery.ReadStatus = 1;
+                // The query and the groups above it are read, and count the value.
+                for (PriborQuery q = pQuery; q != null; q = q.ParQuery)
+                {
+                    q.ReadStatus = 1;
+                    q.ReadVal++;
+                }
                 return 0;
             }
             else

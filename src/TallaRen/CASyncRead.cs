@@ -299,11 +299,11 @@ namespace WelviDex.TallaRen
             else
             {
 
-                if (CPribor == null) pQuery.CurData.StReq = 4;
+                if (pQuery.ReadStatus == -1 || pQuery.ReadStatus == 4) pQuery.CurData.StReq = 5;//Нет связи
+                else if (CPribor == null) pQuery.CurData.StReq = 4;
                 else if (CPribor.Status == -2) pQuery.CurData.StReq = 4;
                 else if (CPribor.Status == -3) pQuery.CurData.StReq = 5;//Был другой прибор
                 else if (pQuery.ReadStatus == 1) pQuery.CurData.StReq = 2;//Все прочитано
-                else if (pQuery.ReadStatus == -1 || pQuery.ReadStatus == 4) pQuery.CurData.StReq = 5;//Нет связи
                 else if (pQuery.ReadStatus == -2) pQuery.CurData.StReq = 4;//Ошибка в запросах данных
                 else if (pQuery.ReadStatus == 0) pQuery.CurData.StReq = 5;
                 else if (pQuery.ReadStatus == -3) pQuery.CurData.StReq = 9;

@@ -103,7 +103,7 @@ namespace WelviDex.TallaRen
                 rVal = ReadRec.ToString()  + (" записей");
             }
             else
-                rVal = ReadRec.ToString()  + (" значений");
+                rVal = ReadVal.ToString()  + (" значений");
             
             return rVal;
         }

@@ -76,5 +76,13 @@ namespace OPCClient.Tests
             Assert.Equal(2, ((TreeData)Root.Nodes[0].Nodes[0].Tag).TypeArh);
             Assert.Equal("Q", Root.Nodes[0].Nodes[0].Nodes[0].Text);
         }
+
+        [Fact]
+        public void PollingAProjectWithNoDeviceDoesNothing()
+        {
+            Main.NewProject(File1);
+            Main.CProjectLib.CProject.ReadAllPrb();
+            Assert.Empty(Main.CProjectLib.CProject.cTaskProc.MRead);
+        }
     }
 }

@@ -26,6 +26,10 @@ namespace OPCClient.Tests
                 Assert.Equal("ER_пр", ((TreeData)Day.Items[2]).Name);
 
                 p.ReadCur(Dev);
+                System.Windows.Forms.Application.DoEvents();
+                Assert.Equal(2, Integr.StReq);   // Все прочитано
+                Assert.Equal(2, Day.StReq);
+                Assert.Contains("Посутоный архив; Прочитано 4 значений", p.Main.LBMess.Items[p.Main.LBMess.Items.Count - 1].ToString());
                 long[] Now = { 123450, 20000, 3000, 400 }, Yest = { 120000, 19000, 2500, 0 };
                 for (int i = 0; i < 4; i++)
                 {
