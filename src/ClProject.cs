@@ -3168,7 +3168,8 @@ namespace WelviDex
         /// <summary>
         /// Removes the selected node in this order: its items and numeric data in one transaction,
         /// then the cached item table, the object and its link, and finally the tree references.
-        /// CurData must not be the root, since its parent is taken first.
+        /// CurData must not be the root, since its parent is taken first; the parent is then selected
+        /// and becomes the current node.
         /// </summary>
         public void RemoveNodes()
         {
@@ -3181,6 +3182,7 @@ namespace WelviDex
             CBase.Delete("refLink", "ObjectSubCode = " + CPForm.CurData.ElemCode);
             CTD.Items.Remove(CPForm.CurData);
             CPForm.CurNode.Remove();
+            CPForm.CFormProj.TWTreeMain.SelectedNode = CTD.pNode;
         }
         public void RemoveNodeBase(TreeData pData)
         {
@@ -3236,7 +3238,7 @@ namespace WelviDex
                     CRow["LastLocalTime"] = DBNull.Value;
                 }
                 //Выполняем удаление данных для параметра
-                if( pData.VarType == OleDbLib.fdINT32 || pData.VarType == OleDbLib.fdINT16)
+                if( pData.VarType == OleDbLib.fdINT32 || pData.VarType == OleDbLib.fdINT16 || pData.VarType == 19)
                     DM1.CBase.Delete("Data", "ItemID = " + pData.DBCode);
                 else if (pData.VarType == OleDbLib.fdDCT)
                     DM1.CBase.Delete("DData", "ItemID = " + pData.DBCode);

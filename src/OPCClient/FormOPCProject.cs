@@ -55,7 +55,7 @@ namespace OPCClient
             DGVData.ReadOnly = true;
             FlowLayoutPanel Period = new FlowLayoutPanel();
             Period.Dock = DockStyle.Top;
-            Period.Height = 60;
+            Period.AutoSize = true;
             DTPBeg = new DateTimePicker();
             DTPBeg.Value = DateTime.Today.AddDays(-1);
             DTPEnd = new DateTimePicker();
@@ -65,6 +65,7 @@ namespace OPCClient
             BShow.Click += delegate { ShowData(); };
             CBIncVal = new CheckBox();
             CBIncVal.Text = "Нарастающим итогом";
+            CBIncVal.AutoSize = true;
             Button BReport = new Button();
             BReport.Text = "Отчет";
             BReport.Click += delegate { ShowReport(); };

@@ -57,6 +57,7 @@ namespace OPCClient.Tests
         {
             p.CPForm.CFormProj.TWTreeMain.SelectedNode = Dev.pNode;
             p.RemoveNodes();
+            Assert.Same(p.RootData, p.CPForm.CurData);
             p.SaveProject("");
 
             foreach (string sql in new[] { "SELECT COUNT(*) FROM refObject WHERE ObjectCode <> " + p.RootData.ElemCode,
@@ -76,6 +77,18 @@ namespace OPCClient.Tests
             Assert.Equal(0L, p.CBase.ExecuteScalar("SELECT COUNT(*) FROM Data"));
             Main.OpenProject(File1);
             Assert.Equal("Q", Main.CProjectLib.CProject.CPForm.TopNode.Nodes[0].Nodes[0].Nodes[0].Text);
+        }
+
+        /// <summary>
+        /// A radio counter's inputs are VarType 19, stored in Data like 3 and 4.
+        /// </summary>
+        [Fact]
+        public void DeleteDataClearsRadioCounterInputs()
+        {
+            Q.VarType = 19;
+            p.DelData(Dev);
+
+            Assert.Equal(0L, p.CBase.ExecuteScalar("SELECT COUNT(*) FROM Data"));
         }
     }
 }
