@@ -519,6 +519,8 @@ namespace WelviDex
             if ((pData.TypeArh & 0xFF00) > 0)
             {
                 pData.TypeArh = (pData.TypeArh & 0xFF);
+                // A device with an explicit type (SET-4TM) restarts its FullName at its own name too.
+                if (pData.TypeArh == 10) pData.FullName = pData.Name;
             }
             else if (pData.Name.IndexOf("Эльф") >= 0 || pData.Name.IndexOf("КАРАТ") >= 0 || pData.Name.IndexOf("КМ") >= 0 || pData.Name.ToLower().IndexOf("радио") >= 0)
             {
@@ -1807,7 +1809,7 @@ namespace WelviDex
             if (ParName.IndexOf("G") >= 0 ||
                 ParName.IndexOf("Q") >= 0 ||
                 ParName.IndexOf("V") >= 0 ||
-                ParName.ToLower().IndexOf("объем") >= 0 ||
+                ParName.ToLower().Replace('ё', 'е').IndexOf("объем") >= 0 ||
                 ParName.ToLower().IndexOf("масса") >= 0 ||
                 ParName.ToLower().IndexOf("количество теплоты") >= 0 ||
                 ParName.ToLower().IndexOf("нар") >= 0)

@@ -182,15 +182,14 @@ namespace OPCClient
         }
 
         /// <summary>
-        /// Shows the selected node's stored values for the period; alarm archives as begin/end spans.
+        /// Shows the selected node's stored values for the period, each record at its own time.
         /// </summary>
         public void ShowData()
         {
             TreeNode Node = CurProject.CPForm.CurNode;
             if (Node == null || Node == CurProject.CPForm.TopNode)
                 return;
-            int TypeArh = ((TreeData)Node.Tag).TypeArh;
-            CurProject.DoGetDataBranch(Node, DGVData, DTPBeg.Value, DTPEnd.Value, TypeArh == 6 || TypeArh == 7 ? 2 : 1);
+            CurProject.DoGetDataBranch(Node, DGVData, DTPBeg.Value, DTPEnd.Value, 1);
         }
 
         /// <summary>

@@ -934,7 +934,7 @@ namespace WelviDex.TallaRen
                     // The text is at most 200 bytes after the header and ends at the first zero.
                     // Control characters are dropped, runs of spaces shrink to one, and each ';'
                     // gets two spaces after it.
-                    s = System.Text.Encoding.Default.GetString(Val.Response, 21, 200);
+                    s = System.Text.Encoding.GetEncoding(1251).GetString(Val.Response, 21, 200);
                     char[] ss = s.ToCharArray();
                     char oldc = '0';
                     for (int j = 0; j < ss.Length; j++)

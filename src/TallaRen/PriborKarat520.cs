@@ -924,9 +924,7 @@ namespace WelviDex.TallaRen
                     }
                     else break;
                 }
-                // Decoded with the system ANSI code page, so the text depends on the machine's
-                // regional settings.
-                MessT = Encoding.Default.GetString(ipDataMes.Response, 0, ipDataMes.CountResp);
+                MessT = Encoding.GetEncoding(1251).GetString(ipDataMes.Response, 0, ipDataMes.CountResp);
                 ipData1.CRValue.AddValue(1, 1, iTDT, DateTime.Now, MessT, pQuery);
                 iTDTOld = iTDT;
                 iPosCount++;

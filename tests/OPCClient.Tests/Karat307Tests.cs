@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using DatabaseLib;
+using WelviDex;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
@@ -158,10 +159,31 @@ namespace OPCClient.Tests
         }
 
         [Fact]
+        public void GridShowsAlarmRecordsAtTheirOwnTimes()
+        {
+            using (Poll p = Meter("alarm = " + T(Now.Date.AddDays(-1)) + " / " + Line(Rec(2)), "alarm = " + T(Now.Date) + " / " + Line(Rec(1))))
+            {
+                TreeData Alarm = (TreeData)p.Add(PriborType.Karat307, ProtocolType.ModBus, 5).Items[5];
+                p.ReadCur(Alarm);
+                FormOPCProject f = p.Project.CPForm.CFormProj;
+                f.TWTreeMain.SelectedNode = Alarm.pNode;
+                f.DTPBeg.Value = Now.Date.AddDays(-1);
+                f.DTPEnd.Value = Now.Date.AddDays(1);
+                f.ShowData();
+                Assert.Equal(2, f.DGVData.Rows.Count);
+                for (int r = 0; r < 2; r++)
+                {
+                    Assert.Equal(Now.Date.AddDays(r - 1), f.DGVData.Rows[r].Cells["PDate"].Value);
+                    Assert.Equal(Rec(2 - r)[0], double.Parse(((string)f.DGVData.Rows[r].Cells["G1"].Value).Replace(',', '.'), CultureInfo.InvariantCulture));
+                }
+            }
+        }
+
+        [Fact]
         public void PollsEventLog()
         {
             DateTime At = Hour.AddHours(-1).AddMinutes(17), Later = Hour.AddHours(-1).AddMinutes(42);
-            using (Poll p = Meter("log = " + T(At) + " / Power off", "log = " + T(At) + " / Power on", "log = " + T(Later) + " / Door  open"))
+            using (Poll p = Meter("log = " + T(At) + " / Power off", "log = " + T(At) + " / Power on", "log = " + T(Later) + " / Дверь  открыта"))
             {
                 TreeData Dev = p.Add(PriborType.Karat307, ProtocolType.ModBus, 5);
                 TreeData Log = (TreeData)((TreeData)Dev.Items[6]).Items[0];
@@ -172,7 +194,7 @@ namespace OPCClient.Tests
                 // same-minute messages are joined; runs of spaces shrink to one
                 Assert.Equal("Power off; Power on", Tab.Rows[0]["Value"]);
                 Assert.Equal(Later, Convert.ToDateTime(Tab.Rows[1]["Time"]));
-                Assert.Equal("Door open", Tab.Rows[1]["Value"]);
+                Assert.Equal("Дверь открыта", Tab.Rows[1]["Value"]);
             }
         }
     }

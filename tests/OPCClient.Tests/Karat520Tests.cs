@@ -126,7 +126,7 @@ namespace OPCClient.Tests
         public void PollsEventLogKeepingMessagesOfOneHour()
         {
             using (Poll p = Meter("clock = " + T(Now), "log = " + T(Hour.AddHours(-2)) + " / Power off",
-                "log = " + T(Hour.AddHours(-1)) + " / Door open", "log = " + T(Hour.AddHours(-1)) + " / Door closed"))
+                "log = " + T(Hour.AddHours(-1)) + " / Door open", "log = " + T(Hour.AddHours(-1)) + " / Дверь закрыта"))
             {
                 TreeData Dev = p.Add(PriborType.Karat520, ProtocolType.ModBus, 9);
                 TreeData Log = (TreeData)((TreeData)Dev.Items[5]).Items[0];
@@ -137,7 +137,7 @@ namespace OPCClient.Tests
                 Assert.Equal("Power off", Tab.Rows[0]["Value"]);
                 // read newest first: the second message of an hour is moved a minute on
                 Assert.Equal(Hour.AddHours(-1), Convert.ToDateTime(Tab.Rows[1]["Time"]));
-                Assert.Equal("Door closed", Tab.Rows[1]["Value"]);
+                Assert.Equal("Дверь закрыта", Tab.Rows[1]["Value"]);
                 Assert.Equal(Hour.AddHours(-1).AddMinutes(1), Convert.ToDateTime(Tab.Rows[2]["Time"]));
                 Assert.Equal("Door open", Tab.Rows[2]["Value"]);
             }

@@ -44,16 +44,17 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
-        /// Adds the device at 127.0.0.1 as the project window's Add device command does.
+        /// Adds the device at 127.0.0.1 (on pMeter's port, or the Poll's stand-in's) as the project
+        /// window's Add device command does.
         /// </summary>
-        public TreeData Add(PriborType pType, ProtocolType pProt, int pAddr)
+        public TreeData Add(PriborType pType, ProtocolType pProt, int pAddr, StandIn pMeter = null)
         {
             ConnParam cParam = new ConnParam();
             cParam.PrbType = pType;
             cParam.ProtType = pProt;
             cParam.tConn = ConnType.TCPConn;
             cParam.IPAddr = "127.0.0.1";
-            cParam.IPPort = Meter.Port.ToString();
+            cParam.IPPort = (pMeter ?? Meter).Port.ToString();
             cParam.PriborAddr = pAddr;
             return Project.CPForm.CFormProj.AddDevice(cParam);
         }

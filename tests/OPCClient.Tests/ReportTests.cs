@@ -80,11 +80,11 @@ namespace OPCClient.Tests
 
         /// <summary>
         /// Hours 0..5 of a day: T1 10..60, Q and heat 1..6, operating time 1 per hour, error code
-        /// 0..5.
+        /// 0..5, volume 1..6.
         /// </summary>
         TreeData Hourly()
         {
-            TreeData Arh = Device("SET-4TM", 7, "Почасовой архив", 2, 4, "T1", "Q", "Наработка", "Количество теплоты", "Код ошибки");
+            TreeData Arh = Device("SET-4TM", 7, "Почасовой архив", 2, 4, "T1", "Q", "Наработка", "Количество теплоты", "Код ошибки", "Объём - канал 1");
             for (int h = 0; h < 6; h++)
             {
                 Store(Arh, 0, Day.AddHours(h), 10 * (h + 1));
@@ -92,6 +92,7 @@ namespace OPCClient.Tests
                 Store(Arh, 2, Day.AddHours(h), 1);
                 Store(Arh, 3, Day.AddHours(h), h + 1);
                 Store(Arh, 4, Day.AddHours(h), h);
+                Store(Arh, 5, Day.AddHours(h), h + 1);
             }
             p.DM1.EndSave();
             return Arh;
@@ -135,6 +136,7 @@ namespace OPCClient.Tests
             Assert.Equal(10f, p.TReport.Rows[3]["Q"]);
             Assert.Equal(60f, p.TReport.Rows[5]["T1"]);
             Assert.Equal(21f, p.TReport.Rows[5]["Количество теплоты"]);
+            Assert.Equal(21f, p.TReport.Rows[5]["Объём - канал 1"]);
             Assert.Equal(21f, p.TReportSumm.Rows[0]["Q_Summ"]);
         }
 

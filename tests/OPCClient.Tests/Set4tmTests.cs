@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using System.IO;
+using MeterStandIn;
 using WelviDex;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
@@ -52,6 +54,39 @@ namespace OPCClient.Tests
                 p.ReadCur(Dev);
                 TreeData Integr = (TreeData)Dev.Items[0];
                 Assert.Equal(123450 / (2.0 * 5000), Convert.ToDouble(p.Values((TreeData)Integr.Items[0]).Rows[0]["Value"]), 4);
+            }
+        }
+
+        [Fact]
+        public void TwoDevicesKeepTheirOwnValues()
+        {
+            string File2 = Path.GetTempFileName();
+            File.WriteAllLines(File2, new[] { "type = SET4TM", "address = 7", "serial = 54321", "constant = 5000",
+                                              "energy = 60000 0 0 0", "yesterday = 50000 0 0 0" });
+            StandIn Meter2 = new StandIn(Meters.Create(new MeterData(File2)));
+            Meter2.Start(0);
+            using (Poll p = new Poll(Meter))
+            {
+                try
+                {
+                    p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7);
+                    p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7, Meter2);
+                    System.Windows.Forms.TreeNode Top = p.Reopen();
+                    long[] Now = { 123450, 60000 };
+                    for (int d = 0; d < 2; d++)
+                    {
+                        TreeData Dev = (TreeData)Top.Nodes[d].Tag;
+                        p.ReadCur(Dev);
+                        DataTable Cur = p.Values((TreeData)((TreeData)Dev.Items[0]).Items[0]);
+                        Assert.Equal(1, Cur.Rows.Count);
+                        Assert.Equal(Now[d] / (2.0 * 5000), Convert.ToDouble(Cur.Rows[0]["Value"]), 4);
+                    }
+                }
+                finally
+                {
+                    Meter2.Stop();
+                    File.Delete(File2);
+                }
             }
         }
 
