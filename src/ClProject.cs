@@ -519,8 +519,6 @@ namespace WelviDex
             if ((pData.TypeArh & 0xFF00) > 0)
             {
                 pData.TypeArh = (pData.TypeArh & 0xFF);
-                // A device with an explicit type (SET-4TM) restarts its FullName at its own name too.
-                if (pData.TypeArh == 10) pData.FullName = pData.Name;
             }
             else if (pData.Name.IndexOf("Эльф") >= 0 || pData.Name.IndexOf("КАРАТ") >= 0 || pData.Name.IndexOf("КМ") >= 0 || pData.Name.ToLower().IndexOf("радио") >= 0)
             {
@@ -532,7 +530,8 @@ namespace WelviDex
             }
             if (pData.TypeArh == 10)
             {
-                
+                // A device node, also one with an explicit type (SET-4TM), restarts its FullName.
+                pData.FullName = pData.Name;
             }
             CData = null;
             Cnt = pData.Items.Count;
