@@ -569,9 +569,7 @@ namespace WelviDex.TallaRen
             do
             {
                 Pres.Init();
-                // If the port cannot be opened this returns 0 with an empty serial, which
-                // ReadConfig treats as success.
-                if (Device.OpenDevice() != 0) return 0;
+                if (Device.OpenDevice() != 0) return -1;
                 // This is the same 0x4A request form used for parameters, with tag 'A'. The reply
                 // carries 8 characters of serial number starting at byte 13.
                 Pres.AddReq(new byte[] { 0, 0x4A, 6, 0, 0x05, 3, this.CurAddr, (byte)'A', 0x2F, 0x29 });

@@ -229,11 +229,10 @@ namespace WelviDex.TallaRen
              CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Чтение серийного номера");
 			do
 			{
-				// The device is opened and closed on every attempt. If it fails to open, 0 is
-				// returned with an empty Serial, which is the same code as success.
+				// The device is opened and closed on every attempt.
 				Res.Init();
 				if(Device.OpenDevice() != 0) {
-					return 0;
+					return -1;
 				}
 				Res.AddReq(new byte[10]{0, 0x4A, 0x06, 0, 0x05, 0x03, CurAddr, 0x41, 0x2F, 0x29});
 				Result = cProtocol.Transmit(Res);

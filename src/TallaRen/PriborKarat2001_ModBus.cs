@@ -138,14 +138,16 @@ namespace WelviDex.TallaRen {
 			do {
 				Res.Init();
 				if(Device.OpenDevice() != 0) {
-					return 0;
+					return -1;
 				}
 				Res.AddReq(new byte[5]{0x4A, 0x03, 0x48, 0x2F, 0x29});
 				Result = ExecMBXModem(Res);
 				Device.CloseDevice();
 				cTryCount ++;
 			} while(Result != 0 && cTryCount <= 2);
-			// The serial is parsed even when every attempt failed, and 0 is always returned.
+			if(Result != 0) {
+				return -1;
+			}
 			Serial = ProtData.BytesToString(Res.Response, 8, 8);
 			return 0;
 		}

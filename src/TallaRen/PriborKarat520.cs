@@ -66,7 +66,7 @@ namespace WelviDex.TallaRen
             this.fSetProgr(3);
 
             // Считываем серийный номер
-            ReadSerial(out this.SerialNum);
+            if (ReadSerial(out this.SerialNum) != 0) return (-1);
             pNodePrb.Name = pNodePrb.Name + " (" + this.SerialNum + ")";
             this.fSetProgr(10);
             CurProject.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Чтение параметров");
@@ -225,8 +225,9 @@ namespace WelviDex.TallaRen
                     ipTry = 10;
                 }
             } while (ipRez != 0 && ipTry < 2);
-            // The serial number is taken as 8 ASCII bytes after the 3-byte reply header, whatever
-            // the transmit result.
+            Serial = "";
+            if (ipRez != 0) return (-1);
+            // The serial number is taken as 8 ASCII bytes after the 3-byte reply header.
             Serial = Encoding.ASCII.GetString(ipData.Response, 3, 8);
             return 0;
         }

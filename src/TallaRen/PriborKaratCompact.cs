@@ -1142,6 +1142,7 @@ namespace WelviDex.TallaRen
 
             //Обработать строку получения данных
             Serial = "";
+            if (iok != 0) return -1;
             for (int j = 10; j >= 7; j--)
                 {
                 Serial += ((dr.Response[j] & 0xF0) >> 4).ToString();

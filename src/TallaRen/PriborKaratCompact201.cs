@@ -1005,6 +1005,7 @@ namespace WelviDex.TallaRen
                 num_err++;
             } while (IERR != 0 && num_err < 5);
             Serial = "";
+            if (IERR != 0) return -1;
             for (int i = 24; i > 20; i--)
             {
                 Serial += ((cReq.Response[i] & 0xF0) >> 4).ToString();

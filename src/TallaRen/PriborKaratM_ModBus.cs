@@ -201,7 +201,7 @@ namespace WelviDex.TallaRen
                 ModBusData.Init();    // иницализируем текущий запрос
 
                 // проверка открытия прибора 
-                if (Device.OpenDevice() != 0) return 0;
+                if (Device.OpenDevice() != 0) return -1;
 
                 ModBusData.AddReq(new byte[] { 0x4A, 0x03, 0x48, 0x2F, 0x29 }); // заголовок запроса
 

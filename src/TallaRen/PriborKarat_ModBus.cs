@@ -167,8 +167,7 @@ namespace WelviDex.TallaRen
         }
 
         /// <summary>
-        /// Makes up to three attempts, closing the device after each one. If the device cannot be
-        /// opened, it returns 0 with an empty Serial.
+        /// Makes up to three attempts, closing the device after each one.
         /// </summary>
         public override int ReadSerial(out string Serial)
         {
@@ -181,7 +180,7 @@ namespace WelviDex.TallaRen
             {
                 pd.Init();
                 if (Device.OpenDevice() != 0)
-                    return 0;
+                    return -1;
                 pd.AddReq(0x4A, 0x03, 0x48, 0x2F, 0x29); 
                 num = ExecMBXModem(pd);
                 Device.CloseDevice();

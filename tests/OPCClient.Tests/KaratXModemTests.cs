@@ -127,6 +127,23 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A meter that can't be reached is not "another device".
+        /// </summary>
+        [Fact]
+        public void StoppedMeterIsNotAnotherDevice()
+        {
+            using (Poll p = Meter("Karat"))
+            {
+                TreeData Dev = p.Add(PriborType.Karat, ProtocolType.XModem, 3);
+                p.Meter.Stop();
+                p.ReadCur(Dev);
+                System.Windows.Forms.Application.DoEvents();
+                foreach (object Mess in p.Main.LBMess.Items)
+                    Assert.DoesNotContain("Обнаружен другой прибор", Mess.ToString());
+            }
+        }
+
         [Fact]
         public void KaratMReadsRegroupedTreeGroupsAndClock()
         {
