@@ -707,13 +707,13 @@ namespace WelviDex.TallaRen
                         // (2 seconds). For example, 3600 gives 2.0 hours.
                         float UsedTime = (float)UsedTimeInt / 1800; // в часах
                         pData2 = pData.Items[0] as PriborData;
-                        pData2.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(UsedTime), (PriborQuery)iQuery);
+                        pData2.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(UsedTime), pData2.CurData.CurAddQuery);
 
                         pData3 = pData.Items[1] as PriborData;
                         
 
                         int Unit = (int)pReq.Response[m + 2];
-                        pData3.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(Unit), (PriborQuery)iQuery);
+                        pData3.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(Unit), pData3.CurData.CurAddQuery);
 
                         pData4 = pData.Items[2] as PriborData;
                         
@@ -728,7 +728,7 @@ namespace WelviDex.TallaRen
                         
                         float res = BitConverter.ToSingle(mBuff, 0);
 
-                        pData4.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)res, (PriborQuery)iQuery);
+                        pData4.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)res, pData4.CurData.CurAddQuery);
                     }
 
                     m += len;
