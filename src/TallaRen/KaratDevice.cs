@@ -780,8 +780,8 @@ namespace WelviDex.TallaRen
                         ti2 += (float)pReq.Response[cur_pos + 1];
                         ti2 /= 60.0f;
                         curDate = (DateTime)DArrays.DateVal[cur_dataarray];
-                        PD1.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, ti2, pQuery);
-                        PD2.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, nerrors, pQuery);
+                        PD1.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, ti2, PD1.CurData.CurAddQuery);
+                        PD2.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, nerrors, PD2.CurData.CurAddQuery);
                         cur_dataarray++;
                     }
                     start_pos = 0;
