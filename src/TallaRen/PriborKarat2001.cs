@@ -445,9 +445,9 @@ namespace WelviDex.TallaRen
 						
 	                    DateTime prevDt2;
 						prevDt2 = (DateTime) DArrays.DateVal[nCount];
-						pd1.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, fval, pQuery);
+						pd1.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, fval, pd1.CurData.CurAddQuery);
 						
-						pd2.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, b4, pQuery);
+						pd2.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, b4, pd2.CurData.CurAddQuery);
 						
 						nCount++;
 					}
