@@ -594,7 +594,6 @@ namespace WelviDex.TallaRen
                             if (SystCode == 1) pGroup = pQuery.CurData.GetItemByCode(1);
                             else pGroup = pQuery.CurData.GetItemByCode(0);
                             pItem = pGroup.GetItemByCode(ParIndex);
-                            pItem.CurAddQuery = null;
                             pPD.CurData = pItem;
                             pPD.DBCode = pItem.DBCode;
                             pPD.VarType = pItem.VarType;
