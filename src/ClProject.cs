@@ -523,8 +523,7 @@ namespace WelviDex
             else if (pData.Name.IndexOf("Эльф") >= 0 || pData.Name.IndexOf("КАРАТ") >= 0 || pData.Name.IndexOf("КМ") >= 0 || pData.Name.ToLower().IndexOf("радио") >= 0)
             {
                 // Device nodes recognised by model substrings in the name get TypeArh 10 and Type
-                // 5, and their FullName restarts at their own name.
-                pData.FullName = pData.Name;
+                // 5, and (below) their FullName restarts at their own name.
                 pData.TypeArh = 10;
                 pData.Type = 5;
             }
