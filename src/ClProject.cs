@@ -3411,7 +3411,7 @@ namespace WelviDex
             {
                 PriborData CPriborData = (PriborData)pData.CurDataVal.Items[0];
                 CPriborData.DBCode = pData.DBCode;
-                AddHDAData(pData.CurDataVal, 1);
+                lock (CASyncRead.LockSave) AddHDAData(pData.CurDataVal, 1);
             }
         }
         /// <summary>

@@ -121,8 +121,11 @@ namespace WelviDex
 
             // Values are handed over after the device and archive exist in the project, and
             // EndSave then commits them.
-            cProject.AddHDAData(AllAddedData, TallaRen.HDAAddTypes.Safe);
-            cProject.DM1.EndSave();
+            lock (TallaRen.CASyncRead.LockSave)
+            {
+                cProject.AddHDAData(AllAddedData, TallaRen.HDAAddTypes.Safe);
+                cProject.DM1.EndSave();
+            }
         }
     }
 }

@@ -15,7 +15,11 @@ namespace WelviDex.TallaRen
 
         #region public
         public Object LockObj;
-        public Object LockSave;
+        /// <summary>
+        /// One lock for all connections and the XML server: one save's values are added and
+        /// written to the project's DataModule before the next save begins
+        /// </summary>
+        public static Object LockSave = new Object();
 
         /// <summary>
         /// Очередь с запросами
@@ -34,7 +38,6 @@ namespace WelviDex.TallaRen
 
             ReqList = new ArrayList();
             LockObj = new Object();
-            LockSave = new Object();
             CLog = pLog;
         }
 

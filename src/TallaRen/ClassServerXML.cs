@@ -160,14 +160,17 @@ namespace WelviDex.TallaRen
                     cProject.AddArhiv(PriborObj, RootObj);
                 }
 
-            try
+            lock (CASyncRead.LockSave)
             {
-                cProject.AddHDAData(ResArchData, 1);
-            }
-            finally
-            { }
+                try
+                {
+                    cProject.AddHDAData(ResArchData, 1);
+                }
+                finally
+                { }
 
-            cProject.DM1.EndSave();
+                cProject.DM1.EndSave();
+            }
         }
 
         private byte[] GetInStream()
