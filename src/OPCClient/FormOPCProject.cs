@@ -300,8 +300,6 @@ namespace OPCClient
         /// </summary>
         public ReadNote NewPanelMess(TreeData pData, int WorkMode)
         {
-            if (InvokeRequired)
-                return (ReadNote)Invoke(new Func<TreeData, int, ReadNote>(NewPanelMess), pData, WorkMode);
             ReadNote rNote = new ReadNote();
             rNote.NotePanel = new HTA_NET.HTAPanelNotify();
             rNote.NotePanel.Dock = DockStyle.Top;
@@ -311,8 +309,20 @@ namespace OPCClient
             rNote.sText = pData.GetPriborData().Name + ": " + pData.Name;
             rNote.LWait.Text = rNote.sText;
             rNote.NotePanel.Controls.Add(rNote.LWait);
-            PanelMess.Controls.Add(rNote.NotePanel);
+            AddControl(PanelMess, rNote.NotePanel);
             return rNote;
+        }
+
+        /// <summary>
+        /// Shows a notice's control on the window's thread without waiting for it: the notes thread
+        /// calls this holding a connection's lock, which the window's thread may be waiting for.
+        /// </summary>
+        void AddControl(Control pParent, Control pChild)
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action(() => pParent.Controls.Add(pChild)));
+            else
+                pParent.Controls.Add(pChild);
         }
 
         public void DelPanelMess(HTA_NET.HTAPanelNotify pPanel)
@@ -329,14 +339,9 @@ namespace OPCClient
         public void SetPB(ref ReadNote rNote)
         {
             ReadNote Note = rNote;
-            if (InvokeRequired)
-            {
-                Invoke(new Action(() => SetPB(ref Note)));
-                return;
-            }
             Note.cBar = new ProgressBar();
             Note.cBar.Dock = DockStyle.Bottom;
-            Note.NotePanel.Controls.Add(Note.cBar);
+            AddControl(Note.NotePanel, Note.cBar);
             Note.NotePanel.cPBar = Note.cBar;
         }
 
