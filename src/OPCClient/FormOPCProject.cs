@@ -338,11 +338,10 @@ namespace OPCClient
         /// </summary>
         public void SetPB(ref ReadNote rNote)
         {
-            ReadNote Note = rNote;
-            Note.cBar = new ProgressBar();
-            Note.cBar.Dock = DockStyle.Bottom;
-            AddControl(Note.NotePanel, Note.cBar);
-            Note.NotePanel.cPBar = Note.cBar;
+            rNote.cBar = new ProgressBar();
+            rNote.cBar.Dock = DockStyle.Bottom;
+            AddControl(rNote.NotePanel, rNote.cBar);
+            rNote.NotePanel.cPBar = rNote.cBar;
         }
 
         public void SetProgressPos(ReadNote rNote, int nPos)
