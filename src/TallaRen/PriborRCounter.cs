@@ -62,9 +62,12 @@ namespace WelviDex.TallaRen
 
             CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Чтение параметров");
             // This must run before the archive nodes are built, because AddSysParam copies MParam
-            // into each node. If it fails, the device is left open.
+            // into each node.
             if (ReadSysParam() != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             //-------------------Формирование структуры настроек--------------
             pNodePrb.Name = pNodePrb.Name + " (" + SerialNum + ")";
@@ -514,7 +517,10 @@ namespace WelviDex.TallaRen
             while ((wRes != 0) && (ErrorCount < 2));
 
             if (wRes != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             /// Просмотр архива в обратном порядке --------------------->
             int TCount = pd.Response[9];
@@ -526,8 +532,9 @@ namespace WelviDex.TallaRen
             uint DataHour = (TimeData & 0xF800) >> 11;
             uint DataSec = TimeData & 0x07FF;
             // For the hourly archive (TypeArh 2), the loop reads 24 slots counting up from 0.
-            // dtBeg is pulled forward to the device clock, so only records after the device's
-            // current time pass the range filter below.
+            // dtBeg is pulled forward to the archive's start time from the status reply (the
+            // device clock is read by ReadCurrTimer), so only records after it pass the range
+            // filter below.
             if (pQuery.CurData.TypeArh == 2)
             {
                 int Kol = 24;
@@ -712,7 +719,10 @@ namespace WelviDex.TallaRen
             while ((wRes != 0) && (ErrorCount < 2));
 
             if (wRes != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             /// Просмотр архива в обратном порядке --------------------->
             int TCount = pd.Response[9];
@@ -770,12 +780,18 @@ namespace WelviDex.TallaRen
                 }
                 while ((wRes != 0) && (ErrorCount < 2));
 
-                // Unlike GetPrbArhive, a failed transmit here does not stop the loop. The failed
-                // reply is still added to ReadData and parsed.
+                // As in GetPrbArhive, a failed request stops the loop; the records read before it
+                // are kept.
+                if (wRes != 0)
+                {
+                    CountStGr = 1;
+                    break;
+                }
+
                 if (pQuery.CurData.TypeArh == 2)
                 {
                     TDate = TDate + 1;
-                    if (TDate == 23)
+                    if (TDate == 24)
                         CountStGr = 1;
                 }
 
@@ -890,7 +906,10 @@ namespace WelviDex.TallaRen
             while ((wRes != 0) && (ErrorCount < 2));
 
             if (wRes != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             /// Просмотр архива в обратном порядке --------------------->
 
@@ -898,7 +917,6 @@ namespace WelviDex.TallaRen
 
             pd.Init();
             // Requests as many current values as the node has children, starting at register 0.
-            // The result of this transmit is not checked before parsing.
             byte[] Data1 = { CurAddr, 3, 2, 0, 0, TDate };
             pd.AddReq(Data1);
 
@@ -911,7 +929,8 @@ namespace WelviDex.TallaRen
             }
             while ((wRes != 0) && (ErrorCount < 2));
             Device.CloseDevice();
-
+            if (wRes != 0)
+                return -1;
 
             // A CData entry is added for every query item before parsing. Parsing assumes this
             // order and that CData was empty beforehand.
@@ -988,7 +1007,10 @@ namespace WelviDex.TallaRen
             while ((wRes != 0) && (ErrorCount < 2));
 
             if (wRes != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             /// Просмотр архива в обратном порядке --------------------->
 
@@ -1006,7 +1028,8 @@ namespace WelviDex.TallaRen
             }
             while ((wRes != 0) && (ErrorCount < 2));
             Device.CloseDevice();
-
+            if (wRes != 0)
+                return -1;
 
             for (int j = 0; j < pQuery.Items.Count; j++)
             {
@@ -1080,6 +1103,7 @@ namespace WelviDex.TallaRen
                     if (ErrCode == -5) ErrorCount = 10;
                 }
                 while (ErrCode != 0 && ErrorCount < 2);
+                Device.CloseDevice();
                 if (ErrCode != 0)
                     return -1;
 
@@ -1150,8 +1174,9 @@ namespace WelviDex.TallaRen
                 }
                 while (ErrCode != 0 && ErrorCount < 2);
                 Device.CloseDevice();
-                // The year comes in as an offset from 2000, followed by the month and the day. The
-                // bytes are read even if every transmit failed.
+                if (ErrCode != 0)
+                    return -1;
+                // The year comes in as an offset from 2000, followed by the month and the day.
                 int Year = pd.Response[3] + 2000;
                 int Month = pd.Response[4];
                 int Day = pd.Response[5];
@@ -1205,6 +1230,8 @@ namespace WelviDex.TallaRen
                 while (ErrCode != 0 && ErrorCount < 2);
                 pQuery.ProgressPos++;
                 Device.CloseDevice();
+                if (ErrCode != 0)
+                    return -1;
                 int Year = pd.Response[3] + 2000;
                 int Month = pd.Response[4];
                 int Day = pd.Response[5];
@@ -1320,8 +1347,8 @@ namespace WelviDex.TallaRen
             }
             while (wRes != 0 && ErrorCount < 2);
 
-            // Returns 0 even when the clock-set transmit fails, so callers cannot tell a failed
-            // set from a successful one.
+            if (wRes != 0)
+                return -1;
             return 0;
         }
         #endregion

@@ -67,7 +67,10 @@ namespace WelviDex.TallaRen
 
             // Чтение системных присоединений
             if (ReadSysParam() != 0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             // SerialNum is only valid here because ReadSysParam has just succeeded.
             pNodePrb.Name += " (" + SerialNum + ")";
@@ -374,7 +377,10 @@ namespace WelviDex.TallaRen
                     i2 = 10;
             } while (cResult != 0 && i2 < 2);
             if(cResult!=0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             //  Номер записи в архиве, с которой начинается чтение
             mbi NFirstRec = cDataR.Response[8];
@@ -566,7 +572,10 @@ namespace WelviDex.TallaRen
                     i = 10;
             } while (cResult != 0 && i < 2);
             if(cResult!=0)
+            {
+                Device.CloseDevice();
                 return -1;
+            }
 
             mbu Offs = (mbu)(pQuery.CurData.Items.Count * 2);
             cDataR.Init();
@@ -586,6 +595,8 @@ namespace WelviDex.TallaRen
                     i = 10;
             } while (cResult != 0 && i < 2);
             Device.CloseDevice();
+            if (cResult != 0)
+                return -1;
 
             for (i = 0; i < pQuery.Items.Count; i++)
             {
@@ -653,6 +664,7 @@ namespace WelviDex.TallaRen
                     if (cResult == -5)
                         i = 10;
                 } while (cResult != 0 && i < 2);
+                Device.CloseDevice();
                 if (cResult != 0)
                     return -1;
 
@@ -717,6 +729,8 @@ namespace WelviDex.TallaRen
                         i = 10;
                 } while (cResult != 0 && i < 2);
                 Device.CloseDevice();
+                if (cResult != 0)
+                    return -1;
 
                 // Dates are one byte each with the year stored as an offset from 2000. For
                 // example, 13 05 14 gives 14 May 2013. An invalid month or day returns -1.
@@ -774,6 +788,8 @@ namespace WelviDex.TallaRen
                 } while (cResult != 0 && i < 2);
                 pQuery.ProgressPos++;
                 Device.CloseDevice();
+                if (cResult != 0)
+                    return -1;
 
                 mbi cYear = cDataR.Response[3] + 2000;
                 mbi cMonth = cDataR.Response[4];

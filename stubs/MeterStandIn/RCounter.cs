@@ -12,7 +12,7 @@ namespace MeterStandIn
     /// then the block from byte (rr-1)*2: serial (BCD) at 0..3, day record count at 6, input mask
     /// at 8, archive start time and date words at 10..13.
     /// Data of "addr 3 02 pp ... n" (n values of page pp): a byte count, the page number, then one
-    /// 32-bit value per fitted input (RadioCounter's pages).
+    /// 32-bit value per fitted input (RadioCounter's pages); a refused page is not answered.
     /// Data of "addr FF 82": state byte, time word, date word.
     /// </summary>
     public class RCounter : RadioCounter
@@ -79,6 +79,8 @@ namespace MeterStandIn
             }
             else if (rq.Length >= 6 && rq[1] == 3 && rq[2] == 2)
             {
+                if (Refused(rq[3]))
+                    return null;
                 List<byte> page = Page(rq[3]);
                 data.Add((byte)(page.Count + 1));
                 data.Add(rq[3]);

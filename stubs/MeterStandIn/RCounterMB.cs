@@ -6,7 +6,8 @@ namespace MeterStandIn
     /// <summary>
     /// Data file: that of RadioCounter. The device sends its words and counters low byte first.
     /// Registers 0x0101.. are the system block; 0x02pp are pages of one 32-bit value per fitted
-    /// input. Function FF 82 gives the clock as registers (state, time, date).
+    /// input; a refused page is answered with exception 02 (illegal data address). Function FF 82
+    /// gives the clock as registers (state, time, date).
     /// </summary>
     public class RCounterMB : RadioCounter
     {
@@ -66,6 +67,8 @@ namespace MeterStandIn
                     data[i * 2 + 1] = (byte)regs[i];
                 }
             }
+            else if (rq.Length == 8 && rq[1] == 3 && rq[2] == 2 && Refused(rq[3]))
+                return ModBus.Frame(rq[0], 0x83, 0x02);
             else if (rq.Length == 8 && rq[1] == 3)
             {
                 int count = rq[4] << 8 | rq[5];

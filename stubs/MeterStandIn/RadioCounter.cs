@@ -8,7 +8,8 @@ namespace MeterStandIn
     /// <summary>
     /// Data file: address; serial (8 digits); inputs (fitted input numbers, e.g. "1 3 4"); clock (device
     /// time); since (time the archives start from: records up to it are not valid); current (one counter
-    /// per fitted input); "hour = yyyy-MM-dd HH:00 / v v v" and "day = yyyy-MM-dd / v v v" repeated.
+    /// per fitted input; without it the meter refuses the counters page); "hour = yyyy-MM-dd HH:00 /
+    /// v v v" and "day = yyyy-MM-dd / v v v" repeated.
     /// Page 0 holds the counters, page k (1..0x7F) the day k-1 days before the clock's date, page
     /// 0x80+h the hourly slot of hour h (the last 24 hours).
     /// </summary>
@@ -71,6 +72,14 @@ namespace MeterStandIn
             foreach (string r in D.All("day"))
                 days = Math.Max(days, (Clock.Date - Time(r.Split('/')[0].Trim())).Days + 1);
             return days;
+        }
+
+        /// <summary>
+        /// Without a "current" line the meter refuses the counters page (page 0).
+        /// </summary>
+        protected bool Refused(int page)
+        {
+            return page == 0 && D.All("current").Count == 0;
         }
 
         /// <summary>

@@ -46,5 +46,11 @@ namespace OPCClient.Tests
                 // the first read reaches back FirstIntervalDay (10) days: pages for today .. 8 days ago
                 RCounterSimpleTests.AssertArchive(p, ProtocolType.ModBus, 2, 8, d => Now.Date.AddDays(-d));
         }
+
+        [Fact]
+        public void MeterRefusingCountersStoresNoValues()
+        {
+            RCounterSimpleTests.AssertRefusedCounters("RCounterMB", ProtocolType.ModBus);
+        }
     }
 }

@@ -108,6 +108,23 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// Polls the counters of a meter over the protocol that refuses their read: no value is
+        /// stored.
+        /// </summary>
+        internal static void AssertRefusedCounters(string Type, ProtocolType Protocol)
+        {
+            DateTime Now = DateTime.Now;
+            using (Poll p = new Poll(Array.FindAll(Lines(Type, Now, Now.AddDays(-1)), l => !l.StartsWith("current"))))
+            {
+                TreeData Cur = (TreeData)p.Add(PriborType.RadioCounter, Protocol, 7).Items[0];
+                p.ReadCur(Cur);
+                Assert.Equal(3, Cur.Items.Count);
+                foreach (TreeData Leaf in Cur.Items)
+                    Assert.Empty(p.Values(Leaf).Rows);
+            }
+        }
+
         [Fact]
         public void AddsAndPollsCountersAndClock()
         {
@@ -130,6 +147,12 @@ namespace OPCClient.Tests
         {
             using (Poll p = Meter())
                 AssertArchive(p, ProtocolType.Simple, 2, 4, d => Now.Date.AddDays(-d));
+        }
+
+        [Fact]
+        public void MeterRefusingCountersStoresNoValues()
+        {
+            AssertRefusedCounters("RCounter", ProtocolType.Simple);
         }
     }
 }
