@@ -532,9 +532,9 @@ namespace WelviDex.TallaRen
             uint DataHour = (TimeData & 0xF800) >> 11;
             uint DataSec = TimeData & 0x07FF;
             // For the hourly archive (TypeArh 2), the loop reads 24 slots counting up from 0.
-            // dtBeg is pulled forward to the archive's start time from the status reply (the
-            // device clock is read by ReadCurrTimer), so only records after it pass the range
-            // filter below.
+            // dtBeg is pulled forward to the time in bytes 13..16 of the status reply (not the
+            // device clock, which ReadCurrTimer reads with its own request), so only records
+            // after it pass the range filter below.
             if (pQuery.CurData.TypeArh == 2)
             {
                 int Kol = 24;
