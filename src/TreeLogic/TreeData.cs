@@ -416,10 +416,11 @@ namespace WelviDex.TreeLogic
         }
 
         /// <summary>
-        /// Leaves Items and PropSys null.
+        /// Leaves Items null. PropSys is shared with pObj, as Clone does.
         /// </summary>
         public TreeData(TreeData pObj)
         {
+            PropSys = pObj.PropSys;
             Name = pObj.Name;
             Type = pObj.Type;
             DBCode = pObj.DBCode;
@@ -577,7 +578,7 @@ namespace WelviDex.TreeLogic
                 pc.Add("ProtType", Connection.ProtType, DbType.Int32);
                 pc.Add("ConnType", Connection.tConn, DbType.Int32);
                 pc.Add("PortName", Connection.ComPort, DbType.String);
-                pc.Add("BaudRate", Connection.BaudRate, DbType.Int32);
+                if (Connection.tConn != ConnType.RadioConn) pc.Add("BaudRate", Connection.BaudRate, DbType.Int32);
                 pc.Add("TelNum", Connection.TelNum, DbType.String);
                 pc.Add("ModemInit", Connection.ModemInit, DbType.String);
                 if (Connection.tConn == ConnType.TCPConn)
@@ -734,8 +735,7 @@ namespace WelviDex.TreeLogic
                 DataRow ND = DM.TObjectProp.Rows.Find(new object[] { this.ElemCode, TempRec.PropCode });
                 if (ND != null)
                 {
-                    // Type codes: 3 is an integer, 8 is a string and 4 is a float. The float
-                    // column is read through an int cast.
+                    // Type codes: 3 is an integer, 8 is a string and 4 is a float.
                     if(TempRec.PropType ==3)
                     {
 
@@ -751,7 +751,7 @@ namespace WelviDex.TreeLogic
                     }
                     else if(TempRec.PropType == 4)
                     {
-                        TempRec.PropFloatValue = (int)ND["ObjectPropValueF"];
+                        TempRec.PropFloatValue = Convert.ToDouble(ND["ObjectPropValueF"]);
                     }
                 }
                 else
@@ -765,8 +765,9 @@ namespace WelviDex.TreeLogic
         }
 
         /// <summary>
-        /// Writes only the records flagged bChange. For a new node each record is deleted and
-        /// inserted again; otherwise it is updated by (ObjectCode, PropCode).
+        /// Writes only the records flagged bChange. For a new node, or a record with no row yet,
+        /// each record is deleted and inserted again; otherwise it is updated by (ObjectCode,
+        /// PropCode).
         /// </summary>
         private void SavePropSys(ref dbFacade CBase)
         {
@@ -777,7 +778,7 @@ namespace WelviDex.TreeLogic
                 RecProperty TempRec = (RecProperty)PropSys.GetByIndex(i);
                 if (TempRec.bChange == 1)
                 {
-                    if (bAdd == 1)
+                    if (bAdd == 1 || TempRec.bAdd == 1)
                     {
                         CBase.Delete("refObjectProp", "ObjectCode = " + ElemCode.ToString() + " AND ObjectPropType = " + TempRec.PropCode.ToString());
                         ParametersCollection pc = new ParametersCollection();

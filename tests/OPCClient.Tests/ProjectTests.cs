@@ -77,6 +77,35 @@ namespace OPCClient.Tests
             Assert.Equal("Q", Root.Nodes[0].Nodes[0].Nodes[0].Text);
         }
 
+        /// <summary>
+        /// A radio device keeps its remote address (stored in the BaudRate column), and a property
+        /// whose row the file lacks is stored when the node is saved again.
+        /// </summary>
+        [Fact]
+        public void RadioDeviceAndAPropertyMissingFromTheFileAreSaved()
+        {
+            Main.NewProject(File1);
+            ClProject p = Main.CProjectLib.CProject;
+            TreeData Dev = Device(p);
+            Dev.Connection.tConn = ConnType.RadioConn;
+            Dev.Connection.BaudRate = 9600;
+            Dev.Connection.RemoteAddr = 21;
+            p.AddPribor(Dev, 1);
+            p.SaveProject("");
+            p.CBase.Delete("refObjectProp", new Parameter("ObjectCode", Dev.ElemCode), new Parameter("ObjectPropType", 2));
+
+            Main.OpenProject(File1);
+            TreeData Dev2 = (TreeData)Main.CProjectLib.CProject.CPForm.CFormProj.TWTreeMain.Nodes[0].Nodes[0].Tag;
+            Assert.Equal(21u, Dev2.GetConnection().RemoteAddr);
+            Assert.Equal(-1, Dev2.DataCode);
+            Dev2.DataCode = 9;
+            Dev2.bChange = 1;
+            Main.CProjectLib.CProject.SaveProject("");
+
+            Main.OpenProject(File1);
+            Assert.Equal(9, ((TreeData)Main.CProjectLib.CProject.CPForm.CFormProj.TWTreeMain.Nodes[0].Nodes[0].Tag).DataCode);
+        }
+
         [Fact]
         public void PollingAProjectWithNoDeviceDoesNothing()
         {
