@@ -347,8 +347,8 @@ namespace WelviDex
             CPForm.TopNode.Expand();
             int TempCode = GetMaxCode();
             // Codes assigned from here on must not collide with stored ones: a MaxDataCode of 5
-            // and a stored maximum of 12 give 13.
-            if (ClProject.MaxDataCode < TempCode) ClProject.MaxDataCode = TempCode + 1;
+            // or 12 and a stored maximum of 12 give 13.
+            if (ClProject.MaxDataCode <= TempCode) ClProject.MaxDataCode = TempCode + 1;
             return 0;
         }
         /// <summary>
@@ -1496,7 +1496,7 @@ namespace WelviDex
                             }
                         }
                         string sParamName = CParam.ParamName;
-                        if (CParam.ParamName.IndexOf("Ошибк") < 0)
+                        if (CParam.ParamName.IndexOf("Ошибк") < 0 && CParam.VarType != OleDbLib.fdDAT)
                         {
                             CParam.cValSumm = CParam.cValSumm + (double)CVal;
                             CParam.cValCount++;
@@ -1622,7 +1622,7 @@ namespace WelviDex
             for (i = 0; i < CntF; i++)
             {
                 CParam = MParam[i];
-                if ((CParam.ParamName.IndexOf("Причина ненаработки") < 0 ||
+                if ((CParam.ParamName.IndexOf("Причина ненаработки") < 0 &&
                     CParam.ParamName.IndexOf("Ошибки") < 0) &&
                     CParam.ParamName.IndexOf("Сообщение") < 0)
                 {
@@ -1953,7 +1953,7 @@ namespace WelviDex
                 int CCnt = CData.Items.Count;
                 if (CCnt > 0)
                 {
-                    GetItemDataMonth(CData, DTBeg);
+                    GetItemDataMonth(CData, DTBeg.AddMonths(bSteped));
                 }
                 else
                 {
@@ -2799,7 +2799,7 @@ namespace WelviDex
             {
                 CParam = MParam[i];
                 CRow[CParam.FieldName + "_Summ"] = CParam.cValSumm;
-                if (CParam.ParamName.IndexOf("Причина ненаработки") < 0 ||
+                if (CParam.ParamName.IndexOf("Причина ненаработки") < 0 &&
                     CParam.ParamName.IndexOf("Ошибк") < 0)
                 {
                     if (CParam.ParamName.IndexOf("Наработка") >= 0)
@@ -2959,7 +2959,7 @@ namespace WelviDex
             int iCnt = pNode.Nodes.Count;
             if (pNode.Nodes.Count > 0)
                 if (pNode.Nodes[0].Text == "Пользовательские данные") pNode = pNode.Nodes[0];
-            for (i = 0; i < iCnt; i++)
+            for (i = 0; i < pNode.Nodes.Count; i++)
             {
                 TreeNode NNode = pNode.Nodes[i];
                 if (NNode.Text == NodeName)
@@ -2982,7 +2982,7 @@ namespace WelviDex
                 TreeData TData = (TreeData)pData.Items[0];
                 if (TData.Name == "Пользовательские данные") pData = (TreeData)pData.Items[0];
             }
-            for (i = 0; i < iCnt; i++)
+            for (i = 0; i < pData.Items.Count; i++)
             {
                 TreeData CNData = (TreeData)pData.Items[i];
                 if (CNData.Name == NodeName)

@@ -39,6 +39,16 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
+        /// A child that Device puts before the archive, when named.
+        /// </summary>
+        string FirstChild;
+
+        /// <summary>
+        /// Device makes each leaf a node of a value and a status, as the KARAT archives are.
+        /// </summary>
+        bool Pairs;
+
+        /// <summary>
         /// A device with one archive of the given type and leaves; returns the archive.
         /// </summary>
         TreeData Device(string pName, int pCode, string pArh, int pTypeArh, int pVarType, params string[] pLeaves)
@@ -51,21 +61,13 @@ namespace OPCClient.Tests
             Dev.Connection = new ConnParam();
             Dev.Connection.PrbType = PriborType.SET4TM;
             Dev.Connection.tConn = ConnType.TCPConn;
-            TreeData Arh = new TreeData(p, TreeData.Pribor, 1);
-            Arh.Name = pArh;
-            Arh.TechType = 1;
-            Arh.TypeArh = pTypeArh;
-            Arh.PParent = Dev;
-            Dev.AddItem(Arh);
+            if (FirstChild != null) Child(Dev, TreeData.Pribor, FirstChild, 0, 0);
+            TreeData Arh = Child(Dev, TreeData.Pribor, pArh, pTypeArh, 0);
             foreach (string sLeaf in pLeaves)
             {
-                TreeData Leaf = new TreeData(p, 6, 1);
-                Leaf.Name = sLeaf;
-                Leaf.TechType = 1;
-                Leaf.TypeArh = pTypeArh;
-                Leaf.VarType = pVarType;
-                Leaf.PParent = Arh;
-                Arh.AddItem(Leaf);
+                TreeData Leaf = Child(Arh, 6, sLeaf, pTypeArh, pVarType);
+                foreach (string sSub in Pairs ? new[] { "Значение", "Статус" } : new string[0])
+                    Child(Leaf, 6, sSub, pTypeArh, pVarType);
             }
             p.AddPribor(Dev, 1);
             p.UpdateItem(Dev, 1);
@@ -73,9 +75,26 @@ namespace OPCClient.Tests
             return Arh;
         }
 
+        /// <summary>
+        /// A new shown node added under pParent.
+        /// </summary>
+        TreeData Child(TreeData pParent, int pType, string pName, int pTypeArh, int pVarType)
+        {
+            TreeData Node = new TreeData(p, pType, 1);
+            Node.Name = pName;
+            Node.TechType = 1;
+            Node.TypeArh = pTypeArh;
+            Node.VarType = pVarType;
+            Node.PParent = pParent;
+            pParent.AddItem(Node);
+            return Node;
+        }
+
         void Store(TreeData pArh, int pLeaf, DateTime pTime, double pValue)
         {
-            p.DM1.AddValue(0, ((TreeData)pArh.Items[pLeaf]).DBCode, pTime, pTime, 192, pValue);
+            TreeData Leaf = (TreeData)pArh.Items[pLeaf];
+            if (Pairs) Leaf = (TreeData)Leaf.Items[0];
+            p.DM1.AddValue(0, Leaf.DBCode, pTime, pTime, 192, pValue);
         }
 
         /// <summary>
@@ -158,6 +177,32 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
+        /// A device whose first child is the user-data folder, reported with running totals: a
+        /// text parameter shows its texts, and the non-operation reason its decoded codes.
+        /// </summary>
+        [Fact]
+        public void TextAndReasonColumnsUnderAUserDataFolder()
+        {
+            FirstChild = "Пользовательские данные";
+            TreeData Arh = Device("SET-4TM", 7, "Почасовой архив", 2, 4, "Q", "Причина ненаработки", "Режим");
+            TreeData Mode = (TreeData)Arh.Items[2];
+            Mode.VarType = DatabaseLib.OleDbLib.fdDAT;
+            for (int h = 0; h < 3; h++)
+            {
+                Store(Arh, 0, Day.AddHours(h), h + 1);
+                Store(Arh, 1, Day.AddHours(h), 0);
+                p.DM1.AddTextValue(0, Mode.DBCode, Day.AddHours(h), Day.AddHours(h), 192, "Авто");
+            }
+            p.DM1.EndSave();
+            p.DoReport(Arh.pNode, Day, Day, 1, true);
+
+            Assert.Equal(3, p.TReport.Rows.Count);
+            Assert.Equal(6f, p.TReport.Rows[2]["Q"]);
+            Assert.Equal("Ok", p.TReport.Rows[2]["Причина ненаработки"]);
+            Assert.Equal("Авто", p.TReport.Rows[2]["Режим"]);
+        }
+
+        /// <summary>
         /// PropTable holds the device's report-flagged properties; one type has no short name.
         /// </summary>
         [Fact]
@@ -228,6 +273,17 @@ namespace OPCClient.Tests
             MonthStatement(true);
             Assert.Equal(150f, p.TReport.Rows[0]["Q"]);
             Assert.Equal(new DateTime(2026, 12, 1), p.TReport.Rows[0]["PDatePrev"]);
+        }
+
+        /// <summary>
+        /// The same where each parameter is a value and status pair: the pair's node is read over
+        /// the report month too.
+        /// </summary>
+        [Fact]
+        public void MonthStatementConsumptionOfValueStatusPairs()
+        {
+            Pairs = true;
+            MonthStatementConsumption();
         }
 
         [Fact]
