@@ -36,8 +36,7 @@ namespace WelviDex
             try
             {
                 // A file that cannot be opened leaves its writer null; the text writers then skip
-                // silently, while CloseLog and the general hex dumps would dereference the null
-                // writer.
+                // silently, while the general hex dumps would dereference the null writer.
                 cWrCanal = new StreamWriter(cDir + "\\LogCanal.txt", true, Encoding.Default);
                 cWrCanal.AutoFlush = true;
             }
@@ -104,11 +103,11 @@ namespace WelviDex
 		/// </summary>
 		public void CloseLog()
 		{
-			cWrCanal.Close();
-			cWrWarn.Close();
-			cWrError.Close();
-			cWr.Close();
-            cWrTCP.Close();
+			cWrCanal?.Close();
+			cWrWarn?.Close();
+			cWrError?.Close();
+			cWr?.Close();
+            cWrTCP?.Close();
 		}
 		
 		public void WriteLog(string pMess)

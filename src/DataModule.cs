@@ -73,7 +73,7 @@ namespace WelviDex
 			Row["Time"] = PTime;
 			Row["LocalTime"] = pLocTime;
 			Row["Quality"] = pQuality;
-			Row["Value"] =  pValue;
+			Row["Value"] =  (object)pValue ?? DBNull.Value;
 			DataID++;
 			DataWr.Rows.Add(Row);
 			// This flag tells EndSave that there are buffered rows to write.

@@ -259,9 +259,10 @@ namespace WelviDex {
                                 }
                             }
 
-                            // Only types 5 and 6 get a dotted FullName built from the parent.
-                            // Other elements keep whatever FullName they already have.
-                            if (eltype == 5 || eltype == 6)
+                            // Only types 5 and 6 get a dotted FullName built from the parent; a
+                            // folded "Значение" keeps its parent's. Other elements keep whatever
+                            // FullName they already have.
+                            if ((eltype == 5 || eltype == 6) && cData != pData)
                                 cData.FullName = pData.FullName + "." + cData.Name;
                             // Type-6 elements are leaves and are not descended into.
                             if (cData.Type != 6) ReadTree(cData);

@@ -44,7 +44,7 @@ namespace WelviDex
 			double Part;
 			int Secs;
 
-			using(FileStream FS = new FileStream(pFileName, FileMode.Open))
+			using(FileStream FS = new FileStream(pFileName, FileMode.Open, FileAccess.Read))
 			using(BinaryReader Reader = new BinaryReader(FS))
 			{
 				tCount = Reader.ReadInt16();
@@ -139,7 +139,7 @@ namespace WelviDex
 					for(i = 0; i < cCount; i++)
 					{
 						MParam[i].CrushType = new byte[iCount];
-						for(j = 0; j < ErrCount; j++)
+						for(j = 0; j < iCount; j++)
 						{
 							MParam[i].CrushType[j] = Reader.ReadByte();
 						}

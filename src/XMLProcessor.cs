@@ -83,10 +83,9 @@ namespace WelviDex
                         // is not cut.
                         if (iPoint>0 && (sVal.Length - iPoint > 5)) sVal = sVal.Substring(0, iPoint + 5);
 
-                        // Convert.ToSingle uses the current culture, so a "." decimal can fail
-                        // where the comma is the separator.
+                        // The value is written with a "." decimal, whatever the machine's culture.
                         if (sVal != "")
-                            ValueAdd = Convert.ToSingle(sVal);
+                            ValueAdd = Convert.ToSingle(sVal, System.Globalization.CultureInfo.InvariantCulture);
                         else
                             ValueAdd = null;
                     }
