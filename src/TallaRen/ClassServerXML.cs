@@ -141,7 +141,7 @@ namespace WelviDex.TallaRen
                 {
                     dt = DateTime.Parse(xVal.Attribute("Date").Value);
                     if (sVarName.IndexOf("Причин") < 0)
-                        val = Convert.ToSingle(xVal.Attribute("Val").Value);
+                        val = Convert.ToSingle(xVal.Attribute("Val").Value, System.Globalization.CultureInfo.InvariantCulture);
                     else val = xVal.Attribute("Val").Value;
                     pdt.CRValue.AddValue(pdt.VarType, 192, dt, System.DateTime.Now, val, null);
                 }

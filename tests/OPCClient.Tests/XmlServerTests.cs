@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
@@ -9,10 +10,21 @@ using Xunit;
 namespace OPCClient.Tests
 {
     /// <summary>
-    /// An XML archive pushed to the program's XML server.
+    /// An XML archive pushed to the program's XML server, on a machine whose decimal separator is
+    /// a comma.
     /// </summary>
-    public class XmlServerTests
+    public class XmlServerTests : IDisposable
     {
+        public XmlServerTests()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ru-RU");
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
+
         [Fact]
         public void StoresPushedArchiveAndShowsItInTree()
         {
@@ -20,7 +32,7 @@ namespace OPCClient.Tests
             {
                 string Xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Usel><Pribor Name=\"Узел 1\">" +
                     "<Arhive Name=\"Суточный архив\"><Parameter Name=\"Q\" VarType=\"4\">" +
-                    "<Value Date=\"2026-12-01T00:00:00\" Val=\"15\"/><Value Date=\"2026-12-02T00:00:00\" Val=\"17\"/>" +
+                    "<Value Date=\"2026-12-01T00:00:00\" Val=\"15.5\"/><Value Date=\"2026-12-02T00:00:00\" Val=\"17\"/>" +
                     "</Parameter></Arhive></Pribor></Usel>";
                 using (TcpClient c = new TcpClient("127.0.0.1", p.Main.CProjectLib.CXMLServer.NumPort))
                 {
@@ -45,7 +57,7 @@ namespace OPCClient.Tests
                 DataTable Tab = p.Values(Q);
                 Assert.Equal(2, Tab.Rows.Count);
                 Assert.Equal(new DateTime(2026, 12, 1), Convert.ToDateTime(Tab.Rows[0]["Time"]));
-                Assert.Equal(15.0, Convert.ToDouble(Tab.Rows[0]["Value"]));
+                Assert.Equal(15.5, Convert.ToDouble(Tab.Rows[0]["Value"]));
                 Assert.Equal(17.0, Convert.ToDouble(Tab.Rows[1]["Value"]));
 
                 // and the archive's grid shows them
