@@ -37,8 +37,8 @@ namespace WelviDex.TallaRen
 				pItem.NodeType=5;
 				pItem.PrbNodeType = 2;
 				pItem.TechType=2;
-				// ParamCode gives the input's byte offset in the response, read from Response[3 +
-				// ParamCode].
+				// ParamCode gives the input's bit in the response's data bytes, from bit 0 of
+				// Response[3].
 				pItem.ParamCode=i;
 				pItem.VarType=3;
 			}
@@ -125,13 +125,12 @@ namespace WelviDex.TallaRen
 				prbReg = 4;
 			}
 			pd.AddReq(CurAddr,func,ProtData.Hi(deviceAddr),ProtData.Lo(deviceAddr),ProtData.Hi(prbReg),ProtData.Lo(prbReg));
-			// The transmit result is not checked afterwards, so after a failure the values are
-			// decoded from whatever is in Response.
 			do{
 				num3=cProtocol.Transmit(pd);
 				if(num3!=-2) cycle1++;
 				if(num3==-5) cycle1=10;
 			}while((num3!=0) && (cycle1<2));
+			if(num3!=0) return num3;
 
 			int j=0;
 			int i=pQuery.Items.Count;
@@ -147,9 +146,9 @@ namespace WelviDex.TallaRen
 				pData.VarType = 4;
 				pData.ParamName = pNode.CurData.Name;
 				pData.DBCode = pNode.CurData.DBCode;
-                // Each item's value is a single byte at offset 3 + ParamCode.
-                int indx = 3 + pNode.CurData.ParamCode;
-                int num6 = pd.Response[indx];
+                // Functions 1 and 2 pack one bit per item, eight to a data byte from offset 3.
+                int indx = 3 + pNode.CurData.ParamCode / 8;
+                int num6 = (pd.Response[indx] >> (pNode.CurData.ParamCode % 8)) & 1;
 				System.DateTime curDate = System.DateTime.Now;
 				pData.CRValue.AddValue(1,1,curDate,DateTime.Now, num6, pNode);
 			}

@@ -7,7 +7,8 @@ namespace MeterStandIn
     /// <summary>
     /// Data file: address, serial (6 characters: holding registers 1..3, two characters each,
     /// first one high), "input" repeated once per input and "output" repeated once per output,
-    /// one byte each (the driver reads input i at data byte i).
+    /// 0 or 1 each, packed one bit per input from bit 0 of the first data byte (ModBus functions
+    /// 2 and 1). A read past the inputs or outputs listed gets exception 2 (illegal data address).
     /// </summary>
     public class Km : IMeter
     {
@@ -32,10 +33,12 @@ namespace MeterStandIn
                     break;
                 case 2:
                 case 1:
-                    data = new byte[count];
+                    data = new byte[(count + 7) / 8];
                     var vals = D.All(rq[1] == 2 ? "input" : "output");
+                    if (start + count > vals.Count)
+                        return ModBus.Frame(rq[0], (byte)(rq[1] | 0x80), 2);
                     for (int i = 0; i < count; i++)
-                        data[i] = byte.Parse(vals[start + i]);
+                        data[i / 8] |= (byte)(byte.Parse(vals[start + i]) << (i % 8));
                     break;
                 default:
                     return null;

@@ -37,5 +37,23 @@ namespace OPCClient.Tests
                 Assert.Equal(1, System.Convert.ToDouble(O.Rows[0]["Value"]));
             }
         }
+
+        /// <summary>
+        /// A KM that refuses the input read (its data file lists no inputs): no input value is
+        /// stored, the output still is.
+        /// </summary>
+        [Fact]
+        public void RefusedInputReadStoresNoInputs()
+        {
+            using (Poll p = new Poll("type = KM", "address = 5", "serial = KM1234", "output = 1"))
+            {
+                TreeData Dev = p.Add(PriborType.KM, ProtocolType.ModBus, 5);
+                p.ReadCur(Dev);
+                TreeData In = (TreeData)Dev.Items[0];
+                for (int i = 0; i < 4; i++)
+                    Assert.Empty(p.Values((TreeData)In.Items[i]).Rows);
+                Assert.Single(p.Values((TreeData)((TreeData)Dev.Items[1]).Items[0]).Rows);
+            }
+        }
     }
 }
