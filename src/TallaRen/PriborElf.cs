@@ -467,11 +467,10 @@ namespace WelviDex.TallaRen
                     err++;
                     if (rt == -5) err = iNumTry;
                     // After a failed read, the start request is written again with the date of the
-                    // last parsed record, and the read is retried. rt = 10 forces another pass,
-                    // and err is reset, so rewrites continue while they succeed.
+                    // last parsed record, and the read is retried. rt = 10 forces another pass;
+                    // err keeps counting, so the read is tried 3 times in all.
                     if ((rt != 0) && (err < 3))
                     {
-                        err = 0;
                         i = 0;
                         do
                         {
@@ -586,6 +585,11 @@ namespace WelviDex.TallaRen
                 if (rt != -2) err++;
                 if (rt == -5) err = iNumTry;
             } while ((rt != 0) && err < iNumTry);
+            if (rt != 0)
+            {
+                Device.CloseDevice();
+                return -1;
+            }
 
             StartAdr = 256;
             n = 120;
@@ -599,6 +603,8 @@ namespace WelviDex.TallaRen
                 if (rt != -2) err++;
                 if (rt == -5) err = iNumTry;
             } while ((rt != 0) && err < iNumTry);
+            Device.CloseDevice();       //Закрываем устройство
+            if (rt != 0) return -1;
                 
             pQuery.InfoStat = "Прочитано " + pQuery.ProgressPos.ToString() + " записей";
             pQuery.ProgressPos++;
@@ -637,8 +643,8 @@ namespace WelviDex.TallaRen
         }
 
         /// <summary>
-        /// Each code opens and closes the device on its own. An unparseable date returns without
-        /// adding any data.
+        /// Each code opens and closes the device on its own. A failed read or an unparseable date
+        /// returns without adding any data.
         /// </summary>
         private void ReadCurrTimer(PriborQuery pQuery)
         {
@@ -669,6 +675,7 @@ namespace WelviDex.TallaRen
                 } while ((rt != 0) && err < iNumTry);
                 pQuery.ProgressPos++;
                 Device.CloseDevice();       //Закрываем устройство
+                if (rt != 0) return;
                 i = ReqData.Response[4] + 2000;
                 j = ReqData.Response[3];
                 tt = ReqData.Response[6];
@@ -713,6 +720,7 @@ namespace WelviDex.TallaRen
                     if (rt == -5) err = iNumTry;
                 } while ((rt != 0) && err < iNumTry);
                 Device.CloseDevice();       //Закрываем устройство
+                if (rt != 0) return;
                 i = ReqData.Response[3] + 2000;
                 j = ReqData.Response[4];
                 tt = ReqData.Response[5];
@@ -753,6 +761,7 @@ namespace WelviDex.TallaRen
                 } while ((rt != 0) && err < iNumTry);
                 pQuery.ProgressPos++;
                 Device.CloseDevice();       //Закрываем устройство
+                if (rt != 0) return;
                 i = ReqData.Response[3] + 2000;
                 j = ReqData.Response[4];
                 tt = ReqData.Response[5];

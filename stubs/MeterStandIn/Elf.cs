@@ -19,7 +19,8 @@ namespace MeterStandIn
     /// input registers 0x100.. shows: data byte 7 is the selector (9 current values, 26/27/28 the
     /// archives from the date in bytes 0..3), byte 13 is 0x10 for the subsystem names.
     /// Each read of an archive window moves on to the next record; past the last one the year
-    /// byte is 255.
+    /// byte is 255. "garble = N" (repeatable): reads from input register N answer with a wrong
+    /// checksum.
     /// </summary>
     public class Elf : IMeter
     {
@@ -199,7 +200,10 @@ namespace MeterStandIn
             body[1] = 4;
             body[2] = (byte)(count * 2);
             Array.Copy(data, from, body, 3, Math.Min(count * 2, data.Length - from));
-            return ModBus.Frame(body);
+            byte[] frame = ModBus.Frame(body);
+            if (D.All("garble").Contains(start.ToString()))
+                frame[frame.Length - 1] ^= 0xFF;
+            return frame;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace OPCClient.Tests
             return s;
         }
 
-        Poll Meter()
+        Poll Meter(params string[] More)
         {
             List<string> Data = new List<string> { "type = Elf", "address = 5", "serial = 1 2 3 4 5 6 7 8",
                 "monthly = archive", "sub1 = Q M/ T/ T\\ - - - -", "sub3 = - V/ - P/ - - - -",
@@ -45,6 +45,7 @@ namespace OPCClient.Tests
                     Data.Add(Keys[k] + " = " + T(t) + " / 1 / " + Rec(age, 0, 6));
                     Data.Add(Keys[k] + " = " + T(t) + " / 3 / " + Rec(age, 0.5, 6));
                 }
+            Data.AddRange(More);
             return new Poll(Data.ToArray());
         }
 
@@ -122,6 +123,31 @@ namespace OPCClient.Tests
                 AssertArchive(p, (TreeData)Dev.Items[2], age => Now.Date.AddDays(-age));
                 p.ReadCur((TreeData)Dev.Items[3]);
                 AssertArchive(p, (TreeData)Dev.Items[3], age => Now.Date.AddDays(-age));
+            }
+        }
+
+        /// <summary>
+        /// A meter whose answers to the window reads (register 256) and the clock read (register
+        /// 0) come with a wrong checksum: each read ends, nothing of theirs is stored, the dates
+        /// still are.
+        /// </summary>
+        [Fact]
+        public void GarbledReadsEndAndStoreNothing()
+        {
+            using (Poll p = Meter("garble = 256", "garble = 0"))
+            {
+                TreeData Dev = p.Add(PriborType.Elf, ProtocolType.ModBus, 5);
+                TreeData Cur = (TreeData)Dev.Items[0], Hourly = (TreeData)Dev.Items[1], Timer = (TreeData)Dev.Items[4];
+                p.ReadCur(Cur);
+                p.ReadCur(Hourly);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                foreach (TreeData Group in new[] { Cur, Hourly })
+                    foreach (TreeData Sub in Group.Items)
+                        foreach (TreeData Leaf in Sub.Items)
+                            Assert.Empty(p.Values(Leaf).Rows);
+                p.ReadCur(Timer);
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal(i == 0 ? 0 : 1, p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[i]).DBCode)).Rows.Count);
             }
         }
     }
