@@ -49,6 +49,7 @@ namespace WelviDex.TallaRen
             pNodePrb.Connection.PriborAddr = this.CurAddr;
 
             RequeryData = new TreeData(CurProject, 5, 1);
+            ExReq = 0;
             
             Device.cQuery = new PriborQuery();
 
@@ -361,6 +362,7 @@ namespace WelviDex.TallaRen
             pData[6] = 4; pData[7] = 2; pData[8] = coLength; pData[9] = (byte)RegType;
             pPD.AddReq(pData);
 
+            iCount = 0;
             do
             {
                 hRes = cProtocol.Transmit(pPD);
@@ -373,8 +375,8 @@ namespace WelviDex.TallaRen
 
 
             // Byte 6 of the reply holds the entry count; entry codes start at byte 7, two bytes
-            // apart.
-            len = pPD.Response[6];
+            // apart. A failed exchange gives no entries.
+            len = hRes == 0 ? pPD.Response[6] : 0;
             for (i = 0; i < len; i++)
             {
                 BytePos = 4;
@@ -507,8 +509,8 @@ namespace WelviDex.TallaRen
 
 
             // The subsystem survey is sent only once per configuration read and kept in
-            // RequeryData; later archive nodes copy it. ReadConfig resets ExReq when nothing was
-            // found.
+            // RequeryData; later archive nodes copy it. ReadConfig resets ExReq at its start and
+            // when nothing was found.
             if (ExReq == 0)
             {
                 int iCount = 0;
@@ -537,6 +539,7 @@ namespace WelviDex.TallaRen
                     pData[6] = 4; pData[7] = 2; pData[8] = (byte)RegSys; pData[9] = (byte)pDataArch.ParamCode;
                     pPD.AddReq(pData);
 
+                    iCount = 0;
                     do
                     {
                         Res = cProtocol.Transmit(pPD);
@@ -551,9 +554,9 @@ namespace WelviDex.TallaRen
                     pos += 10;
                     fSetProgr(pos);
 
-                    // Response byte 6 gives how many 2-byte entries follow from byte 7; zero means
-                    // the subsystem is missing and no node is created.
-                    Count = pPD.Response[6];
+                    // Response byte 6 gives how many 2-byte entries follow from byte 7; zero, or a
+                    // failed exchange, means the subsystem is missing and no node is created.
+                    Count = Res == 0 ? pPD.Response[6] : 0;
                     LenDops += Count;
 
                     if (Count > 0)
@@ -1028,14 +1031,14 @@ namespace WelviDex.TallaRen
             coLength = 7;
 
 
-            // The result is not checked; Status is set to 1 even when ReadArchParamBySys set it to
-            // 3.
+            // Status stays 3 when ReadArchParamBySys failed, and its result is returned.
             Res = ReadArchParamBySys(pQuery);
-            Status = 1; //OK
+            if (Res == 0)
+                Status = 1; //OK
 
             Device.CloseDevice();
 
-            return 0;
+            return Res;
         }
 
         /// <summary>
@@ -1885,11 +1888,18 @@ namespace WelviDex.TallaRen
                 Device.CloseDevice();
 
                 // Firmware date comes from bytes 20..22 of the identification reply; an invalid
-                // date throws because there is no catch here.
+                // date adds no data.
                 y = pPD.Response[20] + 2000;
                 m = pPD.Response[21];
                 d = pPD.Response[22];
-                Time = new DateTime((int)y, (int)m, (int)d);
+                try
+                {
+                    Time = new DateTime((int)y, (int)m, (int)d);
+                }
+                catch
+                {
+                    return;
+                }
 
                 pParam = new PriborData();
                 pParam.CurData = pQuery.CurData;
@@ -1938,8 +1948,14 @@ namespace WelviDex.TallaRen
                 y = pPD.Response[12] + 2000;
                 m = pPD.Response[13];
                 d = pPD.Response[14];
-                // No catch here, so an invalid configuration date throws to the caller.
-                Time = new DateTime((int)y, (int)m, (int)d);
+                try
+                {
+                    Time = new DateTime((int)y, (int)m, (int)d);
+                }
+                catch
+                {
+                    return;
+                }
 
                 pParam = new PriborData();
                 pParam.DataType = 2;

@@ -19,8 +19,10 @@ namespace WelviDex.TallaRen
 
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(),"");
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(),"УСП1. Запрос № 1.");
-                // Clears the input so that the first echoed byte belongs to this request.
+                // Clears the input so that the first echoed byte belongs to this request, and the
+                // response so that a retry's reply is not read after a failed attempt's bytes.
                 CDevice.PurgeIn();
+                pReq.InitResp();
 
                 rRet = SendReq(pReq);
                 if (rRet != 0)
@@ -38,6 +40,7 @@ namespace WelviDex.TallaRen
             catch
             {
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(),"Ошибка обмена.");
+                CDevice.CloseDevice();
                 return -1;
             }
         }

@@ -31,12 +31,18 @@ namespace WelviDex.TallaRen
                 //Передача запроса
                 int res = SendReq(pReq);
                 if (res != 0)
+                {
+                    CDevice.CloseDevice();
                     return (-1);
+                }
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(), "Ответ.");
                 res = GetResp(pReq);
 
                 if (res != 0)
+                {
+                    CDevice.CloseDevice();
                     return (-1);
+                }
 
                 int Count = pReq.Response[2] + (pReq.Response[3] << 8) + 4;
                 if (Count <= 6) res = -1;
@@ -48,6 +54,7 @@ namespace WelviDex.TallaRen
             catch
             {
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(), "Ошибка обмена.");
+                CDevice.CloseDevice();
                 return (-1);
             }
         }

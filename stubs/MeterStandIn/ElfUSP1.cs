@@ -7,7 +7,8 @@ namespace MeterStandIn
 {
     /// <summary>
     /// Data file: address; serial (8 byte values); firmware (yyyy-MM-dd: its year byte tells the
-    /// driver the protocol version, 2004 and later being version 4); configured (yyyy-MM-dd);
+    /// driver the protocol version, 2004 and later being version 4); configured (yyyy-MM-dd;
+    /// either date may also be given as its three bytes, year - 2000, month and day, e.g. "12 0 0");
     /// clock (yyyy-MM-dd HH:mm:ss); monthly ("archive" or "integrator", asked by version 4);
     /// "sub1".."sub7" (entry codes of subsystems 1..7, hex, surveyed by version 4) or "sub0" (the
     /// flat entry list that older versions survey); "current = N / values" and archive records
@@ -18,6 +19,8 @@ namespace MeterStandIn
     /// closed by CRC-16/XMODEM high byte first and acknowledged by echoing the address; 0xF4 ends
     /// the request. The answer is a header (address, 0xFF, class, total length low, high) and
     /// 0xF1 blocks, each sent after the program's 0xFF acknowledgement, then 0xF4.
+    /// "garble = bytes" (repeatable, each line used once): the answer to the next request whose
+    /// first block starts with these byte values has a wrong header checksum.
     /// </summary>
     public class ElfUSP1 : IMeter
     {
@@ -26,12 +29,14 @@ namespace MeterStandIn
         byte[] Header;
         readonly List<byte[]> Blocks = new List<byte[]>();
         readonly Queue<byte[]> Reply = new Queue<byte[]>();
+        readonly List<string> Garble;
         bool InRequest;
 
         public ElfUSP1(MeterData d)
         {
             D = d;
-            int y = Time(d["firmware"]).Year - 2000;
+            Garble = d.All("garble");
+            int y = Date(d["firmware"], 1)[0];
             Version = y >= 4 ? 4 : y > 1 ? 3 : 1;
         }
 
@@ -90,7 +95,14 @@ namespace MeterStandIn
             {
                 InRequest = false;
                 Send(Data());
-                return Reply.Dequeue();
+                byte[] head = Reply.Dequeue();
+                string g = Garble.Find(Starts);
+                if (g != null)
+                {
+                    Garble.Remove(g);
+                    head[head.Length - 1] ^= 0xFF;
+                }
+                return head;
             }
             if (rq.Length < 4 || !CrcOk(rq))
                 return null;
@@ -110,6 +122,21 @@ namespace MeterStandIn
             Array.Copy(rq, at, p, 0, Math.Min(n, rq.Length - 2 - at));
             Blocks.Add(p);
             return new[] { addr };
+        }
+
+        /// <summary>
+        /// Whether the request's first block starts with the byte values of a "garble" line.
+        /// </summary>
+        bool Starts(string line)
+        {
+            string[] w = Words(line);
+            byte[] p = Blocks.Count > 0 ? Blocks[0] : new byte[0];
+            if (w.Length > p.Length)
+                return false;
+            for (int i = 0; i < w.Length; i++)
+                if (p[i] != byte.Parse(w[i]))
+                    return false;
+            return true;
         }
 
         /// <summary>
@@ -188,8 +215,14 @@ namespace MeterStandIn
 
         static byte[] Date(string s, int len)
         {
-            DateTime t = Time(s);
-            byte[] b = { (byte)(t.Year - 2000), (byte)t.Month, (byte)t.Day, (byte)t.Hour, (byte)t.Minute, (byte)t.Second };
+            byte[] b;
+            if (s.IndexOf('-') < 0)
+                b = Array.ConvertAll(Words(s), byte.Parse);
+            else
+            {
+                DateTime t = Time(s);
+                b = new byte[] { (byte)(t.Year - 2000), (byte)t.Month, (byte)t.Day, (byte)t.Hour, (byte)t.Minute, (byte)t.Second };
+            }
             Array.Resize(ref b, len);
             return b;
         }

@@ -90,7 +90,10 @@ namespace OPCClient.Tests
         // subsystem 2 a T difference, Q2 and V2 supply (bit 0x20: second pipe), reason of idle time
         static readonly byte[] Sub1 = { 0x0D, 0x00, 0x10, 0x03, 0x13 }, Sub2 = { 0x83, 0x20, 0x24, 0x0B };
 
-        Poll Version4()
+        /// <summary>
+        /// The version 4 meter; More lines go first, so their keys win over the ones here.
+        /// </summary>
+        Poll Version4(params string[] More)
         {
             List<string> Data = new List<string> { "type = ElfUSP1", "address = 3", "serial = 0 1 2 3 4 5 6 7",
                 "firmware = 2012-05-17", "configured = 2024-02-29", "clock = " + T(Now), "monthly = archive",
@@ -100,6 +103,7 @@ namespace OPCClient.Tests
             Records(Data, "hour", a => Hour.AddHours(-a), Lists, 1);
             Records(Data, "day", a => Now.Date.AddDays(-a), Lists, 1);
             Records(Data, "month", a => Now.Date.AddDays(-a), Lists, 1);
+            Data.InsertRange(0, More);
             return new Poll(Data.ToArray());
         }
 
@@ -147,6 +151,36 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A version 4 meter that garbles its first answer to the survey of subsystem 2 and both
+        /// answers to the hourly archive of subsystem 1, and whose firmware and configuration dates
+        /// are unset: the survey is asked again, the failed archive read is not reported read,
+        /// and the unset dates are not stored.
+        /// </summary>
+        [Fact]
+        public void Version4GarbledAnswersAndUnsetDates()
+        {
+            using (Poll p = Version4("firmware = 12 0 0", "configured = 0 0 0", "garble = 2 149 9", "garble = 2 133 26", "garble = 2 133 26"))
+            {
+                TreeData Dev = p.Add(PriborType.Elf, ProtocolType.USP1, 3);
+                TreeData Hourly = (TreeData)Dev.Items[1], Timer = (TreeData)Dev.Items[4];
+                Assert.Equal(new[] { "1-я Подсистема", "2-я Подсистема" }, Names(Hourly));
+                Assert.Equal(new[] { "dT1", "Q2_под", "V2_под", "Причина ненаработки" }, Names((TreeData)Hourly.Items[1]));
+
+                p.ReadCur(Hourly);
+                foreach (TreeData Leaf in ((TreeData)Hourly.Items[0]).Items)
+                    Assert.Empty(p.Values(Leaf).Rows);
+                AssertArchive(p, (TreeData)Hourly.Items[1], Sub2, a => Hour.AddHours(-a), false);
+                foreach (object Mess in p.Main.LBMess.Items)
+                    Assert.DoesNotContain("1-я Подсистема; Прочитано", Mess.ToString());
+
+                p.ReadCur(Timer);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal(i == 0 ? 1 : 0, p.Project.CBase.Execute("DData", new Parameter("ItemID", ((TreeData)Timer.Items[i]).DBCode)).Rows.Count);
+            }
+        }
+
         // version 3: one list of running time, Q1, T1 and T2 supply, V1 supply, reason of idle time
         static readonly byte[] Flat = { 0x0D, 0x00, 0x03, 0x23, 0x04, 0x0B };
 
@@ -181,6 +215,21 @@ namespace OPCClient.Tests
                 AssertArchive(p, Hourly, Flat, a => Hour.AddHours(-a), false);
                 p.ReadCur(Monthly);
                 AssertArchive(p, Monthly, Flat, a => Now.Date.AddDays(-a), true);
+            }
+        }
+
+        /// <summary>
+        /// A version 3 meter that garbles its first answer to the daily archive's survey: the
+        /// survey is asked again and the daily archive gets its entries.
+        /// </summary>
+        [Fact]
+        public void Version3AsksAGarbledSurveyAgain()
+        {
+            using (Poll p = new Poll("type = ElfUSP1", "address = 4", "serial = 9 8 7 6 5 4 3 2",
+                "firmware = 2003-02-10", "clock = " + T(Now), "sub0 = 0D 00 03 23 04 0B", "garble = 2 5 27"))
+            {
+                TreeData Dev = p.Add(PriborType.Elf, ProtocolType.USP1, 4);
+                Assert.Equal(new[] { "Наработка_1", "Q1_под", "T1_под", "T2_под", "V1_под", "Причина ненаработки" }, Names((TreeData)Dev.Items[2]));
             }
         }
     }
