@@ -1488,6 +1488,8 @@ namespace WelviDex.TallaRen
                 if (Res == -5) iCount = 10;
             }
             while ((Res != 0) && (iCount < 2));
+            if (Res != 0)
+                return Res;
 
             // lUSP and lLim start fresh here; lLim is the running byte offset of each value in the
             // reply.

@@ -87,6 +87,8 @@ namespace WelviDex.TallaRen
                     countErr=10;
             }
             while ((xRes != 0) && (countErr < 2));
+            if (xRes != 0)
+                return xRes;
             // The low nibble of byte 2 selects the meter constant, and any other value means 1.
             // For example, a nibble of 2 gives 1250, and readings are divided by 2500.
             num3 = pd.Response[2] & 15;
@@ -112,8 +114,7 @@ namespace WelviDex.TallaRen
 			}
             while ((xRes != 0) && (countErr < 2));
 
-            // If the constant read fails, the code goes on using the fallback divisor; only a
-            // failure of the energy read ends the method.
+            // A failure of the constant read or of the energy read ends the method.
             if (xRes != 0)
                 return xRes;
             PriborData pCur = pQuery.CData;
@@ -157,6 +158,8 @@ namespace WelviDex.TallaRen
                     countErr = 10;
             }
             while((xRes != 0) && (countErr < 2));
+            if (xRes != 0)
+                return xRes;
             num3 = pd.Response[2] & 15;
             if ((num3 >= 0) && (num3 < 4))
                 num3 = iRangeK[num3];

@@ -7,7 +7,9 @@ namespace MeterStandIn
     /// <summary>
     /// Data file: address, serial (a number), constant (imp/kWh: 5000, 25000, 1250 or 6250; the meter sends
     /// its code 0..3), "energy" (four pulse counts since reset: A+ A- R+ R-) and "yesterday" (the same four
-    /// for the previous day). Replies carry no function byte: address, data, CRC.
+    /// for the previous day). Replies carry no function byte: address, data, CRC. "garble = bytes"
+    /// (repeatable): answers to requests whose bytes after the address start with these values have
+    /// their second data byte flipped, as line noise would, so their checksum fails.
     /// </summary>
     public class Set4tm : IMeter
     {
@@ -59,7 +61,22 @@ namespace MeterStandIn
             byte[] body = new byte[1 + data.Length];
             body[0] = rq[0];
             data.CopyTo(body, 1);
-            return ModBus.Frame(body);
+            byte[] frame = ModBus.Frame(body);
+            if (D.All("garble").Exists(g => Starts(rq, g)))
+                frame[2] ^= 0xFF;
+            return frame;
+        }
+
+        /// <summary>
+        /// Whether the request's bytes after the address start with the byte values of a "garble" line.
+        /// </summary>
+        static bool Starts(byte[] rq, string line)
+        {
+            string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < w.Length; i++)
+                if (1 + i >= rq.Length - 2 || rq[1 + i] != byte.Parse(w[i]))
+                    return false;
+            return true;
         }
 
         static void Put(byte[] buf, int pos, uint v)

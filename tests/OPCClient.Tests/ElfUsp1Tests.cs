@@ -152,20 +152,27 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
-        /// A version 4 meter that garbles its first answer to the survey of subsystem 2 and both
-        /// answers to the hourly archive of subsystem 1, and whose firmware and configuration dates
-        /// are unset: the survey is asked again, the failed archive read is not reported read,
-        /// and the unset dates are not stored.
+        /// A version 4 meter that garbles its first answer to the survey of subsystem 2, both
+        /// answers to the current values and both to the hourly archive of subsystem 1, and whose
+        /// firmware and configuration dates are unset: the survey is asked again, no current value
+        /// is stored, the failed archive read is not reported read, and the unset dates are not
+        /// stored.
         /// </summary>
         [Fact]
         public void Version4GarbledAnswersAndUnsetDates()
         {
-            using (Poll p = Version4("firmware = 12 0 0", "configured = 0 0 0", "garble = 2 149 9", "garble = 2 133 26", "garble = 2 133 26"))
+            using (Poll p = Version4("firmware = 12 0 0", "configured = 0 0 0", "garble = 2 149 9",
+                "garble = 3 37", "garble = 3 37", "garble = 2 133 26", "garble = 2 133 26"))
             {
                 TreeData Dev = p.Add(PriborType.Elf, ProtocolType.USP1, 3);
-                TreeData Hourly = (TreeData)Dev.Items[1], Timer = (TreeData)Dev.Items[4];
+                TreeData Cur = (TreeData)Dev.Items[0], Hourly = (TreeData)Dev.Items[1], Timer = (TreeData)Dev.Items[4];
                 Assert.Equal(new[] { "1-я Подсистема", "2-я Подсистема" }, Names(Hourly));
                 Assert.Equal(new[] { "dT1", "Q2_под", "V2_под", "Причина ненаработки" }, Names((TreeData)Hourly.Items[1]));
+
+                p.ReadCur(Cur);
+                foreach (TreeData Sub in Cur.Items)
+                    foreach (TreeData Leaf in Sub.Items)
+                        Assert.Empty(p.Values(Leaf).Rows);
 
                 p.ReadCur(Hourly);
                 foreach (TreeData Leaf in ((TreeData)Hourly.Items[0]).Items)

@@ -94,6 +94,24 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A meter whose answers to the constant read (8 18) are hit by noise: the energies are not
+        /// stored, as they can't be scaled.
+        /// </summary>
+        [Fact]
+        public void FailedConstantReadStoresNoEnergies()
+        {
+            using (Poll p = new Poll("type = SET4TM", "address = 7", "serial = 12345", "constant = 1250",
+                "energy = 123450 20000 3000 400", "yesterday = 120000 19000 2500 0", "garble = 8 18"))
+            {
+                TreeData Dev = p.Add(PriborType.SET4TM, ProtocolType.ModBus, 7);
+                p.ReadCur(Dev);
+                foreach (TreeData Group in Dev.Items)
+                    foreach (TreeData Leaf in Group.Items)
+                        Assert.Empty(p.Values(Leaf).Rows);
+            }
+        }
+
         [Fact]
         public void AnotherSerialIsReportedNotStored()
         {
