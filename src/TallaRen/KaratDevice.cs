@@ -42,7 +42,7 @@ namespace WelviDex.TallaRen
             fSetProgr((int)ProgrPos);
             pNodePrb.Name += " (" + SerialNum + ")";
             pNodePrb.SerNum = SerialNum;
-            if (this.TreeRequest(pNodePrb) < 0) return -1;
+            if (this.TreeRequest(pNodePrb) < 0 || StatusConf < 0) return -1;
             // KARAT-M trees are regrouped only after the full tree has been read.
             if (this is PriborKaratM) this.ProcConfigKaratM(ref pNodePrb);
             fSetProgr((int)100);
@@ -56,8 +56,8 @@ namespace WelviDex.TallaRen
         /// </summary>
         private int TreeRequest(TreeData ParData)
         {
-            // Holds at most 20 children per level. A longer list would overflow this array.
-            short[] DataCode = new short[20];
+            // One entry per child: the child count is a byte, so a level has at most 255.
+            short[] DataCode = new short[256];
             int icopy = 0, clType, ok, k;
             int cType = 0;
             int kk = 0;
@@ -523,7 +523,7 @@ namespace WelviDex.TallaRen
                     System.Threading.Thread.Sleep(3000);
                 }
             }
-            while (ProtRes.Response[4] != 0x0c && ic <= 2);
+            while ((ProtRes.Response[4] != 0x0c || !kkk) && ic <= 2);
             // Byte 5 is the child count. Each child then takes two bytes from byte 6: the code,
             // then the attribute byte whose bit 0 TreeRequest reads.
             RListD.DataCount = ProtRes.Response[5];
@@ -556,7 +556,7 @@ namespace WelviDex.TallaRen
                 ICop++;
             }
             while (ICop < 2 && Res != 0);
-            return true;
+            return Res == 0;
         }
 
         public override int ReadSerial(out string Serial)
@@ -620,6 +620,11 @@ namespace WelviDex.TallaRen
                 ICopy++;
             }
             while (Res != 0 && ICopy < 2); //попытки установки соединения
+            if (Res != 0)
+            {
+                Status = Res;
+                return;
+            }
 
             // Parameter code 14 holds the archive dates. Byte 11 of every archive reply is
             // recorded as SyncByte, and a different value in a later reply means the cached dates
@@ -631,9 +636,9 @@ namespace WelviDex.TallaRen
             }
             else
             {
-                // The dates are refreshed by re-reading the same request through a clone of the
-                // query before values are mapped. Assigning SyncByte at the branch above requires
-                // DArrays to exist already.
+                // The dates are refreshed through a clone of the query, whose node is the
+                // archive's date node (code 14), before values are mapped. Assigning SyncByte at
+                // the branch above requires DArrays to exist already.
                 if (DArrays == null || DArrays.SyncByte != Pres.Response[11])
                 {
                     DArrays = pQuery.Clone();

@@ -169,8 +169,6 @@ namespace WelviDex.TallaRen
 			int Len =  pData.Level + 3;
 			do {
 				Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Запрос дерева для " + pData.Name);
-				// GetRequest always returns true, so the retry and sleep branch below never runs
-				// on this path.
 				Result = GetRequest(0x48, Len, ReqBuff,ref Resp);
 				cTryCnt += 1;
 				
@@ -199,7 +197,7 @@ namespace WelviDex.TallaRen
 
 		/// <summary>
 		/// Builds a frame with a 4-byte header (0, function, length as low then high byte) followed
-		/// by ReqBuff. It transmits at most twice and ignores the transmit result.
+		/// by ReqBuff. It transmits at most twice and returns whether the last transmit succeeded.
 		/// </summary>
 		private bool GetRequest(byte Func, int Len, byte[] ReqBuff, ref ProtData ProtRes)
 		{
@@ -215,7 +213,7 @@ namespace WelviDex.TallaRen
 				Result = cProtocol.Transmit(ProtRes);
 				cTryCount++;
 			} while(cTryCount < 2 && Result != 0);
-			return true;
+			return Result == 0;
 		}
 
 		// прочитать серийный номер
@@ -289,16 +287,19 @@ namespace WelviDex.TallaRen
 					cTryCount++;
 				} while(Result != 0 && cTryCount < 2);
 								
-				if(Result != 0) Status = Result;
+				if(Result != 0) {
+					Status = Result;
+					return -1;
+				}
 				// For code 14, DArrays must already exist. It is created only by the clone in the
-				// else branch, which recurses on a copy of the query.
+				// else branch, whose node is the archive's date node (code 14).
 				if(pQuery.CurData.ParamCode == 14) {
 					DArrays.SyncByte = pReq.Response[11];
 					Result = RedrawDateArray(pReq);
 				} else {
 					// The device reports a sync byte at Response[11]. A mismatch means the cached
 					// dates are stale, so the dates are read again through a recursive call on a
-					// cloned query.
+					// cloned query for the date node.
 					if (DArrays == null || DArrays.SyncByte != pReq.Response[11])	{
 						DArrays = pQuery.Clone();
 						ReadArchParam(DArrays);
@@ -409,9 +410,10 @@ namespace WelviDex.TallaRen
 						
 						byte[] b = new byte[4];
 						for (int k = 0; k < 4; k++)	{
-							// Records are 5 bytes, and the float is stored big-endian after one
-							// leading byte, so the bytes are reversed for BitConverter. For
-							// example, slot 2 reads Response[24..27].
+							// Records are 5 bytes from Response[13], after the count byte, as the
+							// dates are; the float is the first 4, stored big-endian, so the bytes
+							// are reversed for BitConverter. For example, slot 2 reads
+							// Response[23..26].
 							b[k] = (byte)(pReq.Response[i * Step + 1 + 12 + (3 - k)]);
 						}
 						TmpInt = BitConverter.ToSingle(b, 0);

@@ -82,6 +82,10 @@ namespace WelviDex.TallaRen {
 				Result = ExecMBXModem(pReq);
 				cTryCount++;
 			} while(Result != 0 && cTryCount < 2);
+			if(Result != 0) {
+				Status = Result;
+				return -1;
+			}
 
 			// As in the base class, code 14 fills the date array and other codes refresh it first.
 			if(pQuery.CurData.ParamCode == 14) {
@@ -115,6 +119,10 @@ namespace WelviDex.TallaRen {
 				Result = ExecMBXModem(pReq);
 				cTryCount++;
 			} while(Result != 0 && cTryCount < 2);
+			if(Result != 0) {
+				Status = Result;
+				return -1;
+			}
 
 			// The current value starts at RespPos 8, so the float is read from Response[9..12].
 			RedrawArrayDA(pReq, ref pQuery, 8);
@@ -190,8 +198,7 @@ namespace WelviDex.TallaRen {
 
 		/// <summary>
 		/// These methods hide the base overrides rather than overriding them, so calls through the
-		/// base type reach PriborKarat2001's versions. They also parse the response without
-		/// checking Result.
+		/// base type reach PriborKarat2001's versions.
 		/// </summary>
 		protected int GetVersionPO(PriborQuery pQuery) {
 			ProtData Res = new ProtData((int)ObjectProp.cModBus);
@@ -207,6 +214,10 @@ namespace WelviDex.TallaRen {
 				Device.CloseDevice();
 				cTryCount ++;
 			} while(Result != 0 && cTryCount <= 2);
+			if(Result != 0) {
+				Status = Result;
+				return -1;
+			}
 			int nYear = Res.Response[8] + 2000;
 			int nMonth = Res.Response[9];
 			int nDay = Res.Response[10];
@@ -239,6 +250,10 @@ namespace WelviDex.TallaRen {
 				Device.CloseDevice();
 				cTryCount ++;
 			} while(Result != 0 && cTryCount <= 2);
+			if(Result != 0) {
+				Status = Result;
+				return -1;
+			}
 			int nYear = Res.Response[8] + 2000;
 			int nMonth = Res.Response[9];
 			int nDay = Res.Response[10];

@@ -97,6 +97,11 @@ namespace WelviDex.TallaRen
 				count ++;
 			}
 			while ((count < 2) && (num != 0));
+            if (num != 0)
+            {
+                this.Status = num;
+                return;
+            }
 
             // The archive response is decoded from offset 7, while current values are decoded from
             // offset 8. As in the base class, code 14 fills the date array and other codes refresh
@@ -212,14 +217,17 @@ namespace WelviDex.TallaRen
                 cycle++;
             }
             while ((num != 0) && (cycle <= 2));
+            if (num != 0)
+            {
+                this.Status = num;
+                return -1;
+            }
             // The device sends a two-digit year, so a byte of 24 becomes 2024. Minutes and seconds
             // are not sent and are set to zero.
             int iYear=pd.Response[8] + 2000;
             int iMonth = pd.Response[9] ;
             int iDay = pd.Response[10] ;
             int iHour = pd.Response[11] ;
-            // If every retry fails, these bytes come from a zeroed buffer and the DateTime
-            // constructor throws, because month 0 is not valid.
             DateTime curDT = new System.DateTime(iYear,iMonth,iDay, iHour,0,0);
             PriborData pDataRes = pQuery.CData.AddData(pQuery.CurData, 2,pQuery.CurData.DBCode,7);
             pDataRes.ParamName = pQuery.CurData.Name;
@@ -250,6 +258,11 @@ namespace WelviDex.TallaRen
                 cycle++;
             }
             while ((num != 0) && (cycle <= 2));
+            if (num != 0)
+            {
+                this.Status = num;
+                return -1;
+            }
             int iYear = pd.Response[8] + 2000;
             int iMonth = pd.Response[9];
             int iDay = pd.Response[10];
@@ -281,6 +294,11 @@ namespace WelviDex.TallaRen
                 cycle++;
             }
             while ((num != 0) && (cycle <= 2));
+            if (num != 0)
+            {
+                this.Status = num;
+                return -1;
+            }
             int iYear = pd.Response[8] + 2000;
             int iMonth = pd.Response[9];
             int iDay = pd.Response[10];

@@ -29,6 +29,8 @@ namespace MeterStandIn
     ///   (archive lines repeat, oldest first; an archive without lines is not in the tree; the
     ///   time 0000-00-00 00:00 gives a record with zero date bytes)
     ///   newest = ring slot of each archive's newest record (KARAT, KARAT-2001; default the last)
+    ///   noise = hex codes of branches whose child lists reach the driver with a wrong CRC (a
+    ///     noisy line; XModem)
     /// </summary>
     public class Karat
     {
@@ -66,7 +68,9 @@ namespace MeterStandIn
                     framing = l.Value;
             switch (framing)
             {
-                case "xmodem": return new XModem(new Karat(d).Answer);
+                case "xmodem":
+                    Karat k = new Karat(d);
+                    return new XModem(k.Answer) { Noisy = k.Noisy };
                 case "modbus": return new KaratModBus(new Karat(d));
                 default:
                     throw new ArgumentException("Unknown KARAT framing " + framing);
@@ -223,6 +227,15 @@ namespace MeterStandIn
                 case 0x42: return IsM && path.Length == 2 && path[0] == Subsystem ? Group(path[1]) : null;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Whether the answer to rq goes out with a wrong CRC: a tree request for a branch that
+        /// "noise" lists.
+        /// </summary>
+        public bool Noisy(byte[] rq)
+        {
+            return Has("noise") && rq[1] == 0x48 && rq[4] > 2 && Array.IndexOf(Hex(D["noise"]), rq[rq[4] + 4]) >= 0;
         }
 
         byte[] Tree(byte[] path)

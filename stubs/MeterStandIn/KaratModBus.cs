@@ -20,6 +20,8 @@ namespace MeterStandIn
     ///     a current value (count 1 at 8, the value at 9) or the archive ring as over XModem
     ///     (newest slot at 11, count at 12, records from 13); KARAT-M path subsystem, kind: the
     ///     XModem group answer 5 bytes earlier (current count at 8, archive count at 7).
+    /// An inner request the meter has no answer for gets the gateway's error answer (address,
+    /// 0xF0, code 2), which ModBusProtocol reads as -2.
     /// Data file: as Karat (framing = modbus), and state = the device state byte.
     /// </summary>
     public class KaratModBus : IMeter
@@ -43,7 +45,7 @@ namespace MeterStandIn
                 Array.Copy(rq, 3, inner, 0, inner.Length);
                 Pending = Inner(inner);
                 if (Pending == null)
-                    return null;
+                    return ModBus.Frame(K.Address, 0xF0, 2);
                 Word++;
                 return ModBus.Frame(K.Address, 0x70, 2, (byte)(Word >> 8), (byte)Word);
             }

@@ -12,6 +12,8 @@ namespace MeterStandIn
     /// padded with 0x1A), then EOT. The driver ACKs after each block's data and again after the
     /// first byte of what follows it (the next SOH or the EOT), so the next block goes out after
     /// one ACK for block 1 and after two ACKs for the later ones; one ACK after the EOT ends it.
+    /// An answer that Noisy picks goes out as one block with a wrong CRC, and the meter is idle
+    /// again at once (the driver rejects the block).
     /// </summary>
     public class XModem : IIdleMeter
     {
@@ -20,6 +22,8 @@ namespace MeterStandIn
         enum State { Idle, Eot, WaitC, Sending }
 
         readonly Func<byte[], byte[]> Inner;
+        public Func<byte[], bool> Noisy;
+        bool Noise;
         State St = State.Idle;
         readonly List<byte> Block = new List<byte>();
         byte[] Answer_;
@@ -95,6 +99,7 @@ namespace MeterStandIn
                     byte[] req = new byte[128];
                     Array.Copy(blk, 3, req, 0, 128);
                     Answer_ = Inner(req);
+                    Noise = Noisy != null && Noisy(req);
                     res.Add(ACK);
                     St = State.Eot;
                     break;
@@ -111,7 +116,7 @@ namespace MeterStandIn
                         Sent = 0;
                         EotSent = false;
                         SendNext(res);
-                        St = State.Sending;
+                        St = Noise ? State.Idle : State.Sending;
                     }
                     break;
                 case State.Sending:
@@ -146,7 +151,7 @@ namespace MeterStandIn
             }
             ushort crc = Crc(blk, 3, 128);
             blk[131] = (byte)(crc >> 8);
-            blk[132] = (byte)crc;
+            blk[132] = (byte)(Noise ? ~crc : crc);
             res.AddRange(blk);
             Acks = Sent == 0 ? 1 : 2;
             Sent++;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using DatabaseLib;
+using MeterStandIn;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
@@ -20,9 +22,14 @@ namespace OPCClient.Tests
         /// </summary>
         static Poll Meter(string type, params string[] more)
         {
+            return new Poll(Data(type, more));
+        }
+
+        static string[] Data(string type, params string[] more)
+        {
             List<string> Data = new List<string> { "framing = modbus" };
             Data.AddRange(more);
-            return KaratXModemTests.Meter(type, Data.ToArray());
+            return KaratXModemTests.Data(type, Data.ToArray());
         }
 
         [Fact]
@@ -56,6 +63,36 @@ namespace OPCClient.Tests
                 Assert.Equal(new DateTime(2025, 6, 1, 10, 0, 0), Date(p, Node(Timer, "Версия ПО прибора")));
                 Assert.Equal(new DateTime(2026, 1, 10, 9, 0, 0), Date(p, Node(Timer, "Дата и время изменения конфигурации прибора")));
             }
+        }
+
+        /// <summary>
+        /// A meter (one channel) whose reads of the tree's channel and clock get the gateway's
+        /// error answer: the poll ends and nothing is stored for them (KARAT's archive and clock,
+        /// KARAT-2001's archive and current value were stored from the failed answer, or threw).
+        /// </summary>
+        [Fact]
+        public void UnansweredReadsStoreNothing()
+        {
+            foreach (PriborType Type in new[] { PriborType.Karat, PriborType.Karat2001 })
+                using (Poll p = Meter(Type.ToString(), "channels = 00", "current = 12.5"))
+                {
+                    TreeData Dev = p.Add(Type, ProtocolType.ModBus, 3);
+                    TreeData User = Node(Dev, "Пользовательские данные");
+                    TreeData Clock = Node(Dev, "Таймер", "Астрономическое дата и время");
+                    StandIn Moved = KaratXModemTests.Moved(Dev, Data(Type.ToString(), "channels = 01", "timers = 0F"));
+                    try
+                    {
+                        p.ReadCur(Dev);
+                        Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                        Assert.Equal(0, p.Values(Node(User, "Почасовой архив", Names[0])).Rows.Count);
+                        Assert.Equal(0, p.Values(Node(User, "Текущие данные", Names[0])).Rows.Count);
+                        Assert.Equal(0, p.Project.CBase.Execute("DData", new Parameter("ItemID", Clock.DBCode)).Rows.Count);
+                    }
+                    finally
+                    {
+                        Moved.Stop();
+                    }
+                }
         }
 
         [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using DatabaseLib;
+using MeterStandIn;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
@@ -28,16 +30,36 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
-        /// Hourly values 10 * channel + age / 10 for the ages 2, 1, 0 hours, and the given lines.
+        /// The given lines (a key given there wins), then hourly values 10 * channel + age / 10 for
+        /// the ages 2, 1, 0 hours.
         /// </summary>
-        internal static Poll Meter(string type, params string[] more)
+        internal static string[] Data(string type, params string[] more)
         {
-            List<string> Data = new List<string> { "type = " + type, "address = 3", "serial = 20011234", "clock = " + T(Clock),
+            List<string> Data = new List<string>(more) { "type = " + type, "address = 3", "serial = 20011234", "clock = " + T(Clock),
                 "channels = 00 11 23", "current = 12.5 340.25 71.5", "newest = 1" };
             for (int age = 2; age >= 0; age--)
                 Data.Add("hourly = " + T(Hour.AddHours(-age)) + " | " + (10 + age / 10.0) + " " + (20 + age / 10.0) + " " + (30 + age / 10.0));
-            Data.AddRange(more);
-            return new Poll(Data.ToArray());
+            return Data.ToArray();
+        }
+
+        internal static Poll Meter(string type, params string[] more)
+        {
+            return new Poll(Data(type, more));
+        }
+
+        /// <summary>
+        /// Points the device at a second meter that plays the data: the same meter, now with other
+        /// channels or timers, so the reads of the tree's own get no answer.
+        /// </summary>
+        internal static StandIn Moved(TreeData Dev, string[] data)
+        {
+            string DataFile = Path.GetTempFileName();
+            File.WriteAllLines(DataFile, data);
+            StandIn Other = new StandIn(Meters.Create(new MeterData(DataFile)));
+            File.Delete(DataFile);
+            Other.Start(0);
+            Dev.GetConnection().IPPort = Other.Port.ToString();
+            return Other;
         }
 
         internal static TreeData Node(TreeData pData, params string[] Path)
@@ -142,6 +164,49 @@ namespace OPCClient.Tests
                 foreach (object Mess in p.Main.LBMess.Items)
                     Assert.DoesNotContain("Обнаружен другой прибор", Mess.ToString());
             }
+        }
+
+        /// <summary>
+        /// The tree walk keeps a level of more than 20 children, and a branch whose child list
+        /// keeps failing its CRC stops the configuration read (no device with a partial tree).
+        /// </summary>
+        [Fact]
+        public void TreeKeepsLongListsAndStopsOnBadAnswers()
+        {
+            using (Poll p = new Poll("type = Karat", "address = 3", "serial = 20011234", "current = 0",
+                "channels = 00 01 02 03 04 05 06 07 10 11 12 13 14 15 16 17 20 21 22 23 24"))
+            {
+                TreeData Dev = p.Add(PriborType.Karat, ProtocolType.XModem, 3);
+                Assert.NotNull(Dev);
+                Assert.Equal(21, Node(Dev, "Пользовательские данные", "Текущие данные").Items.Count);
+            }
+            foreach (PriborType Type in new[] { PriborType.Karat, PriborType.Karat2001 })
+                using (Poll p = Meter(Type.ToString(), "noise = 1A"))
+                    Assert.Null(p.Add(Type, ProtocolType.XModem, 3));
+        }
+
+        /// <summary>
+        /// Archive values that get no answer (the date ring still answers) store nothing.
+        /// </summary>
+        [Fact]
+        public void UnansweredArchiveStoresNothing()
+        {
+            foreach (PriborType Type in new[] { PriborType.Karat, PriborType.Karat2001 })
+                using (Poll p = Meter(Type.ToString()))
+                {
+                    TreeData Dev = p.Add(Type, ProtocolType.XModem, 3);
+                    TreeData Heat = Node(Dev, "Пользовательские данные", "Почасовой архив", Names[0]);
+                    StandIn Other = Moved(Dev, Data(Type.ToString(), "channels = 01"));
+                    try
+                    {
+                        p.ReadCur(Heat);
+                        Assert.Equal(0, p.Values(Heat).Rows.Count);
+                    }
+                    finally
+                    {
+                        Other.Stop();
+                    }
+                }
         }
 
         [Fact]
