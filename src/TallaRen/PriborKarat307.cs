@@ -468,6 +468,7 @@ namespace WelviDex.TallaRen
                 if (nError == -5) nErrCount = 10;
             }
             while ((nError != 0) && (nErrCount < 2));
+            if (nError != 0) return -1;
 
             // From here on the archive type comes from CurData, and the log and the result parsing
             // use pQuery.CurData. Both must refer to the same archive.
@@ -713,10 +714,10 @@ namespace WelviDex.TallaRen
                 while ((nError != 0) && (nError_count < 2));
                 pQuery.ProgressPos++;
                 Device.CloseDevice();
+                if (nError != 0) return;
 
                 // The clock at 0x62 uses a little-endian 16-bit year at byte 9 and single bytes
-                // for month, day, hour and minute. A bad value makes the DateTime constructor
-                // throw.
+                // for month, day, hour and minute.
                 nYear = BitConverter.ToUInt16(Answer.Response, 9);
                 nMonth = (int)Answer.Response[8];
                 nDay = (int)Answer.Response[6];
@@ -758,6 +759,7 @@ namespace WelviDex.TallaRen
                 while ((nError != 0) && (nError_count < 2));
 
                 Device.CloseDevice();
+                if (nError != 0) return;
 
                 // Date registers store the year as an offset from 2000 at byte 6, the month at 5
                 // and the day at 4. For example 24,3,15 gives 2024-03-15.
@@ -798,6 +800,7 @@ namespace WelviDex.TallaRen
                 pQuery.ProgressPos++;
 
                 Device.CloseDevice();
+                if (nError != 0) return;
 
                 nYear = ((int)Answer.Response[6]) + 2000;
                 nMonth = (int)Answer.Response[5];

@@ -404,6 +404,7 @@ namespace WelviDex.TallaRen
                     ipTry = 10;
                 }
             } while (iRez != 0 && ipTry < 2);
+            if (iRez != 0) return (-1);
 
             // Получаем текущий индекс записи в архиве
             iCurInd = GetCurIndex(this.CurData.TypeArh, ipCurInd);
@@ -570,6 +571,7 @@ namespace WelviDex.TallaRen
 			pQuery.InfoStat = "Прочитано " + pQuery.ProgressPos.ToString() + " записей";
 			pQuery.ProgressPos++;
 			this.Device.CloseDevice();
+			if (iRezReq != 0) return (-1);
 
 			int iCount = 0;
 			PriborData ipRealPrbData = pQuery.CData;
@@ -777,6 +779,7 @@ namespace WelviDex.TallaRen
 
 					Int32 iYear = ipData.Response[6] + 2000, iMonth = ipData.Response[5],
 						  iDay = ipData.Response[4];
+					if (iRezReq != 0 || iMonth < 1 || iMonth > 12 || iDay < 1 || iDay > DateTime.DaysInMonth(iYear, iMonth)) return;
 					DateTime iIstTime = new DateTime(iYear, iMonth, iDay);
 					PriborData ipData1 = new PriborData();
 					ipData1.CurData = pQuery.CurData;

@@ -96,12 +96,14 @@ namespace WelviDex.TallaRen
                 {
                 dr.Init();
                 dr.AddReq(new byte[] { 0x10, 0x4B, CurAddr });
+                iTry = 0;
                 do
                     {
                     iok = cProtocol.Transmit(dr);
                     iTry++;
                     }
                 while (iok != 0 && iTry < 2);
+                if (iok != 0) return -1;
 
                 fSetProgr(90);
 
@@ -750,10 +752,11 @@ namespace WelviDex.TallaRen
                                     pPD.DBCode = CurData.DBCode;
                                     pPD.VarType = CurData.VarType;
                                     }
+                                else pQuery.CData.Items.Remove(pPD);
                                 }
                             Val1 = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val1.ToString());
-                            if (CurData != null)
+                            if (pPD.CurData != null)
                                 pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)(Val1 * Coeff * Math.Pow(10, SubSt)), pPD.CurData.CurAddQuery);
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),
                                 "Параметр:" + xStr + "  " + (Val1 * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
@@ -802,6 +805,7 @@ namespace WelviDex.TallaRen
                     iMonth = dr.Response[CurPos + 1] & 0x0F;
                     iYear = ((dr.Response[CurPos] & 0xE0) >> 5) + ((dr.Response[CurPos + 1] & 0xF0) >> 1);
                     iYear = 2000 + iYear;
+                    if (iDay == 0 || iMonth == 0) { CurPos += 14; continue; }
                     pArhiveDT = new DateTime(iYear, iMonth, iDay);
 
                     Val = ((dr.Response[CurPos + 5] << 24) + (dr.Response[CurPos + 4] << 16)
@@ -847,6 +851,7 @@ namespace WelviDex.TallaRen
                     iTry++;
                     }
                 while (iok != 0 && iTry < 2);
+                if (iok != 0) return false;
 
                 CurPos = 19;
                 for (i = 0; i <= 9; i++)
@@ -855,6 +860,7 @@ namespace WelviDex.TallaRen
                     iMonth = dr.Response[CurPos + 1] & 0x0F;
                     iYear = ((dr.Response[CurPos] & 0xE0) >> 5) + ((dr.Response[CurPos + 1] & 0xF0) >> 1);
                     iYear = 2000 + iYear;
+                    if (iDay == 0 || iMonth == 0) { CurPos += 14; continue; }
                     pArhiveDT = new DateTime(iYear, iMonth, iDay);
 
                     Val = ((dr.Response[CurPos + 5] << 24) + (dr.Response[CurPos + 4] << 16)
@@ -1013,7 +1019,7 @@ namespace WelviDex.TallaRen
                             Result = "P";
                             ParIndex = 8;
                             VarType = 4;
-                            SubSt = ParIdent & 3;
+                            SubSt = (ParIdent & 3) - 3;
                             SystCode = 0;
                             }
                         else if (((ParIdent & 0x7c) == 0x70))

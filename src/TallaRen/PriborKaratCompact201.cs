@@ -372,6 +372,7 @@ namespace WelviDex.TallaRen
                     ItemCount = cProtocol.Transmit(cReq);
                     TmpStart++;
                 } while (ItemCount != 0 && TmpStart < 2);
+                if (ItemCount != 0) return false;
 
                 TmpInd = 19;//Устанавливаем указатель активной области
                 do
@@ -435,7 +436,7 @@ namespace WelviDex.TallaRen
                             {
                                 sum = sum + (tmp_read[k] << k * 8);
                             }
-                            oPar = (sum * Math.Pow(10, (double)num_degr));
+                            oPar = (sum * Coeff * Math.Pow(10, (double)num_degr));
                         }
 
                         PriborData dataval = pQuery.CData.GetData(ParCode);
@@ -451,7 +452,7 @@ namespace WelviDex.TallaRen
                             TreeData cpar = ncurd.GetItemByCode(ParCode);
                             dataval.CurData = cpar;
 
-                            if (cpar == null) cpar = ncurd.GetItemByCode(ParCode);
+                            if (cpar == null) { pQuery.CData.Items.Remove(dataval); continue; }
 
                             dataval.DBCode = cpar.DBCode;
                             dataval.VarType = cpar.VarType;
@@ -537,7 +538,7 @@ namespace WelviDex.TallaRen
         {
             string ParRef, SUnit;
             int ParCode = 0, VarType = 0, SubSt = 0;
-            int j, t, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
+            int j, t = 0, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
             int iday = 0, imonth = 0, iyear = 0, ihour = 0, imin = 0, isec = 0;
             int htime, cnt, lval, num_degr;
             double Coeff;
@@ -559,7 +560,6 @@ namespace WelviDex.TallaRen
 
             do
             {
-                t = 0;
                 htime = 0;
                 ProtData cReq = new ProtData(0x44);
                 cReq.Init();
@@ -586,6 +586,7 @@ namespace WelviDex.TallaRen
                 else
                 {
                     if (!(t < 3)) return false;
+                    t = 0;
 
                     if (pQuery.bFirstReq && cReq.Response[1] != 0x46)
                     {
@@ -889,7 +890,7 @@ namespace WelviDex.TallaRen
                     case 0x69: // P2 
                     case 0x6A: // P3 
                     case 0x6B: // P4
-                        RealName = "P"; ParIndex = 8; VarType = 4; SubSt = ParIdent & 0x03; SystCode = 0; break;
+                        RealName = "P"; ParIndex = 8; VarType = 4; SubSt = (ParIdent & 0x03) - 3; SystCode = 0; break;
                     case 0x70: // tо 
                     case 0x71: // tо 
                     case 0x72: // tо 

@@ -502,8 +502,9 @@ namespace WelviDex.TallaRen
 
 			} while ( Ind < 2 && Func_Result != 0 );
 
-			// The result of Transmit is not checked here. The reply is parsed after the last
-			// attempt, and in a native reply the value count is at byte 13.
+			if (Func_Result != 0) return;
+
+			// In a native reply the value count is at byte 13.
 			RedrawArrayDA (pReq, ref pQuery, 13);
 
 			return ;

@@ -166,8 +166,9 @@ namespace WelviDex.TallaRen
                 }
                 while ((Ind < 2) && (Func_Result != 0));
 
-			// In a Modbus reply the value count is at byte 8. The reply is parsed after the last
-			// attempt even if it failed.
+			if (Func_Result != 0) return;
+
+			// In a Modbus reply the value count is at byte 8.
 			RedrawArrayDA (pReq, ref pQuery, 8);
 			return ;
 		}
@@ -246,15 +247,15 @@ namespace WelviDex.TallaRen
                 Ind++;
             } while ((Func_Result != 0) && (Ind <= 2));
 
-            // ошибок не обрабатываем
+            // ошибок - уходим
+            if (Func_Result != 0) return (int)(-1);
 
             int y1;
             int m1;
             int d1;
             int h1;
 
-            // The clock bytes start at byte 8 here, the same offset as in the native reply. They
-            // are parsed even when all attempts failed.
+            // The clock bytes start at byte 8 here, the same offset as in the native reply.
             y1 = ModBusData.Response[8] + 2000;
             m1 = ModBusData.Response[9];
             d1 = ModBusData.Response[10];
@@ -337,6 +338,8 @@ namespace WelviDex.TallaRen
                 Ind++;
             } while ((Func_Result != 0) && (Ind <= 2));
 
+            if (Func_Result != 0) return (int)(-1);
+
             int y1;
             int m1;
             int d1;
@@ -378,6 +381,8 @@ namespace WelviDex.TallaRen
 
                 Ind++;
             } while ((Func_Result != 0) && (Ind <= 2));
+
+            if (Func_Result != 0) return (int)(-1);
 
             int MyResult = 0;
 
