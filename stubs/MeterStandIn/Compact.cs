@@ -8,11 +8,12 @@ namespace MeterStandIn
     /// <summary>
     /// Data file: address; serial (8 digits); clock; energy (kWh, VIF 0x06, integrator), volume (m³,
     /// sent in litres, integrator), tsupply, treturn, dt (°C, sent in 0.1 °C), flow (m³/h, sent in l/h);
-    /// "month = date / V Q" with V in 0.1 m³ units (m³ × 10) and Q in kWh, at least 18 records.
+    /// "month = date / V Q" with V in 0.1 m³ units (m³ × 10) and Q in kWh, up to 18 records.
     /// REQ_UD2 gives the telegram (manufacturer EFE). The manufacturer's read command (SND_UD, CI
     /// 0x51, data 0F lo hi n 00) answers RSP_UD with a memory block of 14-byte month records (type G
     /// date, V, Q as 32-bit integers, 4 bytes unused): address 0x0190 gives 28 bytes of other data
-    /// (zero here) then the 8 newest months, address 0x021C the 10 months before them.
+    /// (zero here) then the 8 newest months, address 0x021C the 10 months before them; a slot
+    /// with no record is zeros.
     /// </summary>
     public class Compact : IMeter
     {
@@ -42,6 +43,11 @@ namespace MeterStandIn
                     r.AddRange(new byte[28]);
                 for (int i = from; i < from + count; i++)
                 {
+                    if (i >= a.Count)
+                    {
+                        r.AddRange(new byte[14]);
+                        continue;
+                    }
                     r.AddRange(MBus.DateG(a[i].Key));
                     r.AddRange(MBus.Int(MBus.Round(a[i].Value[0] * 10), 4));
                     r.AddRange(MBus.Int(MBus.Round(a[i].Value[1]), 4));

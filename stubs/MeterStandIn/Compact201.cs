@@ -109,6 +109,9 @@ namespace MeterStandIn
     /// Data file: address; serial (8 digits); clock; unit (energy unit: kWh, VIF 0x06, or MJ, VIF
     /// 0x0E); current values energy (in unit), volume (m³, sent in litres), tsupply, treturn, dt (°C,
     /// sent in 0.1 °C), flow (m³/h, sent in l/h), tariff1 (energy of tariff 1, BCD) and errors;
+    /// or instead of tariff1 and errors optime (hours run, VIF 0x26, sent after the clock) and
+    /// actuality (s, VIF 0x74, sent last), and instead of dt pressure (bar, VIF 0x69, sent in
+    /// 0.01 bar), so that telegram 1 keeps its length;
     /// archives "month = date / Q V", "day = date / Q V", "hour = date time / Q", "in2 month", "in2 day",
     /// "in3 month", "in3 day" = date / V.
     /// Telegram 1 (L = 0x46) holds the serial and the current values. Telegrams 2..10: monthly Q,
@@ -166,22 +169,40 @@ namespace MeterStandIn
             {
                 r.AddRange(Rec(0x04, 0x6D));
                 r.AddRange(MBus.DateF(DateTime.Parse(D["clock"], CultureInfo.InvariantCulture)));
+                bool Run = D.All("optime").Count > 0;
+                if (Run)
+                {
+                    r.AddRange(Rec(0x04, 0x26));
+                    r.AddRange(MBus.Int(MBus.Round(D.Number("optime")), 4));
+                }
                 r.AddRange(Rec(0x04, EnergyVif));
                 r.AddRange(MBus.Int(MBus.Round(D.Number("energy")), 4));
                 r.AddRange(Rec(0x04, 0x13));
                 r.AddRange(MBus.Int(MBus.Round(D.Number("volume") * 1000), 4));
-                r.AddRange(Rec(0x8C, 0x10, EnergyVif));
-                r.AddRange(MBus.Bcd(MBus.Round(D.Number("tariff1")), 4));
+                if (!Run)
+                {
+                    r.AddRange(Rec(0x8C, 0x10, EnergyVif));
+                    r.AddRange(MBus.Bcd(MBus.Round(D.Number("tariff1")), 4));
+                }
                 r.AddRange(Rec(0x02, 0x5A));
                 r.AddRange(MBus.Int(MBus.Round(D.Number("tsupply") * 10), 2));
                 r.AddRange(Rec(0x02, 0x5E));
                 r.AddRange(MBus.Int(MBus.Round(D.Number("treturn") * 10), 2));
-                r.AddRange(Rec(0x02, 0x62));
-                r.AddRange(MBus.Int(MBus.Round(D.Number("dt") * 10), 2));
+                bool Press = D.All("pressure").Count > 0;
+                r.AddRange(Rec(0x02, Press ? (byte)0x69 : (byte)0x62));
+                r.AddRange(MBus.Int(MBus.Round(D.Number(Press ? "pressure" : "dt") * (Press ? 100 : 10)), 2));
                 r.AddRange(Rec(0x04, 0x3B));
                 r.AddRange(MBus.Int(MBus.Round(D.Number("flow") * 1000), 4));
-                r.AddRange(Rec(0x02, 0xFD, 0x17));
-                r.AddRange(MBus.Int(MBus.Round(D.Number("errors")), 2));
+                if (Run)
+                {
+                    r.AddRange(Rec(0x04, 0x74));
+                    r.AddRange(MBus.Int(MBus.Round(D.Number("actuality")), 4));
+                }
+                else
+                {
+                    r.AddRange(Rec(0x02, 0xFD, 0x17));
+                    r.AddRange(MBus.Int(MBus.Round(D.Number("errors")), 2));
+                }
             }
             else
             {

@@ -23,6 +23,8 @@ namespace MeterStandIn
     /// minute, hour, day, month, year-2000 at bytes 13..17 and the values (or the log text) from 18,
     /// day 0xFF when there is none. 0x62 the clock (minute, hour, day at 1..3, month at 5, year
     /// at 6..7 low byte first); 0x601 the configuration date (day, month, year-2000 at 1..3).
+    /// "refuse = register" (4 hex digits, repeated): that register is answered with ModBus
+    /// exception 4 (device failure).
     /// </summary>
     public class Karat307 : IMeter
     {
@@ -143,6 +145,8 @@ namespace MeterStandIn
             if (!ModBus.CrcOk(rq) || rq[0] != (byte)D.Number("address"))
                 return null;
             int reg = rq[2] << 8 | rq[3], count = rq[4] << 8 | rq[5];
+            if (D.All("refuse").Contains(reg.ToString("X4")))
+                return ModBus.Frame(rq[0], (byte)(rq[1] | 0x80), 4);
             if (rq.Length == 13 && rq[1] == 0x10 && reg == 0x60 && count == 2)
             {
                 SetPointers(rq);

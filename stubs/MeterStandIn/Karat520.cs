@@ -18,7 +18,8 @@ namespace MeterStandIn
     /// index is the slot the next record goes to); 0x1000 the current values; 0x62 the clock (hour,
     /// day, month, year-2000, minute, second); 0x2000/0x3000/0x4000/0x5000/0x6000 + slot the
     /// hourly/daily/monthly/yearly record or log message (hour, day, month, year-2000, then the
-    /// values or the text); a slot with no record is zeros.
+    /// values or the text); a slot with no record is zeros. "refuse = register" (4 hex digits,
+    /// repeated): that register is answered with ModBus exception 4 (device failure).
     /// </summary>
     public class Karat520 : IMeter
     {
@@ -94,6 +95,8 @@ namespace MeterStandIn
             if (rq.Length != 8 || !ModBus.CrcOk(rq) || rq[0] != (byte)D.Number("address") || rq[1] != 3)
                 return null;
             int reg = rq[2] << 8 | rq[3], count = rq[4] << 8 | rq[5];
+            if (D.All("refuse").Contains(reg.ToString("X4")))
+                return ModBus.Frame(rq[0], (byte)(rq[1] | 0x80), 4);
             byte[] src;
             if (reg == 0x101)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using DatabaseLib;
 using WelviDex.TallaRen;
@@ -12,9 +13,9 @@ namespace OPCClient.Tests
     /// </summary>
     public class Compact201Tests
     {
-        static Poll Meter(string Unit)
+        static Poll Meter(string Unit, params string[] More)
         {
-            return new Poll("type = Compact201", "address = 5", "serial = 20345678", "clock = 2026-12-13 10:25",
+            List<string> Data = new List<string> { "type = Compact201", "address = 5", "serial = 20345678", "clock = 2026-12-13 10:25",
                 "unit = " + Unit, "energy = 123457", "volume = 4567.891", "tariff1 = 2345", "tsupply = 85.4",
                 "treturn = 61.2", "dt = 24.2", "flow = 1.234", "errors = 0",
                 "month = 2026-11-01 / 1100 300.5", "month = 2026-12-01 / 1200 345.678", "month = 2026-10-01 / 1000 250.25",
@@ -23,7 +24,9 @@ namespace OPCClient.Tests
                 "in2 month = 2026-12-01 / 20.5", "in2 month = 2026-11-01 / 18.25",
                 "in2 day = 2026-12-13 / 2.5", "in2 day = 2026-12-12 / 2.25",
                 "in3 month = 2026-12-01 / 30.5", "in3 month = 2026-11-01 / 28.25",
-                "in3 day = 2026-12-13 / 3.5", "in3 day = 2026-12-12 / 3.25");
+                "in3 day = 2026-12-13 / 3.5", "in3 day = 2026-12-12 / 3.25" };
+            Data.AddRange(More);
+            return new Poll(Data.ToArray());
         }
 
         static TreeData Item(TreeData t, params int[] Path)
@@ -63,7 +66,8 @@ namespace OPCClient.Tests
                 DataTable Clock = p.Project.CBase.Execute("DData", new Parameter("ItemID", Item(Cur, 0).DBCode));
                 Assert.Single(Clock.Rows);
                 Assert.Equal(new DateTime(2026, 12, 13, 10, 25, 0), Convert.ToDateTime(Clock.Rows[0]["Value"]));
-                double[] Vals = { 123457000, 4567.891, 85.4, 61.2, 24.2, 1.234 };
+                // energy in kWh is given in MWh, as in the archives
+                double[] Vals = { 123.457, 4567.891, 85.4, 61.2, 24.2, 1.234 };
                 for (int i = 0; i < Vals.Length; i++)
                 {
                     DataTable C = p.Values(Item(Cur, i + 1));
@@ -80,6 +84,31 @@ namespace OPCClient.Tests
                 Assert.Equal(new[] { "2026-11-01 00:00=18.25", "2026-12-01 00:00=20.5" }, Rows(p, Item(Dev, 4, 1, 0)));
                 Assert.Equal(new[] { "2026-12-12 00:00=3.25", "2026-12-13 00:00=3.5" }, Rows(p, Item(Dev, 5, 0, 0)));
                 Assert.Equal(new[] { "2026-11-01 00:00=28.25", "2026-12-01 00:00=30.5" }, Rows(p, Item(Dev, 5, 1, 0)));
+            }
+        }
+
+        /// <summary>
+        /// Pressure (0.01 bar), and hours run next to an actuality duration that has no leaf of
+        /// its own (both are named Operating Time).
+        /// </summary>
+        [Fact]
+        public void PressureAndHoursRunAreRead()
+        {
+            using (Poll p = Meter("kWh", "pressure = 6.25", "optime = 1234", "actuality = 30"))
+            {
+                TreeData Dev = p.Add(PriborType.Karat_Kompact201, ProtocolType.MBus, 5);
+                TreeData Cur = Item(Dev, 0);
+                string[] Names = Array.ConvertAll(Cur.Items.ToArray(), x => ((TreeData)x).Name);
+                Assert.Equal(new[] { "Астрономическое дата и время", "Operating Time", "Q", "V", "Tпод", "Tобр", "P", "F" }, Names);
+                p.ReadCur(Dev);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                double[] Vals = { 1234, 123.457, 4567.891, 85.4, 61.2, 6.25, 1.234 };
+                for (int i = 0; i < Vals.Length; i++)
+                {
+                    DataTable C = p.Values(Item(Cur, i + 1));
+                    Assert.Single(C.Rows);
+                    Assert.Equal(Vals[i], Convert.ToDouble(C.Rows[0]["Value"]), 6);
+                }
             }
         }
 

@@ -17,11 +17,11 @@ namespace OPCClient.Tests
     {
         static readonly DateTime Month = new DateTime(2026, 12, 1);
 
-        static Poll Meter()
+        static Poll Meter(int Months = 18)
         {
             List<string> Data = new List<string> { "type = Compact", "address = 3", "serial = 31245678", "clock = 2026-12-13 10:25",
                 "energy = 123457", "volume = 4567.891", "tsupply = 85.4", "treturn = 61.2", "dt = 24.2", "flow = 1.234" };
-            for (int m = 0; m < 18; m++)
+            for (int m = 0; m < Months; m++)
                 Data.Add("month = " + Month.AddMonths(-m).ToString("yyyy-MM-dd") + " / " + (100 + m) + ".5 " + (1000 + 10 * m));
             return new Poll(Data.ToArray());
         }
@@ -63,6 +63,25 @@ namespace OPCClient.Tests
                     Assert.Equal(Month.AddMonths(r - 17), Convert.ToDateTime(Q.Rows[r]["Time"]));
                     Assert.Equal((1000 + 10 * (17 - r)) * 0.98849 / 1000, Convert.ToDouble(Q.Rows[r]["Value"]), 6);
                 }
+            }
+        }
+
+        /// <summary>
+        /// A meter ten months old: the slots not yet filled (zeros) are passed over.
+        /// </summary>
+        [Fact]
+        public void UnfilledMonthSlotsArePassedOver()
+        {
+            using (Poll p = Meter(10))
+            {
+                TreeData Dev = p.Add(PriborType.Karat_Kompact, ProtocolType.MBus, 3);
+                TreeData Mon = (TreeData)Dev.Items[2];
+                p.ReadCur(Dev);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                DataTable V = p.Values((TreeData)Mon.Items[0]);
+                Assert.Equal(10, V.Rows.Count);
+                Assert.Equal(Month.AddMonths(-9), Convert.ToDateTime(V.Rows[0]["Time"]));
+                Assert.Equal(10, p.Values((TreeData)Mon.Items[1]).Rows.Count);
             }
         }
     }

@@ -158,6 +158,29 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A meter that refuses the clock, the configuration date and the archive pointer: nothing
+        /// is made of the failed answers, and no record is read from where the pointer was.
+        /// </summary>
+        [Fact]
+        public void RefusedRequestsStoreNothing()
+        {
+            using (Poll p = Meter("refuse = 0062", "refuse = 0601", "refuse = 0060",
+                "hour = " + T(Hour.AddDays(-40)) + " / " + Line(Rec(1)), "hour = " + T(Hour) + " / " + Line(Rec(0))))
+            {
+                TreeData Dev = p.Add(PriborType.Karat307, ProtocolType.ModBus, 5);
+                TreeData Timer = (TreeData)Dev.Items[7];
+                p.ReadCur(Timer);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                foreach (TreeData t in Timer.Items)
+                    Assert.Empty(p.Project.CBase.Execute("DData", new Parameter("ItemID", t.DBCode)).Rows);
+                p.ReadCur((TreeData)Dev.Items[1]);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                foreach (TreeData Leaf in Leaves((TreeData)Dev.Items[1]))
+                    Assert.Empty(p.Values(Leaf).Rows);
+            }
+        }
+
         [Fact]
         public void GridShowsAlarmRecordsAtTheirOwnTimes()
         {

@@ -122,6 +122,27 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A meter that refuses the current values and the archive indexes: no values are made of
+        /// the failed answers, and the archive read is not reported as read.
+        /// </summary>
+        [Fact]
+        public void RefusedRequestsStoreNothing()
+        {
+            using (Poll p = Meter("clock = " + T(Now), "refuse = 1000", "refuse = 1002", "hour = " + T(Hour) + " / " + Line(Rec(0))))
+            {
+                TreeData Dev = p.Add(PriborType.Karat520, ProtocolType.ModBus, 9);
+                List<string> Said = new List<string>();
+                WelviDex.PutMessageCB Shown = WelviDex.CUtils.PutMess;
+                WelviDex.CUtils.PutMess = m => { lock (Said) Said.Add(m); Shown(m); };
+                p.ReadCur((TreeData)Dev.Items[0]);
+                foreach (TreeData Leaf in ((TreeData)Dev.Items[0]).Items)
+                    Assert.Empty(p.Values(Leaf).Rows);
+                p.ReadCur((TreeData)Dev.Items[1]);
+                Assert.DoesNotContain(Said, m => m.Contains("Прочитано"));
+            }
+        }
+
         [Fact]
         public void PollsEventLogKeepingMessagesOfOneHour()
         {
