@@ -20,7 +20,9 @@ namespace MeterStandIn
     ///     a current value (count 1 at 8, the value at 9) or the archive ring as over XModem
     ///     (newest slot at 11, count at 12, records from 13); KARAT-M path subsystem, kind: the
     ///     XModem group answer 5 bytes earlier (current count at 8, archive count at 7).
-    /// Data file: as Karat (framing = modbus), and state = the device state byte.
+    /// Data file: as Karat (framing = modbus), and state = the device state byte; "refuse = hex
+    /// bytes" (repeated): an inner request that starts with them is answered with the gateway's
+    /// error 0xF0.
     /// </summary>
     public class KaratModBus : IMeter
     {
@@ -41,6 +43,8 @@ namespace MeterStandIn
             {
                 byte[] inner = new byte[rq[2]];
                 Array.Copy(rq, 3, inner, 0, inner.Length);
+                if (K.D.All("refuse").Exists(r => BitConverter.ToString(inner).Replace('-', ' ').StartsWith(r)))
+                    return ModBus.Frame(K.Address, 0xF0, 1);
                 Pending = Inner(inner);
                 if (Pending == null)
                     return null;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using DatabaseLib;
 using WelviDex.TallaRen;
 using WelviDex.TreeLogic;
 using Xunit;
@@ -72,6 +73,25 @@ namespace OPCClient.Tests
                 DataTable State = p.Values(Node(Dev, "Таймер", "Состояние прибора"));
                 Assert.Equal(1, State.Rows.Count);
                 Assert.Equal(5.0, Convert.ToDouble(State.Rows[0]["Value"]));
+            }
+        }
+
+        /// <summary>
+        /// A KARAT-M whose gateway refuses the current values and the clock: nothing is made of the
+        /// failed answers, and the poll ends.
+        /// </summary>
+        [Fact]
+        public void KaratMRefusedRequestsStoreNothing()
+        {
+            using (Poll p = Meter("KaratM", "timers = 09", "refuse = 42 02 C8 09", "refuse = 4A 02 18 09"))
+            {
+                TreeData Dev = p.Add(PriborType.KaratM, ProtocolType.ModBus, 3);
+                p.ReadCur(Dev);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                foreach (string Name in Names)
+                    Assert.Empty(p.Values(Node(Dev, "Текущие данные", "1-я  Подсистема", Name)).Rows);
+                Assert.Empty(p.Project.CBase.Execute("DData", new Parameter("ItemID", Node(Dev, "Таймер", "Астрономическое дата и время").DBCode)).Rows);
+                AssertHourly(p, Node(Dev, "Почасовой архив", "1-я  Подсистема"));
             }
         }
     }
