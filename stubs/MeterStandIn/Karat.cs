@@ -29,6 +29,7 @@ namespace MeterStandIn
     ///   (archive lines repeat, oldest first; an archive without lines is not in the tree; the
     ///   time 0000-00-00 00:00 gives a record with zero date bytes)
     ///   newest = ring slot of each archive's newest record (KARAT, KARAT-2001; default the last)
+    ///   refuse = current: KARAT-M's current values group is answered with no data (length 2)
     /// </summary>
     public class Karat
     {
@@ -320,6 +321,8 @@ namespace MeterStandIn
             byte[] res;
             if (kind == CurrentKind)
             {
+                if (D.All("refuse").Contains("current"))
+                    return Frame(6);
                 res = Frame(14 + 5 * Channels.Length);
                 res[13] = (byte)Channels.Length;
                 for (int i = 0; i < Channels.Length; i++)

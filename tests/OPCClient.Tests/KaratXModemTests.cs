@@ -163,6 +163,23 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
+        /// A KARAT-M that answers its current values with no data: no values are made of it, and
+        /// the archive is still read.
+        /// </summary>
+        [Fact]
+        public void KaratMEmptyCurrentAnswerStoresNothing()
+        {
+            using (Poll p = Meter("KaratM", "refuse = current"))
+            {
+                TreeData Dev = p.Add(PriborType.KaratM, ProtocolType.XModem, 3);
+                p.ReadCur(Dev);
+                foreach (string Name in Names)
+                    Assert.Empty(p.Values(Node(Dev, "Текущие данные", "1-я  Подсистема", Name)).Rows);
+                AssertHourly(p, Node(Dev, "Почасовой архив", "1-я  Подсистема"));
+            }
+        }
+
+        /// <summary>
         /// KARAT and KARAT-2001 alarm rings: 3 bytes a record, a two-byte count shown as count / 60
         /// and an error count, dated by the archive's date ring.
         /// </summary>
