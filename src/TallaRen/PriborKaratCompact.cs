@@ -677,6 +677,7 @@ namespace WelviDex.TallaRen
                 iTry++;
                 }
             while (iok != 0 && iTry < 2);
+            if (iok != 0) return false;
 
             CurPos = 19;  //По смещению 19
             DateOk = 0;
@@ -977,6 +978,7 @@ namespace WelviDex.TallaRen
                             Result = "Operating Time";
                             ParIndex = 3;
                             VarType = 4;
+                            SubSt = 0;
                             }
                         else if (((ParIdent & 0x7c) == 0x58))
                             {
@@ -1027,12 +1029,14 @@ namespace WelviDex.TallaRen
                             Result = "Operating Time";
                             ParIndex = 9;
                             VarType = 4;
+                            SubSt = 0;
                             }
                         else if (((ParIdent & 0x7c) == 0x74))
                             {
                             Result = "Operating Time";
                             ParIndex = 10;
                             VarType = 4;
+                            SubSt = 0;
                             }
                         else if (((ParIdent & 0x78) == 0x00))
                             {

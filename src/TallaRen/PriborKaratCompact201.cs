@@ -865,7 +865,7 @@ namespace WelviDex.TallaRen
                     case 0x25: // Tо 
                     case 0x26: // Tн 
                     case 0x27: // V
-                        RealName = "Operating Time"; ParIndex = 3; VarType = 4; break;
+                        RealName = "Operating Time"; ParIndex = 3; VarType = 4; SubSt = 0; break;
                     case 0x58: // Тподающей
                     case 0x59: // Тподающей
                     case 0x5A: // Тподающей
@@ -895,12 +895,12 @@ namespace WelviDex.TallaRen
                     case 0x71: // tо 
                     case 0x72: // tо 
                     case 0x73: // tо
-                        RealName = "Operating Time"; ParIndex = 9; VarType = 4; break;
+                        RealName = "Operating Time"; ParIndex = 9; VarType = 4; SubSt = 0; break;
                     case 0x74: // tн 
                     case 0x75: // tн 
                     case 0x76: // tн 
                     case 0x77: // tн
-                        RealName = "Operating Time"; ParIndex = 10; VarType = 4; break;
+                        RealName = "Operating Time"; ParIndex = 10; VarType = 4; SubSt = 0; break;
                     default:
                         i = 0;
                         break;

@@ -109,8 +109,8 @@ namespace MeterStandIn
     /// Data file: address; serial (8 digits); clock; unit (energy unit: kWh, VIF 0x06, or MJ, VIF
     /// 0x0E); current values energy (in unit), volume (m³, sent in litres), tsupply, treturn, dt (°C,
     /// sent in 0.1 °C), flow (m³/h, sent in l/h), tariff1 (energy of tariff 1, BCD) and errors;
-    /// or instead of tariff1 and errors optime (hours run, VIF 0x26, sent after the clock) and
-    /// actuality (s, VIF 0x74, sent last), and instead of dt pressure (bar, VIF 0x69, sent in
+    /// or instead of tariff1 and errors optime (hours run, VIF 0x26) and actuality (s, VIF 0x74,
+    /// sent last), and instead of dt pressure (bar, VIF 0x69, sent in
     /// 0.01 bar), so that telegram 1 keeps its length;
     /// archives "month = date / Q V", "day = date / Q V", "hour = date time / Q", "in2 month", "in2 day",
     /// "in3 month", "in3 day" = date / V.
@@ -170,16 +170,16 @@ namespace MeterStandIn
                 r.AddRange(Rec(0x04, 0x6D));
                 r.AddRange(MBus.DateF(DateTime.Parse(D["clock"], CultureInfo.InvariantCulture)));
                 bool Run = D.All("optime").Count > 0;
+                r.AddRange(Rec(0x04, EnergyVif));
+                r.AddRange(MBus.Int(MBus.Round(D.Number("energy")), 4));
+                r.AddRange(Rec(0x04, 0x13));
+                r.AddRange(MBus.Int(MBus.Round(D.Number("volume") * 1000), 4));
                 if (Run)
                 {
                     r.AddRange(Rec(0x04, 0x26));
                     r.AddRange(MBus.Int(MBus.Round(D.Number("optime")), 4));
                 }
-                r.AddRange(Rec(0x04, EnergyVif));
-                r.AddRange(MBus.Int(MBus.Round(D.Number("energy")), 4));
-                r.AddRange(Rec(0x04, 0x13));
-                r.AddRange(MBus.Int(MBus.Round(D.Number("volume") * 1000), 4));
-                if (!Run)
+                else
                 {
                     r.AddRange(Rec(0x8C, 0x10, EnergyVif));
                     r.AddRange(MBus.Bcd(MBus.Round(D.Number("tariff1")), 4));

@@ -88,8 +88,8 @@ namespace OPCClient.Tests
         }
 
         /// <summary>
-        /// Pressure (0.01 bar), and hours run next to an actuality duration that has no leaf of
-        /// its own (both are named Operating Time).
+        /// Pressure (0.01 bar), and hours run (after the volume in litres, in hours as sent) next
+        /// to an actuality duration that has no leaf of its own (both are named Operating Time).
         /// </summary>
         [Fact]
         public void PressureAndHoursRunAreRead()
@@ -99,10 +99,10 @@ namespace OPCClient.Tests
                 TreeData Dev = p.Add(PriborType.Karat_Kompact201, ProtocolType.MBus, 5);
                 TreeData Cur = Item(Dev, 0);
                 string[] Names = Array.ConvertAll(Cur.Items.ToArray(), x => ((TreeData)x).Name);
-                Assert.Equal(new[] { "Астрономическое дата и время", "Operating Time", "Q", "V", "Tпод", "Tобр", "P", "F" }, Names);
+                Assert.Equal(new[] { "Астрономическое дата и время", "Q", "V", "Operating Time", "Tпод", "Tобр", "P", "F" }, Names);
                 p.ReadCur(Dev);
                 Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
-                double[] Vals = { 1234, 123.457, 4567.891, 85.4, 61.2, 6.25, 1.234 };
+                double[] Vals = { 123.457, 4567.891, 1234, 85.4, 61.2, 6.25, 1.234 };
                 for (int i = 0; i < Vals.Length; i++)
                 {
                     DataTable C = p.Values(Item(Cur, i + 1));
