@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 
 namespace MeterStandIn
 {
@@ -119,13 +120,14 @@ namespace MeterStandIn
     /// daily V, each as: date of the newest record, date of the one before, the serial, then one
     /// value record per storage number 1, 2, ... (newest first). All but the last end with 0x1F
     /// (more telegrams follow). A REQ_UD2 with its FCB toggled gives the next telegram, with the
-    /// same FCB the last one again; after the last comes the first.
+    /// same FCB the last one again; after the last comes the first. "hangup = n" (repeated): the
+    /// meter hangs up at its n-th request (counted from its start) instead of answering.
     /// </summary>
     public class Compact201 : IMeter
     {
         readonly MeterData D;
         readonly int Addr;
-        int Next, LastFcb = -1;
+        int Next, LastFcb = -1, Count;
         byte[] Last;
 
         public Compact201(MeterData d)
@@ -141,6 +143,8 @@ namespace MeterStandIn
 
         public byte[] Answer(byte[] request)
         {
+            if (D.All("hangup").Contains((++Count).ToString()))
+                throw new IOException("hang up");
             int c = MBus.Request(request, Addr);
             if (c >= 0x100)
                 return new byte[] { 0xE5 };

@@ -112,6 +112,22 @@ namespace OPCClient.Tests
             }
         }
 
+        /// <summary>
+        /// A meter that hangs up while its archives are read (at its seventh request, the second
+        /// archive telegram): the read gives up after its retries.
+        /// </summary>
+        [Fact]
+        public void MeterHangingUpEndsTheArchiveRead()
+        {
+            using (Poll p = Meter("kWh", "hangup = 7"))
+            {
+                TreeData Dev = p.Add(PriborType.Karat_Kompact201, ProtocolType.MBus, 5);
+                p.ReadCur(Dev);
+                Assert.Equal(0, p.Project.cTaskProc.MRead.Count);
+                Assert.Single(p.Values(Item(Dev, 0, 1)).Rows);
+            }
+        }
+
         [Fact]
         public void EnergyInJoulesIsRead()
         {
