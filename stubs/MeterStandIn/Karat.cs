@@ -31,6 +31,7 @@ namespace MeterStandIn
     ///   newest = ring slot of each archive's newest record (KARAT, KARAT-2001; default the last)
     ///   noise = hex codes of branches whose child lists reach the driver with a wrong CRC (a
     ///     noisy line; XModem)
+    ///   refuse = current: KARAT-M's current values group is answered with no data (length 2)
     /// </summary>
     public class Karat
     {
@@ -333,6 +334,8 @@ namespace MeterStandIn
             byte[] res;
             if (kind == CurrentKind)
             {
+                if (D.All("refuse").Contains("current"))
+                    return Frame(6);
                 res = Frame(14 + 5 * Channels.Length);
                 res[13] = (byte)Channels.Length;
                 for (int i = 0; i < Channels.Length; i++)

@@ -22,7 +22,9 @@ namespace MeterStandIn
     ///     XModem group answer 5 bytes earlier (current count at 8, archive count at 7).
     /// An inner request the meter has no answer for gets the gateway's error answer (address,
     /// 0xF0, code 2), which ModBusProtocol reads as -2.
-    /// Data file: as Karat (framing = modbus), and state = the device state byte.
+    /// Data file: as Karat (framing = modbus), and state = the device state byte; "refuse = hex
+    /// bytes" (repeated): an inner request that starts with them is answered with the gateway's
+    /// error 0xF0.
     /// </summary>
     public class KaratModBus : IMeter
     {
@@ -43,6 +45,8 @@ namespace MeterStandIn
             {
                 byte[] inner = new byte[rq[2]];
                 Array.Copy(rq, 3, inner, 0, inner.Length);
+                if (K.D.All("refuse").Exists(r => BitConverter.ToString(inner).Replace('-', ' ').StartsWith(r)))
+                    return ModBus.Frame(K.Address, 0xF0, 1);
                 Pending = Inner(inner);
                 if (Pending == null)
                     return ModBus.Frame(K.Address, 0xF0, 2);
