@@ -52,6 +52,7 @@ namespace WelviDex.TallaRen
 
                 do
                 {
+                    nInterval = 0;
                     fSetStatus("Поиск соединения без звонка");
                     CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Поиск соединения без звонка по номеру " + CClient.NumTel);
                     if (CAsyncTCP.ExCon == 1)
@@ -133,13 +134,18 @@ namespace WelviDex.TallaRen
                     int nRes;
                     Object MTxt = new Object();
                     
-                    // Waits until no other connection holds the same conflict key in MModemRes, so
-                    // two connections never drive the same modem at once.
+                    // Waits until no other connection holds the same conflict key in MModemRes, and
+                    // takes the key in the same lock, so two connections never drive the same modem
+                    // at once.
                     do
                     {
+                        if (cQuery.BreakRead == 1 || ClProject.AppTerm == 1) //Отмена операции
+                            return -1;
                         lock (LockModList)
                         {
                             MTxt = FabricaClass.MModemRes[cConnParam.sConnConfl()];
+                            if (MTxt == null)
+                                FabricaClass.MModemRes.Add(cConnParam.sConnConfl(), cConnParam);
                         }
                         if (MTxt != null)
                         {
@@ -156,9 +162,6 @@ namespace WelviDex.TallaRen
                     
                     // The key must be removed on every exit path after this point, or later dials
                     // on this port would wait forever.
-                    lock (LockModList)
-                        FabricaClass.MModemRes.Add(cConnParam.sConnConfl(), cConnParam);
-
                     CUtils.PutMess("Выполняем звонок на узел");
 
                     //Открываем СОМ-порт
@@ -177,30 +180,35 @@ namespace WelviDex.TallaRen
                     }
                     CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Порт открыт");
 
+                    try
+                    {
+                        // DTR is raised before dialling; many modems ignore AT commands while DTR is
+                        // low.
+                        CComPort.DtrEnable = true;
 
-                    // DTR is raised before dialling; many modems ignore AT commands while DTR is
-                    // low.
-                    CComPort.DtrEnable = true;
+                        //Дозванивание
+                        CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Начало дозвона");
+                        fSetStatus("Дозвон на телефон");
 
-                    //Дозванивание
-                    CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Начало дозвона");
-                    fSetStatus("Дозвон на телефон");
+                        err = ModemConnect();
+                    }
+                    finally
+                    {
+                        // The port is closed right after dialling, or when dialling throws, because
+                        // the device answers over TCP, not over the modem line.
+                        CComPort.Close();
+                        System.Threading.Thread.Sleep(100);
+                        CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Порт закрыт");
 
-                    err = ModemConnect();
-                    // The port is closed right after dialling because the device answers over TCP,
-                    // not over the modem line.
-                    CComPort.Close();
-                    System.Threading.Thread.Sleep(100);
-                    CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Порт закрыт");
-                    
-                    lock (LockModList)
-                        FabricaClass.MModemRes.Remove(cConnParam.sConnConfl());
+                        lock (LockModList)
+                            FabricaClass.MModemRes.Remove(cConnParam.sConnConfl());
+                    }
 
                     if (err < 0)
                         return -1;
 
-                    // nInterval is not reset, so time already spent polling counts against the
-                    // 600000 ms (10 minute) limit.
+                    // nInterval is not reset, so the time of the last search round counts against
+                    // the 600000 ms (10 minute) limit.
                     CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Ожидание соединения");
                     fSetStatus("Ожидание соединения");
                     

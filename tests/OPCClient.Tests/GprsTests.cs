@@ -40,6 +40,40 @@ namespace OPCClient.Tests
                 TreeData Cur = (TreeData)((TreeData)Top.Nodes[0].Tag).Items[0];
                 p.ReadCur(Cur);
                 Assert.Equal(2, p.Values((TreeData)Cur.Items[0]).Rows.Count);
+
+                // a poll that must dial while another connection holds the modem's port: stopped,
+                // it ends
+                ConnParam Dial = Cur.GetConnection();
+                Dial.GPRSType = 1;
+                Dial.GPRSWait = 0;
+                Dial.ComPort = "COM9";
+                Dial.BaudRate = 9600;
+                FabricaClass.CGTCPServer.ClearClient();
+                FabricaClass.MModemRes.Add(Dial.sConnConfl(), new ConnParam());
+                try
+                {
+                    p.Project.CPForm.CFormProj.TWTreeMain.SelectedNode = Cur.pNode;
+                    p.Project.ReadCurPrb();
+                    DateTime End = DateTime.Now.AddSeconds(2);
+                    while (DateTime.Now < End)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    p.Project.cTaskProc.DelAllTask();
+                    End = DateTime.Now.AddSeconds(5);
+                    while (p.Project.cTaskProc.MRead.Count > 0 && DateTime.Now < End)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    Assert.Empty(p.Project.cTaskProc.MRead);
+                }
+                finally
+                {
+                    FabricaClass.MModemRes.Remove(Dial.sConnConfl());
+                    p.Wait();
+                }
             }
         }
     }
