@@ -82,15 +82,22 @@ namespace WelviDex.TallaRen
                 return;
             }
 
-            NStream = MyClient.GetStream();
+            // A transfer that is not a whole archive document is dropped; the next one is still
+            // accepted.
+            try
+            {
+                NStream = MyClient.GetStream();
 
-            byte[] bytes = GetInStream();
-            string Buff = System.Text.Encoding.UTF8.GetString(bytes);
-            int ix = Buff.IndexOf("<?xml");
-            string Xstr = Buff.Substring(ix);
-            XDocument arhDoc = XDocument.Parse(Xstr);
+                byte[] bytes = GetInStream();
+                string Buff = System.Text.Encoding.UTF8.GetString(bytes);
+                int ix = Buff.IndexOf("<?xml");
+                string Xstr = Buff.Substring(ix);
+                XDocument arhDoc = XDocument.Parse(Xstr);
 
-            this.AddXMLData(arhDoc);
+                this.AddXMLData(arhDoc);
+            }
+            catch
+            { }
 
             lst.BeginAcceptTcpClient(ReceiveCallback, null);
         }

@@ -22,11 +22,13 @@ namespace OPCClient.Tests
                     "<Arhive Name=\"Суточный архив\"><Parameter Name=\"Q\" VarType=\"4\">" +
                     "<Value Date=\"2026-12-01T00:00:00\" Val=\"15\"/><Value Date=\"2026-12-02T00:00:00\" Val=\"17\"/>" +
                     "</Parameter></Arhive></Pribor></Usel>";
-                using (TcpClient c = new TcpClient("127.0.0.1", p.Main.CProjectLib.CXMLServer.NumPort))
-                {
-                    byte[] b = Encoding.UTF8.GetBytes(Xml);
-                    c.GetStream().Write(b, 0, b.Length);
-                }
+                // a transfer with no XML declaration is dropped, and the server takes the next one
+                foreach (string Push in new[] { "<Usel><Pribor Name=\"Узел 0\">", Xml })
+                    using (TcpClient c = new TcpClient("127.0.0.1", p.Main.CProjectLib.CXMLServer.NumPort))
+                    {
+                        byte[] b = Encoding.UTF8.GetBytes(Push);
+                        c.GetStream().Write(b, 0, b.Length);
+                    }
                 TreeNode Top = p.Project.CPForm.TopNode;
                 DateTime End = DateTime.Now.AddSeconds(30);
                 while (Top.Nodes.Count == 0 && DateTime.Now < End)
