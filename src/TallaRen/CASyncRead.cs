@@ -99,7 +99,8 @@ namespace WelviDex.TallaRen
                 CLog.WriteLogByCan(Connection.sConnPrivate(), "Чтение архива");
 
 
-                cQuery = (PriborQuery)ReqList[0];
+                lock (LockObj)
+                    cQuery = (PriborQuery)ReqList[0];
 
                 if (cQuery.BreakRead == 1)
                 {
@@ -108,7 +109,8 @@ namespace WelviDex.TallaRen
                     ReleaseData(cQuery, 1);
                     SetStatus(cQuery, 6);
                     DelQuery(cQuery);
-                    ReqList.Remove(cQuery);
+                    lock (LockObj)
+                        ReqList.Remove(cQuery);
                     continue;
                 }
 
@@ -130,7 +132,8 @@ namespace WelviDex.TallaRen
                             ReleaseData(cQuery, 1);
                             SetStatus(cQuery, 6);
                             DelQuery(cQuery);
-                            ReqList.Remove(cQuery);
+                            lock (LockObj)
+                                ReqList.Remove(cQuery);
                             continue;
                         }
                     }
@@ -205,7 +208,8 @@ namespace WelviDex.TallaRen
                     ReleaseData(cQuery, 1);
                     CLog.WriteLogByCan(Connection.sConnPrivate(), "Завершение задания");
 
-                    ReqList.Remove(cQuery);                    
+                    lock (LockObj)
+                        ReqList.Remove(cQuery);
                     cQuery.CurData.ListQuery.Remove(cQuery);
                 }
                 else

@@ -16,11 +16,8 @@ namespace WelviDex.TallaRen
 
 		private TcpListener lst;				// Слушатель порта.
 		private int NumPort;					// Порт прослушки.
-		private TcpClient MyClient;				// Глобальная переменная клиента.
 
 		private Hashtable ClientList;			// Список подключения с определенным номером телефона.
-
-		private NetworkStream NStream;			// Потоки записи и чтения.
 
 		public int ExCon;						// Шлюз подключения.
 		public ClassLog CLog;					// Класс лога.
@@ -100,7 +97,8 @@ namespace WelviDex.TallaRen
 			if (sNum.Length > 10) sNum = sNum.Substring(sNum.Length - 10, 10);
 
 			CLog.WriteLogTCP("Удаляем клиента по номеру " + sNum);
-			ClientList.Remove(sNum);
+			lock (LockObj)
+				ClientList.Remove(sNum);
 		}
 
 		/// <summary>
@@ -150,6 +148,9 @@ namespace WelviDex.TallaRen
 
 			CUtils.PutMess("Получено TCP соединение");
 
+			// Each accept has its own client and stream: the next accept is armed before this one
+			// is read.
+			TcpClient MyClient = null;
 			try 
 			{
 				try 
@@ -165,7 +166,7 @@ namespace WelviDex.TallaRen
 					lst.BeginAcceptTcpClient(new AsyncCallback(ReceiveCallback), null);
 				}
 
-				NStream = MyClient.GetStream();
+				NetworkStream NStream = MyClient.GetStream();
 				if (NStream == null) 
 				{
 					CLog.WriteLogTCP("Ошибка получения потока");					
@@ -177,7 +178,7 @@ namespace WelviDex.TallaRen
 				Byte[] tmpNums = null;
 				lock (LockObj)
 				{					
-					tmpNums = GetInStream();
+					tmpNums = GetInStream(NStream);
 				}
 
 				TMyClient pMyClient = new TMyClient();
@@ -232,7 +233,7 @@ namespace WelviDex.TallaRen
 			}
 		}
 
-		private Byte[] GetInStream() 
+		private Byte[] GetInStream(NetworkStream NStream) 
 		{
 			Byte[] tmpNC = new Byte[10];
 			Byte Tmp1;
