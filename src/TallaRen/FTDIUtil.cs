@@ -101,11 +101,11 @@ namespace WelviDex.TallaRen
             
             uint ftRead = 0;
             uint ftBytesRead = 0;
-            // Stale samples are drained before writing so that the following read lines up with
-            // this frame.
+            // Stale samples are drained into a throwaway buffer before writing so that the
+            // following read lines up with this frame.
             cftdi.GetRxBytesAvailable(ref ftBytesRead);
             if (ftBytesRead != 0)
-                cftdi.Read(W_Buf, 37, ref ftRead);
+                cftdi.Read(new byte[ftBytesRead], ftBytesRead, ref ftRead);
             cftdi.Write(W_Buf, 37, ref ftRead);
             Status = ftRead;
             if (Status != 0)

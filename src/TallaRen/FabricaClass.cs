@@ -188,7 +188,7 @@ namespace WelviDex.TallaRen
                     if (cProtType == ProtocolType.USP1)
                         PrbUTE = new PriborElf_USP1();
                     else 
-                        PrbUTE = null;
+                        PrbUTE = new PriborElf();
             }
 
             if (cPrbType == PriborType.Karat)

@@ -446,11 +446,13 @@ namespace WelviDex.TallaRen
 				cfutil.RW_Buf(0,out bnum[2]);
 				CLog.WriteByteHexByCan(cConnParam.sConnPrivate(), bnum[2]);
 
-                // A packet from another address is read only up to this point and then waited for
-                // again. An address of 0 accepts any sender.
+                // A packet from another address is read out of the module and dropped, and the next
+                // one is waited for. An address of 0 accepts any sender.
                 if (cConnParam.RemoteAddr != 0 && bnum[2] != cConnParam.RemoteAddr)
                 {
                     cnt = 1;
+                    for (i = 0; i < bnum[0] - 2; i++)
+                        cfutil.RW_Buf(0, out bnum[3]);
                 }
                 else
                 {
@@ -483,7 +485,11 @@ namespace WelviDex.TallaRen
                             }
                         }
                         else
+                        {
                             itp = bnum[0] + (itot-1) *56;
+                            if (iPacket == 1)
+                                RBuff = new byte[itp];
+                        }
                     }
                     else
 					{
@@ -519,9 +525,10 @@ namespace WelviDex.TallaRen
 					}
 					CLog.WriteLogByCan(cConnParam.sConnPrivate(),"Байты получили");
 					otstup = otstup + i;
+                }
 
 					// The module is returned to receive mode after every packet, including a bad
-					// one, before any return.
+					// one or one from another address, before any return.
 					cfutil.Set_Par(0x0D,0x09,0);
                     Thread.Sleep(10);
                     CLog.WriteLogByCan(cConnParam.sConnPrivate(),"Переводим в режим приема ");
@@ -534,7 +541,6 @@ namespace WelviDex.TallaRen
 						CLog.WriteLogByCan(cConnParam.sConnPrivate(),"Неверная длина пакета: " + bnum[0]);
 						return -1;
 					}
-                }
 				} while((icode != 0 && iPacket < itot) || cnt == 1);
 				return bnum[0];
 				}
