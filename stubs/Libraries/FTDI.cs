@@ -4,7 +4,8 @@
 // module "KARAT USB RADIO" as FTDIUtil drives it in bit-bang mode: the radio chip's register frames
 // (config select low) and FIFO byte frames (data select low), the chip's IRQ line, and the air: a
 // packet sent (TX mode) goes, without its length byte, to the meter stand-ins over TCP, and the first
-// answer (already a radio packet: length, header, data) is received when the module is back in RX mode.
+// answer (already a radio packet: length, header, data) is received when the module is back in RX mode,
+// after the packet of another sender if one is set (FTDI.Heard): one packet each time RX mode is set.
 // Only the members the program calls.
 using System;
 using System.Collections.Generic;
@@ -30,6 +31,11 @@ namespace FTD2XX_NET
         /// </summary>
         public static string Meter = Environment.GetEnvironmentVariable("KARAT_USB_RADIO");
 
+        /// <summary>
+        /// A packet of another sender (length, header, data) heard on air before each answer; null: none.
+        /// </summary>
+        public static byte[] Heard;
+
         const string Name = "KARAT USB RADIO";
         // Pins: SDO out, SDI in, SCK, config select, data select, IRQ in.
         const byte SDO = 0x10, SDI = 0x08, CSC = 0x01, CSD = 0x40, IRQ = 0x20;
@@ -40,7 +46,7 @@ namespace FTD2XX_NET
         static readonly byte[] Regs = new byte[32];
         static readonly List<byte> TxFifo = new List<byte>();
         static readonly Queue<byte> RxFifo = new Queue<byte>();
-        static byte[] OnAir;
+        static readonly Queue<byte[]> OnAir = new Queue<byte[]>();
         static bool Irq;
         static readonly Dictionary<string, TcpClient> Links = new Dictionary<string, TcpClient>();
 
@@ -164,20 +170,24 @@ namespace FTD2XX_NET
                 // TX: the FIFO goes on air; the flag says it went.
                 byte[] packet = TxFifo.ToArray();
                 TxFifo.Clear();
-                OnAir = null;
+                OnAir.Clear();
+                byte[] answer = null;
                 foreach (string m in Meter.Split(','))
-                    if (OnAir == null && packet.Length > 1)
-                        OnAir = Exchange(m.Trim(), packet, 1, Math.Min(packet[0], packet.Length - 1));
+                    if (answer == null && packet.Length > 1)
+                        answer = Exchange(m.Trim(), packet, 1, Math.Min(packet[0], packet.Length - 1));
+                if (answer != null && Heard != null)
+                    OnAir.Enqueue(Heard);
+                if (answer != null)
+                    OnAir.Enqueue(answer);
                 Irq = true;
             }
             else if (mode == 3)
             {
-                // RX: an answer on air fills the FIFO and raises the flag.
+                // RX: the next packet on air fills the FIFO and raises the flag.
                 RxFifo.Clear();
-                if (OnAir != null)
-                    foreach (byte b in OnAir)
+                if (OnAir.Count > 0)
+                    foreach (byte b in OnAir.Dequeue())
                         RxFifo.Enqueue(b);
-                OnAir = null;
                 Irq = RxFifo.Count > 0;
             }
         }

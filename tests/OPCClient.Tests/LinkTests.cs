@@ -108,7 +108,7 @@ namespace OPCClient.Tests
 
         /// <summary>
         /// The radio counter (Simple protocol) behind the USB radio module: configured, and its
-        /// counters polled.
+        /// counters polled, though another meter's packet (address 9) is heard before each answer.
         /// </summary>
         [Fact]
         public void UsbRadio()
@@ -116,6 +116,7 @@ namespace OPCClient.Tests
             using (Poll p = new Poll(RCounterSimpleTests.Lines("RCounter", new DateTime(2026, 1, 2, 3, 4, 6), new DateTime(2026, 1, 1))))
             {
                 FTD2XX_NET.FTDI.Meter = "127.0.0.1:" + p.Meter.Port;
+                FTD2XX_NET.FTDI.Heard = new byte[] { 8, 0xFF, 9, 0, 0, 0x12, 0x34, 0x56, 0x78 };
                 try
                 {
                     RCounterSimpleTests.AssertCounters(p, AddRadio(p, 7));
@@ -123,6 +124,7 @@ namespace OPCClient.Tests
                 finally
                 {
                     FTD2XX_NET.FTDI.Meter = null;
+                    FTD2XX_NET.FTDI.Heard = null;
                 }
             }
         }
