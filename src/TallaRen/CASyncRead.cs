@@ -307,6 +307,7 @@ namespace WelviDex.TallaRen
             {
 
                 if (pQuery.ReadStatus == -1 || pQuery.ReadStatus == 4) pQuery.CurData.StReq = 5;//Нет связи
+                else if (pQuery.ReadStatus == -4) pQuery.CurData.StReq = 6; //прервано пользователем
                 else if (CPribor == null) pQuery.CurData.StReq = 4;
                 else if (CPribor.Status == -2) pQuery.CurData.StReq = 4;
                 else if (CPribor.Status == -3) pQuery.CurData.StReq = 5;//Был другой прибор
@@ -314,7 +315,6 @@ namespace WelviDex.TallaRen
                 else if (pQuery.ReadStatus == -2) pQuery.CurData.StReq = 4;//Ошибка в запросах данных
                 else if (pQuery.ReadStatus == 0) pQuery.CurData.StReq = 5;
                 else if (pQuery.ReadStatus == -3) pQuery.CurData.StReq = 9;
-                else if (pQuery.ReadStatus == -4) pQuery.CurData.StReq = 6; //прервано пользователем
             }
             if (CurProject.CPForm.CurData != null && CurProject.CPForm.CurData.Contains(pQuery.CurData))
                 CurProject.CPForm.CFormProj.ProcStatus(pQuery.CurData);

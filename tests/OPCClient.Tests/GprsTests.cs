@@ -93,6 +93,7 @@ namespace OPCClient.Tests
                         System.Threading.Thread.Sleep(20);
                     }
                     Assert.Empty(p.Project.cTaskProc.MRead);
+                    Assert.Equal(6, Cur.StReq); // прервано, though no device object was made
                 }
                 finally
                 {
