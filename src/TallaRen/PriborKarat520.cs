@@ -779,8 +779,16 @@ namespace WelviDex.TallaRen
 
 					Int32 iYear = ipData.Response[6] + 2000, iMonth = ipData.Response[5],
 						  iDay = ipData.Response[4];
-					if (iRezReq != 0 || iMonth < 1 || iMonth > 12 || iDay < 1 || iDay > DateTime.DaysInMonth(iYear, iMonth)) return;
-					DateTime iIstTime = new DateTime(iYear, iMonth, iDay);
+					if (iRezReq != 0) return;
+					DateTime iIstTime;
+					try
+					{
+						iIstTime = new DateTime(iYear, iMonth, iDay);
+					}
+					catch
+					{
+						return;
+					}
 					PriborData ipData1 = new PriborData();
 					ipData1.CurData = pQuery.CurData;
 					ipData1.DataType = 2;

@@ -96,7 +96,8 @@ namespace MeterStandIn
                 InRequest = false;
                 Send(Data());
                 byte[] head = Reply.Dequeue();
-                string g = Garble.Find(Starts);
+                // a "garble" line that the request's first block starts with
+                string g = Garble.Find(l => MeterData.Starts(Blocks.Count > 0 ? Blocks[0] : new byte[0], l));
                 if (g != null)
                 {
                     Garble.Remove(g);
@@ -122,21 +123,6 @@ namespace MeterStandIn
             Array.Copy(rq, at, p, 0, Math.Min(n, rq.Length - 2 - at));
             Blocks.Add(p);
             return new[] { addr };
-        }
-
-        /// <summary>
-        /// Whether the request's first block starts with the byte values of a "garble" line.
-        /// </summary>
-        bool Starts(string line)
-        {
-            string[] w = Words(line);
-            byte[] p = Blocks.Count > 0 ? Blocks[0] : new byte[0];
-            if (w.Length > p.Length)
-                return false;
-            for (int i = 0; i < w.Length; i++)
-                if (p[i] != byte.Parse(w[i]))
-                    return false;
-            return true;
         }
 
         /// <summary>

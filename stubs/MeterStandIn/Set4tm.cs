@@ -62,21 +62,10 @@ namespace MeterStandIn
             body[0] = rq[0];
             data.CopyTo(body, 1);
             byte[] frame = ModBus.Frame(body);
-            if (D.All("garble").Exists(g => Starts(rq, g)))
+            // the request's bytes after the address, before its CRC
+            if (D.All("garble").Exists(g => MeterData.Starts(new ArraySegment<byte>(rq, 1, rq.Length - 3), g)))
                 frame[2] ^= 0xFF;
             return frame;
-        }
-
-        /// <summary>
-        /// Whether the request's bytes after the address start with the byte values of a "garble" line.
-        /// </summary>
-        static bool Starts(byte[] rq, string line)
-        {
-            string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < w.Length; i++)
-                if (1 + i >= rq.Length - 2 || rq[1 + i] != byte.Parse(w[i]))
-                    return false;
-            return true;
         }
 
         static void Put(byte[] buf, int pos, uint v)

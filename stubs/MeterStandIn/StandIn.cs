@@ -37,6 +37,20 @@ namespace MeterStandIn
     {
         public readonly List<KeyValuePair<string, string>> Lines = new List<KeyValuePair<string, string>>();
 
+        /// <summary>
+        /// Whether the bytes start with the byte values of a data line such as "garble = 8 18".
+        /// </summary>
+        public static bool Starts(IList<byte> bytes, string line)
+        {
+            string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length > bytes.Count)
+                return false;
+            for (int i = 0; i < w.Length; i++)
+                if (bytes[i] != byte.Parse(w[i]))
+                    return false;
+            return true;
+        }
+
         public MeterData(string path)
         {
             foreach (string raw in File.ReadAllLines(path))

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using System.IO;
 using DatabaseLib;
 using MeterStandIn;
 using WelviDex.TallaRen;
@@ -53,11 +52,7 @@ namespace OPCClient.Tests
         /// </summary>
         internal static StandIn Moved(TreeData Dev, string[] data)
         {
-            string DataFile = Path.GetTempFileName();
-            File.WriteAllLines(DataFile, data);
-            StandIn Other = new StandIn(Meters.Create(new MeterData(DataFile)));
-            File.Delete(DataFile);
-            Other.Start(0);
+            StandIn Other = Poll.Play(data);
             Dev.GetConnection().IPPort = Other.Port.ToString();
             return Other;
         }

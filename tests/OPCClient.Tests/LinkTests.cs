@@ -138,10 +138,7 @@ namespace OPCClient.Tests
         {
             string[] Second = { "type = RCounter", "address = 9", "serial = 87654321", "inputs = 2",
                 "clock = 2026-01-02 03:04:06", "since = 2026-01-01 00:00:00", "current = 4242" };
-            string File9 = Path.GetTempFileName();
-            File.WriteAllLines(File9, Second);
-            StandIn Meter9 = new StandIn(Meters.Create(new MeterData(File9)));
-            Meter9.Start(0);
+            StandIn Meter9 = Poll.Play(Second);
             using (Poll p = new Poll("type = RCounter", "address = 7", "serial = 12345678", "inputs = 1",
                 "clock = 2026-01-02 03:04:06", "since = 2026-01-01 00:00:00", "current = 70000"))
             {
@@ -164,7 +161,6 @@ namespace OPCClient.Tests
                 {
                     FTD2XX_NET.FTDI.Meter = null;
                     Meter9.Stop();
-                    File.Delete(File9);
                 }
             }
         }

@@ -22,14 +22,11 @@ namespace OPCClient.Tests
         public readonly MainForm Main = new MainForm();
         public ClProject Project;
         public readonly StandIn Meter;
-        readonly string DataFile = Path.GetTempFileName();
         readonly string ProjectFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
 
         public Poll(params string[] data)
         {
-            File.WriteAllLines(DataFile, data);
-            Meter = new StandIn(Meters.Create(new MeterData(DataFile)));
-            Meter.Start(0);
+            Meter = Play(data);
             Main.NewProject(ProjectFile);
             Project = Main.CProjectLib.CProject;
         }
@@ -39,8 +36,20 @@ namespace OPCClient.Tests
             Meter.Stop();
             Main.CloseProject();
             Main.Dispose();
-            File.Delete(DataFile);
             File.Delete(ProjectFile);
+        }
+
+        /// <summary>
+        /// A meter stand-in that plays the data file's lines on a free TCP port.
+        /// </summary>
+        public static StandIn Play(params string[] data)
+        {
+            string DataFile = Path.GetTempFileName();
+            File.WriteAllLines(DataFile, data);
+            StandIn s = new StandIn(Meters.Create(new MeterData(DataFile)));
+            File.Delete(DataFile);
+            s.Start(0);
+            return s;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO;
 using MeterStandIn;
 using WelviDex;
 using WelviDex.TallaRen;
@@ -64,11 +63,8 @@ namespace OPCClient.Tests
         [Fact]
         public void TwoDevicesKeepTheirOwnValues()
         {
-            string File2 = Path.GetTempFileName();
-            File.WriteAllLines(File2, new[] { "type = SET4TM", "address = 7", "serial = 54321", "constant = 5000",
-                                              "energy = 60000 0 0 0", "yesterday = 50000 0 0 0" });
-            StandIn Meter2 = new StandIn(Meters.Create(new MeterData(File2)));
-            Meter2.Start(0);
+            StandIn Meter2 = Poll.Play("type = SET4TM", "address = 7", "serial = 54321", "constant = 5000",
+                                       "energy = 60000 0 0 0", "yesterday = 50000 0 0 0");
             using (Poll p = new Poll(Meter))
             {
                 try
@@ -89,7 +85,6 @@ namespace OPCClient.Tests
                 finally
                 {
                     Meter2.Stop();
-                    File.Delete(File2);
                 }
             }
         }
