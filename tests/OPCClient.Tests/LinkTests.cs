@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using MeterStandIn;
 using WelviDex.TallaRen;
@@ -184,7 +185,8 @@ namespace OPCClient.Tests
 
         /// <summary>
         /// NO ANSWER (8) to the dial: no device is added, and at once (taken as connected, the meter
-        /// requests would wait out their timeouts first).
+        /// requests would wait out their timeouts first). When the modem answers the next dial, the
+        /// serial read's second try dials again on the port the failed dial closed, and the device is added.
         /// </summary>
         [Fact]
         public void FailedDial()
@@ -192,11 +194,15 @@ namespace OPCClient.Tests
             string[] Data = (string[])Km.Clone();
             Data[Data.Length - 1] = "dial = 8";
             using (Poll p = new Poll(Data))
-            using (Line l = new Line(true, Data))
             {
-                Stopwatch Time = Stopwatch.StartNew();
-                Assert.Null(Add(p, ConnType.Modem, l.Port));
-                Assert.InRange(Time.Elapsed.TotalSeconds, 0, 10);
+                using (Line l = new Line(true, Data))
+                {
+                    Stopwatch Time = Stopwatch.StartNew();
+                    Assert.Null(Add(p, ConnType.Modem, l.Port));
+                    Assert.InRange(Time.Elapsed.TotalSeconds, 0, 10);
+                }
+                using (Line l = new Line(true, Data.Concat(new[] { "dial = 1" }).ToArray()))
+                    Assert.Equal("КМ (KM1234)", Add(p, ConnType.Modem, l.Port).Name);
             }
         }
     }
