@@ -15,7 +15,7 @@ namespace WelviDex.TreeLogic
         private bool bRaspOper;
         private bool bRaspHour;
         private bool bRaspDay;
-        private bool bRAspMonth;
+        private bool bRaspMonth;
         private int[] RaspArh;//0-CURR,1-OPER,2-HOUR,3-DAY,4-RES_DAY,5-COMM_DAY,6-MON,7-RES_MON,8-COMM_MON
      
         public int GetArhM(int pArhType)
