@@ -80,8 +80,8 @@ namespace WelviDex.UTDataBase
 			{
 				if((string)Schema.Rows[i]["TABLE_NAME"] == pTableName)
 				{
-					SQLiteCommand CS1 = new SQLiteCommand("DROP TABLE [" + pTableName + "];", SQLiteConn);
-					CS1.ExecuteNonQuery();
+					SQLiteCommand DropComm = new SQLiteCommand("DROP TABLE [" + pTableName + "];", SQLiteConn);
+					DropComm.ExecuteNonQuery();
 				}
 			}
 
