@@ -305,8 +305,7 @@ namespace WelviDex.TreeLogic
             }
             else
             {
-                ConnParam TestCP = new ConnParam();
-                return TestCP;
+                return new ConnParam();
             }
         }
 
