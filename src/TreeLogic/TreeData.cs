@@ -27,9 +27,9 @@ namespace WelviDex.TreeLogic
             for (i = 0; i < Items.Count; i++)
             {
                 TreeData t = (TreeData)Items[i];
-                int pp = t.TotalCount();
-                if (pp == 0) RetV++;
-                else RetV += pp;
+                int Leaves = t.TotalCount();
+                if (Leaves == 0) RetV++;
+                else RetV += Leaves;
             }
             return RetV;
         }
@@ -441,10 +441,10 @@ namespace WelviDex.TreeLogic
             TreeNode TNode1;
 
             int i, j;
-            int I2 = pNode.Nodes.Count;
-            for (i = 0; i < I2; i++)
+            int NodeCount = pNode.Nodes.Count;
+            for (i = 0; i < NodeCount; i++)
             {
-                for (j = I2 - 1; j > i; j--)
+                for (j = NodeCount - 1; j > i; j--)
                 {
                     TNode = pNode.Nodes[j];
                     TData = (TreeData)TNode.Tag;
@@ -460,7 +460,7 @@ namespace WelviDex.TreeLogic
                     }
                 }
             }
-            for (i = 0; i < I2; i++)
+            for (i = 0; i < NodeCount; i++)
             {
                 TNode = pNode.Nodes[i];
                 TData = (TreeData)TNode.Tag;
@@ -610,9 +610,9 @@ namespace WelviDex.TreeLogic
                 }
                 else
                 {
-                    ParametersCollection pc1 = new ParametersCollection();
-                    pc1.Add("PriborCode", ElemCode, DbType.Int32);
-                    CBase.Update("refPriborConn", pc, pc1, "AND");
+                    ParametersCollection pcKey = new ParametersCollection();
+                    pcKey.Add("PriborCode", ElemCode, DbType.Int32);
+                    CBase.Update("refPriborConn", pc, pcKey, "AND");
                 }
             }
             else
@@ -640,8 +640,8 @@ namespace WelviDex.TreeLogic
                     Connection.ProtType = (ProtocolType)Rows[0]["ProtType"];
                     if (Connection.tConn == ConnType.ComPort)
                     {
-                        object obj = Rows[0]["PortName"];
-                        if (! Convert.IsDBNull(obj)) Connection.ComPort = (string)obj;
+                        object oPort = Rows[0]["PortName"];
+                        if (! Convert.IsDBNull(oPort)) Connection.ComPort = (string)oPort;
                         
                         // Direct casts require BaudRate and PriborAddr to be non-null here; only
                         // PortName may be null.
@@ -696,8 +696,8 @@ namespace WelviDex.TreeLogic
                     }
                     else if (Connection.tConn == ConnType.RadioConn485)
                     {
-                        object obj = Rows[0]["PortName"];
-                        if (!Convert.IsDBNull(obj)) Connection.ComPort = (string)obj;
+                        object oPort = Rows[0]["PortName"];
+                        if (!Convert.IsDBNull(oPort)) Connection.ComPort = (string)oPort;
                         
                         Connection.BaudRate = (int)Rows[0]["BaudRate"];
                         Connection.PriborAddr = (int)Rows[0]["PriborAddr"];
@@ -731,26 +731,26 @@ namespace WelviDex.TreeLogic
             for (i = 0; i < Ic; i++)
             {
                 RecProperty TempRec = (RecProperty)PropSys.GetByIndex(i);
-                DataRow ND = DM.TObjectProp.Rows.Find(new object[] { this.ElemCode, TempRec.PropCode });
-                if (ND != null)
+                DataRow Row = DM.TObjectProp.Rows.Find(new object[] { this.ElemCode, TempRec.PropCode });
+                if (Row != null)
                 {
                     // Type codes: 3 is an integer, 8 is a string and 4 is a float.
                     if(TempRec.PropType ==3)
                     {
 
-                        object obj = ND["ObjectPropValueI"];
-                        if (!Convert.IsDBNull(obj)) TempRec.PropIntValue = (int)obj;
+                        object oIntValue = Row["ObjectPropValueI"];
+                        if (!Convert.IsDBNull(oIntValue)) TempRec.PropIntValue = (int)oIntValue;
                         else TempRec.PropIntValue = -1;
                     }
                     else if(TempRec.PropType == 8)
                     {
-                        object obj = ND["ObjectPropValueS"];
-                        if (!Convert.IsDBNull(obj)) TempRec.PropStrValue = (string)obj;
+                        object oStrValue = Row["ObjectPropValueS"];
+                        if (!Convert.IsDBNull(oStrValue)) TempRec.PropStrValue = (string)oStrValue;
                         else TempRec.PropStrValue = "";
                     }
                     else if(TempRec.PropType == 4)
                     {
-                        TempRec.PropFloatValue = Convert.ToDouble(ND["ObjectPropValueF"]);
+                        TempRec.PropFloatValue = Convert.ToDouble(Row["ObjectPropValueF"]);
                     }
                 }
                 else
@@ -771,8 +771,8 @@ namespace WelviDex.TreeLogic
         private void SavePropSys(ref dbFacade CBase)
         {
             int i;
-            int TRec = PropSys.Count;
-            for (i = 0; i < TRec; i++)
+            int RecCount = PropSys.Count;
+            for (i = 0; i < RecCount; i++)
             {
                 RecProperty TempRec = (RecProperty)PropSys.GetByIndex(i);
                 if (TempRec.bChange == 1)
@@ -794,10 +794,10 @@ namespace WelviDex.TreeLogic
                         pc.Add("ObjectPropValueF", TempRec.PropFloatValue, DbType.Single);
                         pc.Add("ObjectPropValueI", TempRec.PropIntValue, DbType.Int32);
                         pc.Add("ObjectPropValueS", TempRec.PropStrValue, DbType.String);
-                        ParametersCollection pc1 = new ParametersCollection();
-                        pc1.Add("ObjectCode", ElemCode, DbType.Int32);
-                        pc1.Add("ObjectPropType", TempRec.PropCode, DbType.Int32);
-                        CBase.Update("refObjectProp", pc, pc1, "AND");
+                        ParametersCollection pcKey = new ParametersCollection();
+                        pcKey.Add("ObjectCode", ElemCode, DbType.Int32);
+                        pcKey.Add("ObjectPropType", TempRec.PropCode, DbType.Int32);
+                        CBase.Update("refObjectProp", pc, pcKey, "AND");
 
                     }
                 }
@@ -822,16 +822,16 @@ namespace WelviDex.TreeLogic
             for (i = 0; i < Ic; i++)
             {
                 RecProperty TempRec = (RecProperty)SL.GetByIndex(i);
-                RecProperty TestRec = new RecProperty();
-                TestRec.PropCode = TempRec.PropCode;
-                TestRec.PropName = TempRec.PropName;
-                TestRec.PropType = TempRec.PropType;
-                TestRec.PropFloatValue = 0;
-                TestRec.PropIntValue = 0;
-                TestRec.PropStrValue = "";
+                RecProperty NewRec = new RecProperty();
+                NewRec.PropCode = TempRec.PropCode;
+                NewRec.PropName = TempRec.PropName;
+                NewRec.PropType = TempRec.PropType;
+                NewRec.PropFloatValue = 0;
+                NewRec.PropIntValue = 0;
+                NewRec.PropStrValue = "";
                 // SortedList.Add throws on a duplicate key, so template property names must be
                 // unique.
-                PropSys.Add(TestRec.PropName, TestRec);
+                PropSys.Add(NewRec.PropName, NewRec);
             }
         }
 
@@ -844,8 +844,8 @@ namespace WelviDex.TreeLogic
                 DataRow[] Rows = DM1.refProperty.Select("ObjectCode = " + DataCode + " AND PropTypeCode = 1");
                 if (Rows.Length > 0)
                 {
-                    object objc = Rows[0]["PropValueS"];
-                    if (!Convert.IsDBNull(objc)) AddDisplay = (string)objc;
+                    object oDisplay = Rows[0]["PropValueS"];
+                    if (!Convert.IsDBNull(oDisplay)) AddDisplay = (string)oDisplay;
                     else AddDisplay = "";
                 }
                 else AddDisplay = "";
@@ -887,15 +887,15 @@ namespace WelviDex.TreeLogic
         /// </summary>
         public void GetXModemH(ref byte[] pSrc, ref int pIndex)
         {
-            int Flag = 0;
+            int bOuter = 0;
             if (pSrc[0] != 0xFF)
             {
                 pSrc[0] = 0xFF;
-                Flag = 1;
+                bOuter = 1;
             }
             if (TypeArh != 10) PParent.GetXModemH(ref pSrc, ref pIndex);
             pSrc[pIndex + 2] = (byte)ParamCode;
-            if (Flag == 1)
+            if (bOuter == 1)
             {
                 pSrc[0] = (byte)(pIndex + 2);
                 pSrc[1] = 0x03;
@@ -913,11 +913,11 @@ namespace WelviDex.TreeLogic
         /// </summary>
         public void GetXModemH_KaratM(ref byte[] pSrc, ref int pIndex)
         {
-            int Flag = 0;
+            int bOuter = 0;
             if (pSrc[0] != 0xFF)
             {
                 pSrc[0] = 0xFF;
-                Flag = 1;
+                bOuter = 1;
             }
             if (TypeArh != 10) PParent.GetXModemH_KaratM(ref pSrc, ref pIndex);
 
@@ -932,7 +932,7 @@ namespace WelviDex.TreeLogic
             }
             else pSrc[pIndex + 2] = (byte)ParamCode;
 
-            if (Flag == 1)
+            if (bOuter == 1)
             {
                 pSrc[0] = (byte)(pIndex + 2);
                 pSrc[1] = 0x03;
@@ -996,7 +996,7 @@ namespace WelviDex.TreeLogic
         {
             int i;
             TreeData TData;
-            TreeData TData2 = null;
+            TreeData FoundData = null;
             for (i = 0; i < Items.Count; i++)
             {
                 TData = (TreeData)Items[i];
@@ -1005,8 +1005,8 @@ namespace WelviDex.TreeLogic
                     return TData;
                 }
                 if (TData.Items.Count > 0)
-                    TData2 = TData.FindData(sNode);
-                if (TData2 != null) return TData2;
+                    FoundData = TData.FindData(sNode);
+                if (FoundData != null) return FoundData;
             }
             return null;
         }
@@ -1114,14 +1114,14 @@ namespace WelviDex.TreeLogic
         //Получение описателя элемента дерева по его имени, если найдено - 0, если ненайдено - 1 и создание
         public int GetData(string sDataName, int pType, out TreeData CurPrbData)
         {
-            int Flag = 0;
+            int bFound = 0;
             CurPrbData = null;
             for (int i = 0; i < Items.Count; i++)
             {
                 CurPrbData = (TreeData)Items[i];
-                if (CurPrbData.Name.ToLower().IndexOf(sDataName.ToLower()) >= 0) { Flag = 1; break; }
+                if (CurPrbData.Name.ToLower().IndexOf(sDataName.ToLower()) >= 0) { bFound = 1; break; }
             }
-            if (Flag == 1)
+            if (bFound == 1)
             {
                 return 0;
             }
