@@ -865,14 +865,14 @@ namespace WelviDex.TreeLogic
         /// Sets fields in bulk. TechType and DataCode only stick if PropSys already holds those
         /// keys.
         /// </summary>
-        public void SetData(int pType, int pTypeArh, int pTypeReg, int pTechType, string pFullName, string pOrihName, TreeNode ppNode,int pDataCode)
+        public void SetData(int pType, int pTypeArh, int pTypeReq, int pTechType, string pFullName, string pName, TreeNode ppNode,int pDataCode)
         {
             TechType = pTechType;
             TypeArh = pTypeArh;
             Type = pType;
-            TypeReq = pTypeReg;
+            TypeReq = pTypeReq;
             FullName = pFullName;
-            Name = pOrihName;
+            Name = pName;
             pNode = ppNode;
             DataCode = pDataCode;
         }
