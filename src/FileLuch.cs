@@ -7,7 +7,7 @@ namespace WelviDex
 	/// <summary>
 	/// Чтение архивного файла прибора
 	/// </summary>
-	internal class FileLusch
+	internal class FileLuch
 	{
 		public int			tCount;
 		public int			iCount;
