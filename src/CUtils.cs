@@ -8,8 +8,8 @@ namespace WelviDex
 	public class ClassMessage
 	{
 		public string MessageText;
-		public string SystenInfo;
-		public Exception cExept;
+		public string SystemInfo;
+		public Exception cExcept;
 	}
 
 	public class CUtils

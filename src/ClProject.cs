@@ -54,8 +54,8 @@ namespace WelviDex
         public System.Windows.Forms.Timer MyTimerSave;
         private object LockThis = new object();
 
-        StreamWriter CSWritter;
-        BinaryWriter CBWritter;
+        StreamWriter CSWriter;
+        BinaryWriter CBWriter;
         StreamReader CSReader;
 
         int CreateMode;
@@ -97,7 +97,7 @@ namespace WelviDex
         private System.Data.DataTable refObject;
         private System.Data.DataTable refLink;
         private System.Data.DataView LinkView;
-        private int RecurceCount = 0;
+        private int RecurseCount = 0;
         StreamWriter CWr;
         public TaskProcessor cTaskProc;
         private Thread MessUpd;
@@ -365,7 +365,7 @@ namespace WelviDex
             DataRowView[] DRows = LinkView.FindRows(pData.ElemCode);
             iCnt = DRows.Length;
             TreeLogic.TreeData CData;
-            RecurceCount++;
+            RecurseCount++;
             TreeNode NNode;
             for (i = 0; i < iCnt; i++)
             {
@@ -452,7 +452,7 @@ namespace WelviDex
                     ReadTree(CData);
                 }
             }
-            RecurceCount--;
+            RecurseCount--;
             return 0;
         }
         public void SaveDataToBase(object Sender, EventArgs e)
@@ -2372,7 +2372,7 @@ namespace WelviDex
                                 {
                                     RA = new RaspArhM();
                                     DBRes = 1;
-                                    SetRastArh(pData, DM1.TPriborRasp.Rows[i]);
+                                    SetRaspArh(pData, DM1.TPriborRasp.Rows[i]);
 
                                 }
                             }
@@ -2386,13 +2386,13 @@ namespace WelviDex
             }
             if (CntR == 0)
             {
-                SetRastArh(pData, null);
+                SetRaspArh(pData, null);
                 return 1;
             }
             else if (DBRes == 1) return 1;
             else return 0;
         }
-        private void SetRastArh(TreeData pData, DataRow pRow)
+        private void SetRaspArh(TreeData pData, DataRow pRow)
         {
             for (int i = 0; i < pData.Items.Count; i++)
             {

@@ -44,7 +44,7 @@ namespace WelviDex
             errorDevOrNoConnect,//Ошибка устройства или связи
             canNotStartReadCheckSettings,//Невозможно запустить чтение - проверьте настройки
             canNotStartReadFindOtherDev,//Невозможно запустить чтение - при проверке найден другой прибор
-            gprsConnectedNumberNotEqueal,//GPRS подключен, но номер соединения не совпадает
+            gprsConnectedNumberNotEqual,//GPRS подключен, но номер соединения не совпадает
             gprsConnected,//GPRS соединен
         }
 
