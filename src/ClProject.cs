@@ -873,7 +873,7 @@ namespace WelviDex
                        }
                        pDGV.Columns.Add(MParam[i].ParamName, sCName);
                        pDGV.Columns[MParam[i].ParamName].Width = CProjectLib.MColWidth.GetWidth(sCName);
-                       int iTypeArh = MParam[i].ParamCode;
+                       int ParamId = MParam[i].ParamCode;
                        TreeData pData = (TreeData)pNode.Tag;
                        // The query table is chosen by VarType, but part of the decoding below uses
                        // FieldType. Error parameters therefore read numeric codes from Data.
@@ -881,11 +881,11 @@ namespace WelviDex
                        {
                            if (bType == 1)
                            {
-                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            else
                            {
-                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            sValF = CProjectLib.MColWidth.GetFormat(sCName);
                            Cnt = DM1.Data.Rows.Count;
@@ -893,7 +893,7 @@ namespace WelviDex
                        else if (MParam[i].FieldType == OleDbLib.fdDCT)
                        {
                            sValF = "";
-                           DM1.DData = CBase.Execute("DData", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                           DM1.DData = CBase.Execute("DData", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            Cnt = DM1.DData.Rows.Count;
                        }
                        else if (MParam[i].FieldType == OleDbLib.fdDAT)
@@ -901,11 +901,11 @@ namespace WelviDex
                            sValF = "";
                            if (bType == 1)
                            {
-                               DM1.DataText = CBase.Execute("DataText", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.DataText = CBase.Execute("DataText", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            else
                            {
-                               DM1.DataText = DM1.Data = CBase.Execute("DataText", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.DataText = DM1.Data = CBase.Execute("DataText", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            Cnt = DM1.DataText.Rows.Count;
                        }
@@ -1924,7 +1924,7 @@ namespace WelviDex
         /// </summary>
         void GetItemDataMonth(TreeData pData, DateTime DTBeg)
         {
-            int i, iCnt, iType;
+            int i, iCnt, ParamId;
             string sFN;
             Object CVal;
             double ByFirst,bgValue = 0, eValue = 0;
@@ -1968,8 +1968,8 @@ namespace WelviDex
                             sFN = CData.Name;
                         }
                         
-                        iType = CData.DBCode;
-                        DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iType), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", DTStep));
+                        ParamId = CData.DBCode;
+                        DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", DTStep));
                         int CData2Cnt = DM1.Data.Rows.Count;
                         SeekDT = DTStep;
                         eValue = 0;
