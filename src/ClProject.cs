@@ -1029,10 +1029,10 @@ namespace WelviDex
                                sDate = CTime.ToString("d", format);
                                int bAdd = 0;
                                int RowCnt = pDGV.Rows.Count;
-                               DateTime RndCTimePrev = DateTime.MinValue;
-                               DateTime RndCTimeNext = DateTime.MinValue;
-                               DateTime RndCTimeDel = DateTime.MinValue;
-                               DateTime RndCTimeDelNext = DateTime.MinValue;
+                               DateTime PrevRowBeg = DateTime.MinValue;
+                               DateTime PrevRowEnd = DateTime.MinValue;
+                               DateTime RowEnd = DateTime.MinValue;
+                               DateTime RowBeg = DateTime.MinValue;
                                // With bType 1 the grid stays sorted by PDate. An equal time fills
                                // that row, an earlier time inserts a row before it, and a time
                                // later than all rows is appended below.
@@ -1040,14 +1040,14 @@ namespace WelviDex
                                {
                                    if (bType == 1)
                                    {
-                                       RndCTimeDelNext = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
-                                       if (RndCTimeDelNext == CTime)
+                                       RowBeg = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
+                                       if (RowBeg == CTime)
                                        {
                                            pDGV.Rows[k].Cells[MParam[i].ParamName].Value = sValF;
                                            bAdd = 1;
                                            break;
                                        }
-                                       else if (CTime < RndCTimeDelNext)
+                                       else if (CTime < RowBeg)
                                        {
                                            pDGV.Rows.Insert(k, 1);
                                            SetDGVParam(pDGV, k, MParam[i].ParamName, CTime, sValF);
@@ -1059,11 +1059,11 @@ namespace WelviDex
                                    {
                                        // Alarm view: each row is a span from PDate to PDateEnd.
                                        // The loop finds the first row whose start is not before
-                                       // CTime; RndCTimePrev and RndCTimeNext hold the previous
+                                       // CTime; PrevRowBeg and PrevRowEnd hold the previous
                                        // row's start and end.
-                                       RndCTimeDelNext = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
-                                       RndCTimeDel = (DateTime)pDGV.Rows[k].Cells["PDateEnd"].Value;
-                                       if (CTime <= RndCTimeDelNext)
+                                       RowBeg = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
+                                       RowEnd = (DateTime)pDGV.Rows[k].Cells["PDateEnd"].Value;
+                                       if (CTime <= RowBeg)
                                        {
                                            if (k > 0)
                                            {
@@ -1074,7 +1074,7 @@ namespace WelviDex
                                                // or end. Example: previous span 10:00–10:05 and
                                                // next start 11:00; 10:50 moves the next start,
                                                // while 10:20 extends the previous end to 10:20.
-                                               if (CTime > RndCTimeNext && RndCTimeDelNext - CTime < CTime - RndCTimeNext)
+                                               if (CTime > PrevRowEnd && RowBeg - CTime < CTime - PrevRowEnd)
                                                {
                                                    pDGV.Rows[k].Cells["PDate"].Value = CTime;
                                                    pDGV.Rows[k].Cells[MParam[i].ParamName].Value = sValF;
@@ -1082,9 +1082,9 @@ namespace WelviDex
                                                else
                                                {
                                                    pDGV.Rows[k - 1].Cells[MParam[i].ParamName].Value = sValF;
-                                                   if (CTime < RndCTimePrev)
+                                                   if (CTime < PrevRowBeg)
                                                        pDGV.Rows[k - 1].Cells["PDate"].Value = CTime;
-                                                   else if (CTime > RndCTimeNext)
+                                                   else if (CTime > PrevRowEnd)
                                                        pDGV.Rows[k - 1].Cells["PDateEnd"].Value = CTime;
                                                }
                                            }
@@ -1097,8 +1097,8 @@ namespace WelviDex
                                            bAdd = 1;
                                            break;
                                        }
-                                       RndCTimePrev = RndCTimeDelNext;
-                                       RndCTimeNext = RndCTimeDel;
+                                       PrevRowBeg = RowBeg;
+                                       PrevRowEnd = RowEnd;
                                    }
                                }
                                if (bAdd == 0)
@@ -1118,7 +1118,7 @@ namespace WelviDex
                                        // 12:00:00–12:00:20 and a reading at 12:00:45 extend the
                                        // end to 12:00:45. On an empty grid both times are
                                        // DateTime.MinValue, so a row is always added.
-                                       if (CTime <= RndCTimeDelNext.AddSeconds(60) || CTime<=RndCTimeDel.AddSeconds(30))
+                                       if (CTime <= RowBeg.AddSeconds(60) || CTime<=RowEnd.AddSeconds(30))
                                        {
                                            int CRow = pDGV.Rows.Count;
                                            pDGV.Rows[CRow - 1].Cells["PDateEnd"].Value = CTime;
