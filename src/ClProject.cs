@@ -2831,10 +2831,10 @@ namespace WelviDex
         {
             double val = 0;
             float NVal;
-            DateTime CMinDT = System.DateTime.Now;
-            DateTime CMaxDT = System.DateTime.Now;
-            DateTime CBegDT = System.DateTime.MaxValue;
-            DateTime CMinDTN = System.DateTime.MinValue;
+            DateTime CToDT = System.DateTime.Now;
+            DateTime CFromDT = System.DateTime.Now;
+            DateTime CFirstDT = System.DateTime.MaxValue;
+            DateTime CLastDT = System.DateTime.MinValue;
             int RepCnt, RRC;
             int i;
             int iTypeArh = 0;
@@ -2865,34 +2865,34 @@ namespace WelviDex
                         // The monthly lookup window runs from two years before to the day before
                         // pDTBeg. An integrator (mode 1) takes the last reading; a monthly archive
                         // (mode 2) sums all readings.
-                        CMinDT = pDTBeg.AddDays(-1);
-                        CMaxDT = CMinDT.AddYears(-2);
+                        CToDT = pDTBeg.AddDays(-1);
+                        CFromDT = CToDT.AddYears(-2);
                         MValIntFields[i] = 0;
                         MOList.Clear(); 
                         TDParam = SeekData(TDMonth, MParam[i]);
                         if (TDParam!= null)
-                        if (GetData((TreeData)TDParam, ref CMaxDT, ref CMinDT, ref val, PArhType))
+                        if (GetData((TreeData)TDParam, ref CFromDT, ref CToDT, ref val, PArhType))
                         {
-                            CMaxDT = CMaxDT.AddMonths(-1);
+                            CFromDT = CFromDT.AddMonths(-1);
                             MValIntFields[i] = val;
-                            if (CMaxDT < CBegDT) CBegDT = CMaxDT;
-                            if (CMinDT > CMinDTN) CMinDTN = CMinDT;
+                            if (CFromDT < CFirstDT) CFirstDT = CFromDT;
+                            if (CToDT > CLastDT) CLastDT = CToDT;
                         }
                         // The daily part starts one day after the last monthly reading and ends
                         // before pDTBeg minus one day; a monthly sum of 400 plus daily readings 10
                         // and 15 gives 425. If no monthly data was found, the window is [pDTBeg,
                         // pDTBeg - 1 day) and adds nothing.
-                        CMaxDT = CMinDT.AddDays(1);
+                        CFromDT = CToDT.AddDays(1);
                         MValIntFields[i] = val;
-                        CMinDT = pDTBeg.AddDays(-1);
+                        CToDT = pDTBeg.AddDays(-1);
                         if (CDA != null)
                         {
                             MOList.Clear();
                             TDParam = SeekData(CDA, MParam[i]);
                             if (TDParam != null)
-                            if (GetData((TreeData)TDParam, ref CMaxDT, ref CMinDT, ref val, 2))
+                            if (GetData((TreeData)TDParam, ref CFromDT, ref CToDT, ref val, 2))
                             {
-                                if (CMinDT > CMinDTN) CMinDTN = CMinDT;
+                                if (CToDT > CLastDT) CLastDT = CToDT;
                                 MValIntFields[i] = MValIntFields[i] + val;
                             }
                         }
@@ -2901,7 +2901,7 @@ namespace WelviDex
                 }
                 // Whole days between the earliest monthly start (one month before its first
                 // reading) and the latest end found, expressed in hours.
-                NVal = (float)CMinDTN.Subtract(CBegDT).Days * 24;
+                NVal = (float)CLastDT.Subtract(CFirstDT).Days * 24;
                 CRow["TimeWork"] = NVal;
             }
         }
