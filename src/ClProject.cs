@@ -1432,15 +1432,15 @@ namespace WelviDex
             DateTime LastTime = DateTime.MinValue;
             int iArh = CNData.TypeArh;
             int Hi = -1;
-            int[] Ehf;
+            int[] RowFilled;
             ArrayList LstPrim = new ArrayList();
-            int szh;
+            int AvgEndRow;
             RecParam CParam;
             int CntJ = TReport.Rows.Count;
-            // Ehf has one flag per blank row from CreateBlank and is indexed by original row
+            // RowFilled has one flag per blank row from CreateBlank and is indexed by original row
             // position. A set flag keeps the row in the deletion pass.
-            Ehf = new Int32[CntJ];
-            for (j = 0; j < CntJ; j++) Ehf[j] = 0;
+            RowFilled = new Int32[CntJ];
+            for (j = 0; j < CntJ; j++) RowFilled[j] = 0;
             for (i = 0; i < CntF; i++)
             {
                 CParam = MParam[i];
@@ -1542,11 +1542,11 @@ namespace WelviDex
                                             CSVal = GetElfErrors(uVal);
                                         }
                                         TReport.Rows[NRow][CParam.ParamName] = CSVal;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                     else
                                     {
-                                        if (iArh != 1 && iArh != 8 && iArh != 0) Ehf[NRow] = 1;
+                                        if (iArh != 1 && iArh != 8 && iArh != 0) RowFilled[NRow] = 1;
                                         TReport.Rows[NRow][CParam.FieldName] = CVal;
                                     }
                                 }
@@ -1574,13 +1574,13 @@ namespace WelviDex
                                             CSVal = GetElfErrors(uErr);
                                         }
                                         TReport.Rows[NRow][CParam.FieldName] = CSVal;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                     else
                                     {
                                         TReport.Rows[NRow][CParam.FieldName] = CVal;
                                         TReport.Rows[NRow]["PDate"] = CTime.Date;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                 }
                             }
@@ -1590,10 +1590,10 @@ namespace WelviDex
             }
             //Удаляем строки без данных
             int RRow = 0;
-            int ToFoRow = 0;
+            int LastDataRow = 0;
             CDTExistEnd = DTBeg;
             // Only archive types with blank rows drop the rows that got no reading. CDTExistEnd
-            // ends as the PDate of the last kept row, and ToFoRow as the number of kept rows; with
+            // ends as the PDate of the last kept row, and LastDataRow as the number of kept rows; with
             // none kept they stay DTBeg and 0.
             if (iArh > 1 && iArh != 8)
             {
@@ -1601,18 +1601,18 @@ namespace WelviDex
                 while (j < TReport.Rows.Count)
                 {
                     CTime = (DateTime)TReport.Rows[j]["PDate"];
-                    if (Ehf[RRow] == 0)
+                    if (RowFilled[RRow] == 0)
                     {
                         // Rows made by NewRow/Add are in the Added state, so Delete removes them
                         // from Rows at once. j stays put while RRow keeps following the original
-                        // positions in Ehf.
+                        // positions in RowFilled.
                         TReport.Rows[j].Delete();
                     }
                     else
                     {
                         j++;
                         CDTExistEnd = CTime;
-                        ToFoRow = j;
+                        LastDataRow = j;
                     }
                     RRow++;
                 }
@@ -1655,11 +1655,11 @@ namespace WelviDex
                 }
             }
             //Расчет среднего по трем последним значениям
-            szh = TReport.Rows.Count - 1;
+            AvgEndRow = TReport.Rows.Count - 1;
             // Averages over the last three rows. The operating-time pass first sums the last three
             // "Наработка" values and sets CDTAVGBeg to the earliest of those rows' dates.
             int Cr = 0;
-            if (szh >= 0)
+            if (AvgEndRow >= 0)
             {
                 for (i = 0; i < CntF; i++)
                 {
@@ -1688,14 +1688,14 @@ namespace WelviDex
                             // incomplete, e.g. last values 24, 24, 10 sum to 58. With more than
                             // four rows the averaging window then ends one row earlier. The search
                             // stops at the first such parameter.
-                            if (szh > 3) szh--;
+                            if (AvgEndRow > 3) AvgEndRow--;
                             break;
                         }
                     }
                 }
-                if (szh >= 0)
+                if (AvgEndRow >= 0)
                 {
-                    CDTAVGEnd = (DateTime)TReport.Rows[szh]["PDate"];
+                    CDTAVGEnd = (DateTime)TReport.Rows[AvgEndRow]["PDate"];
                     i = 0;
                     while (i < CntF)
                     {
@@ -1706,10 +1706,10 @@ namespace WelviDex
                         {
                             Cr = 0;
                             CParam.cValAvg = 0;
-                            // Takes up to three rows ending at szh. An empty or non-numeric cell
+                            // Takes up to three rows ending at AvgEndRow. An empty or non-numeric cell
                             // counts as 0 but still counts toward the divisor: 10, empty, 14 gives
                             // 8.
-                            for (j = szh; j >= 0; j--)
+                            for (j = AvgEndRow; j >= 0; j--)
                             {
                                 CTime = (DateTime)TReport.Rows[j]["PDate"];
                                 CVal = TReport.Rows[j][CParam.FieldName];
@@ -1744,7 +1744,7 @@ namespace WelviDex
                 }
             }
             ///Хотим заполнить отчет до конца даже если нет данных
-            ToFoRow--;
+            LastDataRow--;
             // Extends integrator reports (IntegrD) to the period end when one of the fill options
             // is chosen, adding one row per whole day after CDTExistEnd. DTEnd is 23:59 of the
             // last day, so data ending two days before it gives Days = 2 and two added rows.
@@ -1773,9 +1773,9 @@ namespace WelviDex
                             int iFind = 0;
                             int SFi = 0;
                             // Each filled value is the mean of up to three cells ending at row
-                            // ToFoRow. Empty cells add 0 to the sum but still count in the
+                            // LastDataRow. Empty cells add 0 to the sum but still count in the
                             // divisor. Error and reason columns stay empty.
-                            for (SFi = ToFoRow; SFi >= 0; SFi--)
+                            for (SFi = LastDataRow; SFi >= 0; SFi--)
                             {
                                 CVal = TReport.Rows[SFi][CName1];
                                 if (!System.Convert.IsDBNull(CVal)) fVal = fVal + Convert.ToSingle(CVal);
@@ -1792,7 +1792,7 @@ namespace WelviDex
                     // With RBFillCurr the window slides onto the rows just added, giving a rolling
                     // mean: 9, 12, 15 fill 12, then (15 + 12 + 12) / 3 = 13. With RBFillAveOne
                     // every added row repeats the first mean.
-                    if (CPForm.CFormProj.RBFillCurr.Checked) ToFoRow++;
+                    if (CPForm.CFormProj.RBFillCurr.Checked) LastDataRow++;
                     TReport.Rows.Add(ARow);
                 }
             }
