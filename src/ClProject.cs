@@ -75,7 +75,7 @@ namespace WelviDex
         public int MaxElemCode = 0;
         private int[] mCodeFields;
         private float CWorkM = 0;
-        private int nn = 0;
+        private int SavedNodes = 0;
         private DateTime CDTAVGBeg;
         private DateTime CDTAVGEnd;
         private DateTime CDTExistEnd;
@@ -277,7 +277,7 @@ namespace WelviDex
             else CBase.Filename = ProjectFileName;
             CBase.Open();
             DateTime TST = System.DateTime.Now;
-            nn = 0;
+            SavedNodes = 0;
             CBase.BeginTransaction();
             SaveTree(RootData);
             CLog.WriteLog("Comitbeg");
@@ -299,7 +299,7 @@ namespace WelviDex
             {
                 TreeLogic.TreeData CData = (TreeLogic.TreeData)pData.Items[i];
                 SaveTree(CData);
-                nn++;
+                SavedNodes++;
             }
         }
 
@@ -2331,7 +2331,7 @@ namespace WelviDex
             Object CVal;
             int CntR = DM1.TPriborRasp.Rows.Count;
             SleepLock(LockThis);
-            int DBRes = 0;
+            int MayStart = 0;
             {
                 Monitor.Enter(LockThis);
                 try
@@ -2371,7 +2371,7 @@ namespace WelviDex
                                 if (System.DateTime.Now.AddSeconds(1) > StartTime && System.DateTime.Now <= EndTime.AddSeconds(1) && bDay)
                                 {
                                     RA = new RaspArhM();
-                                    DBRes = 1;
+                                    MayStart = 1;
                                     SetRaspArh(pData, DM1.TPriborRasp.Rows[i]);
 
                                 }
@@ -2389,7 +2389,7 @@ namespace WelviDex
                 SetRaspArh(pData, null);
                 return 1;
             }
-            else if (DBRes == 1) return 1;
+            else if (MayStart == 1) return 1;
             else return 0;
         }
         private void SetRaspArh(TreeData pData, DataRow pRow)
@@ -2758,7 +2758,7 @@ namespace WelviDex
             // gives 3 days and ReqRange 72. Data ending on day 2 gives ExistRange (1 + 1) * 24 =
             // 48 and EmptyRange 24.
             TimeSpan CTSR = (pDateEnd.Date.AddDays(1) - pDateBeg.Date);
-            TimeSpan CTSBCH = CDTExistEnd - pDateBeg.Date;
+            TimeSpan CTSExist = CDTExistEnd - pDateBeg.Date;
             GetItemDataIntegral(pData, ref CRow, pDateBeg, pDateEnd);
             RecParam CParam;
             int Cnt = MParam.Count;
@@ -2773,7 +2773,7 @@ namespace WelviDex
             TReportSumm = new DataTable();
             DataColumn CColKey1 = TReportSumm.Columns.Add("CKey", Type.GetType("System.Int32"));
             ReqRange = CTSR.Days * 24;
-            ExistRange = (CTSBCH.Days+1) * 24;
+            ExistRange = (CTSExist.Days+1) * 24;
             EmptyRange = ReqRange - ExistRange;
             string sk = "";
             string sName = "";
@@ -3034,8 +3034,7 @@ namespace WelviDex
                 else
                 {
                     MOList.Add((((TreeData)pData.Items[i]).Name).Clone());
-                    int xx = pData.Items.Count;
-                    if (xx > 0)
+                    if (pData.Items.Count > 0)
                     {
                         TreeData CTgs;
                         // Non-matching nodes are searched recursively. A leaf returns null at
