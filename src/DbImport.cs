@@ -176,7 +176,7 @@ namespace WelviDex {
         }
 
         public int ReadTree(TreeData pData) {
-            int x, i, eltype, zn;
+            int x, i, eltype, SubCode;
             string s;
             DataRow Row;
             TreeData cData;
@@ -189,8 +189,8 @@ namespace WelviDex {
             Finder = LinkView.FindRows(pData.ElemCode);
             x = Finder.Length;
             for (i = 0; i < x; i++) {
-                zn = (int)Finder[i]["ObjectSubCode"];//SubCode элемента
-                Row = refObject.Rows.Find(zn);
+                SubCode = (int)Finder[i]["ObjectSubCode"];//SubCode элемента
+                Row = refObject.Rows.Find(SubCode);
                 if (Row != null) {
                     eltype = (int)Row["ElemType"];
                     if (Convert.IsDBNull(Row["ElemName"])) s = "Empty";
@@ -212,7 +212,7 @@ namespace WelviDex {
                             cData = new TreeData(CurProject, eltype, 1);
                             pData.AddItem(cData);
                             cData.PParent = pData;
-                            cData.ElemCode = zn;
+                            cData.ElemCode = SubCode;
                             cData.TypeArh = tArh;
                             cData.TechType = 1;
                             // MaxCode is raised only when a code exceeds it, and then to code + 1.
@@ -271,7 +271,7 @@ namespace WelviDex {
                                 cData.TechType = 1;
                         }
                         else {
-                            pData.ElemCode = zn;
+                            pData.ElemCode = SubCode;
                             ReadTree(pData);
                         }
                     }
@@ -374,10 +374,10 @@ namespace WelviDex {
             // Every archived row becomes one value with its UTC-side and local times and the
             // constant flag 0xc0.
             for (int i = 0; i < Data.Rows.Count; i++) {
-                DateTime p = (DateTime)Data.Rows[i]["Time"];
-                DateTime p1 = (DateTime)Data.Rows[i]["LocalTime"];
-                object o = Data.Rows[i]["Value"];
-                CurData.CRValue.AddValue(pData.VarType, 0xc0, p, p1, o, null);
+                DateTime ValTime = (DateTime)Data.Rows[i]["Time"];
+                DateTime ValLocalTime = (DateTime)Data.Rows[i]["LocalTime"];
+                object Val = Data.Rows[i]["Value"];
+                CurData.CRValue.AddValue(pData.VarType, StatusValue.StatusGood, ValTime, ValLocalTime, Val, null);
             }
         }
 
@@ -440,9 +440,9 @@ namespace WelviDex {
         }
 
         public void ReadUserProp(TreeData pData) {
-            // c stays -1 until the first row, so the target's MAX(PropCode) is queried only when
-            // there is something to copy.
-            int c = -1;
+            // LastPropCode stays -1 until the first row, so the target's MAX(PropCode) is queried
+            // only when there is something to copy.
+            int LastPropCode = -1;
 
             refProperty.Clear();
             DBReader.SelectCommand.Parameters.Clear();
@@ -453,40 +453,40 @@ namespace WelviDex {
             // The target table is cleared so that SaveTable writes only this element's properties.
             CurProject.DM1.refProperty.Clear();
             object d;
-            int i, k;
-            // All copied properties share one new object code m. pData.DataCode takes it only when
-            // at least one row exists.
-            int m =ClProject.GetNextDataCode();
+            int i, PropTypeCode;
+            // All copied properties share one new object code NewCode. pData.DataCode takes it only
+            // when at least one row exists.
+            int NewCode =ClProject.GetNextDataCode();
             DataRow Row;
             for (i = 0; i < refProperty.Rows.Count; i++) {
-                if (c == -1) {
+                if (LastPropCode == -1) {
                     d = CurProject.CBase.ExecuteScalar("SELECT MAX(PropCode) FROM refProperty");
                     if (!Convert.IsDBNull(d))
-                        c = Convert.ToInt32(d);
-                    else c = 1;
+                        LastPropCode = Convert.ToInt32(d);
+                    else LastPropCode = 1;
                 }
                 
-                k = (int)refProperty.Rows[i]["PropTypeCode"];
-                pData.DataCode = m;
+                PropTypeCode = (int)refProperty.Rows[i]["PropTypeCode"];
+                pData.DataCode = NewCode;
                 Row = CurProject.DM1.refProperty.NewRow();
-                Row["PropTypeCode"] = k;
-                Row["ObjectCode"] = m;
+                Row["PropTypeCode"] = PropTypeCode;
+                Row["ObjectCode"] = NewCode;
                 Row["ObjectType"] = refProperty.Rows[i]["ObjectType"];
                 Row["PropName"] = "";
                 Row["DateChange"] = DateTime.Today;
                 // Codes follow the maximum in sequence. With a maximum of 7 and three rows, the
                 // new codes are 8, 9 and 10.
-                Row["PropCode"] = c + 1;
-                string eh = refProperty.Rows[i]["PropValueS"].ToString();
+                Row["PropCode"] = LastPropCode + 1;
+                string PropText = refProperty.Rows[i]["PropValueS"].ToString();
                 Row["PropValueI"] = refProperty.Rows[i]["PropValueI"];
                 Row["PropValueS"] = refProperty.Rows[i]["PropValueS"];
                 Row["PropValueF"] = refProperty.Rows[i]["PropValueF"];
-                c++;
+                LastPropCode++;
                 CurProject.DM1.refProperty.Rows.Add(Row);
 
                 // Property type 1 supplies the display text as its string value.
-                if (k == 1)
-                    pData.AddDisplay = eh;
+                if (PropTypeCode == 1)
+                    pData.AddDisplay = PropText;
             }
             CurProject.DM1.SaveTable("refProperty", CurProject.DM1.refProperty);
         }
