@@ -98,7 +98,7 @@ namespace WelviDex
                     if (ValueAdd != null)
                     {
                         ParamData.CRValue.AddValue(
-                            ParamData.VarType, 192,
+                            ParamData.VarType, TallaRen.StatusValue.StatusGood,
                             ParDate, ParLDate, ValueAdd, null);
                     }
                 }
