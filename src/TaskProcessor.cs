@@ -51,7 +51,7 @@ namespace WelviDex
 		//Функция, добавляющая задачу в очередь опроса
 		public PriborQuery AddTask(TreeData pData)
 		{
-			int IIbb = 0;	//Вставить запрос в выполняется ли поток
+			int bNewRead = 0;	//Вставить запрос в выполняется ли поток
 
 			// The message panel is shown only when the first reader is about to be created.
 			if (MRead.Count == 0)
@@ -129,7 +129,7 @@ namespace WelviDex
 						MRead.Add(pData.GetConnection().sConnPrivate(), hRead);
 						// A new reader is started only after its first task is queued, so
 						// StartTask never runs on an empty queue.
-						IIbb = 1;
+						bNewRead = 1;
 					}
 
 					//Добавляем задачу в очередь опроса
@@ -140,7 +140,7 @@ namespace WelviDex
 
 					//А затем запускаем исполнение задачи, если для данного объекта
 					//опрос еще не производился
-					if (IIbb == 1)
+					if (bNewRead == 1)
 						hRead.StartTask();
 				}
 				else
