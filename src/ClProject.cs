@@ -862,7 +862,7 @@ namespace WelviDex
                    {
                        RecPlot CPlot = null;
 
-                       sCName = (string)MParam[i].ParamName;
+                       sCName = MParam[i].ParamName;
                        // Date and text fields get no plot. Error parameters count as text here
                        // (FieldType fdDAT from GetItemStruct), so their CPlot stays null.
                        if (MParam[i].FieldType != OleDbLib.fdDCT && MParam[i].FieldType != OleDbLib.fdDAT)
@@ -1479,7 +1479,7 @@ namespace WelviDex
                         // Archives above type 2 are matched by day, so a reading stamped late in
                         // the day lands on that day's midnight row.
                         if (CNData.TypeArh > 2) CTime = CTime.Date;
-                        string sCVal = (string)CTime.ToString("d", format);
+                        string sCVal = CTime.ToString("d", format);
                         if (LastTime < CTime) LastTime = CTime;
                         // Types 1, 8 and 0 have no blank rows; one row is created per distinct
                         // timestamp. A new DateTimeFormatInfo uses invariant patterns, so "G" with
@@ -1487,7 +1487,7 @@ namespace WelviDex
                         // expects.
                         if (iArh == 1 || iArh == 8 || iArh == 0) 
                         {
-                            string sTCTime = (string)CTime.ToString("G", format);
+                            string sTCTime = CTime.ToString("G", format);
                             if (TReport.Select("PDate = #"+sTCTime+"#").Length == 0)
                             {
                                 DataRow xRow = TReport.NewRow();
@@ -2059,7 +2059,7 @@ namespace WelviDex
             PriborQuery.GBreak = 0;
             WaitThreads(4);
             SaveDataToBase(null, null);
-            TreeData CData = (TreeData)CPForm.TopData;
+            TreeData CData = CPForm.TopData;
             cTaskProc.AppendMode = 1;
             // Mode 1 from the top node. ReleaseQue runs only after the whole subtree is queued.
             cTaskProc.ProcTaskNode(1, CData);
@@ -2076,7 +2076,7 @@ namespace WelviDex
             PriborQuery.GBreak = 0;
             WaitThreads(4);
             SaveDataToBase(null, null);
-            TreeData CData = (TreeData)CPForm.TopData;
+            TreeData CData = CPForm.TopData;
             cTaskProc.AppendMode = 1;
             // Same as ReadAllPrb, but with mode 4 over the top node.
             cTaskProc.ProcTaskNode(4, CData);
@@ -2156,7 +2156,7 @@ namespace WelviDex
             DateTime CBeg = DateTime.MinValue;//Для выравнивания начала отрезка
             NFields = 0;
             SleepLock(LockThis);
-            TreeData CurData = (TreeData)this.CPForm.CurData;
+            TreeData CurData = this.CPForm.CurData;
             MParam.Clear();
             string sName1, sNZ;
             int CodeF, i, j, ResEnd;
@@ -2195,7 +2195,7 @@ namespace WelviDex
                                 DM1.DData = CBase.Execute("DData", new Parameter("ItemID", CodeF), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", CurShowEnd));
                                 ResEnd = DM1.DData.Rows.Count;
                             }
-                            CurData = (TreeData)MParam[i].pData;
+                            CurData = MParam[i].pData;
                             TDTPrev = DateTime.MinValue;
                             TDTEnd = DateTime.MinValue;
                             for (j = 0; j < ResEnd; j++)
@@ -2871,7 +2871,7 @@ namespace WelviDex
                         MOList.Clear(); 
                         TDParam = SeekData(TDMonth, MParam[i]);
                         if (TDParam!= null)
-                        if (GetData((TreeData)TDParam, ref CFromDT, ref CToDT, ref val, PArhType))
+                        if (GetData(TDParam, ref CFromDT, ref CToDT, ref val, PArhType))
                         {
                             CFromDT = CFromDT.AddMonths(-1);
                             MValIntFields[i] = val;
@@ -2890,7 +2890,7 @@ namespace WelviDex
                             MOList.Clear();
                             TDParam = SeekData(CDA, MParam[i]);
                             if (TDParam != null)
-                            if (GetData((TreeData)TDParam, ref CFromDT, ref CToDT, ref val, 2))
+                            if (GetData(TDParam, ref CFromDT, ref CToDT, ref val, 2))
                             {
                                 if (CToDT > CLastDT) CLastDT = CToDT;
                                 MValIntFields[i] = MValIntFields[i] + val;
