@@ -171,7 +171,7 @@ namespace WelviDex
                 DM1.LoadData();
             }
             InitProject();
-            SaveREadData DD = new SaveREadData(this.fSavePrbData);
+            SaveReadData DD = new SaveReadData(this.fSavePrbData);
             cTaskProc = new TaskProcessor(this,CLog);
             // This is a static member, so the library of the last constructed project is the one
             // in effect.

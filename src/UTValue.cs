@@ -39,7 +39,7 @@ namespace WelviDex
         }
 
         /// <summary>
-        /// This constructor leaves CArrayVal null, so AddValue and GetLastVAlue must not be called
+        /// This constructor leaves CArrayVal null, so AddValue and GetLastValue must not be called
         /// on an instance built this way.
         /// </summary>
         public RetValue(int pVarType, int pCQuality, DateTime pTime, DateTime pCurTime, object pValue)
@@ -113,11 +113,10 @@ namespace WelviDex
         /// <summary>
         /// возвращает последнее значение
         /// </summary>
-        public UTValue GetLastVAlue()
+        public UTValue GetLastValue()
         {
             // Throws when no value has been added yet.
-            UTValue lval = CArrayVal.Values[CArrayVal.Count - 1];
-            return lval;
+            return CArrayVal.Values[CArrayVal.Count - 1];
         }
     }
 

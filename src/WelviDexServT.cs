@@ -89,5 +89,5 @@ namespace WelviDex.TallaRen
 
     public delegate void SetStatusCallback(String sStatus);
     public delegate void SetProgressCallback(int nPos);
-    public delegate void SaveREadData(PriborData pPrbData);
+    public delegate void SaveReadData(PriborData pPrbData);
 }
