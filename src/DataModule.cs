@@ -334,18 +334,18 @@ namespace WelviDex
 			CBase.bFillSchema = 2;
 			TJournal = CBase.Execute("SELECT * FROM TJournal");
 			CBase.bFillSchema = 0;
-			object o = CBase.ExecuteScalar("SELECT MAX(m) FROM (SELECT MAX(DataID) m FROM Data UNION ALL SELECT MAX(DataID) FROM DData UNION ALL SELECT MAX(DataID) FROM DataText)");
-			object o1 = CBase.ExecuteScalar("SELECT MAX(ID) FROM Items");
+			object LastDataID = CBase.ExecuteScalar("SELECT MAX(m) FROM (SELECT MAX(DataID) m FROM Data UNION ALL SELECT MAX(DataID) FROM DData UNION ALL SELECT MAX(DataID) FROM DataText)");
+			object LastItemID = CBase.ExecuteScalar("SELECT MAX(ID) FROM Items");
 			// MaxID is left at its earlier value when MAX(ID) is DBNull, that is, when Items is
 			// empty.
-			if(!Convert.IsDBNull(o1))
-				if(o1 != null)
-					MaxID = Convert.ToInt32(o1);
+			if(!Convert.IsDBNull(LastItemID))
+				if(LastItemID != null)
+					MaxID = Convert.ToInt32(LastItemID);
 				else
 					MaxID = 2;
 			// On an empty Data table the counter starts at 1, so the first new row gets DataID 2.
-			if(!Convert.IsDBNull(o))
-				DataID = Convert.ToInt32(o);
+			if(!Convert.IsDBNull(LastDataID))
+				DataID = Convert.ToInt32(LastDataID);
 			else
 				DataID = 1;
 			return 0;
