@@ -2840,7 +2840,7 @@ namespace WelviDex
             int iTypeArh = 0;
             int PArhType = 3;
             TreeData CParentData = pNodeData.PParent;
-            TreeData TDMonth, TDParam, CDA;
+            TreeData TDMonth, TDParam, TDDay;
             TreeData CParentDataZ = pNodeData.PParent;
             // Archives of type 11 sit one level lower, so the device is the grandparent.
             if (CParentData.TypeArh == 11) CParentData = CParentData.PParent;
@@ -2858,7 +2858,7 @@ namespace WelviDex
                 if (PArhType == 1 || PArhType == 2)
                 {
                     int CntMD = TDMonth.Items.Count;
-                    CDA = SeekDataByName(CParentDataZ, "Посуточный архив");
+                    TDDay = SeekDataByName(CParentDataZ, "Посуточный архив");
                     for (i = 0; i < NFields; i++)
                     {
                         val = 0;
@@ -2885,10 +2885,10 @@ namespace WelviDex
                         CFromDT = CToDT.AddDays(1);
                         MValIntFields[i] = val;
                         CToDT = pDTBeg.AddDays(-1);
-                        if (CDA != null)
+                        if (TDDay != null)
                         {
                             MOList.Clear();
-                            TDParam = SeekData(CDA, MParam[i]);
+                            TDParam = SeekData(TDDay, MParam[i]);
                             if (TDParam != null)
                             if (GetData(TDParam, ref CFromDT, ref CToDT, ref val, 2))
                             {
@@ -3036,11 +3036,11 @@ namespace WelviDex
                     MOList.Add((((TreeData)pData.Items[i]).Name).Clone());
                     if (pData.Items.Count > 0)
                     {
-                        TreeData CTgs;
+                        TreeData TDFound;
                         // Non-matching nodes are searched recursively. A leaf returns null at
                         // once, since its loop has nothing to visit.
-                        CTgs = SeekData((TreeData)pData.Items[i], pParam);
-                        if (CTgs != null) return CTgs;
+                        TDFound = SeekData((TreeData)pData.Items[i], pParam);
+                        if (TDFound != null) return TDFound;
 
                     }
                 }
@@ -3067,16 +3067,16 @@ namespace WelviDex
             // TimeSpan.Days counts whole days of the raw span. A span of 2 days 10 hours gives 72
             // hourly rows (types 2, 6) or 3 daily rows (types 3, 7).
             TimeSpan CTSR = DTEnd.Subtract(DTBeg);
-            int CRNt = 0;
+            int RowCnt = 0;
             DateTime CTimeBeg = DTBeg.Date;
             if (pArh == 2)
             {
-                CRNt = (CTSR.Days + 1) * 24;
+                RowCnt = (CTSR.Days + 1) * 24;
                 CTimeBeg = DTBeg.Date;
             }
             else if (pArh == 3)
             {
-                CRNt = CTSR.Days + 1;
+                RowCnt = CTSR.Days + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
@@ -3084,28 +3084,28 @@ namespace WelviDex
             {
                 // Monthly types step by calendar month, with rows = days / 30 + 1; a 65-day span
                 // gives 3 rows.
-                CRNt = CTSR.Days / 30 + 1;
+                RowCnt = CTSR.Days / 30 + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
             else if (pArh == 5)
             {
-                CRNt = CTSR.Days / 30 + 1;
+                RowCnt = CTSR.Days / 30 + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
             else if (pArh == 6)
             {
-                CRNt = (CTSR.Days + 1) * 24;
+                RowCnt = (CTSR.Days + 1) * 24;
                 CTimeBeg = DTBeg.Date;
             }
             else if (pArh == 7)
             {
-                CRNt = CTSR.Days + 1;
+                RowCnt = CTSR.Days + 1;
                 CTimeBeg = DTBeg.Date;
             }
             DataRow CRow;
-            for (int i = 0; i < CRNt; i++)
+            for (int i = 0; i < RowCnt; i++)
             {
                 CRow = TReport.NewRow();
                 CRow["PDate"] = CTimeBeg;
