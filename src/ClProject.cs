@@ -54,8 +54,8 @@ namespace WelviDex
         public System.Windows.Forms.Timer MyTimerSave;
         private object LockThis = new object();
 
-        StreamWriter CSWritter;
-        BinaryWriter CBWritter;
+        StreamWriter CSWriter;
+        BinaryWriter CBWriter;
         StreamReader CSReader;
 
         int CreateMode;
@@ -75,7 +75,7 @@ namespace WelviDex
         public int MaxElemCode = 0;
         private int[] mCodeFields;
         private float CWorkM = 0;
-        private int nn = 0;
+        private int SavedNodes = 0;
         private DateTime CDTAVGBeg;
         private DateTime CDTAVGEnd;
         private DateTime CDTExistEnd;
@@ -97,7 +97,7 @@ namespace WelviDex
         private System.Data.DataTable refObject;
         private System.Data.DataTable refLink;
         private System.Data.DataView LinkView;
-        private int RecurceCount = 0;
+        private int RecurseCount = 0;
         StreamWriter CWr;
         public TaskProcessor cTaskProc;
         private Thread MessUpd;
@@ -171,7 +171,7 @@ namespace WelviDex
                 DM1.LoadData();
             }
             InitProject();
-            SaveREadData DD = new SaveREadData(this.fSavePrbData);
+            SaveReadData DD = new SaveReadData(this.fSavePrbData);
             cTaskProc = new TaskProcessor(this,CLog);
             // This is a static member, so the library of the last constructed project is the one
             // in effect.
@@ -277,7 +277,7 @@ namespace WelviDex
             else CBase.Filename = ProjectFileName;
             CBase.Open();
             DateTime TST = System.DateTime.Now;
-            nn = 0;
+            SavedNodes = 0;
             CBase.BeginTransaction();
             SaveTree(RootData);
             CLog.WriteLog("Comitbeg");
@@ -299,7 +299,7 @@ namespace WelviDex
             {
                 TreeLogic.TreeData CData = (TreeLogic.TreeData)pData.Items[i];
                 SaveTree(CData);
-                nn++;
+                SavedNodes++;
             }
         }
 
@@ -365,7 +365,7 @@ namespace WelviDex
             DataRowView[] DRows = LinkView.FindRows(pData.ElemCode);
             iCnt = DRows.Length;
             TreeLogic.TreeData CData;
-            RecurceCount++;
+            RecurseCount++;
             TreeNode NNode;
             for (i = 0; i < iCnt; i++)
             {
@@ -452,7 +452,7 @@ namespace WelviDex
                     ReadTree(CData);
                 }
             }
-            RecurceCount--;
+            RecurseCount--;
             return 0;
         }
         public void SaveDataToBase(object Sender, EventArgs e)
@@ -862,7 +862,7 @@ namespace WelviDex
                    {
                        RecPlot CPlot = null;
 
-                       sCName = (string)MParam[i].ParamName;
+                       sCName = MParam[i].ParamName;
                        // Date and text fields get no plot. Error parameters count as text here
                        // (FieldType fdDAT from GetItemStruct), so their CPlot stays null.
                        if (MParam[i].FieldType != OleDbLib.fdDCT && MParam[i].FieldType != OleDbLib.fdDAT)
@@ -873,7 +873,7 @@ namespace WelviDex
                        }
                        pDGV.Columns.Add(MParam[i].ParamName, sCName);
                        pDGV.Columns[MParam[i].ParamName].Width = CProjectLib.MColWidth.GetWidth(sCName);
-                       int iTypeArh = MParam[i].ParamCode;
+                       int ParamId = MParam[i].ParamCode;
                        TreeData pData = (TreeData)pNode.Tag;
                        // The query table is chosen by VarType, but part of the decoding below uses
                        // FieldType. Error parameters therefore read numeric codes from Data.
@@ -881,11 +881,11 @@ namespace WelviDex
                        {
                            if (bType == 1)
                            {
-                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            else
                            {
-                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            sValF = CProjectLib.MColWidth.GetFormat(sCName);
                            Cnt = DM1.Data.Rows.Count;
@@ -893,7 +893,7 @@ namespace WelviDex
                        else if (MParam[i].FieldType == OleDbLib.fdDCT)
                        {
                            sValF = "";
-                           DM1.DData = CBase.Execute("DData", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                           DM1.DData = CBase.Execute("DData", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            Cnt = DM1.DData.Rows.Count;
                        }
                        else if (MParam[i].FieldType == OleDbLib.fdDAT)
@@ -901,11 +901,11 @@ namespace WelviDex
                            sValF = "";
                            if (bType == 1)
                            {
-                               DM1.DataText = CBase.Execute("DataText", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.DataText = CBase.Execute("DataText", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            else
                            {
-                               DM1.DataText = DM1.Data = CBase.Execute("DataText", new Parameter("ItemID", iTypeArh), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
+                               DM1.DataText = DM1.Data = CBase.Execute("DataText", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", pDTBeg), new Parameter("Time", "<", pDTEnd));
                            }
                            Cnt = DM1.DataText.Rows.Count;
                        }
@@ -1029,10 +1029,10 @@ namespace WelviDex
                                sDate = CTime.ToString("d", format);
                                int bAdd = 0;
                                int RowCnt = pDGV.Rows.Count;
-                               DateTime RndCTimePrev = DateTime.MinValue;
-                               DateTime RndCTimeNext = DateTime.MinValue;
-                               DateTime RndCTimeDel = DateTime.MinValue;
-                               DateTime RndCTimeDelNext = DateTime.MinValue;
+                               DateTime PrevRowBeg = DateTime.MinValue;
+                               DateTime PrevRowEnd = DateTime.MinValue;
+                               DateTime RowEnd = DateTime.MinValue;
+                               DateTime RowBeg = DateTime.MinValue;
                                // With bType 1 the grid stays sorted by PDate. An equal time fills
                                // that row, an earlier time inserts a row before it, and a time
                                // later than all rows is appended below.
@@ -1040,14 +1040,14 @@ namespace WelviDex
                                {
                                    if (bType == 1)
                                    {
-                                       RndCTimeDelNext = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
-                                       if (RndCTimeDelNext == CTime)
+                                       RowBeg = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
+                                       if (RowBeg == CTime)
                                        {
                                            pDGV.Rows[k].Cells[MParam[i].ParamName].Value = sValF;
                                            bAdd = 1;
                                            break;
                                        }
-                                       else if (CTime < RndCTimeDelNext)
+                                       else if (CTime < RowBeg)
                                        {
                                            pDGV.Rows.Insert(k, 1);
                                            SetDGVParam(pDGV, k, MParam[i].ParamName, CTime, sValF);
@@ -1059,11 +1059,11 @@ namespace WelviDex
                                    {
                                        // Alarm view: each row is a span from PDate to PDateEnd.
                                        // The loop finds the first row whose start is not before
-                                       // CTime; RndCTimePrev and RndCTimeNext hold the previous
+                                       // CTime; PrevRowBeg and PrevRowEnd hold the previous
                                        // row's start and end.
-                                       RndCTimeDelNext = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
-                                       RndCTimeDel = (DateTime)pDGV.Rows[k].Cells["PDateEnd"].Value;
-                                       if (CTime <= RndCTimeDelNext)
+                                       RowBeg = (DateTime)pDGV.Rows[k].Cells["PDate"].Value;
+                                       RowEnd = (DateTime)pDGV.Rows[k].Cells["PDateEnd"].Value;
+                                       if (CTime <= RowBeg)
                                        {
                                            if (k > 0)
                                            {
@@ -1074,7 +1074,7 @@ namespace WelviDex
                                                // or end. Example: previous span 10:00–10:05 and
                                                // next start 11:00; 10:50 moves the next start,
                                                // while 10:20 extends the previous end to 10:20.
-                                               if (CTime > RndCTimeNext && RndCTimeDelNext - CTime < CTime - RndCTimeNext)
+                                               if (CTime > PrevRowEnd && RowBeg - CTime < CTime - PrevRowEnd)
                                                {
                                                    pDGV.Rows[k].Cells["PDate"].Value = CTime;
                                                    pDGV.Rows[k].Cells[MParam[i].ParamName].Value = sValF;
@@ -1082,9 +1082,9 @@ namespace WelviDex
                                                else
                                                {
                                                    pDGV.Rows[k - 1].Cells[MParam[i].ParamName].Value = sValF;
-                                                   if (CTime < RndCTimePrev)
+                                                   if (CTime < PrevRowBeg)
                                                        pDGV.Rows[k - 1].Cells["PDate"].Value = CTime;
-                                                   else if (CTime > RndCTimeNext)
+                                                   else if (CTime > PrevRowEnd)
                                                        pDGV.Rows[k - 1].Cells["PDateEnd"].Value = CTime;
                                                }
                                            }
@@ -1097,8 +1097,8 @@ namespace WelviDex
                                            bAdd = 1;
                                            break;
                                        }
-                                       RndCTimePrev = RndCTimeDelNext;
-                                       RndCTimeNext = RndCTimeDel;
+                                       PrevRowBeg = RowBeg;
+                                       PrevRowEnd = RowEnd;
                                    }
                                }
                                if (bAdd == 0)
@@ -1118,7 +1118,7 @@ namespace WelviDex
                                        // 12:00:00–12:00:20 and a reading at 12:00:45 extend the
                                        // end to 12:00:45. On an empty grid both times are
                                        // DateTime.MinValue, so a row is always added.
-                                       if (CTime <= RndCTimeDelNext.AddSeconds(60) || CTime<=RndCTimeDel.AddSeconds(30))
+                                       if (CTime <= RowBeg.AddSeconds(60) || CTime<=RowEnd.AddSeconds(30))
                                        {
                                            int CRow = pDGV.Rows.Count;
                                            pDGV.Rows[CRow - 1].Cells["PDateEnd"].Value = CTime;
@@ -1432,15 +1432,15 @@ namespace WelviDex
             DateTime LastTime = DateTime.MinValue;
             int iArh = CNData.TypeArh;
             int Hi = -1;
-            int[] Ehf;
+            int[] RowFilled;
             ArrayList LstPrim = new ArrayList();
-            int szh;
+            int AvgEndRow;
             RecParam CParam;
             int CntJ = TReport.Rows.Count;
-            // Ehf has one flag per blank row from CreateBlank and is indexed by original row
+            // RowFilled has one flag per blank row from CreateBlank and is indexed by original row
             // position. A set flag keeps the row in the deletion pass.
-            Ehf = new Int32[CntJ];
-            for (j = 0; j < CntJ; j++) Ehf[j] = 0;
+            RowFilled = new Int32[CntJ];
+            for (j = 0; j < CntJ; j++) RowFilled[j] = 0;
             for (i = 0; i < CntF; i++)
             {
                 CParam = MParam[i];
@@ -1479,7 +1479,7 @@ namespace WelviDex
                         // Archives above type 2 are matched by day, so a reading stamped late in
                         // the day lands on that day's midnight row.
                         if (CNData.TypeArh > 2) CTime = CTime.Date;
-                        string sCVal = (string)CTime.ToString("d", format);
+                        string sCVal = CTime.ToString("d", format);
                         if (LastTime < CTime) LastTime = CTime;
                         // Types 1, 8 and 0 have no blank rows; one row is created per distinct
                         // timestamp. A new DateTimeFormatInfo uses invariant patterns, so "G" with
@@ -1487,7 +1487,7 @@ namespace WelviDex
                         // expects.
                         if (iArh == 1 || iArh == 8 || iArh == 0) 
                         {
-                            string sTCTime = (string)CTime.ToString("G", format);
+                            string sTCTime = CTime.ToString("G", format);
                             if (TReport.Select("PDate = #"+sTCTime+"#").Length == 0)
                             {
                                 DataRow xRow = TReport.NewRow();
@@ -1542,11 +1542,11 @@ namespace WelviDex
                                             CSVal = GetElfErrors(uVal);
                                         }
                                         TReport.Rows[NRow][CParam.ParamName] = CSVal;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                     else
                                     {
-                                        if (iArh != 1 && iArh != 8 && iArh != 0) Ehf[NRow] = 1;
+                                        if (iArh != 1 && iArh != 8 && iArh != 0) RowFilled[NRow] = 1;
                                         TReport.Rows[NRow][CParam.FieldName] = CVal;
                                     }
                                 }
@@ -1574,13 +1574,13 @@ namespace WelviDex
                                             CSVal = GetElfErrors(uErr);
                                         }
                                         TReport.Rows[NRow][CParam.FieldName] = CSVal;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                     else
                                     {
                                         TReport.Rows[NRow][CParam.FieldName] = CVal;
                                         TReport.Rows[NRow]["PDate"] = CTime.Date;
-                                        Ehf[NRow] = 1;
+                                        RowFilled[NRow] = 1;
                                     }
                                 }
                             }
@@ -1590,10 +1590,10 @@ namespace WelviDex
             }
             //Удаляем строки без данных
             int RRow = 0;
-            int ToFoRow = 0;
+            int LastDataRow = 0;
             CDTExistEnd = DTBeg;
             // Only archive types with blank rows drop the rows that got no reading. CDTExistEnd
-            // ends as the PDate of the last kept row, and ToFoRow as the number of kept rows; with
+            // ends as the PDate of the last kept row, and LastDataRow as the number of kept rows; with
             // none kept they stay DTBeg and 0.
             if (iArh > 1 && iArh != 8)
             {
@@ -1601,18 +1601,18 @@ namespace WelviDex
                 while (j < TReport.Rows.Count)
                 {
                     CTime = (DateTime)TReport.Rows[j]["PDate"];
-                    if (Ehf[RRow] == 0)
+                    if (RowFilled[RRow] == 0)
                     {
                         // Rows made by NewRow/Add are in the Added state, so Delete removes them
                         // from Rows at once. j stays put while RRow keeps following the original
-                        // positions in Ehf.
+                        // positions in RowFilled.
                         TReport.Rows[j].Delete();
                     }
                     else
                     {
                         j++;
                         CDTExistEnd = CTime;
-                        ToFoRow = j;
+                        LastDataRow = j;
                     }
                     RRow++;
                 }
@@ -1655,11 +1655,11 @@ namespace WelviDex
                 }
             }
             //Расчет среднего по трем последним значениям
-            szh = TReport.Rows.Count - 1;
+            AvgEndRow = TReport.Rows.Count - 1;
             // Averages over the last three rows. The operating-time pass first sums the last three
             // "Наработка" values and sets CDTAVGBeg to the earliest of those rows' dates.
             int Cr = 0;
-            if (szh >= 0)
+            if (AvgEndRow >= 0)
             {
                 for (i = 0; i < CntF; i++)
                 {
@@ -1688,14 +1688,14 @@ namespace WelviDex
                             // incomplete, e.g. last values 24, 24, 10 sum to 58. With more than
                             // four rows the averaging window then ends one row earlier. The search
                             // stops at the first such parameter.
-                            if (szh > 3) szh--;
+                            if (AvgEndRow > 3) AvgEndRow--;
                             break;
                         }
                     }
                 }
-                if (szh >= 0)
+                if (AvgEndRow >= 0)
                 {
-                    CDTAVGEnd = (DateTime)TReport.Rows[szh]["PDate"];
+                    CDTAVGEnd = (DateTime)TReport.Rows[AvgEndRow]["PDate"];
                     i = 0;
                     while (i < CntF)
                     {
@@ -1706,10 +1706,10 @@ namespace WelviDex
                         {
                             Cr = 0;
                             CParam.cValAvg = 0;
-                            // Takes up to three rows ending at szh. An empty or non-numeric cell
+                            // Takes up to three rows ending at AvgEndRow. An empty or non-numeric cell
                             // counts as 0 but still counts toward the divisor: 10, empty, 14 gives
                             // 8.
-                            for (j = szh; j >= 0; j--)
+                            for (j = AvgEndRow; j >= 0; j--)
                             {
                                 CTime = (DateTime)TReport.Rows[j]["PDate"];
                                 CVal = TReport.Rows[j][CParam.FieldName];
@@ -1744,7 +1744,7 @@ namespace WelviDex
                 }
             }
             ///Хотим заполнить отчет до конца даже если нет данных
-            ToFoRow--;
+            LastDataRow--;
             // Extends integrator reports (IntegrD) to the period end when one of the fill options
             // is chosen, adding one row per whole day after CDTExistEnd. DTEnd is 23:59 of the
             // last day, so data ending two days before it gives Days = 2 and two added rows.
@@ -1773,9 +1773,9 @@ namespace WelviDex
                             int iFind = 0;
                             int SFi = 0;
                             // Each filled value is the mean of up to three cells ending at row
-                            // ToFoRow. Empty cells add 0 to the sum but still count in the
+                            // LastDataRow. Empty cells add 0 to the sum but still count in the
                             // divisor. Error and reason columns stay empty.
-                            for (SFi = ToFoRow; SFi >= 0; SFi--)
+                            for (SFi = LastDataRow; SFi >= 0; SFi--)
                             {
                                 CVal = TReport.Rows[SFi][CName1];
                                 if (!System.Convert.IsDBNull(CVal)) fVal = fVal + Convert.ToSingle(CVal);
@@ -1792,7 +1792,7 @@ namespace WelviDex
                     // With RBFillCurr the window slides onto the rows just added, giving a rolling
                     // mean: 9, 12, 15 fill 12, then (15 + 12 + 12) / 3 = 13. With RBFillAveOne
                     // every added row repeats the first mean.
-                    if (CPForm.CFormProj.RBFillCurr.Checked) ToFoRow++;
+                    if (CPForm.CFormProj.RBFillCurr.Checked) LastDataRow++;
                     TReport.Rows.Add(ARow);
                 }
             }
@@ -1924,7 +1924,7 @@ namespace WelviDex
         /// </summary>
         void GetItemDataMonth(TreeData pData, DateTime DTBeg)
         {
-            int i, iCnt, iType;
+            int i, iCnt, ParamId;
             string sFN;
             Object CVal;
             double ByFirst,bgValue = 0, eValue = 0;
@@ -1968,8 +1968,8 @@ namespace WelviDex
                             sFN = CData.Name;
                         }
                         
-                        iType = CData.DBCode;
-                        DM1.Data = CBase.Execute("Data", new Parameter("ItemID", iType), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", DTStep));
+                        ParamId = CData.DBCode;
+                        DM1.Data = CBase.Execute("Data", new Parameter("ItemID", ParamId), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", DTStep));
                         int CData2Cnt = DM1.Data.Rows.Count;
                         SeekDT = DTStep;
                         eValue = 0;
@@ -2059,7 +2059,7 @@ namespace WelviDex
             PriborQuery.GBreak = 0;
             WaitThreads(4);
             SaveDataToBase(null, null);
-            TreeData CData = (TreeData)CPForm.TopData;
+            TreeData CData = CPForm.TopData;
             cTaskProc.AppendMode = 1;
             // Mode 1 from the top node. ReleaseQue runs only after the whole subtree is queued.
             cTaskProc.ProcTaskNode(1, CData);
@@ -2076,7 +2076,7 @@ namespace WelviDex
             PriborQuery.GBreak = 0;
             WaitThreads(4);
             SaveDataToBase(null, null);
-            TreeData CData = (TreeData)CPForm.TopData;
+            TreeData CData = CPForm.TopData;
             cTaskProc.AppendMode = 1;
             // Same as ReadAllPrb, but with mode 4 over the top node.
             cTaskProc.ProcTaskNode(4, CData);
@@ -2156,7 +2156,7 @@ namespace WelviDex
             DateTime CBeg = DateTime.MinValue;//Для выравнивания начала отрезка
             NFields = 0;
             SleepLock(LockThis);
-            TreeData CurData = (TreeData)this.CPForm.CurData;
+            TreeData CurData = this.CPForm.CurData;
             MParam.Clear();
             string sName1, sNZ;
             int CodeF, i, j, ResEnd;
@@ -2195,7 +2195,7 @@ namespace WelviDex
                                 DM1.DData = CBase.Execute("DData", new Parameter("ItemID", CodeF), new Parameter("Time", ">=", DTBeg), new Parameter("Time", "<", CurShowEnd));
                                 ResEnd = DM1.DData.Rows.Count;
                             }
-                            CurData = (TreeData)MParam[i].pData;
+                            CurData = MParam[i].pData;
                             TDTPrev = DateTime.MinValue;
                             TDTEnd = DateTime.MinValue;
                             for (j = 0; j < ResEnd; j++)
@@ -2331,7 +2331,7 @@ namespace WelviDex
             Object CVal;
             int CntR = DM1.TPriborRasp.Rows.Count;
             SleepLock(LockThis);
-            int DBRes = 0;
+            int MayStart = 0;
             {
                 Monitor.Enter(LockThis);
                 try
@@ -2371,8 +2371,8 @@ namespace WelviDex
                                 if (System.DateTime.Now.AddSeconds(1) > StartTime && System.DateTime.Now <= EndTime.AddSeconds(1) && bDay)
                                 {
                                     RA = new RaspArhM();
-                                    DBRes = 1;
-                                    SetRastArh(pData, DM1.TPriborRasp.Rows[i]);
+                                    MayStart = 1;
+                                    SetRaspArh(pData, DM1.TPriborRasp.Rows[i]);
 
                                 }
                             }
@@ -2386,13 +2386,13 @@ namespace WelviDex
             }
             if (CntR == 0)
             {
-                SetRastArh(pData, null);
+                SetRaspArh(pData, null);
                 return 1;
             }
-            else if (DBRes == 1) return 1;
+            else if (MayStart == 1) return 1;
             else return 0;
         }
-        private void SetRastArh(TreeData pData, DataRow pRow)
+        private void SetRaspArh(TreeData pData, DataRow pRow)
         {
             for (int i = 0; i < pData.Items.Count; i++)
             {
@@ -2758,7 +2758,7 @@ namespace WelviDex
             // gives 3 days and ReqRange 72. Data ending on day 2 gives ExistRange (1 + 1) * 24 =
             // 48 and EmptyRange 24.
             TimeSpan CTSR = (pDateEnd.Date.AddDays(1) - pDateBeg.Date);
-            TimeSpan CTSBCH = CDTExistEnd - pDateBeg.Date;
+            TimeSpan CTSExist = CDTExistEnd - pDateBeg.Date;
             GetItemDataIntegral(pData, ref CRow, pDateBeg, pDateEnd);
             RecParam CParam;
             int Cnt = MParam.Count;
@@ -2773,7 +2773,7 @@ namespace WelviDex
             TReportSumm = new DataTable();
             DataColumn CColKey1 = TReportSumm.Columns.Add("CKey", Type.GetType("System.Int32"));
             ReqRange = CTSR.Days * 24;
-            ExistRange = (CTSBCH.Days+1) * 24;
+            ExistRange = (CTSExist.Days+1) * 24;
             EmptyRange = ReqRange - ExistRange;
             string sk = "";
             string sName = "";
@@ -2831,16 +2831,16 @@ namespace WelviDex
         {
             double val = 0;
             float NVal;
-            DateTime CMinDT = System.DateTime.Now;
-            DateTime CMaxDT = System.DateTime.Now;
-            DateTime CBegDT = System.DateTime.MaxValue;
-            DateTime CMinDTN = System.DateTime.MinValue;
+            DateTime CToDT = System.DateTime.Now;
+            DateTime CFromDT = System.DateTime.Now;
+            DateTime CFirstDT = System.DateTime.MaxValue;
+            DateTime CLastDT = System.DateTime.MinValue;
             int RepCnt, RRC;
             int i;
             int iTypeArh = 0;
             int PArhType = 3;
             TreeData CParentData = pNodeData.PParent;
-            TreeData TDMonth, TDParam, CDA;
+            TreeData TDMonth, TDParam, TDDay;
             TreeData CParentDataZ = pNodeData.PParent;
             // Archives of type 11 sit one level lower, so the device is the grandparent.
             if (CParentData.TypeArh == 11) CParentData = CParentData.PParent;
@@ -2858,41 +2858,41 @@ namespace WelviDex
                 if (PArhType == 1 || PArhType == 2)
                 {
                     int CntMD = TDMonth.Items.Count;
-                    CDA = SeekDataByName(CParentDataZ, "Посуточный архив");
+                    TDDay = SeekDataByName(CParentDataZ, "Посуточный архив");
                     for (i = 0; i < NFields; i++)
                     {
                         val = 0;
                         // The monthly lookup window runs from two years before to the day before
                         // pDTBeg. An integrator (mode 1) takes the last reading; a monthly archive
                         // (mode 2) sums all readings.
-                        CMinDT = pDTBeg.AddDays(-1);
-                        CMaxDT = CMinDT.AddYears(-2);
+                        CToDT = pDTBeg.AddDays(-1);
+                        CFromDT = CToDT.AddYears(-2);
                         MValIntFields[i] = 0;
                         MOList.Clear(); 
                         TDParam = SeekData(TDMonth, MParam[i]);
                         if (TDParam!= null)
-                        if (GetData((TreeData)TDParam, ref CMaxDT, ref CMinDT, ref val, PArhType))
+                        if (GetData(TDParam, ref CFromDT, ref CToDT, ref val, PArhType))
                         {
-                            CMaxDT = CMaxDT.AddMonths(-1);
+                            CFromDT = CFromDT.AddMonths(-1);
                             MValIntFields[i] = val;
-                            if (CMaxDT < CBegDT) CBegDT = CMaxDT;
-                            if (CMinDT > CMinDTN) CMinDTN = CMinDT;
+                            if (CFromDT < CFirstDT) CFirstDT = CFromDT;
+                            if (CToDT > CLastDT) CLastDT = CToDT;
                         }
                         // The daily part starts one day after the last monthly reading and ends
                         // before pDTBeg minus one day; a monthly sum of 400 plus daily readings 10
                         // and 15 gives 425. If no monthly data was found, the window is [pDTBeg,
                         // pDTBeg - 1 day) and adds nothing.
-                        CMaxDT = CMinDT.AddDays(1);
+                        CFromDT = CToDT.AddDays(1);
                         MValIntFields[i] = val;
-                        CMinDT = pDTBeg.AddDays(-1);
-                        if (CDA != null)
+                        CToDT = pDTBeg.AddDays(-1);
+                        if (TDDay != null)
                         {
                             MOList.Clear();
-                            TDParam = SeekData(CDA, MParam[i]);
+                            TDParam = SeekData(TDDay, MParam[i]);
                             if (TDParam != null)
-                            if (GetData((TreeData)TDParam, ref CMaxDT, ref CMinDT, ref val, 2))
+                            if (GetData(TDParam, ref CFromDT, ref CToDT, ref val, 2))
                             {
-                                if (CMinDT > CMinDTN) CMinDTN = CMinDT;
+                                if (CToDT > CLastDT) CLastDT = CToDT;
                                 MValIntFields[i] = MValIntFields[i] + val;
                             }
                         }
@@ -2901,7 +2901,7 @@ namespace WelviDex
                 }
                 // Whole days between the earliest monthly start (one month before its first
                 // reading) and the latest end found, expressed in hours.
-                NVal = (float)CMinDTN.Subtract(CBegDT).Days * 24;
+                NVal = (float)CLastDT.Subtract(CFirstDT).Days * 24;
                 CRow["TimeWork"] = NVal;
             }
         }
@@ -3034,14 +3034,13 @@ namespace WelviDex
                 else
                 {
                     MOList.Add((((TreeData)pData.Items[i]).Name).Clone());
-                    int xx = pData.Items.Count;
-                    if (xx > 0)
+                    if (pData.Items.Count > 0)
                     {
-                        TreeData CTgs;
+                        TreeData TDFound;
                         // Non-matching nodes are searched recursively. A leaf returns null at
                         // once, since its loop has nothing to visit.
-                        CTgs = SeekData((TreeData)pData.Items[i], pParam);
-                        if (CTgs != null) return CTgs;
+                        TDFound = SeekData((TreeData)pData.Items[i], pParam);
+                        if (TDFound != null) return TDFound;
 
                     }
                 }
@@ -3068,16 +3067,16 @@ namespace WelviDex
             // TimeSpan.Days counts whole days of the raw span. A span of 2 days 10 hours gives 72
             // hourly rows (types 2, 6) or 3 daily rows (types 3, 7).
             TimeSpan CTSR = DTEnd.Subtract(DTBeg);
-            int CRNt = 0;
+            int RowCnt = 0;
             DateTime CTimeBeg = DTBeg.Date;
             if (pArh == 2)
             {
-                CRNt = (CTSR.Days + 1) * 24;
+                RowCnt = (CTSR.Days + 1) * 24;
                 CTimeBeg = DTBeg.Date;
             }
             else if (pArh == 3)
             {
-                CRNt = CTSR.Days + 1;
+                RowCnt = CTSR.Days + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
@@ -3085,28 +3084,28 @@ namespace WelviDex
             {
                 // Monthly types step by calendar month, with rows = days / 30 + 1; a 65-day span
                 // gives 3 rows.
-                CRNt = CTSR.Days / 30 + 1;
+                RowCnt = CTSR.Days / 30 + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
             else if (pArh == 5)
             {
-                CRNt = CTSR.Days / 30 + 1;
+                RowCnt = CTSR.Days / 30 + 1;
                 CTimeBeg = DTBeg.Date;
 
             }
             else if (pArh == 6)
             {
-                CRNt = (CTSR.Days + 1) * 24;
+                RowCnt = (CTSR.Days + 1) * 24;
                 CTimeBeg = DTBeg.Date;
             }
             else if (pArh == 7)
             {
-                CRNt = CTSR.Days + 1;
+                RowCnt = CTSR.Days + 1;
                 CTimeBeg = DTBeg.Date;
             }
             DataRow CRow;
-            for (int i = 0; i < CRNt; i++)
+            for (int i = 0; i < RowCnt; i++)
             {
                 CRow = TReport.NewRow();
                 CRow["PDate"] = CTimeBeg;
