@@ -84,10 +84,10 @@ namespace WelviDex.TallaRen
 		}
 
 		//Функция установки параметра
-		public override void SetParam(int ParamCope, int ParamValue)
+		public override void SetParam(int ParamCode, int ParamValue)
 		{
 			// Only parameter code 1 (parity) is handled; any other code is silently ignored.
-			switch (ParamCope)
+			switch (ParamCode)
 			{
 				case 1:
 					CComPort.Parity = (Parity)ParamValue;
@@ -111,14 +111,14 @@ namespace WelviDex.TallaRen
 			if (bEcho == 1)
 			{
 				WaitByte(100);
-				int ittwo = 0;
+				int nWait = 0;
 				int nTemp;
 				do
 				{
 					nTemp = CComPort.BytesToRead;
 					System.Threading.Thread.Sleep(10);
-					ittwo++;
-				} while ((nTemp < nQuerySize) && (ittwo <= 1000));
+					nWait++;
+				} while ((nTemp < nQuerySize) && (nWait <= 1000));
 				for (int ihh = 0; ihh < nQuerySize; ihh++)
 				{
 					byte bEchoData = ReadByte();

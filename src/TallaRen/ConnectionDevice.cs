@@ -110,7 +110,7 @@ namespace WelviDex.TallaRen
 				System.Threading.Thread.Sleep(100);
 				this.WriteString(buffReq,buffReq.Length);
 				int j=0;
-				int i1=0;
+				int nTry=0;
 				try
 				{
 					do{
@@ -121,8 +121,8 @@ namespace WelviDex.TallaRen
 							lastByte = this.ReadByte();
 							j=j+1;
 						}
-						i1 = i1 + 1;
-					} while ((!(j == buffReq.Length) && (i1 < 4)));
+						nTry = nTry + 1;
+					} while ((!(j == buffReq.Length) && (nTry < 4)));
 					if(j == 4) bEcho = 1;
 					else if((lastByte==0x04)) bEcho = 1;
 					else bEcho = 0;
@@ -133,7 +133,7 @@ namespace WelviDex.TallaRen
 			}
 		}
 
-        public virtual void SetParam(int ParamCope, int ParamValue)
+        public virtual void SetParam(int ParamCode, int ParamValue)
         { }
 
         public virtual void ProcError()
