@@ -8,7 +8,7 @@ namespace TallaRen
         }
 
         //Добавить запрос к обработчику
-        public void Addtask()
+        public void AddTask()
         {
         }
 
