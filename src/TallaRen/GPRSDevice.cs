@@ -132,7 +132,7 @@ namespace WelviDex.TallaRen
                     CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Ожидание свободного СОМ порта");
 
                     int nRes;
-                    Object MTxt = new Object();
+                    Object Holder = new Object();
                     
                     // Waits until no other connection holds the same conflict key in MModemRes, and
                     // takes the key in the same lock, so two connections never drive the same modem
@@ -143,11 +143,11 @@ namespace WelviDex.TallaRen
                             return -1;
                         lock (LockModList)
                         {
-                            MTxt = FabricaClass.MModemRes[cConnParam.sConnConfl()];
-                            if (MTxt == null)
+                            Holder = FabricaClass.MModemRes[cConnParam.sConnConfl()];
+                            if (Holder == null)
                                 FabricaClass.MModemRes.Add(cConnParam.sConnConfl(), cConnParam);
                         }
-                        if (MTxt != null)
+                        if (Holder != null)
                         {
                             CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Есть конфликт");
                             nRes = 1;

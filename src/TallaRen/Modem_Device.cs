@@ -96,20 +96,20 @@ namespace WelviDex.TallaRen
 			{
 				byte []bData= new byte[1];
 				bData[0]= (byte)'+';
-				int iiHh= 0;
+				int nTry= 0;
 				int nCountDet= 0;
 				ProtData RetData = new ProtData(3);
 				do
 				{
-					CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Разъединение. Переводим в командный режим. Попытка № " + (iiHh + 1).ToString()); 
+					CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Разъединение. Переводим в командный режим. Попытка № " + (nTry + 1).ToString()); 
 					// Three '+' characters switch the modem to command mode; they are sent up to 3
 					// times until the modem answers.
 					WriteString(bData, 1);
 					WriteString(bData, 1);
 					WriteString(bData, 1);
-					iiHh++;
+					nTry++;
 					nCountDet= GetRespModemConfig(RetData);
-				}while ((nCountDet == 0) && (iiHh < 3));
+				}while ((nCountDet == 0) && (nTry < 3));
 
 				System.Threading.Thread.Sleep(100);
 				// "ATH0" plus CR LF is 6 bytes, which is the count passed.
@@ -208,14 +208,14 @@ namespace WelviDex.TallaRen
 		{
 			ProtData RetData = new ProtData(3);
 			int nResult= 0;
-			string sss = cConnParam.ModemInit + sEnd;
+			string sCmd = cConnParam.ModemInit + sEnd;
 			// Byte count is taken from the string length, which matches only while the default
 			// encoding gives one byte per character.
-			WriteString(System.Text.Encoding.Default.GetBytes(sss), sss.Length);
+			WriteString(System.Text.Encoding.Default.GetBytes(sCmd), sCmd.Length);
 			GetRespModemConfig(RetData);
 			CUtils.PutMess("Посылка номера");
-			sss = "ATD" + cConnParam.TelNum + sEnd;
-            WriteString(System.Text.Encoding.Default.GetBytes(sss), sss.Length);
+			sCmd = "ATD" + cConnParam.TelNum + sEnd;
+            WriteString(System.Text.Encoding.Default.GetBytes(sCmd), sCmd.Length);
             RetData.Init();
 			int nRetRes= GetRespModem(RetData);
 			if (nRetRes == 1)
