@@ -370,7 +370,7 @@ namespace WelviDex.TallaRen
 				byte[] bbyte;
 				byte[] bdata;
 				int TickPrev, TickCurr;
-				int Retrash;
+				int SavedProc;
 
 				bbyte = new byte[3] {(byte)cConnParam.RemoteAddr, 0xFF, 0x90 };
                 LastQuery = DateTime.Now;
@@ -381,10 +381,10 @@ namespace WelviDex.TallaRen
                 {
                     // Receiving in plain format, the wake-up reply is read as raw, and bProc is
                     // restored afterwards.
-                    Retrash = bProc;
+                    SavedProc = bProc;
                     bProc = 0;
                     Res = Radio_Receive(out bdata);
-                    bProc = Retrash;
+                    bProc = SavedProc;
 				    TickCurr = Environment.TickCount;
                 }
                 while (TickCurr - TickPrev < 1000 && Res < 0);
@@ -411,8 +411,8 @@ namespace WelviDex.TallaRen
 				byte[] bnum = new byte[4];
 				int icode = 0;
 				int itot = 0;
-				int itp = 0;
-				int otstup = 0;
+				int iLen = 0;
+				int offset = 0;
 				bool bBad = false;
 
 				RBuff = null;
@@ -480,15 +480,15 @@ namespace WelviDex.TallaRen
                             {
                                 // The buffer is sized once, on the first packet. For example, with
                                 // a first length of 62 and 3 packets: 62-3+2*59 = 177 bytes.
-                                itp = bnum[0] - 3 + (itot - 1) * 59;
-                                RBuff = new byte[itp];
+                                iLen = bnum[0] - 3 + (itot - 1) * 59;
+                                RBuff = new byte[iLen];
                             }
                         }
                         else
                         {
-                            itp = bnum[0] + (itot-1) *56;
+                            iLen = bnum[0] + (itot-1) *56;
                             if (iPacket == 1)
-                                RBuff = new byte[itp];
+                                RBuff = new byte[iLen];
                         }
                     }
                     else
@@ -496,8 +496,8 @@ namespace WelviDex.TallaRen
 						// In plain format the 4 header bytes are copied in front of the data, so
 						// the data starts at offset 4.
 						if(bProc == 0)
-							otstup = 4;
-						else otstup = 0;
+							offset = 4;
+						else offset = 0;
 
 						if(bProc == 1)
 							RBuff = new byte[bnum[0]-3];
@@ -518,13 +518,13 @@ namespace WelviDex.TallaRen
 						CLog.WriteByteHexByCan(cConnParam.sConnPrivate(), bData);
 						// Bytes that fall outside the buffer are still read to empty the module,
 						// but the packet is marked bad.
-						if (RBuff != null && otstup + i < RBuff.Length)
-							RBuff[otstup + i] = bData;
+						if (RBuff != null && offset + i < RBuff.Length)
+							RBuff[offset + i] = bData;
 						else
 							bBad = true;
 					}
 					CLog.WriteLogByCan(cConnParam.sConnPrivate(),"Байты получили");
-					otstup = otstup + i;
+					offset = offset + i;
                 }
 
 					// The module is returned to receive mode after every packet, including a bad
