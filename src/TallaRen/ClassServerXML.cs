@@ -114,10 +114,10 @@ namespace WelviDex.TallaRen
             XElement xpribor = xusel.Element("Pribor");
             //Находим прибор по серийному номеру
             string sSN = xpribor.Attribute("Name").Value;
-            int res = cProject.RootData.GetData(sSN, 5, out PriborObj);
+            int prbFind = cProject.RootData.GetData(sSN, 5, out PriborObj);
             XElement xArhive = xpribor.Element("Arhive");
             string sName = xArhive.Attribute("Name").Value;
-            int res2 = PriborObj.GetData(sName, 5, out RootObj);
+            int arhFind = PriborObj.GetData(sName, 5, out RootObj);
 
             IEnumerable<XElement> xVarBlocks = xArhive.Elements("Parameter");
             PriborData ResArchData = new PriborData();
@@ -154,14 +154,14 @@ namespace WelviDex.TallaRen
                 }
             }
 
-            if (res == 1)
+            if (prbFind == 1)
             {
                 // GetData has already put the new device under the root; AddPribor appends it again.
                 cProject.RootData.Items.Remove(PriborObj);
                 cProject.AddPribor(PriborObj, 1);
             }
             else
-                if (res2 == 1)
+                if (arhFind == 1)
                 {
                     cProject.MakeDataProp(PriborObj);
                     cProject.AddArhiv(PriborObj, RootObj);
@@ -185,7 +185,7 @@ namespace WelviDex.TallaRen
             byte[] bytes = new byte[10000000];
             byte my_byte;
 
-            int ix = 0, ijx = 0, iNoData = 0;
+            int ix = 0, nRead = 0, iNoData = 0;
             bool blData, bl;
 
             do
@@ -195,8 +195,8 @@ namespace WelviDex.TallaRen
                 if (blData == true)
                 {
                     my_byte = (byte)NStream.ReadByte();
-                    bytes[ijx] = my_byte;
-                    ijx++;
+                    bytes[nRead] = my_byte;
+                    nRead++;
                     iNoData = 0;
                 }
                 else
@@ -211,14 +211,14 @@ namespace WelviDex.TallaRen
             while (bl);
 
 
-            byte[] bytes2 = new byte[ijx];
-            for (int n = 0; n < ijx; n++)
+            byte[] bytesRead = new byte[nRead];
+            for (int n = 0; n < nRead; n++)
             {
-                bytes2[n] = bytes[n];
+                bytesRead[n] = bytes[n];
             }
 
 
-            return bytes2;
+            return bytesRead;
         }       
         #endregion    
 

@@ -194,9 +194,9 @@ namespace WelviDex.TallaRen
 				
 				ExCon = 1;
 
-				for (int iSum = 0; iSum < 10; iSum++) 
+				for (int iDigit = 0; iDigit < 10; iDigit++) 
 				{
-					pMyClient.NumTel += tmpNums[iSum].ToString();
+					pMyClient.NumTel += tmpNums[iDigit].ToString();
 				}
 				CUtils.PutMess("Получили номер телефона входящего соединения: " + pMyClient.NumTel);
 
@@ -236,7 +236,7 @@ namespace WelviDex.TallaRen
 		private Byte[] GetInStream(NetworkStream NStream) 
 		{
 			Byte[] tmpNC = new Byte[10];
-			Byte Tmp1;
+			Byte bData;
 			int iCount = 0;
 			int iCountR = 0;
 
@@ -247,8 +247,8 @@ namespace WelviDex.TallaRen
 				bDataAvailable = NStream.DataAvailable;
 				if (bDataAvailable) 
 				{
-					Tmp1 = (Byte)NStream.ReadByte();
-					tmpNC[iCountR] = Tmp1;
+					bData = (Byte)NStream.ReadByte();
+					tmpNC[iCountR] = bData;
 					iCountR ++;					
 				}
 				iCount++;
@@ -264,8 +264,8 @@ namespace WelviDex.TallaRen
 				bDataAvailable = NStream.DataAvailable;
 				if (bDataAvailable) 
 				{
-					Tmp1 = (Byte)NStream.ReadByte();
-					CLog.WriteLogTCP("Есть байт " + Tmp1.ToString("X2"));					
+					bData = (Byte)NStream.ReadByte();
+					CLog.WriteLogTCP("Есть байт " + bData.ToString("X2"));					
 				}
 				iCount++;
 				System.Threading.Thread.Sleep(50);
