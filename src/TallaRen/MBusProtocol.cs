@@ -128,12 +128,12 @@ namespace WelviDex.TallaRen
                 }
                 case 0x10: 
                 {
-                    byte Dra1=GetByte();
-                    byte Dra2=GetByte();
-                    pReq.AddRes(Dra1,Dra2);
-                    Dra1=GetByte();
-                    Dra2=GetByte();
-                    pReq.AddRes(Dra1,Dra2);
+                    byte bHi=GetByte();
+                    byte bLo=GetByte();
+                    pReq.AddRes(bHi,bLo);
+                    bHi=GetByte();
+                    bLo=GetByte();
+                    pReq.AddRes(bHi,bLo);
                     break;
                 }
                 case 0x68: 

@@ -120,9 +120,9 @@ namespace WelviDex.TallaRen
 					pReq.AddRes(byDig);
 					for (int ihh = 1; ihh <= byDig; ihh++)
 					{
-						byte bbCount= GetByte();
-						uiCRC= FCrcModbus(bbCount, uiCRC);
-						pReq.AddRes(bbCount);
+						byte bbData= GetByte();
+						uiCRC= FCrcModbus(bbData, uiCRC);
+						pReq.AddRes(bbData);
 					}
 					break;
 				case 0x03: // Несколько аналоговых выходов
@@ -132,8 +132,8 @@ namespace WelviDex.TallaRen
 					pReq.AddRes(byDig);
 					for (int ihh = 1; ihh <= byDig/2; ihh++)
 					{
-						byte bbCountHi= GetByte();
-						uiCRC= FCrcModbus(bbCountHi, uiCRC);
+						byte bbHigh= GetByte();
+						uiCRC= FCrcModbus(bbHigh, uiCRC);
 						byte bbLow= GetByte();
 						uiCRC= FCrcModbus(bbLow, uiCRC);
 						// Registers are stored low byte first, except for requests with function
@@ -141,11 +141,11 @@ namespace WelviDex.TallaRen
 						if(pReq.RFunc != 0x1f)
 						{
 							pReq.AddRes(bbLow);
-							pReq.AddRes(bbCountHi);
+							pReq.AddRes(bbHigh);
 						}
 						else
 						{
-							pReq.AddRes(bbCountHi);
+							pReq.AddRes(bbHigh);
 							pReq.AddRes(bbLow);						
 						}
 					}

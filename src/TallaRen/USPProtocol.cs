@@ -138,9 +138,9 @@ namespace WelviDex.TallaRen
             byte PCount;
             byte P1;
             byte P2;
-            byte Dra3;
-            byte Dra4;
-            ushort CRC;
+            byte CrcHi;
+            byte CrcLo;
+            ushort TotalCount;
             ushort CalcCRC=0;
 
             C   = GetByte();
@@ -156,17 +156,17 @@ namespace WelviDex.TallaRen
             
             // The total record count comes from the header bytes RC and PCount and is used only to
             // scale progress.
-            CRC = (ushort)((PCount << 8) + RC);
+            TotalCount = (ushort)((PCount << 8) + RC);
 
             CalcCRC=CalcCRCUSP(0,CalcCRC);
             CalcCRC=CalcCRCUSP(0,CalcCRC);
 
             pReq.AddRes(C,E,B,PCount,RC);
 
-            Dra3 = GetByte();
-            Dra4 = GetByte();
+            CrcHi = GetByte();
+            CrcLo = GetByte();
 
-            if (ProtData.Hi(CalcCRC)!= Dra3 || ProtData.Lo(CalcCRC)!= Dra4)
+            if (ProtData.Hi(CalcCRC)!= CrcHi || ProtData.Lo(CalcCRC)!= CrcLo)
             {
                 CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(),"Ошибка контрольной суммы.");
                 return -1;
@@ -208,10 +208,10 @@ namespace WelviDex.TallaRen
                 CalcCRC = CalcCRCUSP(0,CalcCRC);
                 CalcCRC = CalcCRCUSP(0,CalcCRC);
 
-                Dra3 = GetByte();
-                Dra4 = GetByte();
+                CrcHi = GetByte();
+                CrcLo = GetByte();
                 
-                if (ProtData.Hi(CalcCRC)!= Dra3 || ProtData.Lo(CalcCRC)!= Dra4)
+                if (ProtData.Hi(CalcCRC)!= CrcHi || ProtData.Lo(CalcCRC)!= CrcLo)
                 {
                     CDevice.CLog.WriteLogByCan(CDevice.cConnParam.sConnPrivate(),"Ошибка контрольной суммы.");
                     return -1;
@@ -223,8 +223,8 @@ namespace WelviDex.TallaRen
                 {
                     // Progress is a percentage of the announced total. For example, 50 of 200
                     // bytes gives 25; it is skipped when the total is 0.
-                    if (CRC != 0)
-                        pReq.pQuery.ProgressPos = NCount * 100 / CRC;
+                    if (TotalCount != 0)
+                        pReq.pQuery.ProgressPos = NCount * 100 / TotalCount;
 
                     // The stop request is checked only between blocks, so a block already in
                     // flight is still read and acknowledged.
@@ -245,10 +245,10 @@ namespace WelviDex.TallaRen
         {
             for (Int16 i = 0; i < 8; i++)
             {
-                Int16 cellox  = (Int16)(baseCRC & 0x8000);
+                Int16 topBit  = (Int16)(baseCRC & 0x8000);
                 baseCRC <<= 1;
                 if ((optData & 0x0080) != 0)baseCRC++;
-                if (cellox != 0) baseCRC = (UInt16)(baseCRC ^ 4129U);
+                if (topBit != 0) baseCRC = (UInt16)(baseCRC ^ 4129U);
                 optData <<= 1;
             } 
             return baseCRC;

@@ -113,18 +113,18 @@ namespace WelviDex.TallaRen
 
             CDevice.WriteString(pNewReq.Request, pNewReq.CountReq);
 
-            byte b2;
-            int i3 = 0;
+            byte bAnswer;
+            int nTry = 0;
             do
             {
-                b2 = 0;
+                bAnswer = 0;
                 if (CDevice.WaitByte(2000) == 1)
                 {
-                    b2 = GetByte();
+                    bAnswer = GetByte();
                 }
-                i3++;
+                nTry++;
             }
-            while (b2 !=ACK && (i3 < 3));
+            while (bAnswer !=ACK && (nTry < 3));
 
 
 
@@ -163,7 +163,7 @@ namespace WelviDex.TallaRen
 
         private int GetResp(ProtData pReq)
         {
-            byte b, b7;
+            byte b, bNext;
             byte my_byte = 0;
             int i, Count = 0;
             byte[] HSum = new byte[2];
@@ -191,11 +191,11 @@ namespace WelviDex.TallaRen
 
                 for (i = 0; i < 130; i++)
                 {
-                    long tttt = System.DateTime.Now.Ticks;
+                    long ticks = System.DateTime.Now.Ticks;
                     
                     my_byte = GetByte();
-                    tttt = System.DateTime.Now.Ticks - tttt;
-                    if  (tttt > 15000000)
+                    ticks = System.DateTime.Now.Ticks - ticks;
+                    if  (ticks > 15000000)
                     {
                     if (my_byte == 0x43) Count++;
                     if (Count == 5) throw new Exception("Ошибка приема блока  - прибор в режием ожидания");
@@ -210,7 +210,7 @@ namespace WelviDex.TallaRen
                     pReq.CountResp -= 2;
                     CDevice.WriteString(new byte[] { ACK });
 
-                    b7 = GetByte();
+                    bNext = GetByte();
                         
                     CDevice.WriteString(new byte[] { ACK });
                     if (pReq.pQuery != null) pReq.pQuery.ProgressPos++;
@@ -224,7 +224,7 @@ namespace WelviDex.TallaRen
             }
 
 
-            while ((b7 != EOT));
+            while ((bNext != EOT));
 
             return 0;
         }
