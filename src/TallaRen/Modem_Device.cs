@@ -195,7 +195,7 @@ namespace WelviDex.TallaRen
 			for (ii= 0; ii < pRes.CountResp; ii++)
 			{
 				if ((pRes.Response[ii] >= 0x30) && (pRes.Response[ii] < 0x40))
-					ia= ia * 10 + (int)(pRes.Response[ii]-0x30);
+					ia= ia * 10 + (pRes.Response[ii]-0x30);
                 if (cQuery.BreakRead == 1)
                 {
                     return ia;

@@ -176,7 +176,7 @@ namespace WelviDex.TallaRen
                 if ( pr.CurData.ParamCode == pParamCode )
                     return pr;
 
-                pr = (PriborQuery)pr.GetData(pParamCode);
+                pr = pr.GetData(pParamCode);
                 if (pr != null)
                     return pr;
             }

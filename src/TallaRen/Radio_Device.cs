@@ -277,19 +277,19 @@ namespace WelviDex.TallaRen
             byte bByte;
 
 			if(bProc == 0)
-    			cfutil.RW_Buf((byte) bCount, out bbyte);
+    			cfutil.RW_Buf(bCount, out bbyte);
             else
             if(bProc == 1)
             {
                 bByte = (byte)(nCount + 3);
-				cfutil.RW_Buf((byte) bByte, out bbyte);
+				cfutil.RW_Buf(bByte, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.RemoteAddr, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.LocalAddr, out bbyte);
-				cfutil.RW_Buf((byte) 0x49, out bbyte);
+				cfutil.RW_Buf(0x49, out bbyte);
             }
 			for(i =0;i<bCount;i++)
 			{
-				cfutil.RW_Buf((byte) pBuff[i], out bbyte);
+				cfutil.RW_Buf(pBuff[i], out bbyte);
 			}			
 			cfutil.Set_Par(0,144,1);
 			cnt = 0;
@@ -332,10 +332,10 @@ namespace WelviDex.TallaRen
 			byte bCount = (byte) nCount;
 			int i = 0;
 
-				cfutil.RW_Buf((byte) bCount, out bbyte);
+				cfutil.RW_Buf(bCount, out bbyte);
 			for(i =0;i<bCount;i++)
 			{
-				cfutil.RW_Buf((byte) pBuff[i], out bbyte);
+				cfutil.RW_Buf(pBuff[i], out bbyte);
 			}			
 			cfutil.Set_Par(0,144,1);
 			cnt = 0;

@@ -122,7 +122,7 @@ namespace WelviDex.TallaRen
             for (int I=0; I < 40; I++)
             {
                 if (CDevice.InQueueCount() > 0)
-                    return (byte)CDevice.ReadByte();
+                    return CDevice.ReadByte();
                 CDevice.WaitByte(10);
             }
             throw new Exception("Ошибка чтения данных с прибора");

@@ -139,9 +139,9 @@ namespace WelviDex.TallaRen
         private int WaitSend()
         {
             byte my_byte;
-            CDevice.WriteString(new Byte[] { (byte)(0x43) });
+            CDevice.WriteString(new Byte[] { 0x43 });
             my_byte = 0;
-            while (my_byte != (byte)(0x43))
+            while (my_byte != 0x43)
                 if (CDevice.WaitByte(2000) == 1)
                     my_byte = GetByte();
                 else return 0;
@@ -170,7 +170,7 @@ namespace WelviDex.TallaRen
 
 
 
-            CDevice.WriteString(new Byte[] { (byte)(0x43) });
+            CDevice.WriteString(new Byte[] { 0x43 });
             b = GetByte();
                    
    
@@ -231,7 +231,7 @@ namespace WelviDex.TallaRen
 
         private ushort FCrcModbus(byte c, ushort crc)
         {
-            crc ^= (ushort)c;
+            crc ^= c;
 
             for (int i = 0; i <= 7; i++)
             {
