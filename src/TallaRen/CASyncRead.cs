@@ -265,9 +265,6 @@ namespace WelviDex.TallaRen
             pPribor.CurAddr = (byte)cQuery.CurData.GetConnection().PriborAddr;
 
 
-            PriborData pd = new PriborData();
-
-
             pPribor.CurData = cQuery.CurData;
             pPribor.CurProject = CurProject;
 

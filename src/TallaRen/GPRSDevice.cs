@@ -337,8 +337,7 @@ namespace WelviDex.TallaRen
             // Writes the string itself through the port's encoding; the byte array is used only
             // for the hex log.
             CComPort.Write(sMess);
-            int Res = sMess.Length;
-            CLog.WriteLineHexByCan(cConnParam.sConnPrivate(), bByte, Res);
+            CLog.WriteLineHexByCan(cConnParam.sConnPrivate(), bByte, sMess.Length);
         }
 
         //Читаем байт из модема
@@ -442,7 +441,6 @@ namespace WelviDex.TallaRen
                 if (CComPort.IsOpen)
                     CComPort.Close();
 
-                string s = CComPort.PortName;
                 CComPort.PortName = cParam.ComPort;
                 CComPort.BaudRate = cParam.BaudRate;
             }

@@ -48,10 +48,9 @@ namespace WelviDex.TallaRen
                     return -1;
                 }
                 CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Начало дозвона");
-                int nResCon = Connect();
                 // Connect returns 0 on failure and 1 on success, the reverse of OpenDevice's 0 for
                 // success.
-                if (nResCon == 0)
+                if (Connect() == 0)
                 {
                     CComPort.Close();
                     return -1;

@@ -74,9 +74,7 @@ namespace WelviDex.TallaRen
             for (int i = 0; i < Items.Count; i++)
             {
                 PriborData pr = (PriborData)Items[i];
-                int        ParCode = pr.CurData.ParamCode;
-
-                if ( ParCode == pParamCode )
+                if ( pr.CurData.ParamCode == pParamCode )
                     return pr;
             }
             

@@ -109,8 +109,7 @@ namespace WelviDex.TallaRen
 			lpVar = BitConverter.GetBytes(pVar);
 			// BitConverter is little-endian on Windows, so index 1 is bits 8-15. For example,
 			// 0x1234 gives 0x12.
-			byte btHi = lpVar[1];
-			return btHi;
+			return lpVar[1];
 		}
 
 		//Младший
@@ -118,8 +117,7 @@ namespace WelviDex.TallaRen
 		{
 			byte[] lpVar;
 			lpVar = BitConverter.GetBytes(pVar);
-			byte btLo = lpVar[0];
-			return btLo;
+			return lpVar[0];
 		}
 
 		//Преобразование массива байт в строку
@@ -166,8 +164,7 @@ namespace WelviDex.TallaRen
 			lpLong[2] =   pReq[CurPos];
 			lpLong[1] =   pReq[CurPos+3];
 			lpLong[0] =   pReq[CurPos+2];
-			uint n = System.BitConverter.ToUInt32(lpLong,0);
-			return n;
+			return System.BitConverter.ToUInt32(lpLong,0);
 		}
 
 		public static uint BytesToLongUSP(byte[] pReq, int CurPos)
@@ -178,8 +175,7 @@ namespace WelviDex.TallaRen
 			lpLong[2] =   pReq[CurPos+1];
 			lpLong[1] =   pReq[CurPos+2];
 			lpLong[0] =   pReq[CurPos+3];
-			uint n = System.BitConverter.ToUInt32(lpLong,0);
-			return n;
+			return System.BitConverter.ToUInt32(lpLong,0);
 		}
 	}
 }

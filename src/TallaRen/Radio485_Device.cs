@@ -33,7 +33,7 @@ namespace WelviDex.TallaRen
 		    // Every write through this overload first sends a fixed ModBus read to address 0xff
 		    // and waits for its reply; its result is not checked here, and a read timeout inside
 		    // it throws out of WriteString before pBuff is sent.
-		    int nResult = ModBusCheck(pBuff[0]);
+		    ModBusCheck(pBuff[0]);
 			base.WriteString(pBuff);
 		}
 
