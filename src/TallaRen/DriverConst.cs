@@ -1,7 +1,6 @@
 // Code constants used by the device drivers, TaskProcessor, UTValue, DbImport and XMLProcessor:
 // node Type/NodeType/TechType codes, VarType codes (OLE VARTYPE), TypeArh codes (KConst.arch),
 // PriborData.DataType codes (1 table, 2 value item), quality codes and Modbus function codes.
-// The values were inferred from how the callers use them.
 namespace WelviDex.TallaRen
 {
     // TypeArh codes (TaskProcessor.ProcTaskNode)

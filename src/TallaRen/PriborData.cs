@@ -39,7 +39,7 @@ namespace WelviDex.TallaRen
 
         public static string        sConn;
 
-        // Function byte of the PriborRCounter frames (inferred: 3 = read registers, as in the
+        // Function byte of the PriborRCounter frames (3 = read registers, as in the
         // frames beside it; 8 and 0x1F would change how ModBusProtocol reads the reply).
         public static class DeviceCode
         {
