@@ -274,15 +274,15 @@ namespace WelviDex.TallaRen
 			// header adds 3 more bytes: for example, 10 data bytes send a length of 13.
 			byte bCount = (byte) nCount;
 			int i = 0;
-            byte bByte;
+            byte bLen;
 
 			if(bProc == 0)
     			cfutil.RW_Buf(bCount, out bbyte);
             else
             if(bProc == 1)
             {
-                bByte = (byte)(nCount + 3);
-				cfutil.RW_Buf(bByte, out bbyte);
+                bLen = (byte)(nCount + 3);
+				cfutil.RW_Buf(bLen, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.RemoteAddr, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.LocalAddr, out bbyte);
 				cfutil.RW_Buf(0x49, out bbyte);
