@@ -81,7 +81,7 @@ namespace WelviDex.TallaRen
                     return 1;
                 }
 
-                SetStatusLabel(10);
+                SetStatusLabel((int)KConst.stReq.gprsConnectedNumberNotEqueal);
 
                 return 0;
             }
@@ -143,7 +143,7 @@ namespace WelviDex.TallaRen
 		public void ReceiveCallback(IAsyncResult pAsynRes) 
 		{			
 			setStatusAddPribor("Получено соединение");
-			SetStatusLabel(11);
+			SetStatusLabel((int)KConst.stReq.gprsConnected);
 			CLog.WriteLogTCP("Получено соединение");
 
 			CUtils.PutMess("Получено TCP соединение");
