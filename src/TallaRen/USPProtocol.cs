@@ -57,9 +57,9 @@ namespace WelviDex.TallaRen
             // bytes, as every block here does.
             for (J=0; J<5; J++)
             {
-                byte hH    = pReq.Request[J];
-                CRC        = CalcCRCUSP(hH,CRC);
-                SendData.AddReq(hH);
+                byte bt    = pReq.Request[J];
+                CRC        = CalcCRCUSP(bt,CRC);
+                SendData.AddReq(bt);
             }
 
             CRC = CalcCRCUSP(0,CRC);
@@ -92,9 +92,9 @@ namespace WelviDex.TallaRen
 
                 for (J=0; J<N; J++,I++) 
                 {
-	                byte hH=pReq.Request[I];
-	                CRC=CalcCRCUSP(hH,CRC);
-	                SendData.AddReq(hH);
+	                byte bt=pReq.Request[I];
+	                CRC=CalcCRCUSP(bt,CRC);
+	                SendData.AddReq(bt);
                 }
                 
                 CRC=CalcCRCUSP(0,CRC);
