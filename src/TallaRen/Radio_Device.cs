@@ -274,22 +274,22 @@ namespace WelviDex.TallaRen
 			// header adds 3 more bytes: for example, 10 data bytes send a length of 13.
 			byte bCount = (byte) nCount;
 			int i = 0;
-            byte bByte;
+            byte bLen;
 
 			if(bProc == 0)
-    			cfutil.RW_Buf((byte) bCount, out bbyte);
+    			cfutil.RW_Buf(bCount, out bbyte);
             else
             if(bProc == 1)
             {
-                bByte = (byte)(nCount + 3);
-				cfutil.RW_Buf((byte) bByte, out bbyte);
+                bLen = (byte)(nCount + 3);
+				cfutil.RW_Buf(bLen, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.RemoteAddr, out bbyte);
 				cfutil.RW_Buf((byte) cConnParam.LocalAddr, out bbyte);
-				cfutil.RW_Buf((byte) 0x49, out bbyte);
+				cfutil.RW_Buf(0x49, out bbyte);
             }
 			for(i =0;i<bCount;i++)
 			{
-				cfutil.RW_Buf((byte) pBuff[i], out bbyte);
+				cfutil.RW_Buf(pBuff[i], out bbyte);
 			}			
 			cfutil.Set_Par(0,144,1);
 			cnt = 0;
@@ -332,10 +332,10 @@ namespace WelviDex.TallaRen
 			byte bCount = (byte) nCount;
 			int i = 0;
 
-				cfutil.RW_Buf((byte) bCount, out bbyte);
+				cfutil.RW_Buf(bCount, out bbyte);
 			for(i =0;i<bCount;i++)
 			{
-				cfutil.RW_Buf((byte) pBuff[i], out bbyte);
+				cfutil.RW_Buf(pBuff[i], out bbyte);
 			}			
 			cfutil.Set_Par(0,144,1);
 			cnt = 0;
@@ -370,7 +370,7 @@ namespace WelviDex.TallaRen
 				byte[] bbyte;
 				byte[] bdata;
 				int TickPrev, TickCurr;
-				int Retrash;
+				int SavedProc;
 
 				bbyte = new byte[3] {(byte)cConnParam.RemoteAddr, 0xFF, 0x90 };
                 LastQuery = DateTime.Now;
@@ -381,10 +381,10 @@ namespace WelviDex.TallaRen
                 {
                     // Receiving in plain format, the wake-up reply is read as raw, and bProc is
                     // restored afterwards.
-                    Retrash = bProc;
+                    SavedProc = bProc;
                     bProc = 0;
                     Res = Radio_Receive(out bdata);
-                    bProc = Retrash;
+                    bProc = SavedProc;
 				    TickCurr = Environment.TickCount;
                 }
                 while (TickCurr - TickPrev < 1000 && Res < 0);
@@ -411,8 +411,8 @@ namespace WelviDex.TallaRen
 				byte[] bnum = new byte[4];
 				int icode = 0;
 				int itot = 0;
-				int itp = 0;
-				int otstup = 0;
+				int iLen = 0;
+				int offset = 0;
 				bool bBad = false;
 
 				RBuff = null;
@@ -480,15 +480,15 @@ namespace WelviDex.TallaRen
                             {
                                 // The buffer is sized once, on the first packet. For example, with
                                 // a first length of 62 and 3 packets: 62-3+2*59 = 177 bytes.
-                                itp = bnum[0] - 3 + (itot - 1) * 59;
-                                RBuff = new byte[itp];
+                                iLen = bnum[0] - 3 + (itot - 1) * 59;
+                                RBuff = new byte[iLen];
                             }
                         }
                         else
                         {
-                            itp = bnum[0] + (itot-1) *56;
+                            iLen = bnum[0] + (itot-1) *56;
                             if (iPacket == 1)
-                                RBuff = new byte[itp];
+                                RBuff = new byte[iLen];
                         }
                     }
                     else
@@ -496,8 +496,8 @@ namespace WelviDex.TallaRen
 						// In plain format the 4 header bytes are copied in front of the data, so
 						// the data starts at offset 4.
 						if(bProc == 0)
-							otstup = 4;
-						else otstup = 0;
+							offset = 4;
+						else offset = 0;
 
 						if(bProc == 1)
 							RBuff = new byte[bnum[0]-3];
@@ -518,13 +518,13 @@ namespace WelviDex.TallaRen
 						CLog.WriteByteHexByCan(cConnParam.sConnPrivate(), bData);
 						// Bytes that fall outside the buffer are still read to empty the module,
 						// but the packet is marked bad.
-						if (RBuff != null && otstup + i < RBuff.Length)
-							RBuff[otstup + i] = bData;
+						if (RBuff != null && offset + i < RBuff.Length)
+							RBuff[offset + i] = bData;
 						else
 							bBad = true;
 					}
 					CLog.WriteLogByCan(cConnParam.sConnPrivate(),"Байты получили");
-					otstup = otstup + i;
+					offset = offset + i;
                 }
 
 					// The module is returned to receive mode after every packet, including a bad
