@@ -58,11 +58,11 @@ namespace WelviDex.TallaRen
         {
             // One entry per child: the child count is a byte, so a level has at most 255.
             short[] DataCode = new short[256];
-            int icopy = 0, clType, ok, k;
+            int CopyNum = 0, Result, Prev, k;
             int cType = 0;
-            int kk = 0;
+            int NamedCount = 0;
             TreeData CurDataTmp = ParData, NTreeData;
-            string name, sSerial;
+            string CopySuffix;
             string param_name = "";
             CurDataTmp = ParData;
             string LogRec;
@@ -98,15 +98,15 @@ namespace WelviDex.TallaRen
                         if (NTreeData.PParent != null && NTreeData.PParent.NodeType > 0)
                         {
                             cType = 0; param_name = ""; param_name = GetParamNameAndAttribs(ref NTreeData, ref cType);
-                            sSerial = ""; icopy = 0;
+                            CopySuffix = ""; CopyNum = 0;
                             if (param_name != "")
                             {
-                                kk++;
+                                NamedCount++;
                                 // Children that repeat an earlier code are numbered: the second
                                 // 0x09 gets " (копия 1)", the third gets " (копия 2)".
-                                for (ok = 0; ok <= k - 1; ok++) if (DataCode[ok] == DataCode[k]) icopy++;
-                                if (icopy > 0) sSerial = " (копия " + icopy.ToString() + ')';
-                                param_name += sSerial;
+                                for (Prev = 0; Prev <= k - 1; Prev++) if (DataCode[Prev] == DataCode[k]) CopyNum++;
+                                if (CopyNum > 0) CopySuffix = " (копия " + CopyNum.ToString() + ')';
+                                param_name += CopySuffix;
                             }
                             LogRec = param_name;
                         }
@@ -122,28 +122,28 @@ namespace WelviDex.TallaRen
                             {
                                 // Branches whose own subtree turns out to have no named children
                                 // are removed as well.
-                                int part_data = TreeRequest(NTreeData);
-                                if (part_data == 0)
+                                int NamedChildren = TreeRequest(NTreeData);
+                                if (NamedChildren == 0)
                                 {
                                     CurDataTmp.Items.Remove(NTreeData);
                                 }
                             }
                         }
                     }
-                    clType = kk;
+                    Result = NamedCount;
                 }
                 else
                 {
                     StatusConf = -1;
-                    clType = 0;
+                    Result = 0;
                 }
             }
             catch
             {
                 StatusConf = -1;
-                clType = 0;
+                Result = 0;
             }
-            return clType;
+            return Result;
         }
 
         /// <summary>
