@@ -33,19 +33,18 @@ namespace WelviDex.TallaRen
             pNodePrb.Connection.PriborAddr = CurAddr;
             pNodePrb.ParamCode = Device.cConnParam.PriborAddr;
             pNodePrb.Level = 0;
-            PriborQuery qq = new PriborQuery();
-            Device.cQuery = qq;
+            Device.cQuery = new PriborQuery();
             // The serial number must be read before the tree is built, because it goes into the
             // root name and SerNum.
             if (this.ReadSerial(out SerialNum) < 0) return -1;
             ProgrPos = 8;
-            fSetProgr((int)ProgrPos);
+            fSetProgr(ProgrPos);
             pNodePrb.Name += " (" + SerialNum + ")";
             pNodePrb.SerNum = SerialNum;
             if (this.TreeRequest(pNodePrb) < 0 || StatusConf < 0) return -1;
             // KARAT-M trees are regrouped only after the full tree has been read.
             if (this is PriborKaratM) this.ProcConfigKaratM(ref pNodePrb);
-            fSetProgr((int)100);
+            fSetProgr(100);
             return 0;
         }
 
@@ -264,29 +263,27 @@ namespace WelviDex.TallaRen
         protected int ExecMBXModem(ProtData pReq)
         {
             ProtData pRes = new ProtData(3);
-            int ub, k, i, iex, offset, ok_req;
-            byte check_status;
-            int oldBurstMode = 0;
-            int npacks;
-            int IcountReq;
+            int ub, k, Res, Waited, BytesLeft, Tries;
+            byte BlockLen;
+            int LastBlock = 0;
+            int CopyLen;
             ushort oldMode;
             ushort h_offset = 0;
             byte h_length;
-            IcountReq = pReq.CountReq;
-            pRes.AddReq(new byte[] { this.CurAddr, 0x70, (byte)IcountReq }); //Переход в режим шлюза
+            pRes.AddReq(new byte[] { this.CurAddr, 0x70, (byte)pReq.CountReq }); //Переход в режим шлюза
             for (k = 0; k < pReq.CountReq; k++)
                 pRes.AddReq(new byte[] { pReq.Request[k] });
-            ok_req = 0;
+            Tries = 0;
             do
             {
                 System.Threading.Thread.Sleep(100);
-                i = cProtocol.Transmit(pRes);
-                ok_req++;
+                Res = cProtocol.Transmit(pRes);
+                Tries++;
             }
-            while (i != 0 && ok_req <= 3);
-            if (i != 0) return i;
+            while (Res != 0 && Tries <= 3);
+            if (Res != 0) return Res;
             oldMode = (ushort)((pRes.Response[3] << 8) + pRes.Response[4]);
-            oldBurstMode = 0;
+            LastBlock = 0;
             // Each block asks for 242 data bytes. The remaining bytes of a 246-byte frame are
             // service bytes.
             h_length = 242; //242 чась и 4 служебных байта приема Xmodem
@@ -295,33 +292,33 @@ namespace WelviDex.TallaRen
             {
                 pRes.Init();
                 pRes.AddReq(new byte[] { this.CurAddr, 0x71, 0x05, ProtData.Hi(oldMode), ProtData.Lo(oldMode), ProtData.Hi(h_offset), ProtData.Lo(h_offset), h_length });
-                iex = 0;
+                Waited = 0;
                 do
                 {
                     pRes.InitResp();
                     System.Threading.Thread.Sleep(200); //200 перед запросом
-                    i = cProtocol.Transmit(pRes);
-                    iex += 200;
+                    Res = cProtocol.Transmit(pRes);
+                    Waited += 200;
                 }
-                while (!(i == 0 || iex > WaitTime[pReq.ReqType]));
-                if (i != 0) return -1;
-                check_status = pRes.Response[9];
+                while (!(Res == 0 || Waited > WaitTime[pReq.ReqType]));
+                if (Res != 0) return -1;
+                BlockLen = pRes.Response[9];
                 // Bytes 5..6 hold the total length available, high byte first. Subtracting the
                 // current offset gives the bytes that are left. For example, a total of 300 at
                 // offset 242 leaves 58.
-                offset = ((pRes.Response[5] << 8) + pRes.Response[6]) - h_offset; //высчитываем смещение
+                BytesLeft = ((pRes.Response[5] << 8) + pRes.Response[6]) - h_offset; //высчитываем смещение
                 // If fewer bytes are left than the block reports, this is the last block. Only the
                 // remaining bytes are copied and the loop ends.
-                if (offset < (int)check_status)
+                if (BytesLeft < BlockLen)
                 {
-                    oldBurstMode = 1;
-                    npacks = offset;
+                    LastBlock = 1;
+                    CopyLen = BytesLeft;
                 }
-                else npacks = check_status;
-                for (ub = 0; ub < npacks; ub++)
+                else CopyLen = BlockLen;
+                for (ub = 0; ub < CopyLen; ub++)
                     pReq.AddRes(new byte[] { pRes.Response[ub + 10] });
                 h_offset += h_length;
-            } while (oldBurstMode != 1);
+            } while (LastBlock != 1);
             return 0;
         }
         #endregion
