@@ -595,9 +595,9 @@ namespace WelviDex.TallaRen
         {
             ProtData Pres = new ProtData(3);
             int Res;
-            // The archive is a ring buffer of K0 records, and byte 11 is the index of the newest
-            // one. The first pass reads kl+1..K0-1 and the second reads 0..kl. For example, with
-            // kl=3 and K0=6 the order is 4,5,0,1,2,3, so records come out in the same order as the
+            // The archive is a ring buffer of RecCount records, and byte 11 is the index of the newest
+            // one. The first pass reads Newest+1..K0-1 and the second reads 0..kl. For example, with
+            // Newest=3 and RecCount=6 the order is 4,5,0,1,2,3, so records come out in the same order as the
             // dates in DArrays.DateVal.
             int ICopy = 0;
             byte[] param_code = new byte[10];
@@ -716,41 +716,40 @@ namespace WelviDex.TallaRen
         protected int RedrawArray(ProtData pReq, ref PriborQuery pQuery, int nPos)
         {
             PriborData PD;
-            int k, kl;
-            int K0 = pReq.Response[12]; int cur_pos;
+            int k, Newest;
+            int RecCount = pReq.Response[12]; int cur_pos;
             if (pQuery.CurData.PParent.ParamCode != 0x5a && pQuery.CurData.PParent.ParamCode != 0x5b)
             {
                 PD = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)TreeData.VarTypes.Single);
                 PD.ParamName = pQuery.CurData.Name;
-                kl = pReq.Response[11];
+                Newest = pReq.Response[11];
                 int start_pos;  int final_pos;
-                start_pos = kl+1;
-                final_pos = K0 - 1;
+                start_pos = Newest+1;
+                final_pos = RecCount - 1;
                 DateTime curDate;
-                int korr_year, korr_month, korr_day, korr_hour, korr_min;
-                int cur_dataarray = 0;
-                for(int kkk = 0;kkk<=1;kkk++)
+                int DateIdx = 0;
+                for(int Pass = 0;Pass<=1;Pass++)
                 {
                     for (k = start_pos; k <= final_pos; k++)
                     {
                         // Values are paired with dates by position, so this stops when the date
                         // list is shorter than the value list.
-                        if (DArrays.DateVal.Count <= cur_dataarray) return -1;
+                        if (DArrays.DateVal.Count <= DateIdx) return -1;
                         // Each value record is 5 bytes, and the data starts after the 12-byte
                         // header plus the count byte. For record k the value occupies bytes
                         // k*5+13..k*5+16. Those bytes are stored high byte first, so they are
                         // reversed before BitConverter.ToSingle on a little-endian host.
                         cur_pos = k * 5 + 1 + 12;
-                        byte[] ti2 = new byte[4];
-                        for (int jji = 0; jji < 4; jji++)
-                        ti2[jji] = pReq.Response[cur_pos + 0 + (3 - jji)];
-                        float val = BitConverter.ToSingle(ti2, 0);
-                        curDate = (DateTime)DArrays.DateVal[cur_dataarray];
+                        byte[] ValBytes = new byte[4];
+                        for (int b = 0; b < 4; b++)
+                        ValBytes[b] = pReq.Response[cur_pos + 0 + (3 - b)];
+                        float val = BitConverter.ToSingle(ValBytes, 0);
+                        curDate = (DateTime)DArrays.DateVal[DateIdx];
                         PD.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, val, pQuery);
-                        cur_dataarray++;
+                        DateIdx++;
                     }
                     start_pos = 0;
-                    final_pos = kl;
+                    final_pos = Newest;
                 }
             }
             else
@@ -761,33 +760,33 @@ namespace WelviDex.TallaRen
                 PriborData PD1 = pQuery.CData.AddData(oParamData, 2, oParamData.DBCode, (int)TreeData.VarTypes.Single);
                 oParamData = (TreeData)pQuery.CurData.Items[1];
                 PriborData PD2 = pQuery.CData.AddData(oParamData, 2, oParamData.DBCode, (int)TreeData.VarTypes.Single);
-                kl = pReq.Response[11];
+                Newest = pReq.Response[11];
                 int start_pos, final_pos;
-                start_pos = kl + 1;
-                final_pos = K0 - 1;
+                start_pos = Newest + 1;
+                final_pos = RecCount - 1;
                 DateTime curDate;
-                int cur_dataarray = 0;
-                for (int kkk = 0; kkk <= 1; kkk++)
+                int DateIdx = 0;
+                for (int Pass = 0; Pass <= 1; Pass++)
                 {
                     for (k = start_pos; k <= final_pos; k++)
                     {
-                        if (DArrays.DateVal.Count <= cur_dataarray) return -1;
+                        if (DArrays.DateVal.Count <= DateIdx) return -1;
                         // Alarm records are 3 bytes each: a two-byte count, high byte first, then
                         // an error count. The count is divided by 60. For example, bytes 0x01,0x2C
                         // give 300/60 = 5.0.
                         byte nerrors = pReq.Response[k * 3 + 3 + 12];
                         cur_pos = k * 3 + 1 + 12;
-                        float ti2 = (float)pReq.Response[cur_pos + 0] ;
-                        ti2 *= 256.0f;
-                        ti2 += (float)pReq.Response[cur_pos + 1];
-                        ti2 /= 60.0f;
-                        curDate = (DateTime)DArrays.DateVal[cur_dataarray];
-                        PD1.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, ti2, PD1.CurData.CurAddQuery);
+                        float RunTime = pReq.Response[cur_pos + 0] ;
+                        RunTime *= 256.0f;
+                        RunTime += pReq.Response[cur_pos + 1];
+                        RunTime /= 60.0f;
+                        curDate = (DateTime)DArrays.DateVal[DateIdx];
+                        PD1.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, RunTime, PD1.CurData.CurAddQuery);
                         PD2.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, curDate, DateTime.Now, nerrors, PD2.CurData.CurAddQuery);
-                        cur_dataarray++;
+                        DateIdx++;
                     }
                     start_pos = 0;
-                    final_pos = kl;
+                    final_pos = Newest;
                 }
             }
             return 0;
@@ -801,13 +800,13 @@ namespace WelviDex.TallaRen
         protected void RedrawDatewArray(ProtData pReq)
         {
             int offset = 12;
-            int K0 = pReq.Response[12];
-            int kl = pReq.Response[11];
+            int RecCount = pReq.Response[12];
+            int Newest = pReq.Response[11];
             int start_pos, final_pos;
-            start_pos = kl+1;
-            final_pos = K0-1;
+            start_pos = Newest+1;
+            final_pos = RecCount-1;
             int record_size = 5;
-            for(int kkk = 0;kkk<=1;kkk++)
+            for(int Pass = 0;Pass<=1;Pass++)
             {
                 for (int k = start_pos; k <= final_pos; k++)
                 {
@@ -834,7 +833,7 @@ namespace WelviDex.TallaRen
                     DArrays.DateVal.Add(DateVal);
                 }
                 start_pos = 0;
-                final_pos = kl;
+                final_pos = Newest;
             }
         }
 
@@ -848,12 +847,12 @@ namespace WelviDex.TallaRen
             PD.DBCode = pQuery.CurData.DBCode;
             pQuery.CData.Items.Add(PD);
             DateTime DateVal;
-            byte[] pf = new byte[4];
+            byte[] ValBytes = new byte[4];
             for(int k = 0;k<4;k++)
-                pf[k] = pReq.Response[RespPos + 1 + (3 - (k))];
-            float precS = BitConverter.ToSingle(pf, 0);
+                ValBytes[k] = pReq.Response[RespPos + 1 + (3 - (k))];
+            float Val = BitConverter.ToSingle(ValBytes, 0);
             DateVal = DateTime.Now;
-            PD.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, DateVal, DateTime.Now, precS, pQuery);
+            PD.CRValue.AddValue(1, (int)VarTypesV.ReadFromDev, DateVal, DateTime.Now, Val, pQuery);
         }
 
         public override int CheckExProtocol(ProtocolType pNProt) // 1 là dùng
