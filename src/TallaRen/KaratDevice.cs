@@ -629,7 +629,7 @@ namespace WelviDex.TallaRen
             if (pQuery.CurData.ParamCode == 14)
             {
                 DArrays.SyncByte = Pres.Response[11];
-                RedrawDatewArray(Pres);
+                RedrawDateArray(Pres);
             }
             else
             {
@@ -797,7 +797,7 @@ namespace WelviDex.TallaRen
         /// indices stay aligned. Each date record is 5 bytes: year offset from 2000, month, day,
         /// hour, minute.
         /// </summary>
-        protected void RedrawDatewArray(ProtData pReq)
+        protected void RedrawDateArray(ProtData pReq)
         {
             int offset = 12;
             int RecCount = pReq.Response[12];

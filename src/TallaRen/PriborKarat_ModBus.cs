@@ -109,7 +109,7 @@ namespace WelviDex.TallaRen
             if (pQuery.CurData.ParamCode == 14)
             {
                 DArrays.SyncByte = pData.Response[11];
-                RedrawDatewArray(pData);
+                RedrawDateArray(pData);
                 return;
             }
             if (DArrays == null || DArrays.SyncByte != pData.Response[11])
