@@ -335,7 +335,7 @@ namespace WelviDex.TallaRen
         protected override string GetParamNameAndAttribs(ref TreeData pData, ref int cType)
         {
             cType = 0;
-            int sk, k, level;
+            int level;
             string name_ret = "";
             level = pData.Level;
             switch (level)
@@ -487,11 +487,11 @@ namespace WelviDex.TallaRen
 
         protected override bool GetTree(TreeData pData, ref RListData RListD)
         {
-            int k, ic;
-            bool kkk;
+            int k, Tries;
+            bool ReqOk;
             ProtData ProtRes = new ProtData(3);
-            ic = 0;
-            kkk = true;
+            Tries = 0;
+            ReqOk = true;
             // The buffer is sized to the node depth plus 3 bytes, which must match what GetXModemH
             // writes.
             byte[] param_code = new byte[pData.Level + 3];
@@ -501,18 +501,18 @@ namespace WelviDex.TallaRen
             do
             {
                 this.Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Запрос дерева для " + pData.Name);
-                kkk = GetRequest(0x48, buff_len, param_code, ref ProtRes);
-                ic++;
+                ReqOk = GetRequest(0x48, buff_len, param_code, ref ProtRes);
+                Tries++;
                 // A reply whose byte 1 is not 0x0c is only treated as an error after the third
                 // attempt.
                 if (ProtRes.Response[1] != 0x0c)
-                    if (ic > 2)
+                    if (Tries > 2)
                     {
                         throw (new Exception("Ошибка списка ветвей в параметрах прибора"));
                     }
-                if (!kkk)
+                if (!ReqOk)
                 {
-                    if (ic > 2)
+                    if (Tries > 2)
                     {
                         throw (new Exception("Ошибка протокола"));
                     }
@@ -520,7 +520,7 @@ namespace WelviDex.TallaRen
                     System.Threading.Thread.Sleep(3000);
                 }
             }
-            while ((ProtRes.Response[4] != 0x0c || !kkk) && ic <= 2);
+            while ((ProtRes.Response[4] != 0x0c || !ReqOk) && Tries <= 2);
             // Byte 5 is the child count. Each child then takes two bytes from byte 6: the code,
             // then the attribute byte whose bit 0 TreeRequest reads.
             RListD.DataCount = ProtRes.Response[5];
@@ -585,8 +585,6 @@ namespace WelviDex.TallaRen
 
         public override int GetPrbArhive(ref PriborQuery pQuery)
         {
-            int l;
-            int kk=0;
                 ReadArchParam(pQuery);
             return 0;
         }
