@@ -25,7 +25,7 @@ namespace WelviDex.TallaRen
 			string ParamName = "";
 			switch (pData.Level) {
 				case 1: //Архивы, текущие значения, интегратор, пользовательские данные, время
-					switch ((int)pData.ParamCode) {
+					switch (pData.ParamCode) {
 						case 1: ParamName = "Пользовательские данные"; break;
 						case 17:ParamName = "Таймер"; break;
 					}
@@ -34,7 +34,7 @@ namespace WelviDex.TallaRen
 				case 2:
 					switch(pData.PParent.ParamCode) {
 						case 1:
-							switch((int)pData.ParamCode) {	
+							switch(pData.ParamCode) {	
 								case 9: ParamName = "Текущие данные";break;
 								// TimeOutParam is in milliseconds: 1 * 60 * 60 * 1000 = 3600000,
 								// one hour; the daily branches use 86400000.
@@ -49,7 +49,7 @@ namespace WelviDex.TallaRen
 							cType = 0;
 							break; 
 						case 17:
-							switch((int)pData.ParamCode) {
+							switch(pData.ParamCode) {
 								case 9: ParamName = "Астрономическое дата и время"; pData.VarType = 7;pData.TimeOutParam = 1 * 60 * 60 * 1000; break;
 								case 57:ParamName = "Дата и время изменения конфигурации прибора";pData.VarType = 7;pData.TimeOutParam = 1 * 60 * 60 * 1000; break;
 								case 41:ParamName = "Версия ПО прибора";  pData.VarType = 7;pData.TimeOutParam = 1 * 60 * 60 * 1000; break;
@@ -64,7 +64,7 @@ namespace WelviDex.TallaRen
 					// below the root.
 					switch (pData.PParent.PParent.ParamCode) {//Минимум 2 параметра в ветви Архивов
 						case 1:
-							switch ((int)pData.PParent.ParamCode) {
+							switch (pData.PParent.ParamCode) {
 								case 25:
 								case 26:
 								case 27:	
@@ -161,7 +161,7 @@ namespace WelviDex.TallaRen
 			cTryCnt = 0;
 			Result = true;
 			
-			ProtData Resp = new ProtData((int)ObjectProp.cModBus);
+			ProtData Resp = new ProtData(ObjectProp.cModBus);
 			// The request is Level + 3 bytes, as filled in by GetXModemH.
 			byte[] ReqBuff = new byte[pData.Level + 3];
 			int nPos = 0;
@@ -202,7 +202,7 @@ namespace WelviDex.TallaRen
 		private bool GetRequest(byte Func, int Len, byte[] ReqBuff, ref ProtData ProtRes)
 		{
 			int i, Result, cTryCount;
-			ProtRes = new ProtData((int)ObjectProp.cModBus);
+			ProtRes = new ProtData(ObjectProp.cModBus);
 			ProtRes.Init();
 			ProtRes.AddReq(new byte[4]{0, Func, (byte)Len, (byte)(Len >> 8)});
 			for (i = 0; i < ReqBuff.Length; i++) {
@@ -219,7 +219,7 @@ namespace WelviDex.TallaRen
 		// прочитать серийный номер
 		public override int ReadSerial(out string Serial)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 
 			int cTryCount = 0;
@@ -265,7 +265,7 @@ namespace WelviDex.TallaRen
 		/// </summary>
 		public virtual int ReadArchParam(PriborQuery pQuery)
 		{
-			ProtData pReq = new ProtData((int)ObjectProp.cModBus);
+			ProtData pReq = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 
@@ -332,7 +332,7 @@ namespace WelviDex.TallaRen
 				MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.", "Сообщение", MessageBoxButtons.OK);
 				return -1;
 			}
-			ProtData pReq = new ProtData((int)ObjectProp.cModBus);
+			ProtData pReq = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			byte[] ReqBuff = new byte[10];
@@ -365,7 +365,7 @@ namespace WelviDex.TallaRen
 		private void ReadCurrTimer(PriborQuery pQuery)
 		{
 			if(pQuery.CurData.ParamCode == 9) {
-				ProtData pReq = new ProtData((int)ObjectProp.cModBus);
+				ProtData pReq = new ProtData(ObjectProp.cModBus);
 				int Result = 0;
 				GetCurDateTime(pQuery);
 				pQuery.ProgressPos++;
@@ -414,7 +414,7 @@ namespace WelviDex.TallaRen
 							// dates are; the float is the first 4, stored big-endian, so the bytes
 							// are reversed for BitConverter. For example, slot 2 reads
 							// Response[23..26].
-							b[k] = (byte)(pReq.Response[i * Step + 1 + 12 + (3 - k)]);
+							b[k] = pReq.Response[i * Step + 1 + 12 + (3 - k)];
 						}
 						TmpInt = BitConverter.ToSingle(b, 0);
 						pd.CRValue.AddValue(1, 1, (DateTime)DArrays.DateVal[nCount], DateTime.Now, TmpInt, pQuery);
@@ -439,7 +439,7 @@ namespace WelviDex.TallaRen
 						byte b4;
 						float fval;
 						b4 = pReq.Response[i * 3 + 3 + 12];
-						fval = (float)pReq.Response[i * 3 + 1 + 12];
+						fval = pReq.Response[i * 3 + 1 + 12];
 						fval = fval * 256;
 						fval = fval + pReq.Response[i * 3 + 2 + 12];
 						// The 16-bit value is divided by 60, so 0x0E10 = 3600 becomes 60.
@@ -468,7 +468,7 @@ namespace WelviDex.TallaRen
 		{
 			PriborData pd = new PriborData();
 			pd.CurData = pQuery.CurData;
-			pd.DataType  = (int)ePrbBlockType.pbtCurrParam;
+			pd.DataType  = ePrbBlockType.pbtCurrParam;
 			pd.VarType  = 4;
 			pd.ParamName = pQuery.CurData.Name;
 			pd.DBCode = pQuery.CurData.DBCode;
@@ -476,7 +476,7 @@ namespace WelviDex.TallaRen
 
 			byte[] b = new byte[4];
 			for (int k = 0; k < 4; k++) {
-				b[k] = (byte)(pReq.Response[RespPos + 1 + (3 - k)]);
+				b[k] = pReq.Response[RespPos + 1 + (3 - k)];
 			}
 			DateTime cDt;			
 			float tmpFloat = BitConverter.ToSingle(b, 0);
@@ -546,7 +546,7 @@ namespace WelviDex.TallaRen
 		/// </summary>
 		public override int GetCurDateTime(PriborQuery pQuery)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;			
 			int cTryCount = 0;
 			do
@@ -581,7 +581,7 @@ namespace WelviDex.TallaRen
 					return -1;
 				}
 
-				PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)eVarType.veDate);
+				PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, eVarType.veDate);
 				pd.ParamName = pQuery.CurData.Name;//"Астрономическое дата и время"
 				pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);
 				return 0;
@@ -591,7 +591,7 @@ namespace WelviDex.TallaRen
 		
 		protected override int GetVersionPO(PriborQuery pQuery)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;			
 			int cTryCount = 0;
 			
@@ -621,7 +621,7 @@ namespace WelviDex.TallaRen
 				                     0, 
 				                     0);
 
-				PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)eVarType.veDate);
+				PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, eVarType.veDate);
 				pd.ParamName = pQuery.CurData.Name;//"Версия ПО прибора";
 				pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);	
 			
@@ -630,7 +630,7 @@ namespace WelviDex.TallaRen
 		
 		protected override int GetDateConfig(PriborQuery pQuery)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;			
 			int cTryCount = 0;
 			
@@ -659,7 +659,7 @@ namespace WelviDex.TallaRen
 			                     0);
 
 
-			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)eVarType.veDate);
+			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, eVarType.veDate);
 			pd.ParamName = pQuery.CurData.Name;//Дата и время изменения конфигурации прибора
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);
 
@@ -668,7 +668,7 @@ namespace WelviDex.TallaRen
 		
 		protected override int GetPriborState(PriborQuery pQuery)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 
@@ -690,7 +690,7 @@ namespace WelviDex.TallaRen
 			}
 						
 			int b = Res.Response[8];
-			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, (int)eVarType.veBool);
+			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, eVarType.veBool);
 			pd.ParamName = pQuery.CurData.Name;//Состояние прибора
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, b, pQuery);
 			

@@ -20,7 +20,7 @@ namespace WelviDex.TallaRen {
 			int i;
 			int cTryCnt = 0;
 			int Result = 0;
-			ProtData Resp = new ProtData((int)ObjectProp.cModBus);
+			ProtData Resp = new ProtData(ObjectProp.cModBus);
 			byte[] ReqBuff = new byte[pData.Level + 3];
 			byte[] NullBuf = new Byte[10];
 			int nPos = 0;
@@ -61,7 +61,7 @@ namespace WelviDex.TallaRen {
 		}
 		
 		public override int ReadArchParam(PriborQuery pQuery) {
-			ProtData pReq = new ProtData((int)ObjectProp.cModBus);
+			ProtData pReq = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			byte[] ReqBuff = new byte[10];
@@ -102,7 +102,7 @@ namespace WelviDex.TallaRen {
 
 		protected override int ReadCurrParam(PriborQuery pQuery)
 		{
-			ProtData pReq = new ProtData((int)ObjectProp.cModBus);
+			ProtData pReq = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			byte[] ReqBuff = new byte[10];
@@ -139,7 +139,7 @@ namespace WelviDex.TallaRen {
 
 		public override int ReadSerial(out string Serial)
 		{
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			Serial = "";
@@ -162,7 +162,7 @@ namespace WelviDex.TallaRen {
 
 
 		public override int GetCurDateTime(PriborQuery pQuery) {
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			do {
@@ -187,8 +187,8 @@ namespace WelviDex.TallaRen {
 			DateTime tmpD = new DateTime(nYear, nMonth, nDay, nHour, 0, 0);
 			PriborData pd = new PriborData();
 			pd.CurData = pQuery.CurData;
-			pd.DataType  = (int)ePrbBlockType.pbtCurrParam;
-			pd.VarType = (int)eVarType.veDate;
+			pd.DataType  = ePrbBlockType.pbtCurrParam;
+			pd.VarType = eVarType.veDate;
 			pd.ParamName = pQuery.CurData.Name;
 			pd.DBCode = pQuery.CurData.DBCode;
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);
@@ -201,7 +201,7 @@ namespace WelviDex.TallaRen {
 		/// base type reach PriborKarat2001's versions.
 		/// </summary>
 		protected int GetVersionPO(PriborQuery pQuery) {
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			do {
@@ -225,8 +225,8 @@ namespace WelviDex.TallaRen {
 			DateTime tmpD = new DateTime(nYear, nMonth, nDay, nHour, 0, 0);
 			PriborData pd = new PriborData();
 			pd.CurData = pQuery.CurData;
-			pd.DataType  = (int)ePrbBlockType.pbtCurrParam;
-			pd.VarType = (int)eVarType.veDate;
+			pd.DataType  = ePrbBlockType.pbtCurrParam;
+			pd.VarType = eVarType.veDate;
 			pd.ParamName = pQuery.CurData.Name;
 			pd.DBCode = pQuery.CurData.DBCode;
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);
@@ -236,7 +236,7 @@ namespace WelviDex.TallaRen {
 		}
 
 		protected int GetDateConfig(PriborQuery pQuery) {
-			ProtData Res = new ProtData((int)ObjectProp.cModBus);
+			ProtData Res = new ProtData(ObjectProp.cModBus);
 			int Result = 0;
 			int cTryCount = 0;
 			
@@ -261,8 +261,8 @@ namespace WelviDex.TallaRen {
 			DateTime tmpD = new DateTime(nYear, nMonth, nDay, nHour, 0, 0);
 			PriborData pd = new PriborData();
 			pd.CurData = pQuery.CurData;
-			pd.DataType  = (int)ePrbBlockType.pbtCurrParam;
-			pd.VarType = (int)eVarType.veDate;
+			pd.DataType  = ePrbBlockType.pbtCurrParam;
+			pd.VarType = eVarType.veDate;
 			pd.ParamName = pQuery.CurData.Name;
 			pd.DBCode = pQuery.CurData.DBCode;
 			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, tmpD, pQuery);
