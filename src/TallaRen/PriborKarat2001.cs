@@ -252,10 +252,7 @@ namespace WelviDex.TallaRen
 		// чтение архивных параметров
 		public override int GetPrbArhive(ref PriborQuery pQuery)
 		{
-			int EndProgress = 0;
-			int Result = 0;
-			Result = ReadArchParam(pQuery);
-			return Result;
+			return ReadArchParam(pQuery);
 		}
 		
 		/// <summary>
@@ -365,8 +362,6 @@ namespace WelviDex.TallaRen
 		private void ReadCurrTimer(PriborQuery pQuery)
 		{
 			if(pQuery.CurData.ParamCode == 9) {
-				ProtData pReq = new ProtData(ObjectProp.cModBus);
-				int Result = 0;
 				GetCurDateTime(pQuery);
 				pQuery.ProgressPos++;
 			}  else if(pQuery.CurData.ParamCode == 41) {
@@ -385,11 +380,11 @@ namespace WelviDex.TallaRen
 		/// </summary>
 		protected int RedrawArray(ProtData pReq, ref PriborQuery pQuery, int RespPos)
 		{
-			int ByteCount = pReq.Response[12];
-			int FirstPnt = pReq.Response[11];
+			int RecCount = pReq.Response[12];
+			int Newest = pReq.Response[11];
 
-			int FrstPnt = FirstPnt + 1;
-			int LastPnt = ByteCount - 1;
+			int FrstPnt = Newest + 1;
+			int LastPnt = RecCount - 1;
 			int rslt = 0;
 
 			
@@ -397,7 +392,7 @@ namespace WelviDex.TallaRen
 			
 			PriborData pd;
 			int nCount = 0;
-			float TmpInt;
+			float Val;
 			if (pQuery.CurData.PParent.ParamCode != 90 && pQuery.CurData.PParent.ParamCode != 91) {
 				pd= pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 4);
 				pd.ParamName = pQuery.CurData.Name;
@@ -416,12 +411,12 @@ namespace WelviDex.TallaRen
 							// Response[23..26].
 							b[k] = pReq.Response[i * Step + 1 + 12 + (3 - k)];
 						}
-						TmpInt = BitConverter.ToSingle(b, 0);
-						pd.CRValue.AddValue(1, 1, (DateTime)DArrays.DateVal[nCount], DateTime.Now, TmpInt, pQuery);
+						Val = BitConverter.ToSingle(b, 0);
+						pd.CRValue.AddValue(1, 1, (DateTime)DArrays.DateVal[nCount], DateTime.Now, Val, pQuery);
 						nCount++; 
 					}
 					FrstPnt = 0;
-					LastPnt = FirstPnt;
+					LastPnt = Newest;
 				}
 			
 			} else {
@@ -436,25 +431,25 @@ namespace WelviDex.TallaRen
 					for (int i = FrstPnt; i <= LastPnt; i++) {	
 						if(DArrays.DateVal.Count <= nCount) return -1;
 												
-						byte b4;
+						byte Flag;
 						float fval;
-						b4 = pReq.Response[i * 3 + 3 + 12];
+						Flag = pReq.Response[i * 3 + 3 + 12];
 						fval = pReq.Response[i * 3 + 1 + 12];
 						fval = fval * 256;
 						fval = fval + pReq.Response[i * 3 + 2 + 12];
 						// The 16-bit value is divided by 60, so 0x0E10 = 3600 becomes 60.
 						fval = fval / 60; 					
 						
-	                    DateTime prevDt2;
-						prevDt2 = (DateTime) DArrays.DateVal[nCount];
-						pd1.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, fval, pd1.CurData.CurAddQuery);
+	                    DateTime RecDate;
+						RecDate = (DateTime) DArrays.DateVal[nCount];
+						pd1.CRValue.AddValue(1, 1, RecDate, DateTime.Now, fval, pd1.CurData.CurAddQuery);
 						
-						pd2.CRValue.AddValue(1, 1, prevDt2, DateTime.Now, b4, pd2.CurData.CurAddQuery);
+						pd2.CRValue.AddValue(1, 1, RecDate, DateTime.Now, Flag, pd2.CurData.CurAddQuery);
 						
 						nCount++;
 					}
 					FrstPnt = 0;
-					LastPnt = FirstPnt;
+					LastPnt = Newest;
 				}
 			}
 			return rslt;
@@ -491,42 +486,42 @@ namespace WelviDex.TallaRen
 		/// </summary>
 		protected int RedrawDateArray(ProtData pReq) 
 		{	
-			int FirstPnt = 12;
-			int ByteCount = pReq.Response[12];
-			int FPos = pReq.Response[11];
+			int Offset = 12;
+			int RecCount = pReq.Response[12];
+			int Newest = pReq.Response[11];
 
-			int FrstPnt = FPos + 1;
-			int LastPnt = ByteCount - 1;
+			int FrstPnt = Newest + 1;
+			int LastPnt = RecCount - 1;
 
 			int Step = 5;
 			DateTime cDt;
 			for (int j = 0; j <= 1; j++) {
 				for (int i = FrstPnt; i <= LastPnt; i++) {
-					int b0, b1, b2, b3, b4;
-					b0 = pReq.Response[i * Step + 1 + FirstPnt]; // лет
-					b1 = pReq.Response[i * Step + 2 + FirstPnt]; // месяц
-					b2 = pReq.Response[i * Step + 3 + FirstPnt]; // день
-					b3 = pReq.Response[i * Step + 4 + FirstPnt]; // час
-					b4 = pReq.Response[i * Step + 5 + FirstPnt]; // мин
-					Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Пазбор дат: " + b0 + " " + b1 + " " + b2 + " " + b3 + " " + b4);
+					int nYear, nMonth, nDay, nHour, nMinute;
+					nYear = pReq.Response[i * Step + 1 + Offset]; // лет
+					nMonth = pReq.Response[i * Step + 2 + Offset]; // месяц
+					nDay = pReq.Response[i * Step + 3 + Offset]; // день
+					nHour = pReq.Response[i * Step + 4 + Offset]; // час
+					nMinute = pReq.Response[i * Step + 5 + Offset]; // мин
+					Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Пазбор дат: " + nYear + " " + nMonth + " " + nDay + " " + nHour + " " + nMinute);
                     
-					b0 += 2000;
+					nYear += 2000;
 
 					// An out-of-range minute is set to 0. Any other invalid field makes the date
 					// DateTime.MinValue instead of skipping the slot, which keeps positions
 					// aligned.
-					if(b4 < 0 || b4 > 59) {
-						b4 = 0;
+					if(nMinute < 0 || nMinute > 59) {
+						nMinute = 0;
 					}
 					try {
-						cDt = new DateTime(b0, b1, b2, b3, b4, 0);
+						cDt = new DateTime(nYear, nMonth, nDay, nHour, nMinute, 0);
 					} catch {
 						cDt = DateTime.MinValue;
 					}
 					DArrays.DateVal.Add(cDt);
 				}
 				FrstPnt = 0;
-				LastPnt = FPos;
+				LastPnt = Newest;
 			}
 			return 0;
 		}
@@ -689,10 +684,10 @@ namespace WelviDex.TallaRen
 				return -1;
 			}
 						
-			int b = Res.Response[8];
+			int State = Res.Response[8];
 			PriborData pd = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, eVarType.veBool);
 			pd.ParamName = pQuery.CurData.Name;//Состояние прибора
-			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, b, pQuery);
+			pd.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, State, pQuery);
 			
 			return Result;
 		}
