@@ -19,14 +19,14 @@ namespace WelviDex.TallaRen
 		{
 			int i;
 			int cycle = 0;
-			int num;
-			int num1 = 0;
+			int Res;
+			int nPos = 0;
 			ProtData pd = new ProtData(3);
 			byte[] treeID = new byte[pData.Level+3];
-			byte[] pass = new byte[10];
+			byte[] NullBuf = new byte[10];
 			byte treeType;
 
-			pData.GetXModemH(ref treeID, ref  num1);
+			pData.GetXModemH(ref treeID, ref  nPos);
 			// The branch type sent in the request is taken as the first byte of the tree ID minus
 			// 2.
 			treeType = (byte)(treeID[0] - 2);
@@ -37,23 +37,23 @@ namespace WelviDex.TallaRen
 				pd.AddReq(treeID, 3, pData.Level);
 				// Pads the path with zero bytes out to three levels, so a node at Level 1 adds two
 				// zero bytes and at Level 3 adds none.
-				pd.AddReq(pass, 0, 3-pData.Level); 
+				pd.AddReq(NullBuf, 0, 3-pData.Level); 
 				Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Запрос дерева для "+pData.Name);
 				// A negative result means a protocol failure; after the third such failure it
 				// throws, and earlier ones wait three seconds before retrying.
-				num = ExecMBXModem(pd);
+				Res = ExecMBXModem(pd);
 				cycle++;
 				if (pd.Response[1] != 0x0C)
 					if (cycle > 2)
 						throw new Exception("Ошибка списка ветвей в параметрах прибора");
-				if (num < 0)
+				if (Res < 0)
 				{ 
 					if (cycle > 2)
 						throw new Exception("Ошибка протокола");
 					System.Threading.Thread.Sleep(3000);
 				}
 			}
-			while ((((pd.Response[1] != 0x0C) || (num != 0))) && (cycle <= 2));
+			while ((((pd.Response[1] != 0x0C) || (Res != 0))) && (cycle <= 2));
             // Response[2] is the number of entries, and each entry takes two bytes from offset 3.
             // For example, a count of 2 reads bytes 3/4 and 5/6.
             RListD.DataCount = pd.Response[2];
@@ -69,37 +69,37 @@ namespace WelviDex.TallaRen
 
         protected override void ReadArchParam(PriborQuery pQuery)
         {
-            ProtData pData = new ProtData(3);
-            int num;
+            ProtData pReq = new ProtData(3);
+            int Res;
             int count=0;
             byte[] id = new byte[10];
-            int reqLength42 = 0;
+            int nPos = 0;
  
             int LevelCount;
 
-            pQuery.CurData.GetXModemH(ref id, ref reqLength42);
-            pData.AddReq(0x42,2);
+            pQuery.CurData.GetXModemH(ref id, ref nPos);
+            pReq.AddReq(0x42,2);
 
             LevelCount = pQuery.CurData.GetLevel();
-            pData.AddReq(id, 3, LevelCount);
+            pReq.AddReq(id, 3, LevelCount);
             // The request tail is the same fixed byte sequence used for current readings; only
             // ReqType and the decoder offset set the archive read apart.
-            pData.AddReq(0xFF,0xFF,0x00,0xFF,0x04,0x00,0xF0);
+            pReq.AddReq(0xFF,0xFF,0x00,0xFF,0x04,0x00,0xF0);
 
-            pData.ReqType = 1;
+            pReq.ReqType = 1;
             do
 			{
 				// If the device will not open, the method returns without producing any data, and
 				// the caller gets no signal of the failure.
 				if (Device.OpenDevice() != 0)
 					return;
-				num = ExecMBXModem(pData);
+				Res = ExecMBXModem(pReq);
 				count ++;
 			}
-			while ((count < 2) && (num != 0));
-            if (num != 0)
+			while ((count < 2) && (Res != 0));
+            if (Res != 0)
             {
-                this.Status = num;
+                this.Status = Res;
                 return;
             }
 
@@ -108,52 +108,52 @@ namespace WelviDex.TallaRen
             // it first.
             if (pQuery.CurData.ParamCode == 14)
             {
-                DArrays.SyncByte = pData.Response[11];
-                RedrawDateArray(pData);
+                DArrays.SyncByte = pReq.Response[11];
+                RedrawDateArray(pReq);
                 return;
             }
-            if (DArrays == null || DArrays.SyncByte != pData.Response[11])
+            if (DArrays == null || DArrays.SyncByte != pReq.Response[11])
             {
                 DArrays = pQuery.Clone();
                 ReadArchParam(DArrays);
             }
-            RedrawArray(pData, ref pQuery, 7);
+            RedrawArray(pReq, ref pQuery, 7);
         }
 
         //Чтение текущих значений
         protected override int ReadCurrParam(PriborQuery pQuery)
         {
-            ProtData pData = new ProtData(3);
-            int num;
+            ProtData pReq = new ProtData(3);
+            int Res;
             int count=0;
             byte[] id = new byte[10];
-            int reqLength42 = 0;
+            int nPos = 0;
  
             int LevelCount;
 
-            pQuery.CurData.GetXModemH_KaratM(ref id, ref reqLength42);
-            pData.AddReq(0x42,2);
+            pQuery.CurData.GetXModemH_KaratM(ref id, ref nPos);
+            pReq.AddReq(0x42,2);
 
             LevelCount = pQuery.CurData.GetLevel();
-            pData.AddReq(id, 3, LevelCount);
-            pData.AddReq(0xFF,0xFF,0x00,0xFF,0x04,0x00,0xF0);
+            pReq.AddReq(id, 3, LevelCount);
+            pReq.AddReq(0xFF,0xFF,0x00,0xFF,0x04,0x00,0xF0);
             do
             {
                 if (Device.OpenDevice() != 0)
                     return -1;
-                num = ExecMBXModem(pData);
+                Res = ExecMBXModem(pReq);
                 count++;
             }
-            while ((count < 2) && (num != 0));
+            while ((count < 2) && (Res != 0));
 
             // After two failed attempts, the last error code is kept in Status and -1 is returned.
-            if (num != 0)
+            if (Res != 0)
             {
-                this.Status = num;
+                this.Status = Res;
                 return -1;
             }
             else
-                RedrawArrayDA(pData, ref pQuery, 8);
+                RedrawArrayDA(pReq, ref pQuery, 8);
             return 0;
         }
 
@@ -163,12 +163,12 @@ namespace WelviDex.TallaRen
         /// </summary>
         public int ReadCurTimer(PriborQuery pQuery)
         {
-            int num=0;
+            int Res=0;
             if (pQuery.CurData.ParamCode == 9)
             {
-                num = GetCurDateTime(pQuery);
+                Res = GetCurDateTime(pQuery);
             }
-            return num;
+            return Res;
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace WelviDex.TallaRen
         public override int ReadSerial(out string Serial)
         {
            ProtData pd = new ProtData(3);
-            int num = 0;
+            int Res = 0;
             int cycle =0;
            
             Serial = "";
@@ -187,12 +187,12 @@ namespace WelviDex.TallaRen
                 if (Device.OpenDevice() != 0)
                     return -1;
                 pd.AddReq(0x4A, 0x03, 0x48, 0x2F, 0x29); 
-                num = ExecMBXModem(pd);
+                Res = ExecMBXModem(pd);
                 Device.CloseDevice();
                 cycle++;
             }
-            while (num != 0 && cycle <= 2);
-            if (num != 0)
+            while (Res != 0 && cycle <= 2);
+            if (Res != 0)
                 return -1;
             // The serial is eight bytes from offset 8, with zero bytes dropped and the rest
             // decoded as windows-1251.
@@ -203,7 +203,7 @@ namespace WelviDex.TallaRen
         public override int GetCurDateTime(PriborQuery pQuery)
         {
             ProtData pd = new ProtData(3);
-            int num = 0;
+            int Res = 0;
             int cycle =0;
             do
             {
@@ -212,14 +212,14 @@ namespace WelviDex.TallaRen
                     return 0;
                 pd.AddReq(0x4A, 0x02, 0x18, 0x09);
 
-                num = ExecMBXModem(pd);
+                Res = ExecMBXModem(pd);
                 Device.CloseDevice();
                 cycle++;
             }
-            while ((num != 0) && (cycle <= 2));
-            if (num != 0)
+            while ((Res != 0) && (cycle <= 2));
+            if (Res != 0)
             {
-                this.Status = num;
+                this.Status = Res;
                 return -1;
             }
             // The device sends a two-digit year, so a byte of 24 becomes 2024. Minutes and seconds
@@ -244,7 +244,7 @@ namespace WelviDex.TallaRen
         protected int GetVersionPO(PriborQuery pQuery)
         {
             ProtData pd = new ProtData(3);
-            int num = 0;
+            int Res = 0;
             int cycle = 0;
             do
             {
@@ -253,14 +253,14 @@ namespace WelviDex.TallaRen
                     return 0;
                 pd.AddReq(0x4A, 0x02, 0x18, 0x29);
     
-                num = ExecMBXModem(pd);
+                Res = ExecMBXModem(pd);
                 Device.CloseDevice();
                 cycle++;
             }
-            while ((num != 0) && (cycle <= 2));
-            if (num != 0)
+            while ((Res != 0) && (cycle <= 2));
+            if (Res != 0)
             {
-                this.Status = num;
+                this.Status = Res;
                 return -1;
             }
             int iYear = pd.Response[8] + 2000;
@@ -271,7 +271,7 @@ namespace WelviDex.TallaRen
             PriborData pDataRes = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 7);
             pDataRes.ParamName = pQuery.CurData.Name;
             pDataRes.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, curDT, pQuery);
-            return num;
+            return Res;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace WelviDex.TallaRen
         protected int GetDateConfig(PriborQuery pQuery)
         {
             ProtData pd = new ProtData(3);
-            int num = 0;
+            int Res = 0;
             int cycle = 0;
             do
             {
@@ -289,14 +289,14 @@ namespace WelviDex.TallaRen
                     return 0;
                 pd.AddReq(0x4A, 0x02, 0x18, 0x39);
 
-                num = ExecMBXModem(pd);
+                Res = ExecMBXModem(pd);
                 Device.CloseDevice();
                 cycle++;
             }
-            while ((num != 0) && (cycle <= 2));
-            if (num != 0)
+            while ((Res != 0) && (cycle <= 2));
+            if (Res != 0)
             {
-                this.Status = num;
+                this.Status = Res;
                 return -1;
             }
             int iYear = pd.Response[8] + 2000;
@@ -307,7 +307,7 @@ namespace WelviDex.TallaRen
             PriborData pDataRes = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 7);
             pDataRes.ParamName = pQuery.CurData.Name;
             pDataRes.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, curDT, pQuery);
-            return num;
+            return Res;
         }
 	}
 }
