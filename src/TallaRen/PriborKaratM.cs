@@ -589,7 +589,7 @@ namespace WelviDex.TallaRen
             {
                 iQuery = (PriborQuery)pQuery.Items[i];
 
-                pData = pQuery.CData.AddData(iQuery.CurData, 2, iQuery.CurData.DBCode, (int)4);
+                pData = pQuery.CData.AddData(iQuery.CurData, 2, iQuery.CurData.DBCode, 4);
                 pData.ParamName = iQuery.CurData.Name;
                 
                 // An alarm record value is 7 bytes: a 2-byte time, a 1-byte unit and a 4-byte
@@ -602,13 +602,13 @@ namespace WelviDex.TallaRen
                     pData.DataType = 1;
 
                     tData = (WelviDex.TreeLogic.TreeData)iQuery.CurData.Items[0]; // значения 0 записи	
-                    pData2 = pData.AddData(tData, 2, tData.DBCode, (int)4);
+                    pData2 = pData.AddData(tData, 2, tData.DBCode, 4);
 
                     tData2 = (WelviDex.TreeLogic.TreeData)iQuery.CurData.Items[1]; // значения 1 записи
-                    pData3 = pData.AddData(tData2, 2, tData2.DBCode, (int)4);
+                    pData3 = pData.AddData(tData2, 2, tData2.DBCode, 4);
 
                     tData3 = (WelviDex.TreeLogic.TreeData)iQuery.CurData.Items[2]; // значения 2 записи
-                    pData4 = pData.AddData(tData3, 2, tData3.DBCode, (int)4);
+                    pData4 = pData.AddData(tData3, 2, tData3.DBCode, 4);
                 }
             }
 
@@ -688,15 +688,15 @@ namespace WelviDex.TallaRen
                             // The float arrives with its most significant byte first, so the bytes
                             // are reversed before BitConverter reads them on a little-endian
                             // machine.
-                            mBuff[k] = (byte)pReq.Response[m + 3 - k];
+                            mBuff[k] = pReq.Response[m + 3 - k];
                         }
                         
-                        float res = (float)BitConverter.ToSingle(mBuff, 0);
+                        float res = BitConverter.ToSingle(mBuff, 0);
 
                         iQuery = (PriborQuery)pQuery.Items[i];
                         pData = (PriborData)ParentData.Items[j];
                         
-                        pData.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(res), (PriborQuery)iQuery);
+                        pData.CRValue.AddValue(1, 1, Moment, DateTime.Now, res, iQuery);
                     }
                     else
                     {
@@ -708,13 +708,13 @@ namespace WelviDex.TallaRen
                         // (2 seconds). For example, 3600 gives 2.0 hours.
                         float UsedTime = (float)UsedTimeInt / 1800; // в часах
                         pData2 = pData.Items[0] as PriborData;
-                        pData2.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(UsedTime), pData2.CurData.CurAddQuery);
+                        pData2.CRValue.AddValue(1, 1, Moment, DateTime.Now, UsedTime, pData2.CurData.CurAddQuery);
 
                         pData3 = pData.Items[1] as PriborData;
                         
 
-                        int Unit = (int)pReq.Response[m + 2];
-                        pData3.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(Unit), pData3.CurData.CurAddQuery);
+                        int Unit = pReq.Response[m + 2];
+                        pData3.CRValue.AddValue(1, 1, Moment, DateTime.Now, Unit, pData3.CurData.CurAddQuery);
 
                         pData4 = pData.Items[2] as PriborData;
                         
@@ -724,12 +724,12 @@ namespace WelviDex.TallaRen
                         {
                             // The alarm float takes up bytes m + 3 to m + 6, after the time and
                             // unit bytes, and is reversed in the same way.
-                            mBuff[k] = (byte)pReq.Response[m + 6 - k];
+                            mBuff[k] = pReq.Response[m + 6 - k];
                         }
                         
                         float res = BitConverter.ToSingle(mBuff, 0);
 
-                        pData4.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)res, pData4.CurData.CurAddQuery);
+                        pData4.CRValue.AddValue(1, 1, Moment, DateTime.Now, res, pData4.CurData.CurAddQuery);
                     }
 
                     m += len;
@@ -767,10 +767,10 @@ namespace WelviDex.TallaRen
 
                 for (j = 0; j < 4; j++)
                 {
-                    mBuff[j] = (byte)pReq.Response[m + 3 - j];
+                    mBuff[j] = pReq.Response[m + 3 - j];
                 }
 
-                float res = (float)BitConverter.ToSingle(mBuff, 0);
+                float res = BitConverter.ToSingle(mBuff, 0);
                 
                 iQuery = (PriborQuery)pQuery.Items[i];
                 // A new result node is added for each channel on every call, rather than reusing
@@ -784,7 +784,7 @@ namespace WelviDex.TallaRen
                 pData.DBCode = iQuery.CurData.DBCode;
                 pQuery.CData.Items.Add(pData);
 
-                pData.CRValue.AddValue((byte)1, (byte)1, Moment, DateTime.Now, (Object)(res), (PriborQuery)iQuery);
+                pData.CRValue.AddValue(1, 1, Moment, DateTime.Now, res, iQuery);
                 
                 m += len;
             }
@@ -804,7 +804,7 @@ namespace WelviDex.TallaRen
             do
             {
                 ModBusData.Init();    // иницализируем текущий запрос
-                ModBusData.AddReq(new byte[] { 0x00, 0x4A, 0x06, 0x00, 0x05, 0x03, (byte)CurAddr, 0x48, 0x2F, 0x29 }); // заголовок запроса
+                ModBusData.AddReq(new byte[] { 0x00, 0x4A, 0x06, 0x00, 0x05, 0x03, CurAddr, 0x48, 0x2F, 0x29 }); // заголовок запроса
 
                 Func_Result = cProtocol.Transmit(ModBusData);
 
@@ -821,7 +821,7 @@ namespace WelviDex.TallaRen
                 Serial = ProtData.BytesToString(ModBusData.Response, 13, 8);
                 return 0;
             }
-            else return (int)(-1);
+            else return -1;
 
         }
 
@@ -846,7 +846,7 @@ namespace WelviDex.TallaRen
                 // проверка открытия прибора 
                 if (Device.OpenDevice() != 0) return 0;
 
-                ModBusData.AddReq(new byte[] { 0x00, 0x4A, 0x06, 0x00, 0x05, 0x03, (byte)CurAddr, 0x48, 0x2F, 0x29 }); // заголовок запроса
+                ModBusData.AddReq(new byte[] { 0x00, 0x4A, 0x06, 0x00, 0x05, 0x03, CurAddr, 0x48, 0x2F, 0x29 }); // заголовок запроса
 
                 Func_Result = cProtocol.Transmit(ModBusData);
 
@@ -856,7 +856,7 @@ namespace WelviDex.TallaRen
             } while ((Func_Result != 0) && (Ind <= 2));
 
             // ошибок не обрабатываем
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             int y1;
             int m1;
@@ -876,7 +876,7 @@ namespace WelviDex.TallaRen
             var Data = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode,7);
             Data.ParamName = pQuery.CurData.Name;
             // The value is stamped with the time of reading, not with the device time.
-            Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)(t1), (PriborQuery)pQuery);
+            Data.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, t1, pQuery);
 
 
             return 0;
