@@ -16,11 +16,9 @@ namespace WelviDex.TallaRen
 			cType = 0;
             string pName = "";
 
-			int Level = 0;
-			Level = pData.Level;
 			// Level 1 holds the top branches. Level 2 holds the groups under a branch. Level 3
 			// holds the channels, and their names come from GetArhValuesByCh.
-			switch (Level)
+			switch (pData.Level)
 			{
 				case 1:
 					switch (pData.ParamCode)
@@ -304,8 +302,8 @@ namespace WelviDex.TallaRen
 			fAnsw = true;
 			// The request body is the node path, sized Level + 3 and filled by GetXModemH.
 			byte[] Req1 = new byte[pData.Level + 3];
-			int j = 0;
-			pData.GetXModemH(ref Req1, ref j);
+			int nPos = 0;
+			pData.GetXModemH(ref Req1, ref nPos);
 
             int Len = pData.Level + 3;
 
@@ -415,17 +413,17 @@ namespace WelviDex.TallaRen
 			int Ind = 0;
 			int Func_Result = 0;
 			byte[] DataArr = new byte[10];
-			int len = 0;
-			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref len);
+			int nPos = 0;
+			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref nPos);
 
 			// запрос по прибору без модема
 			pReq.AddReq(new byte[]{0x00, 0x42, 0x0c, 0x00}); // Запрос расчет архива
 
 			CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Чтение архива:" + pQuery.CurData.Name);
 
-			// len + 2 bytes of the path are copied, so GetXModemH_KaratM must fill at least that
+			// nPos + 2 bytes of the path are copied, so GetXModemH_KaratM must fill at least that
 			// many of the 10 bytes in DataArr.
-			for (int i = 0; i < len + 2; i++)
+			for (int i = 0; i < nPos + 2; i++)
 			{
 				pReq.AddReq(new byte[]{DataArr[i]}); 
 			}
@@ -474,14 +472,14 @@ namespace WelviDex.TallaRen
 			int Ind;
 			int Func_Result = 0;
 			byte[] DataArr = new byte[10];
-			int len = 0;
-			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref len);
+			int nPos = 0;
+			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref nPos);
 
 
 			// запрос по прибору без модема
 			pReq.AddReq(new byte[]{0x00, 0x42, 0x0c, 0x00}); // Запрос расчет архива
 
-			for (int i = 0; i < len + 2; i++)
+			for (int i = 0; i < nPos + 2; i++)
 			{
 				pReq.AddReq(new byte[]{DataArr[i]}); 
 			}
