@@ -15,21 +15,18 @@ namespace WelviDex.TallaRen
 			ProtData pProtRes = new ProtData(3);
 
 			byte[] Req1 = new byte[pData.Level + 3];
-            byte[] DataArr;
-            int len = 0;
+            byte[] DataArr = new byte[10];
+            int nPos = 0;
 
-            byte[] tDataArr = new byte[10];
-            DataArr = tDataArr;
-
-            pData.GetXModemH(ref Req1, ref len);
+            pData.GetXModemH(ref Req1, ref nPos);
             // The function's second byte is the first path byte minus 2.
-            byte c1 = (byte)((Req1[0]) - 2);
+            byte cPart = (byte)((Req1[0]) - 2);
 
             // несколько раз пытаемся получить ответ 
 			do
 			{
 				pProtRes.Init(); // иницализировать структуру ответ
-                pProtRes.AddReq(new byte[] { 0x48, c1 }); // заголовок запроса
+                pProtRes.AddReq(new byte[] { 0x48, cPart }); // заголовок запроса
 
                 // The path is padded to three bytes: Level bytes of Req1 starting at byte 3, then
                 // 3 - Level bytes from the zero-filled DataArr. This assumes Level is at most 3.
@@ -95,12 +92,10 @@ namespace WelviDex.TallaRen
 			ProtData pReq = new ProtData(3);
 			int Ind = 0;
 			int Func_Result = 0;
-			byte[] DataArr;
+			byte[] DataArr = new byte[10];
 			int len;
-            byte[] tDataArr = new byte[10];
-			DataArr = tDataArr;
-			int j = 0;
-			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref j);
+			int nPos = 0;
+			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref nPos);
 
 			// запрос по прибору без модема
             pReq.AddReq(new byte[] { 0x42, 0x02 }); // Запрос расчет архива
@@ -116,7 +111,7 @@ namespace WelviDex.TallaRen
 
             do
             {
-                if (Device.OpenDevice() != 0) return (int)(-1);
+                if (Device.OpenDevice() != 0) return -1;
 
                 // запрос по прибору
                 Func_Result = ExecMBXModem(pReq);
@@ -126,11 +121,11 @@ namespace WelviDex.TallaRen
             } while ((Ind < 2) && (Func_Result != 0));
 
 			// запрос по прибору не правильный
-			if (Func_Result != 0 ) return (int)(-1);
+			if (Func_Result != 0 ) return -1;
 
 			// In a Modbus reply the record count is at byte 7 and the records begin at byte 8.
 			RedrawArray (pReq, ref pQuery, 7);
-		    return (int)(0); // правильное чтение
+		    return 0; // правильное чтение
 		}
 		
 		// чтения текущих значений
@@ -139,12 +134,10 @@ namespace WelviDex.TallaRen
 			ProtData pReq = new ProtData(3);
 			int Ind;
 			int Func_Result = 0;
-			byte[] DataArr;
+			byte[] DataArr = new byte[10];
 			int len;
-            byte[] tDataArr = new byte[10];
-			DataArr = tDataArr;
-			int j = 0;
-			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref j);
+			int nPos = 0;
+			pQuery.CurData.GetXModemH_KaratM(ref DataArr, ref nPos);
 
 			// запрос по прибору без модема
 			pReq.AddReq(new byte[]{0x42, 0x02}); // Запрос расчет архива
@@ -179,15 +172,15 @@ namespace WelviDex.TallaRen
         /// </summary>
         public int ReadCurTimer(PriborQuery pQuery)
         {
-            int Ind = 0;
+            int Res = 0;
 
             if (pQuery.CurData.ParamCode == 9)
             {
-                Ind = GetCurDateTime(pQuery);
+                Res = GetCurDateTime(pQuery);
 
             }
 
-            return Ind;
+            return Res;
         }
 
         public override int ReadSerial(out string Serial)
@@ -215,7 +208,7 @@ namespace WelviDex.TallaRen
             } while (Func_Result != 0 && Ind <= 2);
 
             // ошибок не обрабатываем
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             // In the Modbus reply the serial number is the 8 bytes starting at byte 8.
             Serial = ProtData.BytesToString(ModBusData.Response, 8, 8);
@@ -248,7 +241,7 @@ namespace WelviDex.TallaRen
             } while ((Func_Result != 0) && (Ind <= 2));
 
             // ошибок - уходим
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             int y1;
             int m1;
@@ -265,7 +258,7 @@ namespace WelviDex.TallaRen
 
             var Data = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 7);
             Data.ParamName = pQuery.CurData.Name;
-            Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)(t1), (PriborQuery)pQuery);
+            Data.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, t1, pQuery);
 
             return 0;
         }
@@ -293,7 +286,7 @@ namespace WelviDex.TallaRen
             } while ((Func_Result != 0) && (Ind <= 2));
 
             // ошибок - уходим
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             int y1;
             int m1;
@@ -311,7 +304,7 @@ namespace WelviDex.TallaRen
 
             var Data = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 7);
             Data.ParamName = pQuery.CurData.Name;
-            Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)(t1), (PriborQuery)pQuery);
+            Data.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, t1, pQuery);
 
             return Func_Result;
         }
@@ -338,7 +331,7 @@ namespace WelviDex.TallaRen
                 Ind++;
             } while ((Func_Result != 0) && (Ind <= 2));
 
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             int y1;
             int m1;
@@ -354,7 +347,7 @@ namespace WelviDex.TallaRen
 
             var Data = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 7);
             Data.ParamName = pQuery.CurData.Name;
-            Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)(t1), (PriborQuery)pQuery);
+            Data.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, t1, pQuery);
 
 
             return Func_Result;
@@ -382,7 +375,7 @@ namespace WelviDex.TallaRen
                 Ind++;
             } while ((Func_Result != 0) && (Ind <= 2));
 
-            if (Func_Result != 0) return (int)(-1);
+            if (Func_Result != 0) return -1;
 
             int MyResult = 0;
 
@@ -391,7 +384,7 @@ namespace WelviDex.TallaRen
 
             var Data = pQuery.CData.AddData(pQuery.CurData, 2, pQuery.CurData.DBCode, 3);
             Data.ParamName = pQuery.CurData.Name;
-            Data.CRValue.AddValue((byte)1, (byte)1, DateTime.Now, DateTime.Now, (Object)MyResult, (PriborQuery)pQuery);
+            Data.CRValue.AddValue(1, 1, DateTime.Now, DateTime.Now, MyResult, pQuery);
 
             return Func_Result;
         }
