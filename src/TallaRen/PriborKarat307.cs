@@ -271,7 +271,7 @@ namespace WelviDex.TallaRen
             TreeData NewParam;
             int nError;
             int nError_count = 0;
-            uint CAdress = 0;
+            uint CAddress = 0;
             uint CCount = 12;
             string s = "";
 
@@ -283,23 +283,23 @@ namespace WelviDex.TallaRen
             {
                 // The low nibble picks the register inside the group. For example code 0x13 reads
                 // from 0x201 + 3 = 0x204.
-                CAdress = 0x201 + (ParamCode & 0xFu);
+                CAddress = 0x201 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x20)
             {
-                CAdress = 0x221 + (ParamCode & 0xFu);
+                CAddress = 0x221 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x30)
             {
-                CAdress = 0x301 + (ParamCode & 0xFu);
+                CAddress = 0x301 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x40)
             {
-                CAdress = 0x401 + (ParamCode & 0xFu);
+                CAddress = 0x401 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x50)
             {
-                CAdress = 0x501 + (ParamCode & 0xFu);
+                CAddress = 0x501 + (ParamCode & 0xFu);
             }
             else if (ParamCode == 0xC0)
             {
@@ -308,11 +308,11 @@ namespace WelviDex.TallaRen
             }
             else if (ParamCode == 0xB0) s = "Наработка";
 
-            // CAdress stays 0 when a code needs no request, so the 0xB0 and 0xC0 names are kept
+            // CAddress stays 0 when a code needs no request, so the 0xB0 and 0xC0 names are kept
             // without any exchange with the meter.
-            if (CAdress != 0)
+            if (CAddress != 0)
             {
-                Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAdress), ProtData.Lo(CAdress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
+                Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAddress), ProtData.Lo(CAddress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
 
                 do
                 {
@@ -366,10 +366,10 @@ namespace WelviDex.TallaRen
             ProtData Answer = new ProtData(31);
             int nError;
             int nError_count = 0;
-            uint CAdress = 0x101;
+            uint CAddress = 0x101;
             uint CCount = 27;
 
-            Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAdress), ProtData.Lo(CAdress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
+            Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAddress), ProtData.Lo(CAddress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
             CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Чтение серийного номера");
             do
             {
