@@ -451,14 +451,14 @@ namespace WelviDex.TallaRen
                 return -1;
             }
 
-            byte Dbase;
+            byte bYear;
             // The year is stored as an offset from 2000. The cast to byte happens first, so the
             // check below never fires. For example 2023 gives 23.
-            Dbase = (byte)(pQuery.dtBeg.Year - 2000);
-            if (Dbase < 0) Dbase = 0x00;
+            bYear = (byte)(pQuery.dtBeg.Year - 2000);
+            if (bYear < 0) bYear = 0x00;
             Answer.AddReq(new byte[] { CurAddr, 0x10, ProtData.Hi(regCurrent), ProtData.Lo(regCurrent), ProtData.Hi(regIncr), ProtData.Lo(regIncr), 0x4 });
 
-            Answer.AddReq(new byte[] { (byte)(pQuery.dtBeg.Hour), (byte)(pQuery.dtBeg.Day), (byte)(pQuery.dtBeg.Month), Dbase});
+            Answer.AddReq(new byte[] { (byte)(pQuery.dtBeg.Hour), (byte)(pQuery.dtBeg.Day), (byte)(pQuery.dtBeg.Month), bYear});
 
             nError = 0;
             do
