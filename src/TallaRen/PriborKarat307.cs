@@ -651,8 +651,7 @@ namespace WelviDex.TallaRen
                     // kept as is (fault bits). All other values are IEEE floats.
                     if (CData.ParamName.IndexOf("Наработк") >= 0)
                     {
-                        int retCode = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
-                        f = (float)(retCode / 60d);
+                        f = (float)(BitConverter.ToInt32(Answer.Response, (int)nDataAddr) / 60d);
                     }
                     else if (CData.ParamName.ToLower().IndexOf("причин") >= 0)
                         f = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
@@ -878,13 +877,11 @@ namespace WelviDex.TallaRen
                         // is. Everything else is a float.
                         if (tCNode.ParamName.IndexOf("Наработк") >= 0)
                         {
-                            int retCode = BitConverter.ToInt32(Val.Response, k);
-                            f = (float)(retCode / 60d);
+                            f = (float)(BitConverter.ToInt32(Val.Response, k) / 60d);
                         }
                         else if (tCNode.ParamName.ToLower().IndexOf("причин") >= 0)
                         {
-                            int retCode = BitConverter.ToInt32(Val.Response, k);
-                            f = retCode;
+                            f = BitConverter.ToInt32(Val.Response, k);
                         }
                         else
                             f = BitConverter.ToSingle(Val.Response, k);
