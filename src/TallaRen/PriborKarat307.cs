@@ -516,8 +516,8 @@ namespace WelviDex.TallaRen
                     // The hourly archive (2) and the log (8) also carry hour and minute at bytes
                     // 17 and 16. The other types are dated only.
                     if ((CurData.TypeArh == 8) || (CurData.TypeArh == 2))
-                        eTime = new DateTime(Answer.Response[20] + 2000, (int)Answer.Response[19], (int)Answer.Response[18], (int)Answer.Response[17], (int)Answer.Response[16], 0);
-                    else eTime = new DateTime(Answer.Response[20] + 2000, (int)Answer.Response[19], (int)Answer.Response[18]);
+                        eTime = new DateTime(Answer.Response[20] + 2000, Answer.Response[19], Answer.Response[18], Answer.Response[17], Answer.Response[16], 0);
+                    else eTime = new DateTime(Answer.Response[20] + 2000, Answer.Response[19], Answer.Response[18]);
                     Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Разбор даты: " + eTime);
                     if (eTime >= pQuery.dtEnd)
                     {
@@ -718,10 +718,10 @@ namespace WelviDex.TallaRen
                 // The clock at 0x62 uses a little-endian 16-bit year at byte 9 and single bytes
                 // for month, day, hour and minute.
                 nYear = BitConverter.ToUInt16(Answer.Response, 9);
-                nMonth = (int)Answer.Response[8];
-                nDay = (int)Answer.Response[6];
-                nHour = (int)Answer.Response[5];
-                nMinute = (int)Answer.Response[4];
+                nMonth = Answer.Response[8];
+                nDay = Answer.Response[6];
+                nHour = Answer.Response[5];
+                nMinute = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay, nHour, nMinute, 0);
 
                 CData = new PriborData();
@@ -762,9 +762,9 @@ namespace WelviDex.TallaRen
 
                 // Date registers store the year as an offset from 2000 at byte 6, the month at 5
                 // and the day at 4. For example 24,3,15 gives 2024-03-15.
-                nYear = ((int)Answer.Response[6]) + 2000;
-                nMonth = (int)Answer.Response[5];
-                nDay = (int)Answer.Response[4];
+                nYear = Answer.Response[6] + 2000;
+                nMonth = Answer.Response[5];
+                nDay = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay);
 
                 CData = new PriborData();
@@ -801,9 +801,9 @@ namespace WelviDex.TallaRen
                 Device.CloseDevice();
                 if (nError != 0) return;
 
-                nYear = ((int)Answer.Response[6]) + 2000;
-                nMonth = (int)Answer.Response[5];
-                nDay = (int)Answer.Response[4];
+                nYear = Answer.Response[6] + 2000;
+                nMonth = Answer.Response[5];
+                nDay = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay);
 
                 CData = new PriborData();
@@ -852,11 +852,11 @@ namespace WelviDex.TallaRen
                 {
                     // Records whose date won't parse, and any archive type not listed here, are
                     // skipped or keep the last vTime.
-                    if (pQuery.CurData.TypeArh == 3) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 2) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18], (int)Val.Response[17], 0, 0);
-                    else if (pQuery.CurData.TypeArh == 4) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 5) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 7) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
+                    if (pQuery.CurData.TypeArh == 3) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 2) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18], Val.Response[17], 0, 0);
+                    else if (pQuery.CurData.TypeArh == 4) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 5) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 7) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
                 }
                 catch
                 {
@@ -922,7 +922,7 @@ namespace WelviDex.TallaRen
                 Val = (ProtData)pList[i];
                 try
                 {
-                    vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18], (int)Val.Response[17], (int)Val.Response[16], 0);
+                    vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18], Val.Response[17], Val.Response[16], 0);
                 }
                 catch
                 {
