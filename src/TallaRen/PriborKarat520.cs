@@ -18,7 +18,7 @@ namespace WelviDex.TallaRen
         private const UInt32 RegCurIndex = 0x1002;
         private const UInt32 RegCurTime = 0x62;
 
-        private UInt32 MaxRHour, MaxRDay, MAxRMonth, MaxRYear, MaxRMess;
+        private UInt32 MaxRHour, MaxRDay, MaxRMonth, MaxRYear, MaxRMess;
         /// <summary>
         /// Set to 1 by GetMaxRecords after the first successful read of the archive maxima.
         /// </summary>
@@ -323,7 +323,7 @@ namespace WelviDex.TallaRen
                 {
                     this.MaxRHour = ((UInt32)ipData.Response[4] << 8) + ipData.Response[3];
                     this.MaxRDay = ((UInt32)ipData.Response[6] << 8) + ipData.Response[5];
-                    this.MAxRMonth = ((UInt32)ipData.Response[8] << 8) + ipData.Response[7];
+                    this.MaxRMonth = ((UInt32)ipData.Response[8] << 8) + ipData.Response[7];
                     this.MaxRYear = ((UInt32)ipData.Response[10] << 8) + ipData.Response[9];
                     this.MaxRMess = ((UInt32)ipData.Response[12] << 8) + ipData.Response[11];
                     this.ExMaxR = 1;
@@ -342,7 +342,7 @@ namespace WelviDex.TallaRen
             }
             else if (ArhType == 4)
             {
-                MaxRCur = this.MAxRMonth;
+                MaxRCur = this.MaxRMonth;
             }
             else if (ArhType == 9)
             {
