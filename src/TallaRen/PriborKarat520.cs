@@ -366,7 +366,7 @@ namespace WelviDex.TallaRen
         {
             ArrayList iBufBD = new ArrayList();
             DateTime iTDT, iTDTOld = DateTime.Today;
-            int iEnd, iRez;
+            int iFirst, iRez;
             int iTEx = 0;
             UInt32 iCurInd, iRegAdr, iMaxR;
             UInt32 iDataLen = 14;
@@ -413,7 +413,7 @@ namespace WelviDex.TallaRen
             iDataLen = 14;
             GetMaxRecords(this.CurData.TypeArh, out iMaxR);
 
-            iEnd = 1;
+            iFirst = 1;
             this.Device.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Начальная дата: " + pQuery.dtBeg.ToString());
             // The archive is walked only when the device reports a current index inside
             // 1..iMaxR-1; an index of 0 or one at or above the maximum reads nothing and an empty
@@ -459,7 +459,7 @@ namespace WelviDex.TallaRen
                         // The first record only seeds iTDTOld; from the second on, a timestamp
                         // newer than the previous one means the walk has come round to records
                         // newer than the start and stops (log messages of one hour go on).
-                        if (iEnd == 0)
+                        if (iFirst == 0)
                         {
                             if (iTDTOld < iTDT)
                             {
@@ -471,7 +471,7 @@ namespace WelviDex.TallaRen
                         }
                         else
                         {
-                            iEnd = 0;
+                            iFirst = 0;
                         }
                         // A record at or before the query start date still gets added, then ends
                         // the walk, so the earliest returned record may lie before dtBeg.
