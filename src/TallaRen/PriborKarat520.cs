@@ -211,8 +211,8 @@ namespace WelviDex.TallaRen
             UInt32 iRegAdr = RegCalibr;
             UInt32 iDataLen = 10;
 
-            ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-              (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+              ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             CurProject.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Чтение сер номера");
             // Up to two attempts; result -5 sets the counter to 10 and stops retrying at once.
@@ -306,8 +306,8 @@ namespace WelviDex.TallaRen
                 UInt32 iRegAdr = RegMaxRec;
                 UInt32 iDataLen = 10;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
                 CurProject.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Чтение максим индексов");
                 do
@@ -391,8 +391,8 @@ namespace WelviDex.TallaRen
                 ipYear = 0;
             }
 
-            ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             int ipTry = 0;
             do
@@ -431,8 +431,8 @@ namespace WelviDex.TallaRen
 
                     // Формируем запрос на чтение архива
                     ipCurInd = new ProtData(31);
-                    ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iCurReg), (byte)ProtData.Lo(iCurReg),
-                        (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                    ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iCurReg), ProtData.Lo(iCurReg),
+                        ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
                     // Чтение запись из архива прибора
                     ipTry = 0;
@@ -547,8 +547,8 @@ namespace WelviDex.TallaRen
             iDataLen = 0xE;
 
             ipData = new ProtData(31);
-            ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             iTry = 0;
             pQuery.ProgressPos++;
@@ -650,8 +650,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = RegCurTime;
 				iDataLen = 4;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -704,8 +704,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = RegCalibr;
 				iDataLen = 10;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -753,8 +753,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = 0x601;
 				iDataLen = 2;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -930,7 +930,7 @@ namespace WelviDex.TallaRen
                 // final two bytes of the response.
                 for (iCount = 7; iCount < ipData.CountResp - 2; iCount++)
                 {
-                    if (ipData.Response[iCount] != (byte)0)
+                    if (ipData.Response[iCount] != 0)
                     {
                         ipDataMes.AddRes(new byte[] { ipData.Response[iCount] });
                     }
