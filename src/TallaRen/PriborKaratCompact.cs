@@ -758,7 +758,7 @@ namespace WelviDex.TallaRen
                             Val1 = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val1.ToString());
                             if (pPD.CurData != null)
-                                pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, Val1 * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
+                                pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val1 * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),
                                 "Параметр:" + xStr + "  " + (Val1 * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
                             }
@@ -823,7 +823,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
 
                     Val = ((dr.Response[CurPos + 9] << 24) + (dr.Response[CurPos + 8] << 16)
                         + (dr.Response[CurPos + 7] << 8) + dr.Response[CurPos + 6]) * 0.98849 / 1e+06 * Math.Pow(10, SubSt2);
@@ -838,7 +838,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     CurPos += 14;
                     }
 
@@ -878,7 +878,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     if (pSubQuery != null) pSubQuery.ReadStatus = 1;
 
                     Val = ((dr.Response[CurPos + 9] << 24) + (dr.Response[CurPos + 8] << 16)
@@ -895,7 +895,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     if (pSubQuery != null) pSubQuery.ReadStatus = 1;
                     CurPos += 14;
                     }
