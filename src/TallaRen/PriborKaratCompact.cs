@@ -499,7 +499,7 @@ namespace WelviDex.TallaRen
             int iDay, iMonth, iYear, iHour, iMin;
             byte bProg, Ident;
             byte[] AddrValue = new byte[16];
-            double Coeff, Val2;
+            double Coeff, Val;
             object oVal;
             PriborData pPD;
             PriborQuery pSubQuery;
@@ -578,12 +578,12 @@ namespace WelviDex.TallaRen
                         else if (wStmask == 0 & Ident == 0)
                             {
                             //Читаем параметры нормально
-                            Val2 = 0;
+                            Val = 0;
                             for (j = wLenMask - 1; j >= 0; j--)
                                 {
-                                Val2 += AddrValue[j] << j * 8;
+                                Val += AddrValue[j] << j * 8;
                                 }
-                            oVal = Val2 * Math.Pow(10, SubSt) * Coeff;
+                            oVal = Val * Math.Pow(10, SubSt) * Coeff;
                             }
 
                         pPD = pQuery.CData.GetData(ParIndex);
@@ -660,7 +660,7 @@ namespace WelviDex.TallaRen
             string xStr, sUnit;
             int iok, iTry, CurPos, ParIdent, wLenMask, iOffset, j, SystCode, DateOk;
             int ParIndex = 0, SubSt = 0, VarType = 0;
-            int iDay, iMonth, iYear, Val1;
+            int iDay, iMonth, iYear, Val;
             byte bProg;
             DateTime pArhiveDT = DateTime.Now;
             byte[] AddrValue = new byte[16];
@@ -755,12 +755,12 @@ namespace WelviDex.TallaRen
                                     }
                                 else pQuery.CData.Items.Remove(pPD);
                                 }
-                            Val1 = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
-                            Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val1.ToString());
+                            Val = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
+                            Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val.ToString());
                             if (pPD.CurData != null)
-                                pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val1 * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
+                                pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),
-                                "Параметр:" + xStr + "  " + (Val1 * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
+                                "Параметр:" + xStr + "  " + (Val * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
                             }
                         }
                     }
