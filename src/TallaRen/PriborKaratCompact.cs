@@ -498,7 +498,7 @@ namespace WelviDex.TallaRen
             int ParIndex = 0, SubSt = 0, VarType = 0;
             int iDay, iMonth, iYear, iHour, iMin;
             byte bProg, Ident;
-            byte[] AddrValue = new byte[16];
+            byte[] DataBuf = new byte[16];
             double Coeff, Val;
             object oVal;
             PriborData pPD;
@@ -558,7 +558,7 @@ namespace WelviDex.TallaRen
 
                     //Данные в буфер
                     CurPos++;
-                    for (j = CurPos; j <= CurPos + wLenMask; j++) AddrValue[j - CurPos] = dr.Response[j];
+                    for (j = CurPos; j <= CurPos + wLenMask; j++) DataBuf[j - CurPos] = dr.Response[j];
                     CurPos += wLenMask;
 
                     oVal = null;
@@ -567,12 +567,12 @@ namespace WelviDex.TallaRen
                         if (ParIdent == 109)
                             {
                             //текущая дата и время
-                            iDay = AddrValue[2] & 0x1F;
-                            iMonth = AddrValue[3] & 0x0F;
-                            iYear = ((AddrValue[2] & 0xE0) >> 5) + ((AddrValue[3] & 0xF0) >> 1);
+                            iDay = DataBuf[2] & 0x1F;
+                            iMonth = DataBuf[3] & 0x0F;
+                            iYear = ((DataBuf[2] & 0xE0) >> 5) + ((DataBuf[3] & 0xF0) >> 1);
                             iYear += 2000;
-                            iHour = AddrValue[1] & 0x1F;
-                            iMin = AddrValue[0] & 0x3F;
+                            iHour = DataBuf[1] & 0x1F;
+                            iMin = DataBuf[0] & 0x3F;
                             oVal = new DateTime(iYear, iMonth, iDay, iHour, iMin, 0, 0);
                             }
                         else if (wStmask == 0 & Ident == 0)
@@ -581,7 +581,7 @@ namespace WelviDex.TallaRen
                             Val = 0;
                             for (j = wLenMask - 1; j >= 0; j--)
                                 {
-                                Val += AddrValue[j] << j * 8;
+                                Val += DataBuf[j] << j * 8;
                                 }
                             oVal = Val * Math.Pow(10, SubSt) * Coeff;
                             }
@@ -663,7 +663,7 @@ namespace WelviDex.TallaRen
             int iDay, iMonth, iYear, Val;
             byte bProg;
             DateTime pArhiveDT = DateTime.Now;
-            byte[] AddrValue = new byte[16];
+            byte[] DataBuf = new byte[16];
             double Coeff;
             PriborData pPD;
 
@@ -719,7 +719,7 @@ namespace WelviDex.TallaRen
 
                 //Данные в буфер
                 CurPos++;
-                for (j = CurPos; j <= CurPos + wLenMask; j++) AddrValue[j - CurPos] = dr.Response[j];
+                for (j = CurPos; j <= CurPos + wLenMask; j++) DataBuf[j - CurPos] = dr.Response[j];
                 CurPos += wLenMask;
 
                 if (xStr != "No")
@@ -727,9 +727,9 @@ namespace WelviDex.TallaRen
                     if (xStr == "Астрономическое дата и время" && ParIdent == 108)
                         {
                         //Дата архива
-                        iDay = AddrValue[0] & 0x1F;
-                        iMonth = AddrValue[1] & 0x0F;
-                        iYear = ((AddrValue[0] & 0xE0) >> 5) + ((AddrValue[1] & 0xF0) >> 1);
+                        iDay = DataBuf[0] & 0x1F;
+                        iMonth = DataBuf[1] & 0x0F;
+                        iYear = ((DataBuf[0] & 0xE0) >> 5) + ((DataBuf[1] & 0xF0) >> 1);
                         iYear += 2000;
                         pArhiveDT = new DateTime(iYear, iMonth, iDay);
                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + pArhiveDT.ToString());
@@ -755,7 +755,7 @@ namespace WelviDex.TallaRen
                                     }
                                 else pQuery.CData.Items.Remove(pPD);
                                 }
-                            Val = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
+                            Val = (DataBuf[3] << 24) + (DataBuf[2] << 16) + (DataBuf[1] << 8) + DataBuf[0];
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val.ToString());
                             if (pPD.CurData != null)
                                 pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
