@@ -50,7 +50,7 @@ namespace WelviDex.TallaRen
         private int ProcConf(ref ProtData cReq)
         {
             string ParRef, ParRef1, SUnit;
-            int ParCode, ParIdent, TmpInd, IsPresOld, RealInput;
+            int ParCode, CurPos, TmpInd, IsPresOld, RealInput;
             int VarType, SubSt, SFuncCode, ch_len, RealIdent, SystCode, RecCommand;
             int NumSh, NPress0;
 
@@ -110,22 +110,22 @@ namespace WelviDex.TallaRen
             ParArhiveM42.TypeArh = 4;
             ParCode = SubSt = VarType = NPress0 = NumSh = 0;
             this.fSetProgr(90);
-            ParIdent = 19;
+            CurPos = 19;
             do
             {
-                SFuncCode = cReq.Response[ParIdent];
+                SFuncCode = cReq.Response[CurPos];
                 ch_len = SFuncCode & 0x0F; if (ch_len == 0x0C) ch_len = 4; // длина параметра
                 RecCommand = (SFuncCode & 0x40) >> 6;
                 if ((SFuncCode & 0x80) == 0x80)
                 {
                     do
                     {
-                        ParIdent++; SFuncCode = cReq.Response[ParIdent];
+                        CurPos++; SFuncCode = cReq.Response[CurPos];
                     } while ((SFuncCode & 0x80) == 0x80);
                 }
-                ParIdent++;
+                CurPos++;
 
-                SFuncCode = cReq.Response[ParIdent];
+                SFuncCode = cReq.Response[CurPos];
                 RealIdent = SFuncCode & 0x7F;
                 ParRef = "No";
                 Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Найден параметр: " + SFuncCode.ToString("X2") + "  " + RealIdent.ToString("X2"));
@@ -192,14 +192,14 @@ namespace WelviDex.TallaRen
                 {
                     do
                     {
-                        ParIdent++;
-                        SFuncCode = cReq.Response[ParIdent];
+                        CurPos++;
+                        SFuncCode = cReq.Response[CurPos];
                     } while ((SFuncCode & 0x80) == 0x80);
                 }
-                ParIdent += ch_len + 1; if (ParIdent == 0xFFFF) break;
-                if (cReq.Response[ParIdent] == 0x1F && cReq.Response[ParIdent + 2] == 0x16)
+                CurPos += ch_len + 1; if (CurPos == 0xFFFF) break;
+                if (cReq.Response[CurPos] == 0x1F && cReq.Response[CurPos + 2] == 0x16)
                     break;
-            } while (cReq.Response[ParIdent + 1] != 0x16);
+            } while (cReq.Response[CurPos + 1] != 0x16);
 
             if (ParInstV.Items.Count == 0) CParData.Items.Remove(ParInstV);
 
