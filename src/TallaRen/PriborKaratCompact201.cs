@@ -50,7 +50,7 @@ namespace WelviDex.TallaRen
         private int ProcConf(ref ProtData cReq)
         {
             string ParRef, ParRef1, SUnit;
-            int ParCode, CurPos, TmpInd, IsPresOld, RealInput;
+            int ParCode, CurPos, TmpInd, IsPresOld, j;
             int VarType, SubSt, SFuncCode, ch_len, RealIdent, SystCode, RecCommand;
             int NumSh, NPress0;
 
@@ -138,9 +138,9 @@ namespace WelviDex.TallaRen
                     if (RecCommand == 1 && RealIdent != 0x6C) // Мгновенные значения
                     {
                         IsPresOld = 0;
-                        for (RealInput = 0; RealInput < NumSh; RealInput++)
+                        for (j = 0; j < NumSh; j++)
                         {
-                            if (ParRef == richn[RealInput]) IsPresOld = 1;
+                            if (ParRef == richn[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
@@ -159,9 +159,9 @@ namespace WelviDex.TallaRen
                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр оказался не архивным");
                         IsPresOld = 0;
                         ParRef1 = ParRef + SystCode.ToString();
-                        for (RealInput = 0; RealInput < NPress0; RealInput++)
+                        for (j = 0; j < NPress0; j++)
                         {
-                            if (ParRef1 == richn11[RealInput]) IsPresOld = 1;
+                            if (ParRef1 == richn11[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
