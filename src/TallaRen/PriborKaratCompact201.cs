@@ -49,13 +49,13 @@ namespace WelviDex.TallaRen
 
         private int ProcConf(ref ProtData cReq)
         {
-            string ParRef, ParRef1, SUnit;
+            string ParRef, ParKey, SUnit;
             int ParCode, CurPos, TmpInd, IsPresOld, j;
             int VarType, SubSt, SFuncCode, ch_len, RealIdent, SystCode, RecCommand;
-            int NumSh, NPress0;
+            int NameCnt, KeyCnt;
 
-            string[] richn = new string[20];
-            string[] richn11 = new string[20];
+            string[] ParNames = new string[20];
+            string[] ParKeys = new string[20];
 
             this.fSetProgr(60);
             double Coeff;
@@ -108,7 +108,7 @@ namespace WelviDex.TallaRen
             ParArhiveM42.NodeType = (int)TreeNodeType.NodeTableInst;
             ParArhiveM42.TechType = (int)TechType.ByProtocol;
             ParArhiveM42.TypeArh = 4;
-            ParCode = SubSt = VarType = NPress0 = NumSh = 0;
+            ParCode = SubSt = VarType = KeyCnt = NameCnt = 0;
             this.fSetProgr(90);
             CurPos = 19;
             do
@@ -138,9 +138,9 @@ namespace WelviDex.TallaRen
                     if (RecCommand == 1 && RealIdent != 0x6C) // Мгновенные значения
                     {
                         IsPresOld = 0;
-                        for (j = 0; j < NumSh; j++)
+                        for (j = 0; j < NameCnt; j++)
                         {
-                            if (ParRef == richn[j]) IsPresOld = 1;
+                            if (ParRef == ParNames[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
@@ -150,18 +150,18 @@ namespace WelviDex.TallaRen
                             ParInstance.NodeType = (int)TreeNodeType.NodeParInst;
                             ParInstance.VarType = VarType;
                             ParInstance.TechType = (int)TechType.ByIdent;
-                            richn[NumSh] = ParRef;
-                            NumSh++;
+                            ParNames[NameCnt] = ParRef;
+                            NameCnt++;
                         }
                     }
                     else
                     {
                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр оказался не архивным");
                         IsPresOld = 0;
-                        ParRef1 = ParRef + SystCode.ToString();
-                        for (j = 0; j < NPress0; j++)
+                        ParKey = ParRef + SystCode.ToString();
+                        for (j = 0; j < KeyCnt; j++)
                         {
-                            if (ParRef1 == richn11[j]) IsPresOld = 1;
+                            if (ParKey == ParKeys[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
@@ -172,8 +172,8 @@ namespace WelviDex.TallaRen
                                 ParInstance.VarType = VarType;
                                 ParInstance.NodeType = (int)TreeNodeType.NodeTableInst;
                                 ParInstance.TechType = (int)TechType.ByIdent;
-                                richn11[NPress0] = ParRef1;
-                                NPress0++;
+                                ParKeys[KeyCnt] = ParKey;
+                                KeyCnt++;
                             }
                             else
                             {
@@ -182,8 +182,8 @@ namespace WelviDex.TallaRen
                                 ParInstance.VarType = VarType;
                                 ParInstance.NodeType = (int)TreeNodeType.NodeTableInst;
                                 ParInstance.TechType = (int)TechType.ByIdent;
-                                richn11[NPress0] = ParRef1;
-                                NPress0++;
+                                ParKeys[KeyCnt] = ParKey;
+                                KeyCnt++;
                             }
                         }
                     }
