@@ -349,7 +349,7 @@ namespace WelviDex.TallaRen
         private bool ReadCurr(PriborQuery pQuery)
         {
             string ParRef, SUnit;
-            int j, TmpInd, TmpStart, ItemCount;
+            int j, TmpInd, num_err, IERR;
             int ParCode = 0, SubSt = 0, VarType = 0;
             int SFuncCode, ch_len, ch_ext, RecCommand, RealIdent, SystCode;
             double Coeff;
@@ -359,20 +359,20 @@ namespace WelviDex.TallaRen
             object oPar;
 
             ProtData cReq = new ProtData(0x44);
-            ItemCount = 0;
+            IERR = 0;
 
-            if (ItemCount == 0)
+            if (IERR == 0)
             {
                 cReq.Init();
                 cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                TmpStart = 0;
+                num_err = 0;
 
                 do
                 {
-                    ItemCount = cProtocol.Transmit(cReq);
-                    TmpStart++;
-                } while (ItemCount != 0 && TmpStart < 2);
-                if (ItemCount != 0) return false;
+                    IERR = cProtocol.Transmit(cReq);
+                    num_err++;
+                } while (IERR != 0 && num_err < 2);
+                if (IERR != 0) return false;
 
                 TmpInd = 19;//Устанавливаем указатель активной области
                 do
