@@ -440,8 +440,8 @@ namespace WelviDex.TallaRen
                         }
 
                         PriborData dataval = pQuery.CData.GetData(ParCode);
-                        PriborQuery pquery = pQuery.GetData(ParCode);
-                        TreeData ncurd = pQuery.CurData.GetItemByCode((int)TreeNodeCode.NodeECDRInstData);
+                        PriborQuery pSubQuery = pQuery.GetData(ParCode);
+                        TreeData InstNode = pQuery.CurData.GetItemByCode((int)TreeNodeCode.NodeECDRInstData);
 
                         if (dataval == null)
                         {
@@ -449,17 +449,17 @@ namespace WelviDex.TallaRen
                             dataval.DataType = (int)EnumPriborDataType.PriborDataTypeParam;
 
                             pQuery.CData.Items.Add(dataval);
-                            TreeData cpar = ncurd.GetItemByCode(ParCode);
-                            dataval.CurData = cpar;
+                            TreeData pItem = InstNode.GetItemByCode(ParCode);
+                            dataval.CurData = pItem;
 
-                            if (cpar == null) { pQuery.CData.Items.Remove(dataval); continue; }
+                            if (pItem == null) { pQuery.CData.Items.Remove(dataval); continue; }
 
-                            dataval.DBCode = cpar.DBCode;
-                            dataval.VarType = cpar.VarType;
+                            dataval.DBCode = pItem.DBCode;
+                            dataval.VarType = pItem.VarType;
                         }
                         dataval.CRValue.AddValue((int)TableType.Instant, (int)StatusValue.ECDRNotStatus, DateTime.Now, DateTime.Now, oPar, dataval.CurData.CurAddQuery);
 
-                        if (pquery != null) pquery.ReadStatus = 1;
+                        if (pSubQuery != null) pSubQuery.ReadStatus = 1;
                         pQuery.ReadStatus = 1;
                     }
 
