@@ -538,9 +538,9 @@ namespace WelviDex.TallaRen
         {
             string ParRef, SUnit;
             int ParCode = 0, VarType = 0, SubSt = 0;
-            int j, t = 0, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
+            int j, num_err = 0, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
             int iday = 0, imonth = 0, iyear = 0, ihour = 0, imin = 0, isec = 0;
-            int htime, cnt, lval, num_degr;
+            int DateOk, cnt, lval, num_degr;
             double Coeff;
 
             DateTime ExpPszTime = DateTime.Now;
@@ -560,7 +560,7 @@ namespace WelviDex.TallaRen
 
             do
             {
-                htime = 0;
+                DateOk = 0;
                 ProtData cReq = new ProtData(0x44);
                 cReq.Init();
 
@@ -582,11 +582,11 @@ namespace WelviDex.TallaRen
                 IERR = -1;
                 IERR = cProtocol.Transmit(cReq);
 
-                if (IERR != 0 && t < 4) { t++; }
+                if (IERR != 0 && num_err < 4) { num_err++; }
                 else
                 {
-                    if (!(t < 3)) return false;
-                    t = 0;
+                    if (!(num_err < 3)) return false;
+                    num_err = 0;
 
                     if (pQuery.bFirstReq && cReq.Response[1] != 0x46)
                     {
@@ -605,7 +605,7 @@ namespace WelviDex.TallaRen
                         do
                         {
                             cnt++;
-                            t = 0;
+                            num_err = 0;
                             SFuncCode = cReq.Response[TmpInd];
                             ch_len = SFuncCode & 0x0F; if (ch_len == 0x0C) ch_len = 4; // длинна параметра
 
@@ -652,7 +652,7 @@ namespace WelviDex.TallaRen
                                     PRBDate = ExpPszTime;
                                     Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
 
-                                    htime = 1;
+                                    DateOk = 1;
                                 }
                                 else if (ParRef == "Астрономическое дата и время" && RealIdent == 0x6D)
                                 {
@@ -670,11 +670,11 @@ namespace WelviDex.TallaRen
                                     PRBDate = ExpPszTime;
 
                                     Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
-                                    htime = 1;//Мы узнали время;
+                                    DateOk = 1;//Мы узнали время;
                                 }
                                 else if (RealIdent != 0x6D)
                                 {
-                                    if (ch_ext >= 0 && htime == 1)
+                                    if (ch_ext >= 0 && DateOk == 1)
                                     {
                                         if (cnt == 4)
                                         {
