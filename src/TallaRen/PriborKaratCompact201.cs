@@ -556,7 +556,7 @@ namespace WelviDex.TallaRen
             PriborData prbdata, prbpardata, inputdata;
             GetProgressMax(pQuery);
 
-            int ijk = 1;
+            int PackNum = 1;
 
             do
             {
@@ -567,15 +567,15 @@ namespace WelviDex.TallaRen
                 if (pQuery.bFirstReq)
                 {
                     cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                    ijk = 1;
+                    PackNum = 1;
                 }
                 else
                 {
-                    if (ijk % 2 == 0)
+                    if (PackNum % 2 == 0)
                         cReq.AddReq(new byte[] { 0x10, 0x7B, CurAddr });
                     else
                         cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                    if (ijk > 10) break;
+                    if (PackNum > 10) break;
                 }
                 TmpInd = 19;
 
@@ -596,7 +596,7 @@ namespace WelviDex.TallaRen
                     else if (pQuery.bFirstReq)
                     {
                         pQuery.bFirstReq = false;
-                        ijk++;
+                        PackNum++;
                     }
                     else
                     {
@@ -702,7 +702,7 @@ namespace WelviDex.TallaRen
                                         ArchTable = null;
                                         InputTable = null;
                                         inputdata = null;
-                                        switch (ijk)
+                                        switch (PackNum)
                                         {
                                             case 2:
                                             case 3:
@@ -732,7 +732,7 @@ namespace WelviDex.TallaRen
                                                 ArchTable = InputTable.GetItemByCode((int)TreeNodeCode.NodeECDRInput3Dayly);
                                                 break;
                                         }
-                                        if (ijk >= 7 && ijk <= 10)
+                                        if (PackNum >= 7 && PackNum <= 10)
                                         {
                                             inputdata = new PriborData();
                                             inputdata.DataType = (int)EnumPriborDataType.PriborDataTypeTable;
@@ -743,7 +743,7 @@ namespace WelviDex.TallaRen
                                         prbdata = new PriborData();
                                         prbdata.DataType = (int)EnumPriborDataType.PriborDataTypeTable;
                                         prbdata.CurData = ArchTable;
-                                        if (ijk < 7)
+                                        if (PackNum < 7)
                                             pQuery.CData.Items.Add(prbdata);
                                         else
                                             inputdata.Items.Add(prbdata);
@@ -782,8 +782,8 @@ namespace WelviDex.TallaRen
                             }
                         } while (cReq.Response[TmpInd + 2] != 0x16);
 
-                        pQuery.ProgressPos = (ijk - 1) * 10;
-                        ijk++;
+                        pQuery.ProgressPos = (PackNum - 1) * 10;
+                        PackNum++;
                     }
                 }
                 if (cReq.Response[cReq.Response[1] + 6] == 0x16) break;
