@@ -543,12 +543,12 @@ namespace WelviDex.TallaRen
             int DateOk, cnt, lval, num_degr;
             double Coeff;
 
-            DateTime ExpPszTime = DateTime.Now;
-            DateTime PRBDate;
-            TimeSpan prbchange;
+            DateTime ArhTime = DateTime.Now;
+            DateTime PrevDate;
+            TimeSpan DateStep;
 
-            PRBDate = new DateTime();
-            prbchange = new TimeSpan();
+            PrevDate = new DateTime();
+            DateStep = new TimeSpan();
 
             byte[] tmp_read = new Byte[8];
 
@@ -646,11 +646,11 @@ namespace WelviDex.TallaRen
                                     imonth = (tmp_read[1] & 0xF);
                                     iyear = ((tmp_read[0] & 0xE0) >> 5) + ((tmp_read[1] & 0xF0) >> 1);
                                     iyear += 2000;
-                                    ExpPszTime = new DateTime(iyear, imonth, iday);
+                                    ArhTime = new DateTime(iyear, imonth, iday);
 
-                                    prbchange = PRBDate - ExpPszTime;
-                                    PRBDate = ExpPszTime;
-                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
+                                    DateStep = PrevDate - ArhTime;
+                                    PrevDate = ArhTime;
+                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ArhTime.ToString());
 
                                     DateOk = 1;
                                 }
@@ -664,12 +664,12 @@ namespace WelviDex.TallaRen
                                     iyear = ((tmp_read[2] & 0xE0) >> 5) + ((tmp_read[3] & 0xF0) >> 1);
                                     iyear += 2000;
 
-                                    ExpPszTime = new DateTime(iyear, imonth, iday, ihour, imin, isec);
+                                    ArhTime = new DateTime(iyear, imonth, iday, ihour, imin, isec);
 
-                                    prbchange = PRBDate - ExpPszTime;
-                                    PRBDate = ExpPszTime;
+                                    DateStep = PrevDate - ArhTime;
+                                    PrevDate = ArhTime;
 
-                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
+                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ArhTime.ToString());
                                     DateOk = 1;//Мы узнали время;
                                 }
                                 else if (RealIdent != 0x6D)
@@ -678,24 +678,24 @@ namespace WelviDex.TallaRen
                                     {
                                         if (cnt == 4)
                                         {
-                                            ExpPszTime = ExpPszTime.Add(prbchange);
-                                            if (prbchange.TotalDays > 2.0)
+                                            ArhTime = ArhTime.Add(DateStep);
+                                            if (DateStep.TotalDays > 2.0)
                                             {
                                                 imonth++;
                                                 if (imonth > 12) { imonth = 1; iyear++; }
                                                 if (imonth < 1) { imonth = 12; iyear--; }
-                                                ExpPszTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
+                                                ArhTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
                                             }
                                         }
                                         if (cnt >= 5)
                                         {
-                                            ExpPszTime = ExpPszTime.Subtract(prbchange);
-                                            if (prbchange.TotalDays > 2.0)
+                                            ArhTime = ArhTime.Subtract(DateStep);
+                                            if (DateStep.TotalDays > 2.0)
                                             {
                                                 imonth--;
                                                 if (imonth > 12) { imonth = 1; iyear++; }
                                                 if (imonth < 1) { imonth = 12; iyear--; }
-                                                ExpPszTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
+                                                ArhTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
                                             }
                                         }
 
@@ -768,10 +768,10 @@ namespace WelviDex.TallaRen
                                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), lval.ToString());
                                         num_degr = SubSt;
                                         if (CurData != null)
-                                            prbpardata.CRValue.AddValue(4, (int)StatusValue.StatusGood, ExpPszTime, DateTime.Now,
+                                            prbpardata.CRValue.AddValue(4, (int)StatusValue.StatusGood, ArhTime, DateTime.Now,
                                                 lval * Coeff * Math.Pow(10.0, (double)num_degr), prbpardata.CurData.CurAddQuery);
                                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр:" + ParRef + "  " +
-                                            (lval * Math.Pow(10.0, (double)num_degr)).ToString() + " D " + ExpPszTime.ToString());
+                                            (lval * Math.Pow(10.0, (double)num_degr)).ToString() + " D " + ArhTime.ToString());
                                     }
                                 }
                             }
