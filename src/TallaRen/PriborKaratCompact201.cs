@@ -816,7 +816,7 @@ namespace WelviDex.TallaRen
             out double MyCoeff, out int SystCode, out string SUnit)
         {
             int RealIdent;
-            int i = 1;
+            int Found = 1;
             RealIdent = ParIdent & 0x7F;
             string RealName = "No";
             MyCoeff = 1;
@@ -833,12 +833,12 @@ namespace WelviDex.TallaRen
                     RealName = "No";
                     break;
                 default:
-                    i = 0;
+                    Found = 0;
                     break;
             }
-            if (i == 0)
+            if (Found == 0)
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x7E;
                 switch (RealIdent)
                 {
@@ -846,13 +846,13 @@ namespace WelviDex.TallaRen
                     case 0x6D: // Астрономическое дата и время 
                         RealName = "Астрономическое дата и время"; ParIndex = 11; VarType = 7; SystCode = 0; break;
                     default:
-                        i = 0;
+                        Found = 0;
                         break;
                 }
             }
-            if (i == 0)
+            if (Found == 0)
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x7C;
                 switch (RealIdent)
                 {
@@ -902,13 +902,13 @@ namespace WelviDex.TallaRen
                     case 0x77: // tн
                         RealName = "Operating Time"; ParIndex = 10; VarType = 4; SubSt = 0; break;
                     default:
-                        i = 0;
+                        Found = 0;
                         break;
                 }
             }
-            if (i == 0)//if 2
+            if (Found == 0)//if 2
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x78;
                 switch (RealIdent)
                 {
