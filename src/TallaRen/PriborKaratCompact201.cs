@@ -436,7 +436,7 @@ namespace WelviDex.TallaRen
                             {
                                 sum = sum + (tmp_read[k] << k * 8);
                             }
-                            oPar = (sum * Coeff * Math.Pow(10, (double)num_degr));
+                            oPar = (sum * Coeff * Math.Pow(10, num_degr));
                         }
 
                         PriborData dataval = pQuery.CData.GetData(ParCode);
@@ -769,9 +769,9 @@ namespace WelviDex.TallaRen
                                         num_degr = SubSt;
                                         if (CurData != null)
                                             prbpardata.CRValue.AddValue(4, (int)StatusValue.StatusGood, ArhTime, DateTime.Now,
-                                                lval * Coeff * Math.Pow(10.0, (double)num_degr), prbpardata.CurData.CurAddQuery);
+                                                lval * Coeff * Math.Pow(10.0, num_degr), prbpardata.CurData.CurAddQuery);
                                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр:" + ParRef + "  " +
-                                            (lval * Math.Pow(10.0, (double)num_degr)).ToString() + " D " + ArhTime.ToString());
+                                            (lval * Math.Pow(10.0, num_degr)).ToString() + " D " + ArhTime.ToString());
                                     }
                                 }
                             }
@@ -999,7 +999,7 @@ namespace WelviDex.TallaRen
             ProtData cReq = new ProtData(0x44);           
             int IERR;
             int num_err = 0;
-            cReq.AddReq(new byte[] { 0x10, 0x5B, (byte)CurAddr });
+            cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
             do
             {
                 IERR = cProtocol.Transmit(cReq);
