@@ -430,7 +430,7 @@ namespace WelviDex.TallaRen
             ArrayList ArrayAns = new ArrayList();
             int nError;
             int nErrCount = 0;
-            int i = 0;
+            int EndRead = 0;
             int nDateErr = 0;
             int nAllQuery = 0;
             int nErrQuery = 0;
@@ -496,7 +496,7 @@ namespace WelviDex.TallaRen
 
                 if (nError != 0)
                 {
-                    i = 1;
+                    EndRead = 1;
                     break;
                 }
                 pQuery.InfoStat = "Прочитано " + pQuery.ProgressPos.ToString() + " записей";
@@ -507,7 +507,7 @@ namespace WelviDex.TallaRen
                 // A 0xFF day byte marks a record that doesn't exist, which ends the read.
                 if (Answer.Response[18] == 0xFF)
                 {
-                    i = 1;
+                    EndRead = 1;
                     break;
                 }
 
@@ -521,7 +521,7 @@ namespace WelviDex.TallaRen
                     Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Разбор даты: " + eTime);
                     if (eTime >= pQuery.dtEnd)
                     {
-                        i = 1;
+                        EndRead = 1;
                         break;
                     }
                     nDateErr = 0;
@@ -535,7 +535,7 @@ namespace WelviDex.TallaRen
                     continue;
                 }
 
-                if (pQuery.BreakRead == 1) i = 1;
+                if (pQuery.BreakRead == 1) EndRead = 1;
 
                 // Records must advance in time. A repeated time replaces the last record, except
                 // in the log, where every message at the same time is kept. Earlier times are
@@ -544,7 +544,7 @@ namespace WelviDex.TallaRen
                 else if (eTime == eCurTime) ArrayAns[ArrayAns.Count - 1] = Answer;
                 eCurTime = eTime;
             }
-            while (i == 0);
+            while (EndRead == 0);
 
             pQuery.ReadType = 2;
             pQuery.ReadRec = nAllQuery;
