@@ -370,7 +370,7 @@ namespace WelviDex.TallaRen
             int iTEx = 0;
             UInt32 iCurInd, iRegAdr, iMaxR;
             UInt32 iDataLen = 14;
-            ProtData ipCurInd = new ProtData(31);
+            ProtData ipData = new ProtData(31);
 
             iRegAdr = RegCurIndex;
             iDataLen = 5;
@@ -391,13 +391,13 @@ namespace WelviDex.TallaRen
                 ipYear = 0;
             }
 
-            ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
                 ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             int ipTry = 0;
             do
             {
-                iRez = cProtocol.Transmit(ipCurInd);
+                iRez = cProtocol.Transmit(ipData);
                 ipTry++;
                 if (iRez == -5)
                 {
@@ -407,7 +407,7 @@ namespace WelviDex.TallaRen
             if (iRez != 0) return (-1);
 
             // Получаем текущий индекс записи в архиве
-            iCurInd = GetCurIndex(this.CurData.TypeArh, ipCurInd);
+            iCurInd = GetCurIndex(this.CurData.TypeArh, ipData);
             iRegAdr = RegCurArh(this.CurData.TypeArh);
 
             iDataLen = 14;
@@ -430,8 +430,8 @@ namespace WelviDex.TallaRen
                     UInt32 iCurReg = iRegAdr + iCurInd;
 
                     // Формируем запрос на чтение архива
-                    ipCurInd = new ProtData(31);
-                    ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iCurReg), ProtData.Lo(iCurReg),
+                    ipData = new ProtData(31);
+                    ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iCurReg), ProtData.Lo(iCurReg),
                         ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
                     // Чтение запись из архива прибора
@@ -439,7 +439,7 @@ namespace WelviDex.TallaRen
                     do
                     {
                         System.Threading.Thread.Sleep(10);
-                        iRez = cProtocol.Transmit(ipCurInd);
+                        iRez = cProtocol.Transmit(ipData);
                         ipTry++;
                         if (iRez == -5)
                         {
@@ -454,8 +454,8 @@ namespace WelviDex.TallaRen
                     {
                         // Bytes 3..6 of the response are hour, day, month and year offset from
                         // 2000; byte 6 = 24 gives the year 2024.
-                        iTDT = new DateTime(ipCurInd.Response[6] + 2000, ipCurInd.Response[5], ipCurInd.Response[4],
-                                       ipCurInd.Response[3], 0, 0);
+                        iTDT = new DateTime(ipData.Response[6] + 2000, ipData.Response[5], ipData.Response[4],
+                                       ipData.Response[3], 0, 0);
                         // The first record only seeds iTDTOld; from the second on, a timestamp
                         // newer than the previous one means the walk has come round to records
                         // newer than the start and stops (log messages of one hour go on).
@@ -496,7 +496,7 @@ namespace WelviDex.TallaRen
                     if (iCurInd == 0) iCurInd = iMaxR - 1;
                     else
                         iCurInd--;
-                    iBufBD.Add(ipCurInd);
+                    iBufBD.Add(ipData);
                 } while (iTEx == 0);
             }
             this.Device.CloseDevice();
