@@ -271,7 +271,7 @@ namespace WelviDex.TallaRen
             TreeData NewParam;
             int nError;
             int nError_count = 0;
-            uint CAdress = 0;
+            uint CAddress = 0;
             uint CCount = 12;
             string s = "";
 
@@ -283,23 +283,23 @@ namespace WelviDex.TallaRen
             {
                 // The low nibble picks the register inside the group. For example code 0x13 reads
                 // from 0x201 + 3 = 0x204.
-                CAdress = 0x201 + (ParamCode & 0xFu);
+                CAddress = 0x201 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x20)
             {
-                CAdress = 0x221 + (ParamCode & 0xFu);
+                CAddress = 0x221 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x30)
             {
-                CAdress = 0x301 + (ParamCode & 0xFu);
+                CAddress = 0x301 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x40)
             {
-                CAdress = 0x401 + (ParamCode & 0xFu);
+                CAddress = 0x401 + (ParamCode & 0xFu);
             }
             else if ((ParamCode & 0xF0) == 0x50)
             {
-                CAdress = 0x501 + (ParamCode & 0xFu);
+                CAddress = 0x501 + (ParamCode & 0xFu);
             }
             else if (ParamCode == 0xC0)
             {
@@ -308,11 +308,11 @@ namespace WelviDex.TallaRen
             }
             else if (ParamCode == 0xB0) s = "Наработка";
 
-            // CAdress stays 0 when a code needs no request, so the 0xB0 and 0xC0 names are kept
+            // CAddress stays 0 when a code needs no request, so the 0xB0 and 0xC0 names are kept
             // without any exchange with the meter.
-            if (CAdress != 0)
+            if (CAddress != 0)
             {
-                Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAdress), ProtData.Lo(CAdress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
+                Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAddress), ProtData.Lo(CAddress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
 
                 do
                 {
@@ -366,10 +366,10 @@ namespace WelviDex.TallaRen
             ProtData Answer = new ProtData(31);
             int nError;
             int nError_count = 0;
-            uint CAdress = 0x101;
+            uint CAddress = 0x101;
             uint CCount = 27;
 
-            Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAdress), ProtData.Lo(CAdress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
+            Answer.AddReq(new byte[] { CurAddr, 3, ProtData.Hi(CAddress), ProtData.Lo(CAddress), ProtData.Hi(CCount), ProtData.Lo(CCount) });
             CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Чтение серийного номера");
             do
             {
@@ -430,7 +430,7 @@ namespace WelviDex.TallaRen
             ArrayList ArrayAns = new ArrayList();
             int nError;
             int nErrCount = 0;
-            int i = 0;
+            int EndRead = 0;
             int nDateErr = 0;
             int nAllQuery = 0;
             int nErrQuery = 0;
@@ -451,14 +451,14 @@ namespace WelviDex.TallaRen
                 return -1;
             }
 
-            byte Dbase;
+            byte bYear;
             // The year is stored as an offset from 2000. The cast to byte happens first, so the
             // check below never fires. For example 2023 gives 23.
-            Dbase = (byte)(pQuery.dtBeg.Year - 2000);
-            if (Dbase < 0) Dbase = 0x00;
+            bYear = (byte)(pQuery.dtBeg.Year - 2000);
+            if (bYear < 0) bYear = 0x00;
             Answer.AddReq(new byte[] { CurAddr, 0x10, ProtData.Hi(regCurrent), ProtData.Lo(regCurrent), ProtData.Hi(regIncr), ProtData.Lo(regIncr), 0x4 });
 
-            Answer.AddReq(new byte[] { (byte)(pQuery.dtBeg.Hour), (byte)(pQuery.dtBeg.Day), (byte)(pQuery.dtBeg.Month), Dbase});
+            Answer.AddReq(new byte[] { (byte)(pQuery.dtBeg.Hour), (byte)(pQuery.dtBeg.Day), (byte)(pQuery.dtBeg.Month), bYear});
 
             nError = 0;
             do
@@ -496,7 +496,7 @@ namespace WelviDex.TallaRen
 
                 if (nError != 0)
                 {
-                    i = 1;
+                    EndRead = 1;
                     break;
                 }
                 pQuery.InfoStat = "Прочитано " + pQuery.ProgressPos.ToString() + " записей";
@@ -507,7 +507,7 @@ namespace WelviDex.TallaRen
                 // A 0xFF day byte marks a record that doesn't exist, which ends the read.
                 if (Answer.Response[18] == 0xFF)
                 {
-                    i = 1;
+                    EndRead = 1;
                     break;
                 }
 
@@ -516,12 +516,12 @@ namespace WelviDex.TallaRen
                     // The hourly archive (2) and the log (8) also carry hour and minute at bytes
                     // 17 and 16. The other types are dated only.
                     if ((CurData.TypeArh == 8) || (CurData.TypeArh == 2))
-                        eTime = new DateTime(Answer.Response[20] + 2000, (int)Answer.Response[19], (int)Answer.Response[18], (int)Answer.Response[17], (int)Answer.Response[16], 0);
-                    else eTime = new DateTime(Answer.Response[20] + 2000, (int)Answer.Response[19], (int)Answer.Response[18]);
+                        eTime = new DateTime(Answer.Response[20] + 2000, Answer.Response[19], Answer.Response[18], Answer.Response[17], Answer.Response[16], 0);
+                    else eTime = new DateTime(Answer.Response[20] + 2000, Answer.Response[19], Answer.Response[18]);
                     Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Разбор даты: " + eTime);
                     if (eTime >= pQuery.dtEnd)
                     {
-                        i = 1;
+                        EndRead = 1;
                         break;
                     }
                     nDateErr = 0;
@@ -535,7 +535,7 @@ namespace WelviDex.TallaRen
                     continue;
                 }
 
-                if (pQuery.BreakRead == 1) i = 1;
+                if (pQuery.BreakRead == 1) EndRead = 1;
 
                 // Records must advance in time. A repeated time replaces the last record, except
                 // in the log, where every message at the same time is kept. Earlier times are
@@ -544,7 +544,7 @@ namespace WelviDex.TallaRen
                 else if (eTime == eCurTime) ArrayAns[ArrayAns.Count - 1] = Answer;
                 eCurTime = eTime;
             }
-            while (i == 0);
+            while (EndRead == 0);
 
             pQuery.ReadType = 2;
             pQuery.ReadRec = nAllQuery;
@@ -651,8 +651,7 @@ namespace WelviDex.TallaRen
                     // kept as is (fault bits). All other values are IEEE floats.
                     if (CData.ParamName.IndexOf("Наработк") >= 0)
                     {
-                        int retCode = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
-                        f = (float)(retCode / 60d);
+                        f = (float)(BitConverter.ToInt32(Answer.Response, (int)nDataAddr) / 60d);
                     }
                     else if (CData.ParamName.ToLower().IndexOf("причин") >= 0)
                         f = BitConverter.ToInt32(Answer.Response, (int)nDataAddr);
@@ -719,10 +718,10 @@ namespace WelviDex.TallaRen
                 // The clock at 0x62 uses a little-endian 16-bit year at byte 9 and single bytes
                 // for month, day, hour and minute.
                 nYear = BitConverter.ToUInt16(Answer.Response, 9);
-                nMonth = (int)Answer.Response[8];
-                nDay = (int)Answer.Response[6];
-                nHour = (int)Answer.Response[5];
-                nMinute = (int)Answer.Response[4];
+                nMonth = Answer.Response[8];
+                nDay = Answer.Response[6];
+                nHour = Answer.Response[5];
+                nMinute = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay, nHour, nMinute, 0);
 
                 CData = new PriborData();
@@ -763,9 +762,9 @@ namespace WelviDex.TallaRen
 
                 // Date registers store the year as an offset from 2000 at byte 6, the month at 5
                 // and the day at 4. For example 24,3,15 gives 2024-03-15.
-                nYear = ((int)Answer.Response[6]) + 2000;
-                nMonth = (int)Answer.Response[5];
-                nDay = (int)Answer.Response[4];
+                nYear = Answer.Response[6] + 2000;
+                nMonth = Answer.Response[5];
+                nDay = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay);
 
                 CData = new PriborData();
@@ -802,9 +801,9 @@ namespace WelviDex.TallaRen
                 Device.CloseDevice();
                 if (nError != 0) return;
 
-                nYear = ((int)Answer.Response[6]) + 2000;
-                nMonth = (int)Answer.Response[5];
-                nDay = (int)Answer.Response[4];
+                nYear = Answer.Response[6] + 2000;
+                nMonth = Answer.Response[5];
+                nDay = Answer.Response[4];
                 retData = new DateTime(nYear, nMonth, nDay);
 
                 CData = new PriborData();
@@ -853,11 +852,11 @@ namespace WelviDex.TallaRen
                 {
                     // Records whose date won't parse, and any archive type not listed here, are
                     // skipped or keep the last vTime.
-                    if (pQuery.CurData.TypeArh == 3) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 2) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18], (int)Val.Response[17], 0, 0);
-                    else if (pQuery.CurData.TypeArh == 4) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 5) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
-                    else if (pQuery.CurData.TypeArh == 7) vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18]);
+                    if (pQuery.CurData.TypeArh == 3) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 2) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18], Val.Response[17], 0, 0);
+                    else if (pQuery.CurData.TypeArh == 4) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 5) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
+                    else if (pQuery.CurData.TypeArh == 7) vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18]);
                 }
                 catch
                 {
@@ -878,13 +877,11 @@ namespace WelviDex.TallaRen
                         // is. Everything else is a float.
                         if (tCNode.ParamName.IndexOf("Наработк") >= 0)
                         {
-                            int retCode = BitConverter.ToInt32(Val.Response, k);
-                            f = (float)(retCode / 60d);
+                            f = (float)(BitConverter.ToInt32(Val.Response, k) / 60d);
                         }
                         else if (tCNode.ParamName.ToLower().IndexOf("причин") >= 0)
                         {
-                            int retCode = BitConverter.ToInt32(Val.Response, k);
-                            f = retCode;
+                            f = BitConverter.ToInt32(Val.Response, k);
                         }
                         else
                             f = BitConverter.ToSingle(Val.Response, k);
@@ -925,7 +922,7 @@ namespace WelviDex.TallaRen
                 Val = (ProtData)pList[i];
                 try
                 {
-                    vTime = new DateTime(Val.Response[20] + 2000, (int)Val.Response[19], (int)Val.Response[18], (int)Val.Response[17], (int)Val.Response[16], 0);
+                    vTime = new DateTime(Val.Response[20] + 2000, Val.Response[19], Val.Response[18], Val.Response[17], Val.Response[16], 0);
                 }
                 catch
                 {

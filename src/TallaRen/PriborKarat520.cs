@@ -18,7 +18,7 @@ namespace WelviDex.TallaRen
         private const UInt32 RegCurIndex = 0x1002;
         private const UInt32 RegCurTime = 0x62;
 
-        private UInt32 MaxRHour, MaxRDay, MAxRMonth, MaxRYear, MaxRMess;
+        private UInt32 MaxRHour, MaxRDay, MaxRMonth, MaxRYear, MaxRMess;
         /// <summary>
         /// Set to 1 by GetMaxRecords after the first successful read of the archive maxima.
         /// </summary>
@@ -211,8 +211,8 @@ namespace WelviDex.TallaRen
             UInt32 iRegAdr = RegCalibr;
             UInt32 iDataLen = 10;
 
-            ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-              (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+              ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             CurProject.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Чтение сер номера");
             // Up to two attempts; result -5 sets the counter to 10 and stops retrying at once.
@@ -306,8 +306,8 @@ namespace WelviDex.TallaRen
                 UInt32 iRegAdr = RegMaxRec;
                 UInt32 iDataLen = 10;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
                 CurProject.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Чтение максим индексов");
                 do
@@ -323,7 +323,7 @@ namespace WelviDex.TallaRen
                 {
                     this.MaxRHour = ((UInt32)ipData.Response[4] << 8) + ipData.Response[3];
                     this.MaxRDay = ((UInt32)ipData.Response[6] << 8) + ipData.Response[5];
-                    this.MAxRMonth = ((UInt32)ipData.Response[8] << 8) + ipData.Response[7];
+                    this.MaxRMonth = ((UInt32)ipData.Response[8] << 8) + ipData.Response[7];
                     this.MaxRYear = ((UInt32)ipData.Response[10] << 8) + ipData.Response[9];
                     this.MaxRMess = ((UInt32)ipData.Response[12] << 8) + ipData.Response[11];
                     this.ExMaxR = 1;
@@ -342,7 +342,7 @@ namespace WelviDex.TallaRen
             }
             else if (ArhType == 4)
             {
-                MaxRCur = this.MAxRMonth;
+                MaxRCur = this.MaxRMonth;
             }
             else if (ArhType == 9)
             {
@@ -366,11 +366,11 @@ namespace WelviDex.TallaRen
         {
             ArrayList iBufBD = new ArrayList();
             DateTime iTDT, iTDTOld = DateTime.Today;
-            int iEnd, iRez;
+            int iFirst, iRez;
             int iTEx = 0;
             UInt32 iCurInd, iRegAdr, iMaxR;
             UInt32 iDataLen = 14;
-            ProtData ipCurInd = new ProtData(31);
+            ProtData ipData = new ProtData(31);
 
             iRegAdr = RegCurIndex;
             iDataLen = 5;
@@ -391,13 +391,13 @@ namespace WelviDex.TallaRen
                 ipYear = 0;
             }
 
-            ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             int ipTry = 0;
             do
             {
-                iRez = cProtocol.Transmit(ipCurInd);
+                iRez = cProtocol.Transmit(ipData);
                 ipTry++;
                 if (iRez == -5)
                 {
@@ -407,13 +407,13 @@ namespace WelviDex.TallaRen
             if (iRez != 0) return (-1);
 
             // Получаем текущий индекс записи в архиве
-            iCurInd = GetCurIndex(this.CurData.TypeArh, ipCurInd);
+            iCurInd = GetCurIndex(this.CurData.TypeArh, ipData);
             iRegAdr = RegCurArh(this.CurData.TypeArh);
 
             iDataLen = 14;
             GetMaxRecords(this.CurData.TypeArh, out iMaxR);
 
-            iEnd = 1;
+            iFirst = 1;
             this.Device.CLog.WriteLogByCan(this.Device.cConnParam.sConnPrivate(), "Начальная дата: " + pQuery.dtBeg.ToString());
             // The archive is walked only when the device reports a current index inside
             // 1..iMaxR-1; an index of 0 or one at or above the maximum reads nothing and an empty
@@ -430,16 +430,16 @@ namespace WelviDex.TallaRen
                     UInt32 iCurReg = iRegAdr + iCurInd;
 
                     // Формируем запрос на чтение архива
-                    ipCurInd = new ProtData(31);
-                    ipCurInd.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iCurReg), (byte)ProtData.Lo(iCurReg),
-                        (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                    ipData = new ProtData(31);
+                    ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iCurReg), ProtData.Lo(iCurReg),
+                        ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
                     // Чтение запись из архива прибора
                     ipTry = 0;
                     do
                     {
                         System.Threading.Thread.Sleep(10);
-                        iRez = cProtocol.Transmit(ipCurInd);
+                        iRez = cProtocol.Transmit(ipData);
                         ipTry++;
                         if (iRez == -5)
                         {
@@ -454,12 +454,12 @@ namespace WelviDex.TallaRen
                     {
                         // Bytes 3..6 of the response are hour, day, month and year offset from
                         // 2000; byte 6 = 24 gives the year 2024.
-                        iTDT = new DateTime(ipCurInd.Response[6] + 2000, ipCurInd.Response[5], ipCurInd.Response[4],
-                                       ipCurInd.Response[3], 0, 0);
+                        iTDT = new DateTime(ipData.Response[6] + 2000, ipData.Response[5], ipData.Response[4],
+                                       ipData.Response[3], 0, 0);
                         // The first record only seeds iTDTOld; from the second on, a timestamp
                         // newer than the previous one means the walk has come round to records
                         // newer than the start and stops (log messages of one hour go on).
-                        if (iEnd == 0)
+                        if (iFirst == 0)
                         {
                             if (iTDTOld < iTDT)
                             {
@@ -471,7 +471,7 @@ namespace WelviDex.TallaRen
                         }
                         else
                         {
-                            iEnd = 0;
+                            iFirst = 0;
                         }
                         // A record at or before the query start date still gets added, then ends
                         // the walk, so the earliest returned record may lie before dtBeg.
@@ -496,7 +496,7 @@ namespace WelviDex.TallaRen
                     if (iCurInd == 0) iCurInd = iMaxR - 1;
                     else
                         iCurInd--;
-                    iBufBD.Add(ipCurInd);
+                    iBufBD.Add(ipData);
                 } while (iTEx == 0);
             }
             this.Device.CloseDevice();
@@ -547,8 +547,8 @@ namespace WelviDex.TallaRen
             iDataLen = 0xE;
 
             ipData = new ProtData(31);
-            ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+            ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
             iTry = 0;
             pQuery.ProgressPos++;
@@ -650,8 +650,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = RegCurTime;
 				iDataLen = 4;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr), 
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr), 
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -704,8 +704,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = RegCalibr;
 				iDataLen = 10;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -753,8 +753,8 @@ namespace WelviDex.TallaRen
 				iRegAdr = 0x601;
 				iDataLen = 2;
 
-                ipData.AddReq(new byte[] { this.CurAddr, 0x03, (byte)ProtData.Hi(iRegAdr), (byte)ProtData.Lo(iRegAdr),
-                    (byte)ProtData.Hi(iDataLen), (byte)ProtData.Lo(iDataLen) });
+                ipData.AddReq(new byte[] { this.CurAddr, 0x03, ProtData.Hi(iRegAdr), ProtData.Lo(iRegAdr),
+                    ProtData.Hi(iDataLen), ProtData.Lo(iDataLen) });
 
 				if (this.Device.OpenDevice() == -1)
 				{
@@ -930,7 +930,7 @@ namespace WelviDex.TallaRen
                 // final two bytes of the response.
                 for (iCount = 7; iCount < ipData.CountResp - 2; iCount++)
                 {
-                    if (ipData.Response[iCount] != (byte)0)
+                    if (ipData.Response[iCount] != 0)
                     {
                         ipDataMes.AddRes(new byte[] { ipData.Response[iCount] });
                     }

@@ -498,8 +498,8 @@ namespace WelviDex.TallaRen
             int ParIndex = 0, SubSt = 0, VarType = 0;
             int iDay, iMonth, iYear, iHour, iMin;
             byte bProg, Ident;
-            byte[] AddrValue = new byte[16];
-            double Coeff, Val2;
+            byte[] DataBuf = new byte[16];
+            double Coeff, Val;
             object oVal;
             PriborData pPD;
             PriborQuery pSubQuery;
@@ -558,7 +558,7 @@ namespace WelviDex.TallaRen
 
                     //Данные в буфер
                     CurPos++;
-                    for (j = CurPos; j <= CurPos + wLenMask; j++) AddrValue[j - CurPos] = dr.Response[j];
+                    for (j = CurPos; j <= CurPos + wLenMask; j++) DataBuf[j - CurPos] = dr.Response[j];
                     CurPos += wLenMask;
 
                     oVal = null;
@@ -567,23 +567,23 @@ namespace WelviDex.TallaRen
                         if (ParIdent == 109)
                             {
                             //текущая дата и время
-                            iDay = AddrValue[2] & 0x1F;
-                            iMonth = AddrValue[3] & 0x0F;
-                            iYear = ((AddrValue[2] & 0xE0) >> 5) + ((AddrValue[3] & 0xF0) >> 1);
+                            iDay = DataBuf[2] & 0x1F;
+                            iMonth = DataBuf[3] & 0x0F;
+                            iYear = ((DataBuf[2] & 0xE0) >> 5) + ((DataBuf[3] & 0xF0) >> 1);
                             iYear += 2000;
-                            iHour = AddrValue[1] & 0x1F;
-                            iMin = AddrValue[0] & 0x3F;
+                            iHour = DataBuf[1] & 0x1F;
+                            iMin = DataBuf[0] & 0x3F;
                             oVal = new DateTime(iYear, iMonth, iDay, iHour, iMin, 0, 0);
                             }
                         else if (wStmask == 0 & Ident == 0)
                             {
                             //Читаем параметры нормально
-                            Val2 = 0;
+                            Val = 0;
                             for (j = wLenMask - 1; j >= 0; j--)
                                 {
-                                Val2 += AddrValue[j] << j * 8;
+                                Val += DataBuf[j] << j * 8;
                                 }
-                            oVal = Val2 * Math.Pow(10, SubSt) * Coeff;
+                            oVal = Val * Math.Pow(10, SubSt) * Coeff;
                             }
 
                         pPD = pQuery.CData.GetData(ParIndex);
@@ -660,10 +660,10 @@ namespace WelviDex.TallaRen
             string xStr, sUnit;
             int iok, iTry, CurPos, ParIdent, wLenMask, iOffset, j, SystCode, DateOk;
             int ParIndex = 0, SubSt = 0, VarType = 0;
-            int iDay, iMonth, iYear, Val1;
+            int iDay, iMonth, iYear, Val;
             byte bProg;
             DateTime pArhiveDT = DateTime.Now;
-            byte[] AddrValue = new byte[16];
+            byte[] DataBuf = new byte[16];
             double Coeff;
             PriborData pPD;
 
@@ -719,7 +719,7 @@ namespace WelviDex.TallaRen
 
                 //Данные в буфер
                 CurPos++;
-                for (j = CurPos; j <= CurPos + wLenMask; j++) AddrValue[j - CurPos] = dr.Response[j];
+                for (j = CurPos; j <= CurPos + wLenMask; j++) DataBuf[j - CurPos] = dr.Response[j];
                 CurPos += wLenMask;
 
                 if (xStr != "No")
@@ -727,9 +727,9 @@ namespace WelviDex.TallaRen
                     if (xStr == "Астрономическое дата и время" && ParIdent == 108)
                         {
                         //Дата архива
-                        iDay = AddrValue[0] & 0x1F;
-                        iMonth = AddrValue[1] & 0x0F;
-                        iYear = ((AddrValue[0] & 0xE0) >> 5) + ((AddrValue[1] & 0xF0) >> 1);
+                        iDay = DataBuf[0] & 0x1F;
+                        iMonth = DataBuf[1] & 0x0F;
+                        iYear = ((DataBuf[0] & 0xE0) >> 5) + ((DataBuf[1] & 0xF0) >> 1);
                         iYear += 2000;
                         pArhiveDT = new DateTime(iYear, iMonth, iDay);
                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + pArhiveDT.ToString());
@@ -755,12 +755,12 @@ namespace WelviDex.TallaRen
                                     }
                                 else pQuery.CData.Items.Remove(pPD);
                                 }
-                            Val1 = (AddrValue[3] << 24) + (AddrValue[2] << 16) + (AddrValue[1] << 8) + AddrValue[0];
-                            Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val1.ToString());
+                            Val = (DataBuf[3] << 24) + (DataBuf[2] << 16) + (DataBuf[1] << 8) + DataBuf[0];
+                            Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), Val.ToString());
                             if (pPD.CurData != null)
-                                pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)(Val1 * Coeff * Math.Pow(10, SubSt)), pPD.CurData.CurAddQuery);
+                                pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val * Coeff * Math.Pow(10, SubSt), pPD.CurData.CurAddQuery);
                             Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),
-                                "Параметр:" + xStr + "  " + (Val1 * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
+                                "Параметр:" + xStr + "  " + (Val * Math.Pow(10, SubSt)).ToString() + " D " + pArhiveDT.ToString());
                             }
                         }
                     }
@@ -823,7 +823,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
 
                     Val = ((dr.Response[CurPos + 9] << 24) + (dr.Response[CurPos + 8] << 16)
                         + (dr.Response[CurPos + 7] << 8) + dr.Response[CurPos + 6]) * 0.98849 / 1e+06 * Math.Pow(10, SubSt2);
@@ -838,7 +838,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     CurPos += 14;
                     }
 
@@ -878,7 +878,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     if (pSubQuery != null) pSubQuery.ReadStatus = 1;
 
                     Val = ((dr.Response[CurPos + 9] << 24) + (dr.Response[CurPos + 8] << 16)
@@ -895,7 +895,7 @@ namespace WelviDex.TallaRen
                         pPD.DBCode = CurData.DBCode;
                         pPD.VarType = CurData.VarType;
                         }
-                    pPD.CRValue.AddValue(4, 192, pArhiveDT, DateTime.Now, (object)Val, pPD.CurData.CurAddQuery);
+                    pPD.CRValue.AddValue(4, StatusValue.StatusGood, pArhiveDT, DateTime.Now, Val, pPD.CurData.CurAddQuery);
                     if (pSubQuery != null) pSubQuery.ReadStatus = 1;
                     CurPos += 14;
                     }

@@ -49,13 +49,13 @@ namespace WelviDex.TallaRen
 
         private int ProcConf(ref ProtData cReq)
         {
-            string ParRef, ParRef1, SUnit;
-            int ParCode, ParIdent, TmpInd, IsPresOld, RealInput;
+            string ParRef, ParKey, SUnit;
+            int ParCode, CurPos, TmpInd, IsPresOld, j;
             int VarType, SubSt, SFuncCode, ch_len, RealIdent, SystCode, RecCommand;
-            int NumSh, NPress0;
+            int NameCnt, KeyCnt;
 
-            string[] richn = new string[20];
-            string[] richn11 = new string[20];
+            string[] ParNames = new string[20];
+            string[] ParKeys = new string[20];
 
             this.fSetProgr(60);
             double Coeff;
@@ -108,24 +108,24 @@ namespace WelviDex.TallaRen
             ParArhiveM42.NodeType = (int)TreeNodeType.NodeTableInst;
             ParArhiveM42.TechType = (int)TechType.ByProtocol;
             ParArhiveM42.TypeArh = 4;
-            ParCode = SubSt = VarType = NPress0 = NumSh = 0;
+            ParCode = SubSt = VarType = KeyCnt = NameCnt = 0;
             this.fSetProgr(90);
-            ParIdent = 19;
+            CurPos = 19;
             do
             {
-                SFuncCode = cReq.Response[ParIdent];
+                SFuncCode = cReq.Response[CurPos];
                 ch_len = SFuncCode & 0x0F; if (ch_len == 0x0C) ch_len = 4; // длина параметра
                 RecCommand = (SFuncCode & 0x40) >> 6;
                 if ((SFuncCode & 0x80) == 0x80)
                 {
                     do
                     {
-                        ParIdent++; SFuncCode = cReq.Response[ParIdent];
+                        CurPos++; SFuncCode = cReq.Response[CurPos];
                     } while ((SFuncCode & 0x80) == 0x80);
                 }
-                ParIdent++;
+                CurPos++;
 
-                SFuncCode = cReq.Response[ParIdent];
+                SFuncCode = cReq.Response[CurPos];
                 RealIdent = SFuncCode & 0x7F;
                 ParRef = "No";
                 Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Найден параметр: " + SFuncCode.ToString("X2") + "  " + RealIdent.ToString("X2"));
@@ -138,9 +138,9 @@ namespace WelviDex.TallaRen
                     if (RecCommand == 1 && RealIdent != 0x6C) // Мгновенные значения
                     {
                         IsPresOld = 0;
-                        for (RealInput = 0; RealInput < NumSh; RealInput++)
+                        for (j = 0; j < NameCnt; j++)
                         {
-                            if (ParRef == richn[RealInput]) IsPresOld = 1;
+                            if (ParRef == ParNames[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
@@ -150,18 +150,18 @@ namespace WelviDex.TallaRen
                             ParInstance.NodeType = (int)TreeNodeType.NodeParInst;
                             ParInstance.VarType = VarType;
                             ParInstance.TechType = (int)TechType.ByIdent;
-                            richn[NumSh] = ParRef;
-                            NumSh++;
+                            ParNames[NameCnt] = ParRef;
+                            NameCnt++;
                         }
                     }
                     else
                     {
                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр оказался не архивным");
                         IsPresOld = 0;
-                        ParRef1 = ParRef + SystCode.ToString();
-                        for (RealInput = 0; RealInput < NPress0; RealInput++)
+                        ParKey = ParRef + SystCode.ToString();
+                        for (j = 0; j < KeyCnt; j++)
                         {
-                            if (ParRef1 == richn11[RealInput]) IsPresOld = 1;
+                            if (ParKey == ParKeys[j]) IsPresOld = 1;
                         }
                         if (IsPresOld == 0)
                         {
@@ -172,8 +172,8 @@ namespace WelviDex.TallaRen
                                 ParInstance.VarType = VarType;
                                 ParInstance.NodeType = (int)TreeNodeType.NodeTableInst;
                                 ParInstance.TechType = (int)TechType.ByIdent;
-                                richn11[NPress0] = ParRef1;
-                                NPress0++;
+                                ParKeys[KeyCnt] = ParKey;
+                                KeyCnt++;
                             }
                             else
                             {
@@ -182,8 +182,8 @@ namespace WelviDex.TallaRen
                                 ParInstance.VarType = VarType;
                                 ParInstance.NodeType = (int)TreeNodeType.NodeTableInst;
                                 ParInstance.TechType = (int)TechType.ByIdent;
-                                richn11[NPress0] = ParRef1;
-                                NPress0++;
+                                ParKeys[KeyCnt] = ParKey;
+                                KeyCnt++;
                             }
                         }
                     }
@@ -192,14 +192,14 @@ namespace WelviDex.TallaRen
                 {
                     do
                     {
-                        ParIdent++;
-                        SFuncCode = cReq.Response[ParIdent];
+                        CurPos++;
+                        SFuncCode = cReq.Response[CurPos];
                     } while ((SFuncCode & 0x80) == 0x80);
                 }
-                ParIdent += ch_len + 1; if (ParIdent == 0xFFFF) break;
-                if (cReq.Response[ParIdent] == 0x1F && cReq.Response[ParIdent + 2] == 0x16)
+                CurPos += ch_len + 1; if (CurPos == 0xFFFF) break;
+                if (cReq.Response[CurPos] == 0x1F && cReq.Response[CurPos + 2] == 0x16)
                     break;
-            } while (cReq.Response[ParIdent + 1] != 0x16);
+            } while (cReq.Response[CurPos + 1] != 0x16);
 
             if (ParInstV.Items.Count == 0) CParData.Items.Remove(ParInstV);
 
@@ -349,7 +349,7 @@ namespace WelviDex.TallaRen
         private bool ReadCurr(PriborQuery pQuery)
         {
             string ParRef, SUnit;
-            int j, TmpInd, TmpStart, ItemCount;
+            int j, TmpInd, num_err, IERR;
             int ParCode = 0, SubSt = 0, VarType = 0;
             int SFuncCode, ch_len, ch_ext, RecCommand, RealIdent, SystCode;
             double Coeff;
@@ -359,20 +359,20 @@ namespace WelviDex.TallaRen
             object oPar;
 
             ProtData cReq = new ProtData(0x44);
-            ItemCount = 0;
+            IERR = 0;
 
-            if (ItemCount == 0)
+            if (IERR == 0)
             {
                 cReq.Init();
                 cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                TmpStart = 0;
+                num_err = 0;
 
                 do
                 {
-                    ItemCount = cProtocol.Transmit(cReq);
-                    TmpStart++;
-                } while (ItemCount != 0 && TmpStart < 2);
-                if (ItemCount != 0) return false;
+                    IERR = cProtocol.Transmit(cReq);
+                    num_err++;
+                } while (IERR != 0 && num_err < 2);
+                if (IERR != 0) return false;
 
                 TmpInd = 19;//Устанавливаем указатель активной области
                 do
@@ -436,12 +436,12 @@ namespace WelviDex.TallaRen
                             {
                                 sum = sum + (tmp_read[k] << k * 8);
                             }
-                            oPar = (sum * Coeff * Math.Pow(10, (double)num_degr));
+                            oPar = (sum * Coeff * Math.Pow(10, num_degr));
                         }
 
                         PriborData dataval = pQuery.CData.GetData(ParCode);
-                        PriborQuery pquery = pQuery.GetData(ParCode);
-                        TreeData ncurd = pQuery.CurData.GetItemByCode((int)TreeNodeCode.NodeECDRInstData);
+                        PriborQuery pSubQuery = pQuery.GetData(ParCode);
+                        TreeData InstNode = pQuery.CurData.GetItemByCode((int)TreeNodeCode.NodeECDRInstData);
 
                         if (dataval == null)
                         {
@@ -449,17 +449,17 @@ namespace WelviDex.TallaRen
                             dataval.DataType = (int)EnumPriborDataType.PriborDataTypeParam;
 
                             pQuery.CData.Items.Add(dataval);
-                            TreeData cpar = ncurd.GetItemByCode(ParCode);
-                            dataval.CurData = cpar;
+                            TreeData pItem = InstNode.GetItemByCode(ParCode);
+                            dataval.CurData = pItem;
 
-                            if (cpar == null) { pQuery.CData.Items.Remove(dataval); continue; }
+                            if (pItem == null) { pQuery.CData.Items.Remove(dataval); continue; }
 
-                            dataval.DBCode = cpar.DBCode;
-                            dataval.VarType = cpar.VarType;
+                            dataval.DBCode = pItem.DBCode;
+                            dataval.VarType = pItem.VarType;
                         }
                         dataval.CRValue.AddValue((int)TableType.Instant, (int)StatusValue.ECDRNotStatus, DateTime.Now, DateTime.Now, oPar, dataval.CurData.CurAddQuery);
 
-                        if (pquery != null) pquery.ReadStatus = 1;
+                        if (pSubQuery != null) pSubQuery.ReadStatus = 1;
                         pQuery.ReadStatus = 1;
                     }
 
@@ -538,17 +538,17 @@ namespace WelviDex.TallaRen
         {
             string ParRef, SUnit;
             int ParCode = 0, VarType = 0, SubSt = 0;
-            int j, t = 0, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
+            int j, num_err = 0, TmpInd, IERR, SFuncCode, ch_len, ch_ext, RealIdent, SystCode;
             int iday = 0, imonth = 0, iyear = 0, ihour = 0, imin = 0, isec = 0;
-            int htime, cnt, lval, num_degr;
+            int DateOk, cnt, lval, num_degr;
             double Coeff;
 
-            DateTime ExpPszTime = DateTime.Now;
-            DateTime PRBDate;
-            TimeSpan prbchange;
+            DateTime ArhTime = DateTime.Now;
+            DateTime PrevDate;
+            TimeSpan DateStep;
 
-            PRBDate = new DateTime();
-            prbchange = new TimeSpan();
+            PrevDate = new DateTime();
+            DateStep = new TimeSpan();
 
             byte[] tmp_read = new Byte[8];
 
@@ -556,37 +556,37 @@ namespace WelviDex.TallaRen
             PriborData prbdata, prbpardata, inputdata;
             GetProgressMax(pQuery);
 
-            int ijk = 1;
+            int PackNum = 1;
 
             do
             {
-                htime = 0;
+                DateOk = 0;
                 ProtData cReq = new ProtData(0x44);
                 cReq.Init();
 
                 if (pQuery.bFirstReq)
                 {
                     cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                    ijk = 1;
+                    PackNum = 1;
                 }
                 else
                 {
-                    if (ijk % 2 == 0)
+                    if (PackNum % 2 == 0)
                         cReq.AddReq(new byte[] { 0x10, 0x7B, CurAddr });
                     else
                         cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
-                    if (ijk > 10) break;
+                    if (PackNum > 10) break;
                 }
                 TmpInd = 19;
 
                 IERR = -1;
                 IERR = cProtocol.Transmit(cReq);
 
-                if (IERR != 0 && t < 4) { t++; }
+                if (IERR != 0 && num_err < 4) { num_err++; }
                 else
                 {
-                    if (!(t < 3)) return false;
-                    t = 0;
+                    if (!(num_err < 3)) return false;
+                    num_err = 0;
 
                     if (pQuery.bFirstReq && cReq.Response[1] != 0x46)
                     {
@@ -596,7 +596,7 @@ namespace WelviDex.TallaRen
                     else if (pQuery.bFirstReq)
                     {
                         pQuery.bFirstReq = false;
-                        ijk++;
+                        PackNum++;
                     }
                     else
                     {
@@ -605,7 +605,7 @@ namespace WelviDex.TallaRen
                         do
                         {
                             cnt++;
-                            t = 0;
+                            num_err = 0;
                             SFuncCode = cReq.Response[TmpInd];
                             ch_len = SFuncCode & 0x0F; if (ch_len == 0x0C) ch_len = 4; // длинна параметра
 
@@ -646,13 +646,13 @@ namespace WelviDex.TallaRen
                                     imonth = (tmp_read[1] & 0xF);
                                     iyear = ((tmp_read[0] & 0xE0) >> 5) + ((tmp_read[1] & 0xF0) >> 1);
                                     iyear += 2000;
-                                    ExpPszTime = new DateTime(iyear, imonth, iday);
+                                    ArhTime = new DateTime(iyear, imonth, iday);
 
-                                    prbchange = PRBDate - ExpPszTime;
-                                    PRBDate = ExpPszTime;
-                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
+                                    DateStep = PrevDate - ArhTime;
+                                    PrevDate = ArhTime;
+                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ArhTime.ToString());
 
-                                    htime = 1;
+                                    DateOk = 1;
                                 }
                                 else if (ParRef == "Астрономическое дата и время" && RealIdent == 0x6D)
                                 {
@@ -664,45 +664,45 @@ namespace WelviDex.TallaRen
                                     iyear = ((tmp_read[2] & 0xE0) >> 5) + ((tmp_read[3] & 0xF0) >> 1);
                                     iyear += 2000;
 
-                                    ExpPszTime = new DateTime(iyear, imonth, iday, ihour, imin, isec);
+                                    ArhTime = new DateTime(iyear, imonth, iday, ihour, imin, isec);
 
-                                    prbchange = PRBDate - ExpPszTime;
-                                    PRBDate = ExpPszTime;
+                                    DateStep = PrevDate - ArhTime;
+                                    PrevDate = ArhTime;
 
-                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ExpPszTime.ToString());
-                                    htime = 1;//Мы узнали время;
+                                    Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Дата: " + ArhTime.ToString());
+                                    DateOk = 1;//Мы узнали время;
                                 }
                                 else if (RealIdent != 0x6D)
                                 {
-                                    if (ch_ext >= 0 && htime == 1)
+                                    if (ch_ext >= 0 && DateOk == 1)
                                     {
                                         if (cnt == 4)
                                         {
-                                            ExpPszTime = ExpPszTime.Add(prbchange);
-                                            if (prbchange.TotalDays > 2.0)
+                                            ArhTime = ArhTime.Add(DateStep);
+                                            if (DateStep.TotalDays > 2.0)
                                             {
                                                 imonth++;
                                                 if (imonth > 12) { imonth = 1; iyear++; }
                                                 if (imonth < 1) { imonth = 12; iyear--; }
-                                                ExpPszTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
+                                                ArhTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
                                             }
                                         }
                                         if (cnt >= 5)
                                         {
-                                            ExpPszTime = ExpPszTime.Subtract(prbchange);
-                                            if (prbchange.TotalDays > 2.0)
+                                            ArhTime = ArhTime.Subtract(DateStep);
+                                            if (DateStep.TotalDays > 2.0)
                                             {
                                                 imonth--;
                                                 if (imonth > 12) { imonth = 1; iyear++; }
                                                 if (imonth < 1) { imonth = 12; iyear--; }
-                                                ExpPszTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
+                                                ArhTime = new DateTime(iyear, imonth, iday, 0, 0, 0);
                                             }
                                         }
 
                                         ArchTable = null;
                                         InputTable = null;
                                         inputdata = null;
-                                        switch (ijk)
+                                        switch (PackNum)
                                         {
                                             case 2:
                                             case 3:
@@ -732,7 +732,7 @@ namespace WelviDex.TallaRen
                                                 ArchTable = InputTable.GetItemByCode((int)TreeNodeCode.NodeECDRInput3Dayly);
                                                 break;
                                         }
-                                        if (ijk >= 7 && ijk <= 10)
+                                        if (PackNum >= 7 && PackNum <= 10)
                                         {
                                             inputdata = new PriborData();
                                             inputdata.DataType = (int)EnumPriborDataType.PriborDataTypeTable;
@@ -743,7 +743,7 @@ namespace WelviDex.TallaRen
                                         prbdata = new PriborData();
                                         prbdata.DataType = (int)EnumPriborDataType.PriborDataTypeTable;
                                         prbdata.CurData = ArchTable;
-                                        if (ijk < 7)
+                                        if (PackNum < 7)
                                             pQuery.CData.Items.Add(prbdata);
                                         else
                                             inputdata.Items.Add(prbdata);
@@ -768,10 +768,10 @@ namespace WelviDex.TallaRen
                                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), lval.ToString());
                                         num_degr = SubSt;
                                         if (CurData != null)
-                                            prbpardata.CRValue.AddValue(4, (int)StatusValue.StatusGood, ExpPszTime, DateTime.Now,
-                                                lval * Coeff * Math.Pow(10.0, (double)num_degr), prbpardata.CurData.CurAddQuery);
+                                            prbpardata.CRValue.AddValue(4, (int)StatusValue.StatusGood, ArhTime, DateTime.Now,
+                                                lval * Coeff * Math.Pow(10.0, num_degr), prbpardata.CurData.CurAddQuery);
                                         Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(), "Параметр:" + ParRef + "  " +
-                                            (lval * Math.Pow(10.0, (double)num_degr)).ToString() + " D " + ExpPszTime.ToString());
+                                            (lval * Math.Pow(10.0, num_degr)).ToString() + " D " + ArhTime.ToString());
                                     }
                                 }
                             }
@@ -782,8 +782,8 @@ namespace WelviDex.TallaRen
                             }
                         } while (cReq.Response[TmpInd + 2] != 0x16);
 
-                        pQuery.ProgressPos = (ijk - 1) * 10;
-                        ijk++;
+                        pQuery.ProgressPos = (PackNum - 1) * 10;
+                        PackNum++;
                     }
                 }
                 if (cReq.Response[cReq.Response[1] + 6] == 0x16) break;
@@ -816,7 +816,7 @@ namespace WelviDex.TallaRen
             out double MyCoeff, out int SystCode, out string SUnit)
         {
             int RealIdent;
-            int i = 1;
+            int Found = 1;
             RealIdent = ParIdent & 0x7F;
             string RealName = "No";
             MyCoeff = 1;
@@ -833,12 +833,12 @@ namespace WelviDex.TallaRen
                     RealName = "No";
                     break;
                 default:
-                    i = 0;
+                    Found = 0;
                     break;
             }
-            if (i == 0)
+            if (Found == 0)
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x7E;
                 switch (RealIdent)
                 {
@@ -846,13 +846,13 @@ namespace WelviDex.TallaRen
                     case 0x6D: // Астрономическое дата и время 
                         RealName = "Астрономическое дата и время"; ParIndex = 11; VarType = 7; SystCode = 0; break;
                     default:
-                        i = 0;
+                        Found = 0;
                         break;
                 }
             }
-            if (i == 0)
+            if (Found == 0)
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x7C;
                 switch (RealIdent)
                 {
@@ -902,13 +902,13 @@ namespace WelviDex.TallaRen
                     case 0x77: // tн
                         RealName = "Operating Time"; ParIndex = 10; VarType = 4; SubSt = 0; break;
                     default:
-                        i = 0;
+                        Found = 0;
                         break;
                 }
             }
-            if (i == 0)//if 2
+            if (Found == 0)//if 2
             {
-                i = 1;
+                Found = 1;
                 RealIdent = ParIdent & 0x78;
                 switch (RealIdent)
                 {
@@ -999,7 +999,7 @@ namespace WelviDex.TallaRen
             ProtData cReq = new ProtData(0x44);           
             int IERR;
             int num_err = 0;
-            cReq.AddReq(new byte[] { 0x10, 0x5B, (byte)CurAddr });
+            cReq.AddReq(new byte[] { 0x10, 0x5B, CurAddr });
             do
             {
                 IERR = cProtocol.Transmit(cReq);
