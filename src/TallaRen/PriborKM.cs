@@ -19,18 +19,17 @@ namespace WelviDex.TallaRen
 			pNodePrb.Connection = Device.cConnParam;
 			pNodePrb.Connection.PriborAddr = CurAddr;
 			// fSetProgr reports configuration progress as a percentage: 20, then 60, then 100.
-			this.fSetProgr((int)20);
-			int x = this.ReadSerial(out SerialNum);
+			this.fSetProgr(20);
 			// The method returns -1 when reading the serial fails. Because pNodePrb was assigned
 			// before this check, that node is still passed back to the caller.
-			if(x<0) return -1;
+			if(this.ReadSerial(out SerialNum)<0) return -1;
 			pNodePrb.Name+=" ("+SerialNum+")";
 			pIn = pNodePrb.AddNewItem("Входы");
 			pIn.NodeType=4;
 			pIn.PrbNodeType = 2;
 			pIn.TechType=1;
 			pIn.ParamCode=9;
-			this.fSetProgr((int)60);
+			this.fSetProgr(60);
 			for(int i=0;i<4;i++)//4-входа
 			{
 				pItem = pIn.AddNewItemType("Вход"+(i+1).ToString(),6);
@@ -53,7 +52,7 @@ namespace WelviDex.TallaRen
 			pOut.TechType=2;
 			pOut.ParamCode=0;
 			pOut.VarType=3;
-			this.fSetProgr((int)100);
+			this.fSetProgr(100);
 			return 0;
 		}
 
@@ -67,40 +66,40 @@ namespace WelviDex.TallaRen
 			ProtData pd=new ProtData(3);
 			Serial = "";
 			int cycle = 0;
-			int num=0;
-			uint deviceAddr=1;
-			uint func=3;
-			pd.AddReq(CurAddr,(byte)3,ProtData.Hi(deviceAddr),ProtData.Lo(deviceAddr),ProtData.Hi(func),ProtData.Lo(func));
+			int result=0;
+			uint startReg=1;
+			uint regCount=3;
+			pd.AddReq(CurAddr,3,ProtData.Hi(startReg),ProtData.Lo(startReg),ProtData.Hi(regCount),ProtData.Lo(regCount));
 			this.CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),"Чтение сер номера");
 			do{
-				num =cProtocol.Transmit(pd);
-				if(num!=-2)
+				result =cProtocol.Transmit(pd);
+				if(result!=-2)
 					cycle++;
-				if(num==-5)
+				if(result==-5)
 					cycle=10;
-			}while((num !=0) && (cycle <2));
+			}while((result !=0) && (cycle <2));
             // A negative result is passed through as the error. A positive one is treated as
             // success with an empty serial.
-            if (num < 0)
-                return num;
-            if (num != 0)
+            if (result < 0)
+                return result;
+            if (result != 0)
                  return 0;
-            byte[] tmpBuf = new byte[6];
+            byte[] serialBytes = new byte[6];
             // Three registers arrive as big-endian words; the bytes of each pair are swapped so
             // the text comes out in order.
             for (int i = 0; i < 3; i++)
             {
-                tmpBuf[i * 2] = pd.Response[i * 2 + 4];
-                tmpBuf[i * 2 + 1] = pd.Response[i * 2 + 3];
+                serialBytes[i * 2] = pd.Response[i * 2 + 4];
+                serialBytes[i * 2 + 1] = pd.Response[i * 2 + 3];
             }
-			Serial+=System.Text.Encoding.Default.GetString(tmpBuf);
+			Serial+=System.Text.Encoding.Default.GetString(serialBytes);
 			return 0;
 		}
 
 		public override int GetPrbCurrent(ref PriborQuery pQuery)
 		{
-			int num3, cycle1=0;
-			uint deviceAddr, prbReg;
+			int result, cycle=0;
+			uint startReg, regCount;
 			ProtData pd=new ProtData(3);
 			//Чтение текущих
 			Device.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),"Чтение текущих данных: "+pQuery.CurData.Name);
@@ -110,27 +109,27 @@ namespace WelviDex.TallaRen
 				return -1;
 			}
 			byte func = 0;
-			prbReg=1 ;
+			regCount=1 ;
 			// Parameter code 9 (inputs) reads four registers with function 2. Everything else
 			// reads one register with function 1.
 			if(pQuery.CurData.ParamCode != 9)
 			{
-				deviceAddr = 0;
+				startReg = 0;
 				func = 1;
 			}
 			else
 			{
-				deviceAddr = 0;
+				startReg = 0;
 				func = 2;
-				prbReg = 4;
+				regCount = 4;
 			}
-			pd.AddReq(CurAddr,func,ProtData.Hi(deviceAddr),ProtData.Lo(deviceAddr),ProtData.Hi(prbReg),ProtData.Lo(prbReg));
+			pd.AddReq(CurAddr,func,ProtData.Hi(startReg),ProtData.Lo(startReg),ProtData.Hi(regCount),ProtData.Lo(regCount));
 			do{
-				num3=cProtocol.Transmit(pd);
-				if(num3!=-2) cycle1++;
-				if(num3==-5) cycle1=10;
-			}while((num3!=0) && (cycle1<2));
-			if(num3!=0) return num3;
+				result=cProtocol.Transmit(pd);
+				if(result!=-2) cycle++;
+				if(result==-5) cycle=10;
+			}while((result!=0) && (cycle<2));
+			if(result!=0) return result;
 
 			int j=0;
 			int i=pQuery.Items.Count;
@@ -148,9 +147,8 @@ namespace WelviDex.TallaRen
 				pData.DBCode = pNode.CurData.DBCode;
                 // Functions 1 and 2 pack one bit per item, eight to a data byte from offset 3.
                 int indx = 3 + pNode.CurData.ParamCode / 8;
-                int num6 = (pd.Response[indx] >> (pNode.CurData.ParamCode % 8)) & 1;
-				System.DateTime curDate = System.DateTime.Now;
-				pData.CRValue.AddValue(1,1,curDate,DateTime.Now, num6, pNode);
+                int bitValue = (pd.Response[indx] >> (pNode.CurData.ParamCode % 8)) & 1;
+				pData.CRValue.AddValue(1,1,DateTime.Now,DateTime.Now, bitValue, pNode);
 			}
 			pQuery.ProgressPos++;
 			return 0;
