@@ -52,24 +52,24 @@ namespace WelviDex.TallaRen
 
 		public void AddSysParam(TreeData pData)
 		{
-			TreeData aa;
+			TreeData pItem;
 			// Parameters are given ParamCode 1 to 4 in this order. That code chooses the 4-byte
 			// slot in the energy response, so the order must stay the same.
 			string[] sName = new string[]{"EA_пр","EA_обр","ER_пр","ER_обр"};
 			for(int i=0;i<4;i++)
 			{
-				aa = pData.AddNewItemType(sName[i],6);
-				aa.PrbNodeType = 3;
-				aa.NodeType=5;
-				aa.TechType=2;
-				aa.ParamCode=i+1;
-				aa.VarType=4;
+				pItem = pData.AddNewItemType(sName[i],6);
+				pItem.PrbNodeType = 3;
+				pItem.NodeType=5;
+				pItem.TechType=2;
+				pItem.ParamCode=i+1;
+				pItem.VarType=4;
 			}
         }
 
 		public override int GetPrbCurrent(ref PriborQuery pQuery)
 		{
-            int num3,xRes = 0, countErr = 0;
+            int meterConst,xRes = 0, countErr = 0;
             int[] iRangeK = { 5000, 25000, 1250, 6250 };
             ProtData pd = new ProtData(0x1f);
             pd.AddReq(CurAddr, 8, 0x12);
@@ -91,11 +91,11 @@ namespace WelviDex.TallaRen
                 return xRes;
             // The low nibble of byte 2 selects the meter constant, and any other value means 1.
             // For example, a nibble of 2 gives 1250, and readings are divided by 2500.
-            num3 = pd.Response[2] & 15;
-            if ((num3 >= 0) && (num3 < 4))
-                num3 = iRangeK[num3];
+            meterConst = pd.Response[2] & 15;
+            if ((meterConst >= 0) && (meterConst < 4))
+                meterConst = iRangeK[meterConst];
             else
-                num3 = 1;
+                meterConst = 1;
 
             pd.Init();
             countErr = 0;
@@ -130,9 +130,9 @@ namespace WelviDex.TallaRen
                 // Values are 4-byte big-endian starting at offset 1. ParamCode 3 reads bytes 9 to
                 // 12.
                 indx = (pNode.CurData.ParamCode - 1) * 4 + 1;
-                uint num = ((uint)(((uint)pd.Response[indx]) << 24)) + ((uint)(pd.Response[indx + 1] << 16)) + ((uint)(pd.Response[indx + 2] << 8)) + pd.Response[indx + 3];
-                float num4 = ((float)num) / ((float)(num3 * 2));
-                pData.CRValue.AddValue(1, 1, curDate, DateTime.Now, num4, pNode);
+                uint counter = ((uint)pd.Response[indx] << 24) + ((uint)(pd.Response[indx + 1] << 16)) + ((uint)(pd.Response[indx + 2] << 8)) + pd.Response[indx + 3];
+                float value = counter / (float)(meterConst * 2);
+                pData.CRValue.AddValue(1, 1, curDate, DateTime.Now, value, pNode);
             }
 			return 0;
 		}
@@ -143,7 +143,7 @@ namespace WelviDex.TallaRen
             // without reading anything.
             if (pQuery.dtBeg > DateTime.Today.AddDays(-1) || pQuery.dtEnd < DateTime.Today.AddDays(-1))
                 return 0;
-            int num3, xRes = 0, countErr= 0;
+            int meterConst, xRes = 0, countErr= 0;
             int[] iRangeK = { 5000, 25000, 1250, 6250 };
             ProtData pd = new ProtData(0x1f);
             pd.AddReq(CurAddr, 8, 0x12);
@@ -160,11 +160,11 @@ namespace WelviDex.TallaRen
             while((xRes != 0) && (countErr < 2));
             if (xRes != 0)
                 return xRes;
-            num3 = pd.Response[2] & 15;
-            if ((num3 >= 0) && (num3 < 4))
-                num3 = iRangeK[num3];
+            meterConst = pd.Response[2] & 15;
+            if ((meterConst >= 0) && (meterConst < 4))
+                meterConst = iRangeK[meterConst];
             else
-                num3 = 1;
+                meterConst = 1;
 
             pd.Init();
             countErr = 0;
@@ -198,9 +198,9 @@ namespace WelviDex.TallaRen
                 PriborData pData = pCur.AddData(pNode.CurData, 2, pNode.CurData.DBCode,4);
                 pData.ParamName = pNode.CurData.Name;
                 indx = (pNode.CurData.ParamCode - 1) * 4 + 1;
-                uint num = ((uint)(((uint)pd.Response[indx]) << 24)) + ((uint)(pd.Response[indx + 1] << 16)) + ((uint)(pd.Response[indx + 2] << 8)) + pd.Response[indx + 3];
-                float num4 = ((float)num) / ((float)(num3 * 2));
-                pData.CRValue.AddValue(1, 1, curDate, DateTime.Now, num4, pNode);
+                uint counter = ((uint)pd.Response[indx] << 24) + ((uint)(pd.Response[indx + 1] << 16)) + ((uint)(pd.Response[indx + 2] << 8)) + pd.Response[indx + 3];
+                float value = counter / (float)(meterConst * 2);
+                pData.CRValue.AddValue(1, 1, curDate, DateTime.Now, value, pNode);
             }
             return 0;
         }
@@ -208,7 +208,7 @@ namespace WelviDex.TallaRen
 
 		public override int ReadSerial(out string Serial)
 		{
-			uint num2;
+			uint serialNo;
 			int xRes=0, countErr=0;
 			ProtData pd = new ProtData(31);
 			pd.AddReq(CurAddr, 0);
@@ -268,9 +268,9 @@ namespace WelviDex.TallaRen
 
             // The serial is 4 bytes big-endian at offset 1, padded with leading zeros to 8 digits.
             // For example, 12345 becomes "00012345".
-            num2 = ((uint)(((uint)pd.Response[1]) << 24)) + ((uint)(pd.Response[2] << 16)) + ((uint)(pd.Response[3] << 8)) + pd.Response[4];
+            serialNo = ((uint)pd.Response[1] << 24) + ((uint)(pd.Response[2] << 16)) + ((uint)(pd.Response[3] << 8)) + pd.Response[4];
 
-            Serial = num2.ToString();
+            Serial = serialNo.ToString();
             while (Serial.Length < 8)
             {
                 Serial = "0" + Serial;
