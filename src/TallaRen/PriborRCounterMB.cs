@@ -2,18 +2,6 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Windows.Forms;
-using mbs = System.String;
-using mbc = System.Char;
-using mbb = System.Byte;
-using mbu = System.UInt16;
-using mbi = System.Int32;
-using mbC = System.Object;
-using mbo = System.Boolean;
-using mbR = System.UInt32;
-using mbr = System.Double;
-using mbu8 = System.UInt64;
-using mbp = System.Int64;
-using fio = System.IO.File;
 using WelviDex.TreeLogic;
 using FTD2XX_NET;
 using FastReport;
@@ -26,11 +14,11 @@ namespace WelviDex.TallaRen
     /// </summary>
     public class PriborRCounterMB : PriborClass
     {
-        private mbi[] ParamCount;
-		private mbi mArhType;
-		private mbs[] mArhiv = {"Мгновенные значения","Почасовой архив", "Посуточный архив", "Помесячный архив"};
-		private mbs[,] ElfParam = new mbs[6, 10];	// Кодировка параметров для ELF
-		private mbi[,] ElfCodeParam = new mbi[6, 10];		// Кодировка параметров для ELF
+        private int[] ParamCount;
+		private int mArhType;
+		private string[] mArhiv = {"Мгновенные значения","Почасовой архив", "Посуточный архив", "Помесячный архив"};
+		private string[,] ElfParam = new string[6, 10];	// Кодировка параметров для ELF
+		private int[,] ElfCodeParam = new int[6, 10];		// Кодировка параметров для ELF
 		
 		public PriborRCounterMB()
 		{
@@ -40,7 +28,7 @@ namespace WelviDex.TallaRen
 		/// Builds the device tree with current-value, hourly, daily and timer branches. Returns -1
 		/// if the port cannot be opened or the system registers cannot be read, otherwise 0.
 		/// </summary>
-		public override mbi ReadConfig(out TreeData pNodePrb)
+		public override int ReadConfig(out TreeData pNodePrb)
 		{
 			TreeData NodeItem, NodeParam, NodeL, NTemp;
             pNodePrb = new TreeData(CurProject, 5, 1);
@@ -62,7 +50,7 @@ namespace WelviDex.TallaRen
 			if(fSetProgr!=null)
                 fSetProgr(10);
 			// Чтение количества параметров архивов
-			ParamCount = new mbi[6];
+			ParamCount = new int[6];
 			CurProject.CLog.WriteLogByCan(Device.cConnParam.sConnPrivate(),"Чтение параметров");
 
             // Чтение системных присоединений
@@ -131,9 +119,9 @@ namespace WelviDex.TallaRen
         {
             ProtData cData = new ProtData((int)ModBusFunc.mfReadRegisters);
             byte[] yBytes = new byte[6];
-            mbi cResult = 0, mAttempt = 0;
-            mbu msAddr = 0;
-            mbu msSize = 0x7;
+            int cResult = 0, mAttempt = 0;
+            ushort msAddr = 0;
+            ushort msSize = 0x7;
             TreeData cData1;
             TreeData cData2 = null;
             TreeData cData3;
@@ -230,7 +218,7 @@ namespace WelviDex.TallaRen
         {
             int mSel;
             TreeData NTemp,NTemp1,NTemp2;
-            mbi Code = 6;
+            int Code = 6;
             for (int i = 0; i < MParam.Count; i++)
             {
                 NTemp = (TreeData)MParam[i];
@@ -238,7 +226,7 @@ namespace WelviDex.TallaRen
                 NTemp1.TypeArh = pData.TypeArh;
             }
         }
-        private TreeData ReadParam(mbb ParamCode)
+        private TreeData ReadParam(byte ParamCode)
         {
             return null;
         }
@@ -251,11 +239,11 @@ namespace WelviDex.TallaRen
         /// Same register read and nibble decoding as in ReadSysParam, but it only returns the
         /// eight-digit serial. On failure Serial stays empty and -1 is returned.
         /// </summary>
-        public override int ReadSerial(out mbs Serial)
+        public override int ReadSerial(out string Serial)
         {
             ProtData cData = new ProtData((int)ModBusFunc.mfReadRegisters);
             byte[] yBytes = new byte[6];
-            mbi cResult = 0, mAttempt = 0;
+            int cResult = 0, mAttempt = 0;
             Serial = "";
             yBytes[0] = CurAddr;
             yBytes[1] = (byte)ModBusFunc.mfReadRegisters;
@@ -302,7 +290,7 @@ namespace WelviDex.TallaRen
         /// <summary>
         /// Maps an archive type to a register base 0x10 apart. Any type not listed yields 0xFFFF.
         /// </summary>
-        private mbR RegCurArh(mbi ArhType)
+        private uint RegCurArh(int ArhType)
         {
             if(ArhType == 2)
                 return 0x0000;
@@ -321,7 +309,7 @@ namespace WelviDex.TallaRen
         /// <summary>
         /// Same mapping shifted by 5 within each block, with 0xFFFF for unknown types.
         /// </summary>
-        private mbR RegIncArh(mbi ArhType)
+        private uint RegIncArh(int ArhType)
         {
             if(ArhType == 2)
                 return 0x005;
@@ -342,11 +330,11 @@ namespace WelviDex.TallaRen
         /// Reads the hourly (TypeArh 2) or daily (TypeArh 3) archive page by page. It keeps only
         /// records strictly between dtBeg and dtEnd.
         /// </summary>
-        public override mbi GetPrbArhive(ref PriborQuery pQuery)
+        public override int GetPrbArhive(ref PriborQuery pQuery)
         {
             ArrayList cArh = new ArrayList();
-            mbi i, j;
-            mbi cShort = 0;
+            int i, j;
+            int cShort = 0;
             ProtData cData = new ProtData(31);
             pQuery.InfoStat = "Прочитано 0 записей";
 
@@ -368,7 +356,7 @@ namespace WelviDex.TallaRen
             bBytes[5] = 7;
             cDataR.AddReq(bBytes);
             cProtocol.AddHeader = "Текущее состояние";
-            mbi i2 = 0, cResult;
+            int i2 = 0, cResult;
             do
             {
                 cResult = cProtocol.Transmit(cDataR);
@@ -383,24 +371,24 @@ namespace WelviDex.TallaRen
             }
 
             //  Номер записи в архиве, с которой начинается чтение
-            mbi NFirstRec = cDataR.Response[8];
-            mbi DispPos1 = 0;
+            int NFirstRec = cDataR.Response[8];
+            int DispPos1 = 0;
 
 
             // Дата/время последней записи
-            mbu RawData = (ushort)((cDataR.Response[16] << 8) + cDataR.Response[15]);
-            mbu RawTime = (mbu)((cDataR.Response[14] << 8) + cDataR.Response[13]);
+            ushort RawData = (ushort)((cDataR.Response[16] << 8) + cDataR.Response[15]);
+            ushort RawTime = (ushort)((cDataR.Response[14] << 8) + cDataR.Response[13]);
             // The time word holds hours in the top 5 bits and 2-second units since the hour in the
             // low 11 bits. For example, 0x70A0 gives hour 14 and 160 units, which is 320 s.
-            mbu Hours = (mbu)((RawTime & 0xF800)>>11);
-            mbu Minutes = (mbu)(RawTime & 0x7FF); 
-            mbi FirstOffset = 0;
+            ushort Hours = (ushort)((RawTime & 0xF800)>>11);
+            ushort Minutes = (ushort)(RawTime & 0x7FF); 
+            int FirstOffset = 0;
             // Hourly pages are segments 0x80..0x97 of register block 0x02xx, 24 requests in all.
             // dtBeg is moved up to the device's last-record time.
             if(pQuery.CurData.TypeArh == 2) // Почасовой
             {
                 //  Количество записей на странице
-                mbi Count = 24;
+                int Count = 24;
                 NFirstRec = 24;
                 DispPos1 = 0;
                 FirstOffset = 0x80; // Номер сегмента
@@ -432,7 +420,7 @@ namespace WelviDex.TallaRen
             i = 0;
             do
             {
-                mbi Count = 1-(pQuery.CurData.TypeArh - 2);
+                int Count = 1-(pQuery.CurData.TypeArh - 2);
                 cData = new ProtData(31);
                 byte cLen = (byte)(pQuery.CurData.Items.Count*2);
                 byte[] cBytes = new byte[6];
@@ -445,7 +433,7 @@ namespace WelviDex.TallaRen
                 cBytes[5] = cLen;
                 cData.AddReq(cBytes);
 
-                mbi cAttempt = 0;
+                int cAttempt = 0;
                 do
                 {
                     cProtocol.AddHeader = "Запрос архива";
@@ -495,7 +483,7 @@ namespace WelviDex.TallaRen
             for (i = 0; i < cArh.Count; i++)
             {
                 cData = (ProtData)cArh[i];
-                mbi Offs = 0x03;
+                int Offs = 0x03;
                 DateTime LDT;
                 if (pQuery.CurData.TypeArh == 3)
                 {
@@ -519,7 +507,7 @@ namespace WelviDex.TallaRen
                     {
 
                         PriborQuery NPQ = (PriborQuery)pQuery.Items[j];
-                        mbi NVal, NVal1, NVal2, NVal3, NVal4;
+                        int NVal, NVal1, NVal2, NVal3, NVal4;
                         // Each input is four bytes, low byte first. For example, 10 27 00 00 gives
                         // 10000.
                         NVal = cData.Response[Offs];
@@ -541,7 +529,7 @@ namespace WelviDex.TallaRen
         /// Reads the status block first, then the counters from register 0x0200, two registers per
         /// input. ParamCode 49 goes to ReadCurrTimer instead.
         /// </summary>
-        public override mbi GetPrbCurrent(ref PriborQuery pQuery)
+        public override int GetPrbCurrent(ref PriborQuery pQuery)
         {
             if(pQuery.CurData.ParamCode == 49)  // Для конфигурации прибора
                 return ReadCurrTimer(pQuery);
@@ -563,7 +551,7 @@ namespace WelviDex.TallaRen
             cBytes[5] = 7;
             cDataR.AddReq(cBytes);
 
-            mbi i = 0, cResult;
+            int i = 0, cResult;
             do
             {
                 cResult = cProtocol.Transmit(cDataR);
@@ -577,7 +565,7 @@ namespace WelviDex.TallaRen
                 return -1;
             }
 
-            mbu Offs = (mbu)(pQuery.CurData.Items.Count * 2);
+            ushort Offs = (ushort)(pQuery.CurData.Items.Count * 2);
             cDataR.Init();
             cBytes = new byte[6];
             cBytes[0] = CurAddr;
@@ -605,18 +593,18 @@ namespace WelviDex.TallaRen
                 PriborData NPD = pQuery.CData.AddData(NPQ.CurData, 2, NPQ.CurData.DBCode, 4);
                 NPD.ParamName = NPQ.CurData.Name;
             }
-            mbi nOffset = 3;
+            int nOffset = 3;
             DateTime DTNow = DateTime.Now;
             for (i = 0; i < pQuery.Items.Count; i++)
             {
                 PriborQuery NPQ = (PriborQuery)pQuery.Items[i];
                 // Byte order here is [1],[0],[3],[2] from low to high. For example, 27 10 00 00
                 // gives 10000.
-                mbi j1 = cDataR.Response[nOffset]<<8;
-                mbi nInput1V = cDataR.Response[nOffset + 1];
-                mbi nInput2V = cDataR.Response[nOffset + 2]<<24;
-                mbi nInput3V = cDataR.Response[nOffset + 3] << 16;
-                mbi nSum = j1 + nInput1V + nInput2V+ nInput3V; 
+                int j1 = cDataR.Response[nOffset]<<8;
+                int nInput1V = cDataR.Response[nOffset + 1];
+                int nInput2V = cDataR.Response[nOffset + 2]<<24;
+                int nInput3V = cDataR.Response[nOffset + 3] << 16;
+                int nSum = j1 + nInput1V + nInput2V+ nInput3V; 
                 PriborData NPD = (PriborData)pQuery.CData.Items[i];
                 NPD.CRValue.AddValue(1, 1, DTNow, DateTime.Now, nSum, NPQ);
                 nOffset = Convert.ToInt32(nOffset + 4);
@@ -628,11 +616,11 @@ namespace WelviDex.TallaRen
         /// Reads the device clock (49), firmware date (50) or configuration date (51). Any other
         /// code adds nothing and returns 0.
         /// </summary>
-        private mbi ReadCurrTimer(PriborQuery pQuery)
+        private int ReadCurrTimer(PriborQuery pQuery)
         {
             ProtData cDataR;
-            mbi i, cResult;
-            mbu Offs;
+            int i, cResult;
+            ushort Offs;
             DateTime LDT;
             PriborData NPD;
             byte[] cBytes;
@@ -642,7 +630,7 @@ namespace WelviDex.TallaRen
                 i = 0;
                 cResult = 0;
                 Offs = 0;
-                mbu Length = 3;
+                ushort Length = 3;
                 if (Device.OpenDevice() == -1)
                 {
                     MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.", "Сообщение", MessageBoxButtons.OK);
@@ -671,10 +659,10 @@ namespace WelviDex.TallaRen
                 if(fSetProgr!=null)
                     fSetProgr(15);
                 // Дата/время последней записи
-                mbu RawData = (ushort)((cDataR.Response[8] << 8) + cDataR.Response[7]);
-                mbu RawTime = (mbu)((cDataR.Response[6] << 8) + cDataR.Response[5]);
-                mbu Hours = (mbu)((RawTime & 0xF800) >> 11);
-                mbu Minutes = (mbu)(RawTime & 0x7FF);
+                ushort RawData = (ushort)((cDataR.Response[8] << 8) + cDataR.Response[7]);
+                ushort RawTime = (ushort)((cDataR.Response[6] << 8) + cDataR.Response[5]);
+                ushort Hours = (ushort)((RawTime & 0xF800) >> 11);
+                ushort Minutes = (ushort)(RawTime & 0x7FF);
 
                 try
                 {
@@ -704,7 +692,7 @@ namespace WelviDex.TallaRen
                 i = 0;
                 cResult = 0;
                 Offs = 0x400;
-                mbu Length = 2;
+                ushort Length = 2;
                 cBytes = new byte[6];
                 cBytes[0] = CurAddr;
                 cBytes[1] = 0x4;
@@ -734,9 +722,9 @@ namespace WelviDex.TallaRen
 
                 // Dates are one byte each with the year stored as an offset from 2000. For
                 // example, 13 05 14 gives 14 May 2013. An invalid month or day returns -1.
-                mbi cYear = cDataR.Response[3] + 2000;
-                mbi cMonth = cDataR.Response[4];
-                mbi cDay = cDataR.Response[5];
+                int cYear = cDataR.Response[3] + 2000;
+                int cMonth = cDataR.Response[4];
+                int cDay = cDataR.Response[5];
                 LDT = DateTime.MinValue;
                 try
                 {
@@ -761,7 +749,7 @@ namespace WelviDex.TallaRen
                 i = 0;
                 cResult = 0;
                 Offs = 0x34F;
-                mbu Length = 2;
+                ushort Length = 2;
                 cBytes = new byte[6];
                 cBytes[0] = CurAddr;
                 cBytes[1] = 0x4;
@@ -791,9 +779,9 @@ namespace WelviDex.TallaRen
                 if (cResult != 0)
                     return -1;
 
-                mbi cYear = cDataR.Response[3] + 2000;
-                mbi cMonth = cDataR.Response[4];
-                mbi cDay = cDataR.Response[5];
+                int cYear = cDataR.Response[3] + 2000;
+                int cMonth = cDataR.Response[4];
+                int cDay = cDataR.Response[5];
                 LDT = DateTime.MinValue;
                 try
                 {
@@ -821,20 +809,20 @@ namespace WelviDex.TallaRen
         /// </summary>
         public override int GetProgressMax(PriborQuery pQuery)
         {
-            mbi NC = 5;
+            int NC = 5;
             TimeSpan cSpan = pQuery.dtEnd.Subtract(pQuery.dtBeg);
             if(pQuery.CurData.TypeArh ==2)  // Почасовой архив
-                NC = (mbi)cSpan.TotalHours;
+                NC = (int)cSpan.TotalHours;
             else if(pQuery.CurData.TypeArh ==3)     // посуточный
-                    NC = (mbi)cSpan.TotalDays;
+                    NC = (int)cSpan.TotalDays;
             else if (pQuery.CurData.TypeArh == 4)     // помесячный
-                NC = (mbi)cSpan.TotalDays / 30;
+                NC = (int)cSpan.TotalDays / 30;
             else if (pQuery.CurData.TypeArh == 5)
-                NC = (mbi)cSpan.TotalDays / 30;
+                NC = (int)cSpan.TotalDays / 30;
             else if (pQuery.CurData.TypeArh == 7)
-                NC = (mbi)cSpan.TotalDays;
+                NC = (int)cSpan.TotalDays;
             else if (pQuery.CurData.TypeArh == 8)
-                NC = (mbi)cSpan.TotalDays;
+                NC = (int)cSpan.TotalDays;
             else if (pQuery.CurData.TypeArh == 0)
                 NC = 3;
             
@@ -845,7 +833,7 @@ namespace WelviDex.TallaRen
         /// <summary>
         /// Only Modbus is accepted for this device.
         /// </summary>
-        public override mbi CheckExProtocol(ProtocolType pNProt)
+        public override int CheckExProtocol(ProtocolType pNProt)
         {
             if (pNProt == ProtocolType.ModBus)
                 return 1;
@@ -860,7 +848,7 @@ namespace WelviDex.TallaRen
         public override int SetTime()
         {
             ProtData cDataR = new ProtData((int)ModBusFunc.mfReadRegisters);
-            mbi i = 0;
+            int i = 0;
             Device.bProc = 1;// Внешняя инструкция
             byte[] cBytes = new byte[11];
             cBytes[0] = CurAddr;
@@ -873,7 +861,7 @@ namespace WelviDex.TallaRen
             cBytes[9] = 0xFF;
             cBytes[10] = 0xFF;
             cDataR.AddReq(cBytes);
-            mbi cResult;
+            int cResult;
             do
             {
                 cResult = cProtocol.Transmit(cDataR);
