@@ -122,7 +122,7 @@ namespace WelviDex.TallaRen
             int cResult = 0, mAttempt = 0;
             ushort msAddr = 0;
             ushort msSize = 0x7;
-            TreeData cData1;
+            TreeData cInput;
             TreeData cData2 = null;
             TreeData cData3;
             yBytes[0] = CurAddr;
@@ -172,13 +172,13 @@ namespace WelviDex.TallaRen
             {
                 if (((b5 >> i) & 1) == 1)
                 {
-                    cData1 = new TreeData(CurProject, 6, 1);
-                    cData1.Name = "Input" + (i + 1).ToString();
-                    cData1.ParamCode = 1;
-                    cData1.NodeType = (int)NodeTypEnum.ntValue;
-                    cData1.TechType = (int)TechTypeEnum.clRcounter;
-                    cData1.VarType = (int)VariableType.varUInt;
-                    MParam.Add(cData1);
+                    cInput = new TreeData(CurProject, 6, 1);
+                    cInput.Name = "Input" + (i + 1).ToString();
+                    cInput.ParamCode = 1;
+                    cInput.NodeType = (int)NodeTypEnum.ntValue;
+                    cInput.TechType = (int)TechTypeEnum.clRcounter;
+                    cInput.VarType = (int)VariableType.varUInt;
+                    MParam.Add(cInput);
                 }
             }                
             return 0;
@@ -334,7 +334,7 @@ namespace WelviDex.TallaRen
         {
             ArrayList cArh = new ArrayList();
             int i, j;
-            int cShort = 0;
+            int cStop = 0;
             ProtData cData = new ProtData(31);
             pQuery.InfoStat = "Прочитано 0 записей";
 
@@ -356,14 +356,14 @@ namespace WelviDex.TallaRen
             bBytes[5] = 7;
             cDataR.AddReq(bBytes);
             cProtocol.AddHeader = "Текущее состояние";
-            int i2 = 0, cResult;
+            int mAttempt = 0, cResult;
             do
             {
                 cResult = cProtocol.Transmit(cDataR);
-                i2++;
+                mAttempt++;
                 if (cResult == -5)
-                    i2 = 10;
-            } while (cResult != 0 && i2 < 2);
+                    mAttempt = 10;
+            } while (cResult != 0 && mAttempt < 2);
             if(cResult!=0)
             {
                 Device.CloseDevice();
@@ -376,12 +376,12 @@ namespace WelviDex.TallaRen
 
 
             // Дата/время последней записи
-            ushort RawData = (ushort)((cDataR.Response[16] << 8) + cDataR.Response[15]);
+            ushort RawDate = (ushort)((cDataR.Response[16] << 8) + cDataR.Response[15]);
             ushort RawTime = (ushort)((cDataR.Response[14] << 8) + cDataR.Response[13]);
             // The time word holds hours in the top 5 bits and 2-second units since the hour in the
             // low 11 bits. For example, 0x70A0 gives hour 14 and 160 units, which is 320 s.
             ushort Hours = (ushort)((RawTime & 0xF800)>>11);
-            ushort Minutes = (ushort)(RawTime & 0x7FF); 
+            ushort TwoSecs = (ushort)(RawTime & 0x7FF); 
             int FirstOffset = 0;
             // Hourly pages are segments 0x80..0x97 of register block 0x02xx, 24 requests in all.
             // dtBeg is moved up to the device's last-record time.
@@ -394,9 +394,9 @@ namespace WelviDex.TallaRen
                 FirstOffset = 0x80; // Номер сегмента
 
                 DateTime RawDateT = new DateTime(2012, 1, 1);
-                RawDateT = RawDateT.AddDays((double)RawData);
-                RawDateT = RawDateT.AddHours((double)Hours);
-                RawDateT = RawDateT.AddSeconds((double)(Minutes * 2));
+                RawDateT = RawDateT.AddDays(RawDate);
+                RawDateT = RawDateT.AddHours(Hours);
+                RawDateT = RawDateT.AddSeconds(TwoSecs * 2);
                 if (pQuery.dtBeg < RawDateT)
                     pQuery.dtBeg = RawDateT;
             }
@@ -445,12 +445,12 @@ namespace WelviDex.TallaRen
                 // A failed page stops the loop. Pages read before it are still stored.
                 if (cResult != 0)
                 {
-                    cShort = 1; break;
+                    cStop = 1; break;
                 }
                 if(pQuery.CurData.TypeArh == 2)
                 {
                     if (DispPos1 == 23)
-                        cShort = 1;
+                        cStop = 1;
                     DispPos1++;
                     FirstOffset++;
                 }
@@ -459,12 +459,12 @@ namespace WelviDex.TallaRen
                     // The daily loop stops after the page at offset 1, so offset 0 is never
                     // requested.
                     if (DispPos1 <= 1)
-                        cShort = 1;
+                        cStop = 1;
                     DispPos1--;
                     FirstOffset--;
                 }
                 cArh.Add(cData);
-            } while (cShort == 0);
+            } while (cStop == 0);
             Device.CloseDevice();
             // With no pages read, no PriborData entries are created and 0 is returned.
             if (cArh.Count <= 0)
@@ -507,16 +507,16 @@ namespace WelviDex.TallaRen
                     {
 
                         PriborQuery NPQ = (PriborQuery)pQuery.Items[j];
-                        int NVal, NVal1, NVal2, NVal3, NVal4;
+                        int NVal, NVal1, NVal2, NVal3, NSum;
                         // Each input is four bytes, low byte first. For example, 10 27 00 00 gives
                         // 10000.
                         NVal = cData.Response[Offs];
                         NVal1 = cData.Response[Offs + 1] << 8;
                         NVal2 = cData.Response[Offs + 2] << 16;
                         NVal3 = cData.Response[Offs + 3] << 24;
-                        NVal4 = NVal + NVal1 + NVal2 + NVal3;
+                        NSum = NVal + NVal1 + NVal2 + NVal3;
                         PriborData NPD = (PriborData)pQuery.CData.Items[j];
-                        NPD.CRValue.AddValue(1,1, LDT, DateTime.Now, NVal4, NPQ);
+                        NPD.CRValue.AddValue(1,1, LDT, DateTime.Now, NSum, NPQ);
                         Offs = Offs + 4;
                     }
                 }
@@ -565,14 +565,14 @@ namespace WelviDex.TallaRen
                 return -1;
             }
 
-            ushort Offs = (ushort)(pQuery.CurData.Items.Count * 2);
+            ushort Length = (ushort)(pQuery.CurData.Items.Count * 2);
             cDataR.Init();
             cBytes = new byte[6];
             cBytes[0] = CurAddr;
             cBytes[1] = (byte)ModBusFunc.mfReadRegisters;
             cBytes[2] = 0x02;
-            cBytes[4] = ProtData.Hi(Offs);
-            cBytes[5] = ProtData.Lo(Offs);
+            cBytes[4] = ProtData.Hi(Length);
+            cBytes[5] = ProtData.Lo(Length);
             cDataR.AddReq(cBytes);
             i = 0;
             do
@@ -600,14 +600,14 @@ namespace WelviDex.TallaRen
                 PriborQuery NPQ = (PriborQuery)pQuery.Items[i];
                 // Byte order here is [1],[0],[3],[2] from low to high. For example, 27 10 00 00
                 // gives 10000.
-                int j1 = cDataR.Response[nOffset]<<8;
-                int nInput1V = cDataR.Response[nOffset + 1];
-                int nInput2V = cDataR.Response[nOffset + 2]<<24;
-                int nInput3V = cDataR.Response[nOffset + 3] << 16;
-                int nSum = j1 + nInput1V + nInput2V+ nInput3V; 
+                int nByte1 = cDataR.Response[nOffset]<<8;
+                int nByte0 = cDataR.Response[nOffset + 1];
+                int nByte3 = cDataR.Response[nOffset + 2]<<24;
+                int nByte2 = cDataR.Response[nOffset + 3] << 16;
+                int nSum = nByte1 + nByte0 + nByte3+ nByte2; 
                 PriborData NPD = (PriborData)pQuery.CData.Items[i];
                 NPD.CRValue.AddValue(1, 1, DTNow, DateTime.Now, nSum, NPQ);
-                nOffset = Convert.ToInt32(nOffset + 4);
+                nOffset = nOffset + 4;
             }
 
             return 0;
@@ -659,17 +659,17 @@ namespace WelviDex.TallaRen
                 if(fSetProgr!=null)
                     fSetProgr(15);
                 // Дата/время последней записи
-                ushort RawData = (ushort)((cDataR.Response[8] << 8) + cDataR.Response[7]);
+                ushort RawDate = (ushort)((cDataR.Response[8] << 8) + cDataR.Response[7]);
                 ushort RawTime = (ushort)((cDataR.Response[6] << 8) + cDataR.Response[5]);
                 ushort Hours = (ushort)((RawTime & 0xF800) >> 11);
-                ushort Minutes = (ushort)(RawTime & 0x7FF);
+                ushort TwoSecs = (ushort)(RawTime & 0x7FF);
 
                 try
                 {
                     LDT = new DateTime(2012, 1, 1);
-                    LDT = LDT.AddDays((double)RawData);
-                    LDT = LDT.AddHours((double)Hours);
-                    LDT = LDT.AddSeconds((double)(Minutes * 2));
+                    LDT = LDT.AddDays(RawDate);
+                    LDT = LDT.AddHours(Hours);
+                    LDT = LDT.AddSeconds(TwoSecs * 2);
                 }
                 catch
                 {
