@@ -261,9 +261,9 @@ namespace WelviDex.TallaRen
             String pRet = "";
             int ii = psl.Length;
             for (int i=0;i<ii;i++) {
-                if ((char)psl[i] == '/') pRet += "_под";
-                else if ((char)psl[i] == '\\') pRet += "_обр";
-                else if ((char)psl[i] == '^') pRet += "_лим";
+                if (psl[i] == '/') pRet += "_под";
+                else if (psl[i] == '\\') pRet += "_обр";
+                else if (psl[i] == '^') pRet += "_лим";
                 else if (psl[i]!='\0')
                 {
                     if (i>0) pRet += Char.ToLower(psl[i]);
@@ -570,7 +570,7 @@ namespace WelviDex.TallaRen
 
             // The archive-type flag is not used here. The year value computed above is also not
             // used later.
-            byte IskMonth = (byte)9;
+            byte IskMonth = 9;
 
             StartAdr = 0;
             n = 7;
@@ -650,7 +650,7 @@ namespace WelviDex.TallaRen
         {
             ProtData ReqData;
             int rt, err;
-            int i, j, tt, sec, NShet;
+            int y, m, d, h, min;
             DateTime TimePrb;
             PriborData pData;
             
@@ -659,7 +659,7 @@ namespace WelviDex.TallaRen
                 ReqData = new ProtData(3);
                 // Reads 3 registers from register 0.
                 ReqData.AddReq(new byte[] { CurAddr, 4, 0, 0, 0, 3 });            //Запрос на чтение времени
-                err = 0; i = 0;
+                err = 0; y = 0;
                 if (Device.OpenDevice() == -1)
                 {
                     System.Windows.Forms.MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.", "Сообщение", System.Windows.Forms.MessageBoxButtons.OK);
@@ -676,16 +676,16 @@ namespace WelviDex.TallaRen
                 pQuery.ProgressPos++;
                 Device.CloseDevice();       //Закрываем устройство
                 if (rt != 0) return;
-                i = ReqData.Response[4] + 2000;
-                j = ReqData.Response[3];
-                tt = ReqData.Response[6];
-                sec = ReqData.Response[5];
-                NShet = ReqData.Response[8];
+                y = ReqData.Response[4] + 2000;
+                m = ReqData.Response[3];
+                d = ReqData.Response[6];
+                h = ReqData.Response[5];
+                min = ReqData.Response[8];
                 try
                 {
                     // Taken from the bytes used: byte 4 is the year, 3 the month, 6 the day, 5 the
                     // hour, 8 the minute. Seconds are always 0.
-                    TimePrb = new DateTime(i, j, tt, sec, NShet, 0);
+                    TimePrb = new DateTime(y, m, d, h, min, 0);
                 }
                 catch
                 {
@@ -706,7 +706,7 @@ namespace WelviDex.TallaRen
                 // Reads 2 registers from register 0x0400. Bytes 3, 4 and 5 are the year from 2000,
                 // the month and the day.
                 ReqData.AddReq(new byte[] { CurAddr, 4, 4, 0, 0, 2 });            //Запрос на чтение версии ПО
-                err = 0; i = 0;
+                err = 0; y = 0;
                 if (Device.OpenDevice() == -1)
                 {
                     System.Windows.Forms.MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.", "Сообщение", System.Windows.Forms.MessageBoxButtons.OK);
@@ -721,13 +721,13 @@ namespace WelviDex.TallaRen
                 } while ((rt != 0) && err < iNumTry);
                 Device.CloseDevice();       //Закрываем устройство
                 if (rt != 0) return;
-                i = ReqData.Response[3] + 2000;
-                j = ReqData.Response[4];
-                tt = ReqData.Response[5];
+                y = ReqData.Response[3] + 2000;
+                m = ReqData.Response[4];
+                d = ReqData.Response[5];
                 TimePrb = DateTime.MinValue;
                 try
                 {
-                    TimePrb = new DateTime(i, j, tt);
+                    TimePrb = new DateTime(y, m, d);
                 }
                 catch
                 {
@@ -745,7 +745,7 @@ namespace WelviDex.TallaRen
                 ReqData = new ProtData(3);
                 // Reads 2 registers from register 0x034F with the same three-byte date layout.
                 ReqData.AddReq(new byte[] { CurAddr, 4, 3, 79, 0, 2 });            //Запрос на чтение даты конфигурации
-                err = 0; i = 0;
+                err = 0; y = 0;
                 if (Device.OpenDevice() == -1)
                 {
                     System.Windows.Forms.MessageBox.Show("Нет связи с прибором - проверьте параметры соединения.", "Сообщение", System.Windows.Forms.MessageBoxButtons.OK);
@@ -762,13 +762,13 @@ namespace WelviDex.TallaRen
                 pQuery.ProgressPos++;
                 Device.CloseDevice();       //Закрываем устройство
                 if (rt != 0) return;
-                i = ReqData.Response[3] + 2000;
-                j = ReqData.Response[4];
-                tt = ReqData.Response[5];
+                y = ReqData.Response[3] + 2000;
+                m = ReqData.Response[4];
+                d = ReqData.Response[5];
                 TimePrb = DateTime.MinValue;
                 try
                 {
-                    TimePrb = new DateTime(i, j, tt);
+                    TimePrb = new DateTime(y, m, d);
                 }
                 catch
                 {
@@ -816,7 +816,7 @@ namespace WelviDex.TallaRen
                 ReqData = (ProtData)pList[j];
 
                 try {
-                    YY = (Int32)ReqData.Response[4] + 2000;
+                    YY = ReqData.Response[4] + 2000;
                     // Hourly records use byte 5 as the hour. Other archive types use the date
                     // only.
                     if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArch2Hour) dTim = new DateTime(YY, (int)ReqData.Response[3], (int)ReqData.Response[6], (int)ReqData.Response[5], 0, 0);
@@ -850,13 +850,11 @@ namespace WelviDex.TallaRen
                         object val;
                         if (pVal.VarType == (int)DictLogic.VarTypes.valDouble)
                         {
-                            float ff = BitConverter.ToSingle(ReqData.Response, IK);
-                            val = ff;
+                            val = BitConverter.ToSingle(ReqData.Response, IK);
                         } else {
                             // Non-float channels (entry 0, a word) are decoded as a 4-byte
                             // integer.
-                            UInt32 ff = ProtData.BytesToLong(ReqData.Response, IK);
-                            val = ff;
+                            val = ProtData.BytesToLong(ReqData.Response, IK);
                         }
 
                         pVal.CRValue.AddValue(1, 1, dTim, System.DateTime.Now, val, pCh);
