@@ -913,11 +913,11 @@ namespace WelviDex.TallaRen
 
             /// Просмотр архива в обратном порядке --------------------->
 
-            byte TDate = (byte)pQuery.CurData.Items.Count;
+            byte Kol = (byte)pQuery.CurData.Items.Count;
 
             pd.Init();
             // Requests as many current values as the node has children, starting at register 0.
-            byte[] Data1 = { CurAddr, 3, 2, 0, 0, TDate };
+            byte[] Data1 = { CurAddr, 3, 2, 0, 0, Kol };
             pd.AddReq(Data1);
 
             ErrorCount = 0;
