@@ -277,7 +277,7 @@ namespace WelviDex.TallaRen
             pData = new byte[10];
             pData[0] = CurAddr;
             pData[1] = 255; pData[2] = 8; pData[3] = 3; pData[5] = 241;
-            pData[6] = 3; pData[7] = 2; pData[8] = (byte)5; pData[9] = 27;
+            pData[6] = 3; pData[7] = 2; pData[8] = 5; pData[9] = 27;
             pPD.AddReq(pData);
 
             do
@@ -359,7 +359,7 @@ namespace WelviDex.TallaRen
             pData = new byte[11];
             pData[0] = CurAddr;
             pData[1] = 255; pData[2] = 8; pData[3] = 4; pData[5] = 241;
-            pData[6] = 4; pData[7] = 2; pData[8] = coLength; pData[9] = (byte)RegType;
+            pData[6] = 4; pData[7] = 2; pData[8] = coLength; pData[9] = RegType;
             pPD.AddReq(pData);
 
             iCount = 0;
@@ -536,7 +536,7 @@ namespace WelviDex.TallaRen
                     pData = new byte[11];
                     pData[0] = CurAddr;
                     pData[1] = 255; pData[2] = 8; pData[3] = 4; pData[5] = 241;
-                    pData[6] = 4; pData[7] = 2; pData[8] = (byte)RegSys; pData[9] = (byte)pDataArch.ParamCode;
+                    pData[6] = 4; pData[7] = 2; pData[8] = RegSys; pData[9] = (byte)pDataArch.ParamCode;
                     pPD.AddReq(pData);
 
                     iCount = 0;
@@ -931,7 +931,7 @@ namespace WelviDex.TallaRen
             pData = new byte[12];
             pData[0] = CurAddr;
             pData[1] = 255; pData[2] = 18; pData[3] = 4; pData[5] = 241;
-            pData[6] = 128; pData[7] = 4; pData[8] = 3; pData[9] = (byte)69;
+            pData[6] = 128; pData[7] = 4; pData[8] = 3; pData[9] = 69;
             pData[10] = 79; pData[11] = 41;
             pPD.AddReq(pData);
 
@@ -1074,7 +1074,7 @@ namespace WelviDex.TallaRen
             uint AddrBeg;
             uint coLength;
             int i, len;
-            int isLim;
+            int Narabotka;
             int Pos1;
             int pos;
             int iRec;
@@ -1206,12 +1206,12 @@ namespace WelviDex.TallaRen
                 // whether that record is complete.
                 if ((mParam.CurData.ParamCode & 0x000f) == 0x000d)
                 {
-                    isLim = BitConverter.ToInt16(pPD.Response, pos);
+                    Narabotka = BitConverter.ToInt16(pPD.Response, pos);
 
                     if (pQuery.CurData.ParamCode == 25 || pTypeGrpArh == 28)
-                        pRes = isLim;
+                        pRes = Narabotka;
                     else
-                        pRes = isLim / 180.0;
+                        pRes = Narabotka / 180.0;
 
                     haResRecord = Convert.ToSingle(pRes);
                 }
@@ -1345,12 +1345,12 @@ namespace WelviDex.TallaRen
 
                         if ((pParamb.ParamCode & 0x000f) == 0x000D)
                         {
-                            isLim = BitConverter.ToInt16(pPD.Response, pos);
+                            Narabotka = BitConverter.ToInt16(pPD.Response, pos);
 
                             if (pQuery.CurData.ParamCode == 25 || pTypeGrpArh == 28)
-                                pRes = isLim;
+                                pRes = Narabotka;
                             else
-                                pRes = isLim / 180.0;
+                                pRes = Narabotka / 180.0;
 
                             if (len == -1)
                                 len = pos;
@@ -1451,7 +1451,7 @@ namespace WelviDex.TallaRen
             int lLim;
             PriborData pParam;
             object pres;
-            int isLim;
+            int Narabotka;
 
             pDataArch = pQuery.CurData;
 
@@ -1585,10 +1585,10 @@ namespace WelviDex.TallaRen
 
                     if ((pParam.CurData.ParamCode & 0x000f) == 0x000d)
                     {
-                        isLim = BitConverter.ToInt16(pPD.Response, pos);
+                        Narabotka = BitConverter.ToInt16(pPD.Response, pos);
                         // Counter values are stored as the raw count divided by 180, e.g. 360
                         // gives 2.0.
-                        pres = ((float)isLim / 180.0);
+                        pres = ((float)Narabotka / 180.0);
                     }
                     else if ((pParam.CurData.ParamCode & 0x0f) == 0x0b)
                         pres = BitConverter.ToInt32(pPD.Response, pos);
@@ -1756,7 +1756,7 @@ namespace WelviDex.TallaRen
             DateTime Time;
             try
             {
-                Time = new DateTime((int)y, (int)m, (int)d, (int)h, (int)min, (int)sec);
+                Time = new DateTime(y, m, d, h, min, sec);
             }
             catch
             {
@@ -1837,7 +1837,7 @@ namespace WelviDex.TallaRen
 
                 try
                 {
-                    Time = new DateTime((int)y, (int)m, (int)d, (int)h, (int)min, (int)sec);
+                    Time = new DateTime(y, m, d, h, min, sec);
                 }
                 catch
                 {
@@ -1868,7 +1868,7 @@ namespace WelviDex.TallaRen
                 pData = new byte[12];
                 pData[0] = CurAddr;
                 pData[1] = 255; pData[2] = 18; pData[3] = 4; pData[5] = 241;
-                pData[6] = 128; pData[7] = 4; pData[8] = 3; pData[9] = (byte)69;
+                pData[6] = 128; pData[7] = 4; pData[8] = 3; pData[9] = 69;
                 pData[10] = 79; pData[11] = 41;
                 pPD.AddReq(pData);
 
@@ -1896,7 +1896,7 @@ namespace WelviDex.TallaRen
                 d = pPD.Response[22];
                 try
                 {
-                    Time = new DateTime((int)y, (int)m, (int)d);
+                    Time = new DateTime(y, m, d);
                 }
                 catch
                 {
@@ -1952,7 +1952,7 @@ namespace WelviDex.TallaRen
                 d = pPD.Response[14];
                 try
                 {
-                    Time = new DateTime((int)y, (int)m, (int)d);
+                    Time = new DateTime(y, m, d);
                 }
                 catch
                 {
@@ -2013,14 +2013,14 @@ namespace WelviDex.TallaRen
                     int y = pPD.Response[4] + 2000;
 
                     if (pQuery.CurData.TypeArh == 2)
-                        st = new DateTime((int)y, (int)pPD.Response[3], (int)pPD.Response[6],
-                            (int)pPD.Response[5], 0, 0);
+                        st = new DateTime(y, pPD.Response[3], pPD.Response[6],
+                            pPD.Response[5], 0, 0);
                     else if (pQuery.CurData.TypeArh == 3)
-                        st = new DateTime((int)y, (int)pPD.Response[3], (int)pPD.Response[6]);
+                        st = new DateTime(y, pPD.Response[3], pPD.Response[6]);
                     else if (pQuery.CurData.TypeArh == 4)
-                        st = new DateTime((int)y, (int)pPD.Response[3], (int)pPD.Response[6]);
+                        st = new DateTime(y, pPD.Response[3], pPD.Response[6]);
                     else if (pQuery.CurData.TypeArh == 5)
-                        st = new DateTime((int)y, (int)pPD.Response[3], (int)pPD.Response[6]);
+                        st = new DateTime(y, pPD.Response[3], pPD.Response[6]);
                 }
                 catch
                 {
