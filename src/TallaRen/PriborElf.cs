@@ -819,10 +819,10 @@ namespace WelviDex.TallaRen
                     YY = ReqData.Response[4] + 2000;
                     // Hourly records use byte 5 as the hour. Other archive types use the date
                     // only.
-                    if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArch2Hour) dTim = new DateTime(YY, (int)ReqData.Response[3], (int)ReqData.Response[6], (int)ReqData.Response[5], 0, 0);
-                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArch1Hour) dTim = new DateTime(YY, (int)ReqData.Response[3], (int)ReqData.Response[6]);
-                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArchDay) dTim = new DateTime(YY, (int)ReqData.Response[3], (int)ReqData.Response[6]);
-                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArchMon) dTim = new DateTime(YY, (int)ReqData.Response[3], (int)ReqData.Response[6]);
+                    if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArch2Hour) dTim = new DateTime(YY, ReqData.Response[3], ReqData.Response[6], ReqData.Response[5], 0, 0);
+                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArch1Hour) dTim = new DateTime(YY, ReqData.Response[3], ReqData.Response[6]);
+                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArchDay) dTim = new DateTime(YY, ReqData.Response[3], ReqData.Response[6]);
+                    else if (pQuery.CurData.TypeArh == (int)TreeModel.TechTypes.tArchMon) dTim = new DateTime(YY, ReqData.Response[3], ReqData.Response[6]);
                 } catch {
                     // A record with an impossible date is skipped entirely, without advancing any
                     // channel value.
